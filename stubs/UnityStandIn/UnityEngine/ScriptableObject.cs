@@ -1,0 +1,29 @@
+// Stand-in for UnityEngine.ScriptableObject: a data asset made with CreateInstance.
+using System;
+using UnityStandIn;
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            so.name = "";
+            World.RegisterAsset(so);
+            World.CallIfDefined(so, "Awake");
+            World.CallIfDefined(so, "OnEnable");
+            return so;
+        }
+        public static ScriptableObject CreateInstance(string className)
+        {
+            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type t = asm.GetType(className);
+                if (t != null && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
+            }
+            return null;
+        }
+    }
+}
