@@ -800,7 +800,7 @@ public class TrainingRangeDirector : MonoBehaviour
             return;
         }
         Time.timeScale = 1f;   // 速さの ×2/×4 を解除してから戻る
-        HomeEntry.Request(TrainingRangeSelection.FromUpgradeScreen ? HomeScreenId.Upgrade : HomeScreenId.Training);
+        HomeEntry.Request(TrainingRangeSelection.FromUpgradeScreen ? HomeScreenId.UnitUpgrade : HomeScreenId.Hub);
         SceneManager.LoadScene(homeSceneName, LoadSceneMode.Single);
     }
 }
