@@ -793,7 +793,7 @@ public class TrainingRangeDirector : MonoBehaviour
             return;
         }
 
-        // 強化画面から来たならそこへ、でなければトレーニングの画面へ戻る
+        // 強化画面から来たならそこへ、でなければ(ハブのボタンから来たので)ハブへ戻る
         if (!Application.CanStreamedLevelBeLoaded(homeSceneName))
         {
             Debug.LogError($"[練習場] シーン「{homeSceneName}」を読み込めません。Build Profiles の Scene List を確認してください。", this);
