@@ -68,7 +68,7 @@ public class HomeTimeDirector : MonoBehaviour
         checkedThisLaunch = false;
     }
 
-    /// <summary>DI の口(HomeNavigator が作る)</summary>
+    /// <summary>DI の口(HomeLiveEventGate が付けて呼ぶ)</summary>
     public void Setup(HomeLiveEventGate liveGate)
     {
         gate = liveGate;
