@@ -1,0 +1,43 @@
+// Stand-in for UnityEngine.UI.GraphicRaycaster (Unity UI package): marks a canvas whose raycast targets the pointer can hit.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    /// <summary>
+    /// The stand-in's raycasts (EventSystem.IsPointerOverGameObject, the host's pointer events) hit
+    /// graphics only on canvases that carry an enabled GraphicRaycaster, as in Unity.
+    /// </summary>
+    [RequireComponent(typeof(Canvas))]
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        public enum BlockingObjects
+        {
+            None = 0,
+            TwoD = 1,
+            ThreeD = 2,
+            All = 3
+        }
+
+        [SerializeField] private bool m_IgnoreReversedGraphics = true;
+        [SerializeField] private BlockingObjects m_BlockingObjects = BlockingObjects.None;
+
+        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
+        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
+
+        /// <summary>Null on an overlay canvas (and a camera canvas without a camera); else the canvas camera, or the main camera.</summary>
+        public override Camera eventCamera
+        {
+            get
+            {
+                Canvas canvas = GetComponent<Canvas>();
+                if (canvas == null) return null;
+                RenderMode mode = canvas.renderMode;
+                if (mode == RenderMode.ScreenSpaceOverlay || (mode == RenderMode.ScreenSpaceCamera && canvas.worldCamera == null))
+                {
+                    return null;
+                }
+                return canvas.worldCamera != null ? canvas.worldCamera : Camera.main;
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.UI.LayoutRebuilder (Unity UI package): layout rebuild requests; layouts are data here, so a rebuild changes nothing.
+namespace UnityEngine.UI
+{
+    public class LayoutRebuilder
+    {
+        /// <summary>Unity recomputes the layout under the rect here; the stand-in lays nothing out.</summary>
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+
+        /// <summary>Unity queues a layout rebuild here; the stand-in lays nothing out.</summary>
+        public static void MarkLayoutForRebuild(RectTransform rect) { }
+    }
+}

@@ -1,0 +1,103 @@
+// Stand-in for UnityEngine.UI.Slider (Unity UI package): a value clamped to min..max (whole numbers if set) that notifies onValueChanged when it changes.
+using System;
+using UnityEngine.Events;
+
+namespace UnityEngine.UI
+{
+    public class Slider : Selectable
+    {
+        public enum Direction
+        {
+            LeftToRight = 0,
+            RightToLeft = 1,
+            BottomToTop = 2,
+            TopToBottom = 3
+        }
+
+        [Serializable]
+        public class SliderEvent : UnityEvent<float> { }
+
+        [SerializeField] private RectTransform m_FillRect;
+        [SerializeField] private RectTransform m_HandleRect;
+        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
+        [SerializeField] private float m_MinValue;
+        [SerializeField] private float m_MaxValue = 1f;
+        [SerializeField] private bool m_WholeNumbers;
+        [SerializeField] protected float m_Value;
+        [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
+
+        public RectTransform fillRect { get => m_FillRect; set => m_FillRect = value; }
+        public RectTransform handleRect { get => m_HandleRect; set => m_HandleRect = value; }
+        public Direction direction { get => m_Direction; set => m_Direction = value; }
+
+        public float minValue
+        {
+            get => m_MinValue;
+            set
+            {
+                if (m_MinValue == value) return;
+                m_MinValue = value;
+                Set(m_Value);
+            }
+        }
+
+        public float maxValue
+        {
+            get => m_MaxValue;
+            set
+            {
+                if (m_MaxValue == value) return;
+                m_MaxValue = value;
+                Set(m_Value);
+            }
+        }
+
+        public bool wholeNumbers
+        {
+            get => m_WholeNumbers;
+            set
+            {
+                if (m_WholeNumbers == value) return;
+                m_WholeNumbers = value;
+                Set(m_Value);
+            }
+        }
+
+        public virtual float value
+        {
+            get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value;
+            set => Set(value);
+        }
+
+        public float normalizedValue
+        {
+            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
+            set => this.value = Mathf.Lerp(minValue, maxValue, value);
+        }
+
+        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+
+        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            Set(m_Value, false);
+        }
+
+        private float ClampValue(float input)
+        {
+            float newValue = Mathf.Clamp(input, minValue, maxValue);
+            if (wholeNumbers) newValue = Mathf.Round(newValue);
+            return newValue;
+        }
+
+        protected virtual void Set(float input, bool sendCallback = true)
+        {
+            float newValue = ClampValue(input);
+            if (m_Value == newValue) return;
+            m_Value = newValue;
+            if (sendCallback) m_OnValueChanged.Invoke(newValue);
+        }
+    }
+}
