@@ -161,6 +161,7 @@ namespace UnityStandIn
         {
             if (label == null) return false;
             string wanted = label.Trim();
+            Canvas.DriveAll();
             var matches = FindButtons(wanted, StringComparison.Ordinal);
             if (matches.Count == 0) matches = FindButtons(wanted, StringComparison.OrdinalIgnoreCase);
             if (matches.Count == 0) return false;
@@ -170,10 +171,11 @@ namespace UnityStandIn
                 .ToList();
             if (usable.Count == 0) return false;
 
+            Dictionary<Transform, int> order = UiEvents.HierarchyOrder();
             Button chosen = usable[0];
             foreach (Button button in usable.Skip(1))
             {
-                if (DrawsAbove(button, chosen)) chosen = button;
+                if (DrawsAbove(button, chosen, order)) chosen = button;
             }
             Click(chosen.gameObject);
             return true;
@@ -188,7 +190,7 @@ namespace UnityStandIn
         /// </summary>
         public static string Screen()
         {
-            Graphic.RebuildDirty();
+            Canvas.ForceUpdateCanvases();
 
             var buttons = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
                 .Where(b => b != null && b.isActiveAndEnabled && IsShown(b.transform, 1f))
@@ -272,22 +274,39 @@ namespace UnityStandIn
             return string.Join(" / ", lines);
         }
 
-        private static bool DrawsAbove(Button a, Button b)
+        private static bool DrawsAbove(Button a, Button b, Dictionary<Transform, int> order)
         {
             Canvas canvasA = Canvas.Find(a.transform), canvasB = Canvas.Find(b.transform);
             int orderA = canvasA != null ? canvasA.EffectiveSortingOrder : int.MinValue;
             int orderB = canvasB != null ? canvasB.EffectiveSortingOrder : int.MinValue;
             if (orderA != orderB) return orderA > orderB;
-            return UiEvents.CompareHierarchy(a.transform, b.transform) > 0;
+            return UiEvents.CompareHierarchy(a.transform, b.transform, order) > 0;
         }
 
-        /// <summary>The centre of the object's rect on screen, else the mouse position, else the origin.</summary>
+        /// <summary>
+        /// Where the pointer goes for the object: the centre of its rect (seen through the canvas
+        /// camera, or the main camera, on a world space canvas), the main camera's view of a scene
+        /// object, else the mouse position.
+        /// </summary>
         private static Vector2 PointerPositionOf(GameObject target)
         {
-            if (target != null && target.transform is RectTransform rect
-                && RectTransformUtility.TryGetScreenCenter(rect, out Vector2 center))
+            if (target != null)
             {
-                return center;
+                Camera camera = Camera.main;
+                Vector3 world = target.transform.position;
+                if (target.transform is RectTransform rect)
+                {
+                    Canvas.DriveRootOf(rect);
+                    world = rect.TransformPoint(rect.rect.center);
+                    if (Canvas.IsOnScreenSpaceCanvas(rect)) return new Vector2(world.x, world.y);
+                    Canvas canvas = Canvas.Find(rect);
+                    if (canvas != null && canvas.rootCanvas.worldCamera != null) camera = canvas.rootCanvas.worldCamera;
+                }
+                if (camera != null)
+                {
+                    Vector3 screen = camera.WorldToScreenPoint(world);
+                    return new Vector2(screen.x, screen.y);
+                }
             }
             return UiEvents.TryGetMousePosition(out Vector2 mouse) ? mouse : Vector2.zero;
         }

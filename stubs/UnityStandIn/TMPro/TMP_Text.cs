@@ -43,6 +43,8 @@ namespace TMPro
         [SerializeField] protected Color32 m_outlineColor = new Color32(0, 0, 0, 255);
 
         private Material m_fontMaterialInstance;
+        // The instance material belongs to the text that made it; a copy of the text makes its own.
+        private int m_fontMaterialOwner;
         private TMP_TextInfo m_textInfo;
 
         public virtual string text
@@ -86,17 +88,19 @@ namespace TMPro
         {
             get
             {
-                if (m_fontMaterialInstance == null)
+                if (m_fontMaterialInstance == null || m_fontMaterialOwner != GetInstanceID())
                 {
                     Material shared = fontSharedMaterial;
                     if (shared == null) return null;
                     m_fontMaterialInstance = new Material(shared);
+                    m_fontMaterialOwner = GetInstanceID();
                 }
                 return m_fontMaterialInstance;
             }
             set
             {
                 m_fontMaterialInstance = value;
+                m_fontMaterialOwner = GetInstanceID();
                 SetMaterialDirty();
             }
         }
@@ -172,7 +176,7 @@ namespace TMPro
         /// <summary>The text's size with its rect width as the wrapping width.</summary>
         public Vector2 GetPreferredValues()
         {
-            float width = rectTransform != null ? RectTransformUtility.LocalRect(rectTransform).width : 0f;
+            float width = rectTransform != null ? rectTransform.rect.width : 0f;
             return new Vector2(Measure(m_text, float.PositiveInfinity).x, Measure(m_text, width).y);
         }
 

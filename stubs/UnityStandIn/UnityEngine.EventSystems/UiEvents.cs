@@ -206,8 +206,10 @@ namespace UnityEngine.EventSystems
         internal static bool RaycastTop(Vector2 screenPoint, out RaycastResult result)
         {
             result = default;
+            Canvas.DriveAll();
             Graphic best = null;
             GraphicRaycaster bestModule = null;
+            Dictionary<Transform, int> order = HierarchyOrder();
             foreach (Graphic graphic in Object.FindObjectsByType<Graphic>(FindObjectsSortMode.None))
             {
                 if (graphic == null || !graphic.IsActive() || !graphic.raycastTarget) continue;
@@ -219,7 +221,7 @@ namespace UnityEngine.EventSystems
                 Camera cam = module.eventCamera;
                 if (!RectTransformUtility.RectangleContainsScreenPoint(rect, screenPoint, cam)) continue;
                 if (!InsideMasks(graphic.transform, screenPoint, cam)) continue;
-                if (best == null || DrawsAbove(graphic, best))
+                if (best == null || DrawsAbove(graphic, best, order))
                 {
                     best = graphic;
                     bestModule = module;
@@ -245,13 +247,13 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>Overlay canvases draw over the others; then the higher sorting order; then later in the hierarchy.</summary>
-        internal static bool DrawsAbove(Graphic a, Graphic b)
+        private static bool DrawsAbove(Graphic a, Graphic b, Dictionary<Transform, int> order)
         {
             int layerA = SortLayer(a.canvas), layerB = SortLayer(b.canvas);
             if (layerA != layerB) return layerA > layerB;
             int orderA = a.canvas.EffectiveSortingOrder, orderB = b.canvas.EffectiveSortingOrder;
             if (orderA != orderB) return orderA > orderB;
-            return CompareHierarchy(a.transform, b.transform) > 0;
+            return CompareHierarchy(a.transform, b.transform, order) > 0;
         }
 
         private static int SortLayer(Canvas canvas)
@@ -260,43 +262,34 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>Orders two transforms as a depth-first walk of the hierarchy meets them.</summary>
-        internal static int CompareHierarchy(Transform a, Transform b)
+        internal static int CompareHierarchy(Transform a, Transform b, Dictionary<Transform, int> order)
         {
-            List<int> pathA = SiblingPath(a), pathB = SiblingPath(b);
-            for (int i = 0; i < Math.Min(pathA.Count, pathB.Count); i++)
-            {
-                if (pathA[i] != pathB[i]) return pathA[i].CompareTo(pathB[i]);
-            }
-            return pathA.Count.CompareTo(pathB.Count);
+            int orderA = order.TryGetValue(a, out int ia) ? ia : -1;
+            int orderB = order.TryGetValue(b, out int ib) ? ib : -1;
+            return orderA.CompareTo(orderB);
         }
 
-        private static List<int> SiblingPath(Transform t)
-        {
-            var path = new List<int>();
-            for (; t != null; t = t.parent) path.Add(t.GetSiblingIndex());
-            path.Reverse();
-            return path;
-        }
-
-        /// <summary>Sorts components into hierarchy order (stable for ties).</summary>
+        /// <summary>Sorts components into hierarchy order (scenes in load order, each depth first).</summary>
         internal static List<T> InHierarchyOrder<T>(IEnumerable<T> components) where T : Component
         {
-            var list = components.Where(c => c != null).ToList();
-            var paths = list.ToDictionary(c => (Component)c, c => SiblingPath(c.transform));
-            return list
+            Dictionary<Transform, int> order = HierarchyOrder();
+            return components
+                .Where(c => c != null)
                 .Select((c, i) => (c, i))
-                .OrderBy(x => x, Comparer<(T c, int i)>.Create((x, y) =>
-                {
-                    List<int> pathA = paths[x.c], pathB = paths[y.c];
-                    for (int k = 0; k < Math.Min(pathA.Count, pathB.Count); k++)
-                    {
-                        if (pathA[k] != pathB[k]) return pathA[k].CompareTo(pathB[k]);
-                    }
-                    int byDepth = pathA.Count.CompareTo(pathB.Count);
-                    return byDepth != 0 ? byDepth : x.i.CompareTo(y.i);
-                }))
+                .OrderBy(x => order.TryGetValue(x.c.transform, out int index) ? index : int.MaxValue)
+                .ThenBy(x => x.i)
                 .Select(x => x.c)
                 .ToList();
+        }
+
+        internal static Dictionary<Transform, int> HierarchyOrder()
+        {
+            var order = new Dictionary<Transform, int>();
+            foreach (Transform t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            {
+                if (!order.ContainsKey(t)) order[t] = order.Count;
+            }
+            return order;
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Events.UnityEventBase (Unity core module): the runtime listener list behind every UnityEvent.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine.Events
 {
@@ -12,10 +13,12 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEventBase
     {
-        // Not serialized: a clone (Instantiate) starts with no runtime listeners, as in Unity.
-        [NonSerialized] private List<Delegate> listeners;
+        // Kept outside the event's fields: runtime listeners are not serialized, so a copy of the
+        // event (Instantiate) starts with none, as in Unity.
+        private static readonly ConditionalWeakTable<UnityEventBase, List<Delegate>> runtimeCalls =
+            new ConditionalWeakTable<UnityEventBase, List<Delegate>>();
 
-        private List<Delegate> Listeners => listeners ??= new List<Delegate>();
+        private List<Delegate> Listeners => runtimeCalls.GetValue(this, _ => new List<Delegate>());
 
         internal void AddDelegate(Delegate call)
         {

@@ -27,12 +27,31 @@ namespace UnityEngine.UI
         [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         [SerializeField] protected float m_MatchWidthOrHeight;
 
-        public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
+        public ScaleMode uiScaleMode { get => m_UiScaleMode; set { m_UiScaleMode = value; Drive(); } }
         public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
-        public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
-        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
+        public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.01f, value); Drive(); } }
+        public Vector2 referenceResolution { get => m_ReferenceResolution; set { m_ReferenceResolution = value; Drive(); } }
+        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set { m_ScreenMatchMode = value; Drive(); } }
+        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set { m_MatchWidthOrHeight = value; Drive(); } }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            Drive();
+        }
+
+        protected override void OnDisable()
+        {
+            Drive();
+            base.OnDisable();
+        }
+
+        /// <summary>Lets the canvas take the new scale factor at once.</summary>
+        private void Drive()
+        {
+            Canvas canvas = GetComponent<Canvas>();
+            if (canvas != null) canvas.DriveRect();
+        }
 
         /// <summary>
         /// The canvas scale for the current screen: the set factor at constant pixel size; with

@@ -97,7 +97,7 @@ namespace UnityEngine.UI
         public virtual void SetMaterialDirty() { }
 
         /// <summary>The rect of the graphic in its local space.</summary>
-        public Rect GetPixelAdjustedRect() => RectTransformUtility.LocalRect(rectTransform);
+        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
 
         /// <summary>Builds the mesh: by default one quad over the rect in the graphic's colour.</summary>
         protected virtual void OnPopulateMesh(VertexHelper vh)
