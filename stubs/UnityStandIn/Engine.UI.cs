@@ -39,10 +39,8 @@ namespace UnityStandIn
             data.eligibleForClick = true;
             data.delta = Vector2.zero;
             data.dragging = false;
-            data.pressPosition = screenPosition;
             data.pointerPressRaycast = data.pointerCurrentRaycast;
             data.clickCount = 1;
-            data.clickTime = Time.unscaledTime;
 
             EventSystem eventSystem = EventSystem.current;
             if (eventSystem != null)
@@ -57,7 +55,6 @@ namespace UnityStandIn
             GameObject pressed = UiEvents.ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data));
             if (pressed == null) pressed = UiEvents.GetEventHandler<IPointerClickHandler>(target);
             data.pointerPress = pressed;
-            data.rawPointerPress = target;
             data.pointerClick = UiEvents.GetEventHandler<IPointerClickHandler>(target);
 
             UiEvents.Execute<IPointerUpHandler>(data.pointerPress, h => h.OnPointerUp(data));
@@ -70,7 +67,6 @@ namespace UnityStandIn
 
             data.eligibleForClick = false;
             data.pointerPress = null;
-            data.rawPointerPress = null;
             return clicked;
         }
 
@@ -86,7 +82,7 @@ namespace UnityStandIn
             PointerEventData data = UiEvents.NewPointerEvent(target, from);
             UiEvents.MovePointer(target, data);
             data.eligibleForClick = true;
-            data.pressPosition = from;
+            data.clickCount = 1;
             data.pointerPressRaycast = data.pointerCurrentRaycast;
 
             GameObject pressed = UiEvents.ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data));

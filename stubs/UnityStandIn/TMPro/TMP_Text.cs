@@ -79,7 +79,6 @@ namespace TMPro
             {
                 m_sharedMaterial = value;
                 m_fontMaterialInstance = null;
-                SetMaterialDirty();
             }
         }
 
@@ -101,7 +100,6 @@ namespace TMPro
             {
                 m_fontMaterialInstance = value;
                 m_fontMaterialOwner = GetInstanceID();
-                SetMaterialDirty();
             }
         }
 
@@ -113,21 +111,14 @@ namespace TMPro
         public TextAlignmentOptions alignment { get => m_textAlignment; set { m_textAlignment = value; SetVerticesDirty(); } }
         public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set { m_TextWrappingMode = value; SetVerticesDirty(); } }
 
-        [Obsolete("The enabledWordWrapping property is now obsolete. Please use the textWrappingMode property instead.")]
-        public bool enableWordWrapping
-        {
-            get => m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace;
-            set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
-        }
-
         public TextOverflowModes overflowMode { get => m_overflowMode; set { m_overflowMode = value; SetVerticesDirty(); } }
         public int maxVisibleCharacters { get => m_maxVisibleCharacters; set { m_maxVisibleCharacters = value; SetVerticesDirty(); } }
         public bool richText { get => m_isRichText; set { m_isRichText = value; SetVerticesDirty(); } }
         public virtual Vector4 margin { get => m_margin; set { m_margin = value; SetVerticesDirty(); } }
         public float characterSpacing { get => m_characterSpacing; set { m_characterSpacing = value; SetVerticesDirty(); } }
         public float lineSpacing { get => m_lineSpacing; set { m_lineSpacing = value; SetVerticesDirty(); } }
-        public float outlineWidth { get => m_outlineWidth; set { m_outlineWidth = value; SetMaterialDirty(); } }
-        public Color32 outlineColor { get => m_outlineColor; set { m_outlineColor = value; SetMaterialDirty(); } }
+        public float outlineWidth { get => m_outlineWidth; set => m_outlineWidth = value; }
+        public Color32 outlineColor { get => m_outlineColor; set => m_outlineColor = value; }
 
         public float alpha
         {
@@ -159,19 +150,11 @@ namespace TMPro
         /// <summary>Re-parses the text into textInfo.</summary>
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
-            if (m_textInfo == null) m_textInfo = new TMP_TextInfo(this);
-            string parsed = ParsedText();
-            m_textInfo.characterCount = CountCharacters(parsed);
-            m_textInfo.lineCount = parsed.Length == 0 ? 0 : parsed.Split('\n').Length;
+            if (m_textInfo == null) m_textInfo = new TMP_TextInfo();
+            m_textInfo.characterCount = CountCharacters(ParsedText());
         }
 
-        public void SetText(string sourceText) => text = sourceText;
-
         public void SetText(string sourceText, float arg0) => text = FormatArgs(sourceText, arg0);
-
-        public void SetText(string sourceText, float arg0, float arg1) => text = FormatArgs(sourceText, arg0, arg1);
-
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = FormatArgs(sourceText, arg0, arg1, arg2);
 
         /// <summary>The text's size with its rect width as the wrapping width.</summary>
         public Vector2 GetPreferredValues()

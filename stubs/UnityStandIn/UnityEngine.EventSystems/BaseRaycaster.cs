@@ -5,9 +5,5 @@ namespace UnityEngine.EventSystems
     {
         /// <summary>The camera the raycaster casts from (null for a screen space overlay canvas).</summary>
         public abstract Camera eventCamera { get; }
-
-        public virtual int sortOrderPriority => int.MinValue;
-
-        public virtual int renderOrderPriority => int.MinValue;
     }
 }

@@ -94,7 +94,5 @@ namespace UnityEngine.EventSystems
             systems.Remove(this);
             base.OnDisable();
         }
-
-        public override string ToString() => "EventSystem, selected: " + m_CurrentSelected;
     }
 }

@@ -14,21 +14,15 @@ namespace UnityEngine.EventSystems
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-        public int pointerId { get; set; } = -1;
         public InputButton button { get; set; } = InputButton.Left;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
         public int clickCount { get; set; }
-        public float clickTime { get; set; }
         public bool eligibleForClick { get; set; }
         public bool dragging { get; set; }
-        public bool useDragThreshold { get; set; } = true;
 
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public GameObject pointerClick { get; set; }
         public List<GameObject> hovered = new List<GameObject>();
@@ -41,7 +35,5 @@ namespace UnityEngine.EventSystems
 
         /// <summary>The camera of the raycaster that found the pressed object (null on an overlay canvas).</summary>
         public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
-
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
     }
 }

@@ -14,8 +14,5 @@ namespace UnityEngine.EventSystems
 
         /// <summary>True while the component is enabled and its object active in the hierarchy.</summary>
         public virtual bool IsActive() => isActiveAndEnabled;
-
-        /// <summary>True once the component has been destroyed.</summary>
-        public bool IsDestroyed() => this == null;
     }
 }

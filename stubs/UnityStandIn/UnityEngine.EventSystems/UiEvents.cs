@@ -201,7 +201,7 @@ namespace UnityEngine.EventSystems
         /// <summary>
         /// The topmost raycast target under the screen point: an active graphic with raycastTarget
         /// on a canvas with a GraphicRaycaster, not under a CanvasGroup that lets raycasts through,
-        /// inside its rect and inside any Mask/RectMask2D above it.
+        /// inside its rect and inside any RectMask2D above it.
         /// </summary>
         internal static bool RaycastTop(Vector2 screenPoint, out RaycastResult result)
         {
@@ -238,9 +238,8 @@ namespace UnityEngine.EventSystems
             {
                 RectTransform rect = t as RectTransform;
                 if (rect == null) continue;
-                Mask mask = t.GetComponent<Mask>();
                 RectMask2D rectMask = t.GetComponent<RectMask2D>();
-                bool clips = (mask != null && mask.isActiveAndEnabled) || (rectMask != null && rectMask.isActiveAndEnabled);
+                bool clips = rectMask != null && rectMask.isActiveAndEnabled;
                 if (clips && !RectTransformUtility.RectangleContainsScreenPoint(rect, screenPoint, cam)) return false;
             }
             return true;

@@ -21,14 +21,12 @@ namespace UnityEngine.UI
         }
 
         [SerializeField] private ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
-        [SerializeField] protected float m_ReferencePixelsPerUnit = 100f;
         [SerializeField] protected float m_ScaleFactor = 1f;
         [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
         [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         [SerializeField] protected float m_MatchWidthOrHeight;
 
         public ScaleMode uiScaleMode { get => m_UiScaleMode; set { m_UiScaleMode = value; Drive(); } }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
         public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.01f, value); Drive(); } }
         public Vector2 referenceResolution { get => m_ReferenceResolution; set { m_ReferenceResolution = value; Drive(); } }
         public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set { m_ScreenMatchMode = value; Drive(); } }

@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine.UI
 {
     [Serializable]
-    public struct ColorBlock : IEquatable<ColorBlock>
+    public struct ColorBlock
     {
         [SerializeField] private Color m_NormalColor;
         [SerializeField] private Color m_HighlightedColor;
@@ -32,13 +32,5 @@ namespace UnityEngine.UI
             m_ColorMultiplier = 1f,
             m_FadeDuration = 0.1f
         };
-
-        public bool Equals(ColorBlock other)
-        {
-            return normalColor == other.normalColor && highlightedColor == other.highlightedColor
-                && pressedColor == other.pressedColor && selectedColor == other.selectedColor
-                && disabledColor == other.disabledColor && colorMultiplier == other.colorMultiplier
-                && fadeDuration == other.fadeDuration;
-        }
     }
 }

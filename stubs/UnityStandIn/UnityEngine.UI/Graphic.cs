@@ -54,13 +54,9 @@ namespace UnityEngine.UI
             get => m_Material != null ? m_Material : defaultMaterial;
             set
             {
-                if (m_Material == value) return;
                 m_Material = value;
-                SetMaterialDirty();
             }
         }
-
-        public virtual Texture mainTexture => null;
 
         public RectTransform rectTransform => transform as RectTransform;
 
@@ -82,19 +78,13 @@ namespace UnityEngine.UI
 
         public virtual void SetAllDirty()
         {
-            SetLayoutDirty();
             SetVerticesDirty();
-            SetMaterialDirty();
         }
-
-        public virtual void SetLayoutDirty() { }
 
         public virtual void SetVerticesDirty()
         {
             if (IsActive()) dirtyGraphics.Add(this);
         }
-
-        public virtual void SetMaterialDirty() { }
 
         /// <summary>The rect of the graphic in its local space.</summary>
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
@@ -114,7 +104,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>Rebuilds the mesh now through OnPopulateMesh.</summary>
-        public virtual void Rebuild()
+        internal void RebuildMesh()
         {
             dirtyGraphics.Remove(this);
             using (var vh = new VertexHelper())
@@ -144,7 +134,7 @@ namespace UnityEngine.UI
             dirtyGraphics.Clear();
             foreach (Graphic graphic in pending)
             {
-                if (graphic != null && graphic.IsActive()) graphic.Rebuild();
+                if (graphic != null && graphic.IsActive()) graphic.RebuildMesh();
             }
         }
 

@@ -5,8 +5,5 @@ namespace UnityEngine.UI
     {
         /// <summary>Unity recomputes the layout under the rect here; the stand-in lays nothing out.</summary>
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-
-        /// <summary>Unity queues a layout rebuild here; the stand-in lays nothing out.</summary>
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 }

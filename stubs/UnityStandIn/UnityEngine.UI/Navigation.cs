@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine.UI
 {
     [Serializable]
-    public struct Navigation : IEquatable<Navigation>
+    public struct Navigation
     {
         [Flags]
         public enum Mode
@@ -17,26 +17,17 @@ namespace UnityEngine.UI
         }
 
         [SerializeField] private Mode m_Mode;
-        [SerializeField] private bool m_WrapAround;
         [SerializeField] private Selectable m_SelectOnUp;
         [SerializeField] private Selectable m_SelectOnDown;
         [SerializeField] private Selectable m_SelectOnLeft;
         [SerializeField] private Selectable m_SelectOnRight;
 
         public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
         public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
         public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
         public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
         public Selectable selectOnRight { get => m_SelectOnRight; set => m_SelectOnRight = value; }
 
-        public static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic, m_WrapAround = false };
-
-        public bool Equals(Navigation other)
-        {
-            return mode == other.mode
-                && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown
-                && selectOnLeft == other.selectOnLeft && selectOnRight == other.selectOnRight;
-        }
+        public static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic };
     }
 }

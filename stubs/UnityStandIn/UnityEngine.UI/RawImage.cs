@@ -27,7 +27,5 @@ namespace UnityEngine.UI
                 SetVerticesDirty();
             }
         }
-
-        public override Texture mainTexture => m_Texture;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.RectMask2D (Unity UI package): clips children to its rect; kept as data, nothing is clipped.
+// Stand-in for UnityEngine.UI.RectMask2D (Unity UI package): clips its children to its rect; nothing is drawn, but pointer raycasts outside it miss its children.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -6,12 +6,5 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
-        [SerializeField] private Vector4 m_Padding;
-        [SerializeField] private Vector2Int m_Softness;
-
-        public Vector4 padding { get => m_Padding; set => m_Padding = value; }
-        public Vector2Int softness { get => m_Softness; set => m_Softness = value; }
-
-        public RectTransform rectTransform => transform as RectTransform;
     }
 }

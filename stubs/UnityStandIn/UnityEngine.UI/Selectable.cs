@@ -6,10 +6,10 @@ namespace UnityEngine.UI
     /// <summary>
     /// Interactable when its own flag is set and every CanvasGroup above allows interaction.
     /// A left press selects it through the EventSystem unless its navigation mode is None. The
-    /// transition (tint, sprite swap) is kept as data; nothing is drawn.
+    /// transition (tint, sprite swap) and colours are kept as data; nothing is drawn.
     /// </summary>
     [DisallowMultipleComponent]
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition
         {
@@ -25,20 +25,10 @@ namespace UnityEngine.UI
         [SerializeField] private Graphic m_TargetGraphic;
         [SerializeField] private bool m_Interactable = true;
 
-        private bool isPointerInside;
-        private bool isPointerDown;
-        private bool hasSelection;
-
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
         public Transition transition { get => m_Transition; set => m_Transition = value; }
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
-
-        public Image image
-        {
-            get => m_TargetGraphic as Image;
-            set => m_TargetGraphic = value;
-        }
 
         public bool interactable
         {
@@ -74,14 +64,6 @@ namespace UnityEngine.UI
             if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>();
         }
 
-        protected override void OnDisable()
-        {
-            isPointerInside = false;
-            isPointerDown = false;
-            hasSelection = false;
-            base.OnDisable();
-        }
-
         public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
@@ -89,28 +71,11 @@ namespace UnityEngine.UI
             {
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
             }
-            isPointerDown = true;
         }
 
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            isPointerDown = false;
-        }
-
-        public virtual void OnPointerEnter(PointerEventData eventData) => isPointerInside = true;
-
-        public virtual void OnPointerExit(PointerEventData eventData) => isPointerInside = false;
-
-        public virtual void OnSelect(BaseEventData eventData) => hasSelection = true;
-
-        public virtual void OnDeselect(BaseEventData eventData) => hasSelection = false;
-
-        /// <summary>Whether the pointer is pressed on it (inert state kept for the transition).</summary>
-        protected bool IsPressed() => IsActive() && isPointerInside && isPointerDown;
-
-        protected bool IsHighlighted() => IsActive() && isPointerInside && !isPointerDown;
-
-        protected bool IsSelected() => hasSelection;
+        // A Selectable takes selection events (Unity shows the selected look on them; the
+        // stand-in draws nothing).
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
     }
 }

@@ -21,14 +21,8 @@ namespace UnityEngine.UI
 
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
         {
-            UIVertex vertex = UIVertex.simpleVert;
-            vertex.position = position;
-            vertex.color = color;
-            vertex.uv0 = uv0;
-            vertices.Add(vertex);
+            vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         }
-
-        public void AddVert(UIVertex v) => vertices.Add(v);
 
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
@@ -36,10 +30,6 @@ namespace UnityEngine.UI
             indices.Add(idx1);
             indices.Add(idx2);
         }
-
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = vertices[i];
-
-        public void SetUIVertex(UIVertex vertex, int i) => vertices[i] = vertex;
 
         public void Dispose() => Clear();
     }

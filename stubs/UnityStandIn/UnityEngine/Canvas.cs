@@ -16,18 +16,14 @@ namespace UnityEngine
     {
         [SerializeField] private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
         [SerializeField] private Camera m_Camera;
-        [SerializeField] private float m_PlaneDistance = 100f;
         [SerializeField] private bool m_OverrideSorting;
         [SerializeField] private int m_SortingOrder;
         [SerializeField] private float m_ScaleFactor = 1f;
-        [SerializeField] private float m_ReferencePixelsPerUnit = 100f;
 
         public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; DriveRect(); } }
         public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
-        public float planeDistance { get => m_PlaneDistance; set => m_PlaneDistance = value; }
         public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
 
         /// <summary>
         /// The scale of the UI on screen. A root canvas with an enabled CanvasScaler takes the
