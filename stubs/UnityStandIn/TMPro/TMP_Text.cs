@@ -27,8 +27,8 @@ namespace TMPro
         [SerializeField] protected TMP_FontAsset m_fontAsset;
         [SerializeField] protected Material m_sharedMaterial;
         [SerializeField] protected float m_fontSize = 36f;
-        [SerializeField] protected float m_fontSizeMin;
-        [SerializeField] protected float m_fontSizeMax;
+        [SerializeField] protected float m_fontSizeMin = 18f;
+        [SerializeField] protected float m_fontSizeMax = 72f;
         [SerializeField] protected bool m_enableAutoSizing;
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
         [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;

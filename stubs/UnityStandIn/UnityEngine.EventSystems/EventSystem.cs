@@ -16,19 +16,7 @@ namespace UnityEngine.EventSystems
         private GameObject m_CurrentSelected;
         private bool m_SelectionGuard;
 
-        public static EventSystem current
-        {
-            get => systems.Count > 0 ? systems[0] : null;
-            set
-            {
-                int index = systems.IndexOf(value);
-                if (index >= 0)
-                {
-                    systems.RemoveAt(index);
-                    systems.Insert(0, value);
-                }
-            }
-        }
+        public static EventSystem current => systems.Count > 0 ? systems[0] : null;
 
         public GameObject currentSelectedGameObject => m_CurrentSelected;
 
@@ -44,7 +32,7 @@ namespace UnityEngine.EventSystems
         {
             if (m_SelectionGuard)
             {
-                Debug.LogError("Attempting to select " + selected + "while already selecting an object.");
+                Debug.LogError("Attempting to select " + selected + " while already selecting an object.");
                 return;
             }
 
@@ -70,9 +58,7 @@ namespace UnityEngine.EventSystems
         /// True while the pointer is over a UI object: the object the host moved the pointer onto,
         /// or a raycast target under the mouse position.
         /// </summary>
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-
-        public bool IsPointerOverGameObject(int pointerId)
+        public bool IsPointerOverGameObject()
         {
             GameObject hovered = UiEvents.HoveredObject;
             if (hovered != null && hovered.activeInHierarchy)

@@ -41,7 +41,18 @@ namespace UnityEngine.UI
 
         public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
-        public FillMethod fillMethod { get => m_FillMethod; set { m_FillMethod = value; SetVerticesDirty(); m_FillOrigin = 0; } }
+        public FillMethod fillMethod
+        {
+            get => m_FillMethod;
+            set
+            {
+                if (m_FillMethod == value) return;
+                m_FillMethod = value;
+                m_FillOrigin = 0;
+                SetVerticesDirty();
+            }
+        }
+
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
         public int fillOrigin { get => m_FillOrigin; set { m_FillOrigin = value; SetVerticesDirty(); } }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
