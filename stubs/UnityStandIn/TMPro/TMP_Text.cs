@@ -1,5 +1,4 @@
 // Stand-in for TMPro.TMP_Text (TextMesh Pro): the text and its settings; parsed counts and preferred sizes are worked out from the text, nothing is drawn.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
@@ -36,7 +35,6 @@ namespace TMPro
         [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
         [SerializeField] protected int m_maxVisibleCharacters = 99999;
         [SerializeField] protected bool m_isRichText = true;
-        [SerializeField] protected Vector4 m_margin;
         [SerializeField] protected float m_characterSpacing;
         [SerializeField] protected float m_lineSpacing;
         [SerializeField] protected float m_outlineWidth;
@@ -114,7 +112,6 @@ namespace TMPro
         public TextOverflowModes overflowMode { get => m_overflowMode; set { m_overflowMode = value; SetVerticesDirty(); } }
         public int maxVisibleCharacters { get => m_maxVisibleCharacters; set { m_maxVisibleCharacters = value; SetVerticesDirty(); } }
         public bool richText { get => m_isRichText; set { m_isRichText = value; SetVerticesDirty(); } }
-        public virtual Vector4 margin { get => m_margin; set { m_margin = value; SetVerticesDirty(); } }
         public float characterSpacing { get => m_characterSpacing; set { m_characterSpacing = value; SetVerticesDirty(); } }
         public float lineSpacing { get => m_lineSpacing; set { m_lineSpacing = value; SetVerticesDirty(); } }
         public float outlineWidth { get => m_outlineWidth; set => m_outlineWidth = value; }
@@ -141,12 +138,6 @@ namespace TMPro
             }
         }
 
-        /// <summary>The width the text needs on one line per paragraph.</summary>
-        public virtual float preferredWidth => GetPreferredValues().x;
-
-        /// <summary>The height the text needs when wrapped to the width of its rect.</summary>
-        public virtual float preferredHeight => GetPreferredValues().y;
-
         /// <summary>Re-parses the text into textInfo.</summary>
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
@@ -155,15 +146,6 @@ namespace TMPro
         }
 
         public void SetText(string sourceText, float arg0) => text = FormatArgs(sourceText, arg0);
-
-        /// <summary>The text's size with its rect width as the wrapping width.</summary>
-        public Vector2 GetPreferredValues()
-        {
-            float width = rectTransform != null ? rectTransform.rect.width : 0f;
-            return new Vector2(Measure(m_text, float.PositiveInfinity).x, Measure(m_text, width).y);
-        }
-
-        public Vector2 GetPreferredValues(float width, float height) => Measure(m_text, width);
 
         public Vector2 GetPreferredValues(string text) => Measure(text, float.PositiveInfinity);
 
@@ -222,7 +204,7 @@ namespace TMPro
             float spacing = m_characterSpacing * size * 0.01f;
             float lineHeight = size * LineHeight + m_lineSpacing * size * 0.01f;
             bool wraps = m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace;
-            float limit = wrapWidth - m_margin.x - m_margin.z;
+            float limit = wrapWidth;
             if (!wraps || float.IsInfinity(wrapWidth) || float.IsNaN(wrapWidth) || limit <= 0f) limit = float.PositiveInfinity;
 
             float widest = 0f;
@@ -237,7 +219,7 @@ namespace TMPro
             }
             if (parsed.Length == 0) lines = 0;
 
-            return new Vector2(widest + m_margin.x + m_margin.z, lines * lineHeight + m_margin.y + m_margin.w);
+            return new Vector2(widest, lines * lineHeight);
         }
 
         /// <summary>
@@ -305,23 +287,20 @@ namespace TMPro
         }
 
         /// <summary>
-        /// TMP's SetText format: {n} is replaced by argument n, {n:d} writes it with d decimals;
-        /// without decimals a whole number is written without a fraction.
+        /// TMP's SetText format: {n} is replaced by argument n as written ("10.75"), {n:pattern}
+        /// by the argument in that numeric pattern ({1:00} gives "11", {2:000.0} gives "010.8").
         /// </summary>
         private static string FormatArgs(string format, params float[] args)
         {
             if (format == null) return null;
-            return Regex.Replace(format, @"\{(\d+)(?::(\d+))?\}", match =>
+            return Regex.Replace(format, @"\{(\d+)(?::([^{}]*))?\}", match =>
             {
                 int index = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
                 if (index >= args.Length) return match.Value;
                 float value = args[index];
-                if (match.Groups[2].Success)
-                {
-                    int decimals = int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
-                    return value.ToString("F" + decimals, CultureInfo.InvariantCulture);
-                }
-                return value.ToString(CultureInfo.InvariantCulture);
+                return match.Groups[2].Success
+                    ? value.ToString(match.Groups[2].Value, CultureInfo.InvariantCulture)
+                    : value.ToString(CultureInfo.InvariantCulture);
             });
         }
     }

@@ -52,10 +52,7 @@ namespace UnityEngine.UI
         public virtual Material material
         {
             get => m_Material != null ? m_Material : defaultMaterial;
-            set
-            {
-                m_Material = value;
-            }
+            set => m_Material = value;
         }
 
         public RectTransform rectTransform => transform as RectTransform;
