@@ -184,7 +184,7 @@ namespace UnityStandIn
         /// button's label text is not listed again. Hidden: disabled components or canvases, and
         /// anything whose colour and CanvasGroups multiply to alpha 0.
         /// </summary>
-        public static string Screen()
+        public static string ScreenText()
         {
             Canvas.ForceUpdateCanvases();
 

@@ -6,7 +6,7 @@ namespace UnityEngine.UI
 {
     /// <summary>
     /// Keeps colour, material and raycastTarget. SetVerticesDirty/SetAllDirty mark the graphic;
-    /// Canvas.ForceUpdateCanvases (and Engine.Screen) rebuild marked graphics through
+    /// Canvas.ForceUpdateCanvases (and Engine.ScreenText) rebuild marked graphics through
     /// OnPopulateMesh into a VertexHelper, whose counts the CanvasRenderer keeps.
     /// </summary>
     [RequireComponent(typeof(RectTransform))]

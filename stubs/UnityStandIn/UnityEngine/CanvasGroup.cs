@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     /// <summary>
     /// Data the UI reads up the parent chain: Selectable.IsInteractable, the stand-in's raycasts and
-    /// Engine.Screen (an object whose groups multiply to alpha 0 is not shown).
+    /// Engine.ScreenText (an object whose groups multiply to alpha 0 is not shown).
     /// </summary>
     public sealed class CanvasGroup : Behaviour
     {
