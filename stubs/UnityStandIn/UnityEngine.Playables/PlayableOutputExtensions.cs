@@ -1,0 +1,35 @@
+// Stand-in for UnityEngine.Playables.PlayableOutputExtensions: connecting an output to the playable it plays.
+using System;
+
+namespace UnityEngine.Playables
+{
+    public static class PlayableOutputExtensions
+    {
+        private static OutputNode Node<U>(U output) where U : struct, IPlayableOutput
+        {
+            OutputNode o = output.GetHandle().node;
+            if (!OutputNode.Alive(o)) throw new ArgumentException("The output is null or its graph has been destroyed.");
+            return o;
+        }
+
+        public static bool IsOutputValid<U>(this U output) where U : struct, IPlayableOutput { return OutputNode.Alive(output.GetHandle().node); }
+
+        public static void SetSourcePlayable<U, V>(this U output, V value) where U : struct, IPlayableOutput where V : struct, IPlayable
+        {
+            SetSourcePlayable(output, value, 0);
+        }
+
+        public static void SetSourcePlayable<U, V>(this U output, V value, int port) where U : struct, IPlayableOutput where V : struct, IPlayable
+        {
+            OutputNode o = Node(output);
+            o.source = value.GetHandle().node;
+            o.sourcePort = port;
+        }
+
+        public static Playable GetSourcePlayable<U>(this U output) where U : struct, IPlayableOutput
+        {
+            OutputNode o = Node(output);
+            return PlayableNode.Alive(o.source) ? o.source.AsPlayable() : Playable.Null;
+        }
+    }
+}
