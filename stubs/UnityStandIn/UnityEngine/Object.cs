@@ -105,6 +105,7 @@ namespace UnityEngine
         }
 
         // ---- Find ----
+        public static T[] FindObjectsByType<T>() where T : Object { return FindObjectsByType<T>(FindObjectsSortMode.None); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
