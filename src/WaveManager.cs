@@ -451,7 +451,7 @@ public class WaveManager : MonoBehaviour
             else if (offered != null)
             {
                 yield return WaitForEventChoice(offered, wave + 1);
-                if (eventAccepted && offered.Type == RunEventType.PreEnemyMode) pendingHorde = offered;
+                if (eventAccepted && offered.Type == RunEventType.Horde) pendingHorde = offered;
             }
 
             wave++;
