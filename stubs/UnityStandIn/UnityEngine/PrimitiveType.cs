@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.PrimitiveType: the shapes GameObject.CreatePrimitive makes.
+namespace UnityEngine
+{
+    public enum PrimitiveType
+    {
+        Sphere = 0,
+        Capsule = 1,
+        Cylinder = 2,
+        Cube = 3,
+        Quad = 5,
+    }
+}
