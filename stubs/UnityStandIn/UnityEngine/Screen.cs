@@ -3,7 +3,8 @@ namespace UnityEngine
 {
     /// <summary>
     /// The window. It starts at 1920x1080, full screen, on a 1920x1080 display whose work area leaves 40 pixels
-    /// for a taskbar at the bottom. SetResolution changes the size at once; MoveMainWindowTo only records the position.
+    /// for a taskbar at the bottom. SetResolution changes the size at once; MoveMainWindowTo only records the position
+    /// and gives back a finished operation.
     /// </summary>
     public static class Screen
     {
@@ -40,7 +41,9 @@ namespace UnityEngine
         public static AsyncOperation MoveMainWindowTo(ref DisplayInfo display, Vector2Int position)
         {
             windowPosition = position;
-            return null;
+            var move = new AsyncOperation();
+            move.Finish();
+            return move;
         }
 
         internal static void ResetForBoot()
