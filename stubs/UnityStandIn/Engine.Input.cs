@@ -69,16 +69,16 @@ namespace UnityStandIn
             tappedKeys.Clear();
             Keyboard.ResetDevice();
             Mouse.ResetDevice();
-            Screen.ResetForBoot();
-            QualitySettings.ResetForBoot();
-            Gizmos.ResetForBoot();
-            GUI.ResetForBoot();
+            UnityEngine.Screen.ResetForBoot();
+            UnityEngine.QualitySettings.ResetForBoot();
+            UnityEngine.Gizmos.ResetForBoot();
+            UnityEngine.GUI.ResetForBoot();
             UnityEngine.Event.ResetForBoot();
         }
 
         static partial void ResetPhysics()
         {
-            Camera.ResetForBoot();
+            UnityEngine.Camera.ResetForBoot();
         }
     }
 }
