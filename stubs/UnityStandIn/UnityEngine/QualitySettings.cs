@@ -19,6 +19,9 @@ namespace UnityEngine
         /// <summary>The render pipeline asset of the current level; none unless the host sets one.</summary>
         public static RenderPipelineAsset renderPipeline { get; set; }
 
+        /// <summary>Vertical blanks to wait per frame (0 = no vsync); kept, nothing is paced by it.</summary>
+        public static int vSyncCount { get; set; } = 1;
+
         public static int GetQualityLevel()
         {
             return level;
@@ -39,6 +42,7 @@ namespace UnityEngine
             level = DefaultLevel;
             activeQualityLevelChanged = null;
             renderPipeline = null;
+            vSyncCount = 1;
         }
     }
 }
