@@ -1,0 +1,32 @@
+// Stand-in for UniVRM10.ExpressionKey (UniVRM): names a preset or custom expression; equal keys name the same expression.
+using System;
+
+namespace UniVRM10
+{
+    public readonly struct ExpressionKey : IEquatable<ExpressionKey>
+    {
+        public readonly ExpressionPreset Preset;
+        public readonly string Name;
+
+        public ExpressionKey(ExpressionPreset preset, string customName = null)
+        {
+            Preset = preset;
+            Name = preset == ExpressionPreset.custom ? customName ?? "" : preset.ToString();
+        }
+
+        public static ExpressionKey CreateFromPreset(ExpressionPreset preset) { return new ExpressionKey(preset); }
+
+        public static ExpressionKey CreateCustom(string key) { return new ExpressionKey(ExpressionPreset.custom, key); }
+
+        public bool Equals(ExpressionKey other)
+        {
+            return Preset == other.Preset && (Preset != ExpressionPreset.custom || string.Equals(Name, other.Name, StringComparison.Ordinal));
+        }
+
+        public override bool Equals(object obj) { return obj is ExpressionKey other && Equals(other); }
+        public override int GetHashCode() { return Preset == ExpressionPreset.custom ? (Name ?? "").GetHashCode() : (int)Preset; }
+        public static bool operator ==(ExpressionKey a, ExpressionKey b) { return a.Equals(b); }
+        public static bool operator !=(ExpressionKey a, ExpressionKey b) { return !a.Equals(b); }
+        public override string ToString() { return Name; }
+    }
+}

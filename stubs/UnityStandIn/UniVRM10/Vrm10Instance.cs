@@ -1,0 +1,17 @@
+// Stand-in for UniVRM10.Vrm10Instance (UniVRM): the component of a VRM 1.0 model; its runtime is made when first asked for.
+using UnityEngine;
+
+namespace UniVRM10
+{
+    [DisallowMultipleComponent]
+    public class Vrm10Instance : MonoBehaviour
+    {
+        public enum UpdateTypes { None = 0, Update = 1, LateUpdate = 2 }
+
+        public UpdateTypes UpdateType = UpdateTypes.LateUpdate;
+
+        [System.NonSerialized] private Vrm10Runtime runtime;
+
+        public Vrm10Runtime Runtime { get { return runtime ??= new Vrm10Runtime(); } }
+    }
+}

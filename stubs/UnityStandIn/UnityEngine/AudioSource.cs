@@ -1,0 +1,136 @@
+// Stand-in for UnityEngine.AudioSource: settings kept; Play/Stop/Pause tracked against the clip's length; plays are logged (nothing is heard).
+using UnityEngine.Audio;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+
+    public class AudioBehaviour : Behaviour
+    {
+    }
+
+    public sealed class AudioSource : AudioBehaviour
+    {
+        // Play state is not serialized: a clone starts silent, as in Unity.
+        [System.NonSerialized] private bool playing;
+        [System.NonSerialized] private bool paused;
+        // Unscaled time at which the clip position was startOffset (audio ignores Time.timeScale).
+        [System.NonSerialized] private float startTime;
+        [System.NonSerialized] private float startOffset;
+        [System.NonSerialized] private float pausedAt;
+
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool mute { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get; set; }
+        public float panStereo { get; set; }
+        public int priority { get; set; } = 128;
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public float dopplerLevel { get; set; } = 1f;
+
+        private static float Now { get { return Time.unscaledTime; } }
+
+        // Unity starts a playOnAwake source with a clip whenever it becomes enabled.
+        private void OnEnable()
+        {
+            if (playOnAwake && clip != null) Play();
+        }
+
+        // A disabled source stops, as in Unity.
+        private void OnDisable()
+        {
+            Stop();
+        }
+
+        /// <summary>True from Play until Stop, or until the clip has run out (never, when looping); false while paused.</summary>
+        public bool isPlaying
+        {
+            get
+            {
+                if (!playing || paused || clip == null) return false;
+                if (!loop && ClipPosition() >= clip.length)
+                {
+                    playing = false;
+                    return false;
+                }
+                return true;
+            }
+        }
+
+        /// <summary>The play position in the clip, in seconds.</summary>
+        public float time
+        {
+            get
+            {
+                if (clip == null || !playing) return 0f;
+                if (paused) return pausedAt;
+                float position = ClipPosition();
+                if (loop && clip.length > 0f) return position % clip.length;
+                return position < clip.length ? position : 0f;
+            }
+            set
+            {
+                float t = value < 0f ? 0f : value;
+                startOffset = t;
+                startTime = Now;
+                if (paused) pausedAt = t;
+            }
+        }
+
+        private float ClipPosition()
+        {
+            float elapsed = Now - startTime;
+            if (elapsed < 0f) elapsed = 0f;
+            return startOffset + elapsed * System.Math.Abs(pitch);
+        }
+
+        public void Play() { PlayDelayed(0f); }
+
+        public void PlayDelayed(float delay)
+        {
+            if (clip == null) return;
+            playing = true;
+            paused = false;
+            startOffset = 0f;
+            startTime = Now + (delay > 0f ? delay : 0f);
+            UnityStandIn.Engine.LogPlay(this, clip, 1f, false);
+        }
+
+        public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
+
+        /// <summary>Logged for the host (Engine.PlayedAudio); does not change isPlaying, as in Unity.</summary>
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip == null) return;
+            UnityStandIn.Engine.LogPlay(this, clip, volumeScale, true);
+        }
+
+        public void Stop()
+        {
+            playing = false;
+            paused = false;
+            startOffset = 0f;
+        }
+
+        public void Pause()
+        {
+            if (!playing || paused) return;
+            pausedAt = time;
+            paused = true;
+        }
+
+        public void UnPause()
+        {
+            if (!paused) return;
+            paused = false;
+            startOffset = pausedAt;
+            startTime = Now;
+        }
+    }
+}

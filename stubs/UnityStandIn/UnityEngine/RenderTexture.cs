@@ -1,0 +1,26 @@
+// Stand-in for UnityEngine.RenderTexture: a render target of a size, created and released (inert: nothing is drawn).
+namespace UnityEngine
+{
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth)
+        {
+            widthValue = width;
+            heightValue = height;
+            this.depth = depth;
+        }
+
+        public int depth { get; set; }
+
+        public bool IsCreated() { return created; }
+        private bool created;
+
+        public bool Create()
+        {
+            created = true;
+            return true;
+        }
+
+        public void Release() { created = false; }
+    }
+}
