@@ -12,6 +12,8 @@ namespace UnityEngine
         /// <summary>The pivot in pixels from the rectangle's bottom-left corner, as Unity reports it.</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
+        /// <summary>The nine-slice border in pixels (left, bottom, right, top); zero for a sprite made with Create.</summary>
+        public Vector4 border { get; private set; }
 
         /// <summary>Size in world units, centred so the pivot sits at the origin.</summary>
         public Bounds bounds
