@@ -10,8 +10,16 @@ namespace UniVRM10
 
         public UpdateTypes UpdateType = UpdateTypes.LateUpdate;
 
-        [System.NonSerialized] private Vrm10Runtime runtime;
+        private Vrm10Runtime runtime;
 
-        public Vrm10Runtime Runtime { get { return runtime ??= new Vrm10Runtime(); } }
+        /// <summary>Made for this instance the first time it is read (a copy made by Instantiate gets its own).</summary>
+        public Vrm10Runtime Runtime
+        {
+            get
+            {
+                if (runtime == null || runtime.Owner != this) runtime = new Vrm10Runtime(this);
+                return runtime;
+            }
+        }
     }
 }

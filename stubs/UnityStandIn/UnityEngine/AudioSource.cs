@@ -11,13 +11,12 @@ namespace UnityEngine
 
     public sealed class AudioSource : AudioBehaviour
     {
-        // Play state is not serialized: a clone starts silent, as in Unity.
-        [System.NonSerialized] private bool playing;
-        [System.NonSerialized] private bool paused;
+        private bool playing;
+        private bool paused;
         // Unscaled time at which the clip position was startOffset (audio ignores Time.timeScale).
-        [System.NonSerialized] private float startTime;
-        [System.NonSerialized] private float startOffset;
-        [System.NonSerialized] private float pausedAt;
+        private float startTime;
+        private float startOffset;
+        private float pausedAt;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -35,6 +34,14 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
 
         private static float Now { get { return Time.unscaledTime; } }
+
+        // Play state is not part of the saved component: a copy made by Instantiate starts silent.
+        private void Awake()
+        {
+            playing = false;
+            paused = false;
+            startOffset = 0f;
+        }
 
         // Unity starts a playOnAwake source with a clip whenever it becomes enabled.
         private void OnEnable()

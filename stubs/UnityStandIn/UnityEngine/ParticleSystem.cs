@@ -28,10 +28,9 @@ namespace UnityEngine
         internal VelocityOverLifetimeData velocityOverLifetimeData;
         internal LimitVelocityOverLifetimeData limitVelocityOverLifetimeData = new LimitVelocityOverLifetimeData { limit = 1f };
 
-        // Play state is not serialized: a clone starts stopped and empty, as in Unity.
-        [NonSerialized] private bool playing;
-        [NonSerialized] private bool paused;
-        [NonSerialized] private int count;
+        private bool playing;
+        private bool paused;
+        private int count;
 
         public MainModule main { get { return new MainModule(this); } }
         public EmissionModule emission { get { return new EmissionModule(this); } }
