@@ -4,6 +4,8 @@ namespace UnityEngine.Audio
     public class AudioMixerGroup : Object
     {
         // Made by the host (Engine.CreateAudioMixerGroup), as Unity loads groups with their mixer asset.
+        private AudioMixerGroup() { }
+
         internal AudioMixerGroup(AudioMixer mixer, string name)
         {
             audioMixer = mixer;

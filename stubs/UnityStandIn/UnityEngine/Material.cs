@@ -20,6 +20,9 @@ namespace UnityEngine
         // so Instantiate gives the copy its own list.
         private List<Property> properties = new List<Property>();
 
+        // For Instantiate, which makes the copy first and then copies the fields.
+        private Material() { }
+
         public Material(Shader shader)
         {
             this.shader = shader;

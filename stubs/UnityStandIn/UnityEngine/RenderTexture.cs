@@ -3,6 +3,9 @@ namespace UnityEngine
 {
     public class RenderTexture : Texture
     {
+        // For Instantiate, which makes the copy first and then copies the fields.
+        private RenderTexture() { }
+
         public RenderTexture(int width, int height, int depth)
         {
             widthValue = width;

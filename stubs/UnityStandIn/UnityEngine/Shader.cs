@@ -9,6 +9,7 @@ namespace UnityEngine
         private static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         private static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
 
+        private Shader() { }
         private Shader(string shaderName) { name = shaderName; }
 
         /// <summary>The shader of that name; the same object for the same name until the next Engine.Boot.</summary>

@@ -13,6 +13,9 @@ namespace UnityEngine
     {
         private Color[] pixels;
 
+        // For Instantiate, which makes the copy first and then copies the fields.
+        private Texture2D() { }
+
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
