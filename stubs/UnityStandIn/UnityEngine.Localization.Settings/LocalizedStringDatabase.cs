@@ -18,22 +18,6 @@ namespace UnityEngine.Localization.Settings
                 && byLocale.TryGetValue(locale.Identifier.Code, out StringTable table) ? table : null;
         }
 
-        /// <summary>The entry's text in locale (null: the selected locale), formatted with arguments; the key itself when there is no such entry.</summary>
-        public string GetLocalizedString(TableReference tableReference, TableEntryReference tableEntryReference, Locale locale = null,
-            FallbackBehavior fallbackBehavior = FallbackBehavior.UseProjectSettings, params object[] arguments)
-        {
-            StringTableEntry entry = GetTable(tableReference, locale)?.GetEntry(tableEntryReference.Key);
-            if (entry == null || entry.Value == null) return tableEntryReference.Key;
-            return entry.GetLocalizedString(arguments);
-        }
-
-        public string GetLocalizedString(TableReference tableReference, TableEntryReference tableEntryReference, IList<object> arguments,
-            Locale locale = null, FallbackBehavior fallbackBehavior = FallbackBehavior.UseProjectSettings)
-        {
-            object[] args = arguments != null ? new List<object>(arguments).ToArray() : null;
-            return GetLocalizedString(tableReference, tableEntryReference, locale, fallbackBehavior, args);
-        }
-
         internal void AddStrings(string tableCollectionName, string localeCode, IDictionary<string, string> strings)
         {
             if (!tables.TryGetValue(tableCollectionName, out var byLocale))

@@ -22,8 +22,6 @@ namespace UnityEngine.Rendering
             return component;
         }
 
-        public bool Has<T>() where T : VolumeComponent { return Has(typeof(T)); }
-
         public bool Has(Type type)
         {
             foreach (VolumeComponent c in components)

@@ -27,7 +27,6 @@ namespace UnityEngine
         public int count { get; }
         public int stride { get; }
 
-        public bool IsValid() { return !released; }
         private bool released;
 
         public void SetData(Array data)

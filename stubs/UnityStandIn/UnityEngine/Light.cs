@@ -12,6 +12,5 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
     }
 }

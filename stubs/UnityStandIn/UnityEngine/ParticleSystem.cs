@@ -46,7 +46,6 @@ namespace UnityEngine
         public bool isEmitting { get { return playing && !paused && emissionData.enabled; } }
         /// <summary>Particles emitted since the last Clear (none die: nothing is simulated), at most maxParticles.</summary>
         public int particleCount { get { return count; } }
-        public float time { get; set; }
 
         public void Play() { Play(true); }
         public void Play(bool withChildren)
@@ -59,41 +58,30 @@ namespace UnityEngine
         }
 
         public void Stop() { Stop(true, ParticleSystemStopBehavior.StopEmitting); }
-        public void Stop(bool withChildren) { Stop(withChildren, ParticleSystemStopBehavior.StopEmitting); }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem s in Systems(withChildren))
             {
                 s.playing = false;
                 s.paused = false;
-                s.time = 0f;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.count = 0;
             }
         }
 
-        public void Clear() { Clear(true); }
-        public void Clear(bool withChildren)
+        public void Clear()
         {
-            foreach (ParticleSystem s in Systems(withChildren)) s.count = 0;
+            foreach (ParticleSystem s in Systems(true)) s.count = 0;
         }
 
         public void Emit(int count) { AddParticles(count); }
         public void Emit(EmitParams emitParams, int count) { AddParticles(count); }
 
-        /// <summary>Advances the system's time (and starts it, as Unity does); restart first rewinds and clears.</summary>
-        public void Simulate(float t) { Simulate(t, true, true, true); }
-        public void Simulate(float t, bool withChildren) { Simulate(t, withChildren, true, true); }
-        public void Simulate(float t, bool withChildren, bool restart) { Simulate(t, withChildren, restart, true); }
+        /// <summary>Fast-forwards the system and leaves it paused, as Unity does (nothing moves); restart first clears it.</summary>
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
         {
             foreach (ParticleSystem s in Systems(withChildren))
             {
-                if (restart)
-                {
-                    s.time = 0f;
-                    s.count = 0;
-                }
-                s.time += t;
+                if (restart) s.count = 0;
                 s.playing = true;
                 s.paused = true;
             }

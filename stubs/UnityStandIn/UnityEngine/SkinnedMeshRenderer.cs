@@ -32,8 +32,6 @@ namespace UnityEngine
         }
 
         /// <summary>Copies the mesh into mesh (no pose is applied: nothing is skinned); with useScale the vertices take the transform's scale.</summary>
-        public void BakeMesh(Mesh mesh) { BakeMesh(mesh, false); }
-
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));

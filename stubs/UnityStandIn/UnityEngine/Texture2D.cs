@@ -23,11 +23,8 @@ namespace UnityEngine
             if (width < 0 || height < 0) throw new ArgumentException("Texture2D size must not be negative.");
             widthValue = width;
             heightValue = height;
-            format = textureFormat;
             pixels = new Color[width * height];
         }
-
-        public TextureFormat format { get; private set; }
 
         public override int width { get { return widthValue; } set { throw new NotSupportedException("Texture2D width is read only."); } }
         public override int height { get { return heightValue; } set { throw new NotSupportedException("Texture2D height is read only."); } }
