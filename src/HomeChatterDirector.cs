@@ -226,7 +226,7 @@ public class HomeChatterDirector : MonoBehaviour, IPointerClickHandler, IPointer
     {
         if (dim == null && layer != null)
         {
-            dim = UiRuntimeKit.CreateImage("LiveDim", layer, null, new Color(0, 0, 0, 0), raycast: false);
+            dim = UiRuntimeKit.CreateImage("LiveDim", layer, null, new Color(0, 0, 0, 0), raycastTarget: false);
             UiRuntimeKit.Stretch(dim.rectTransform);
             dim.transform.SetAsFirstSibling(); // 吹き出しより奥に置く
         }

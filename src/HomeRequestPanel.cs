@@ -435,13 +435,13 @@ public class HomeRequestPanel : MonoBehaviour, IPointerClickHandler
 
         if (theme != null && theme.FrameSprite != null)
         {
-            glowFrame = UiRuntimeKit.CreateImage("RequestGlow", boxRect, theme.FrameSprite, requestColor, raycast: false);
+            glowFrame = UiRuntimeKit.CreateImage("RequestGlow", boxRect, theme.FrameSprite, requestColor, raycastTarget: false);
             UiRuntimeKit.Stretch(glowFrame.rectTransform, 5f);
             // As the first sibling, the glow draws behind every other part of the box.
             glowFrame.transform.SetAsFirstSibling();
         }
 
-        accentBar = UiRuntimeKit.CreateImage("Accent", boxRect, null, accent, raycast: false);
+        accentBar = UiRuntimeKit.CreateImage("Accent", boxRect, null, accent, raycastTarget: false);
         accentBar.rectTransform.anchorMin = new Vector2(0f, 0f);
         accentBar.rectTransform.anchorMax = new Vector2(0f, 1f);
         accentBar.rectTransform.pivot = new Vector2(0f, 0.5f);

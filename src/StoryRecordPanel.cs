@@ -694,10 +694,10 @@ public class StoryRecordPanel : MonoBehaviour
 
         // Created before the window, so as the earlier sibling it draws behind it while covering
         // the whole screen.
-        RectTransform dimRect = UiRuntimeKit.CreateImage("Dim", canvasObject.transform, null, new Color(0f, 0f, 0f, 0.72f), block: true).rectTransform;
+        RectTransform dimRect = UiRuntimeKit.CreateImage("Dim", canvasObject.transform, null, new Color(0f, 0f, 0f, 0.72f), raycastTarget: true).rectTransform;
         UiRuntimeKit.Stretch(dimRect, 0f);
 
-        Image windowImage = UiRuntimeKit.CreateImage("Window", canvasObject.transform, null, Themed(t => t.PanelColor, FallbackPanel), block: true);
+        Image windowImage = UiRuntimeKit.CreateImage("Window", canvasObject.transform, null, Themed(t => t.PanelColor, FallbackPanel), raycastTarget: true);
         Place(windowImage.rectTransform, new Vector2(0.5f, 0.5f), Vector2.zero, WindowSize, new Vector2(0.5f, 0.5f));
         UiRuntimeKit.StyleInstrumentPanel(windowImage, theme, withCorners: true, alpha: 0.98f);
         Transform windowTransform = windowImage.transform;
@@ -796,7 +796,7 @@ public class StoryRecordPanel : MonoBehaviour
 
     private Button CreateButton(string name, Transform parent, Vector2 size, float fontSize, out TMP_Text label)
     {
-        Image image = UiRuntimeKit.CreateImage(name, parent, null, Themed(t => t.PanelLightColor, new Color(0.13f, 0.14f, 0.16f, 0.96f)), block: true);
+        Image image = UiRuntimeKit.CreateImage(name, parent, null, Themed(t => t.PanelLightColor, new Color(0.13f, 0.14f, 0.16f, 0.96f)), raycastTarget: true);
         image.rectTransform.sizeDelta = size;
         Button button = image.gameObject.AddComponent<Button>();
         button.targetGraphic = image;

@@ -93,12 +93,12 @@ public class TutorialOfferPanel : MonoBehaviour
 
         // 背景は画面全体を覆う半透明の幕。下の画面への入力も受け止める。
         Image root = UiRuntimeKit.CreateImage("Root", canvasObject.transform,
-            null, Themed(t => t.DimColor, new Color(0.010f, 0.012f, 0.016f, 0.72f)), raycast: true);
+            null, Themed(t => t.DimColor, new Color(0.010f, 0.012f, 0.016f, 0.72f)), raycastTarget: true);
         UiRuntimeKit.Stretch(root.rectTransform);
 
         Image box = UiRuntimeKit.CreateImage("Box", root.transform, null,
             Themed(t => UiRuntimeKit.WithAlpha(t.PanelColor, BoxAlpha),
-                   new Color(0.075f, 0.082f, 0.095f, 0.95f)), raycast: true);
+                   new Color(0.075f, 0.082f, 0.095f, 0.95f)), raycastTarget: true);
         box.rectTransform.sizeDelta = BoxSize;
         UiRuntimeKit.StylePanel(box, theme);
 
@@ -213,7 +213,7 @@ public class TutorialOfferPanel : MonoBehaviour
     {
         Image image = UiRuntimeKit.CreateImage(name, parent, null,
             Themed(t => t.PanelLightColor,
-                   new Color(0.13f, 0.14f, 0.16f, 0.96f)), raycast: true);
+                   new Color(0.13f, 0.14f, 0.16f, 0.96f)), raycastTarget: true);
         SetRect(image.rectTransform, position, ButtonSize);
         Button button = image.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
