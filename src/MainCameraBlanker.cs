@@ -14,9 +14,6 @@ public static class MainCameraBlanker
     private static Camera blanked;
     private static int savedCullingMask;
 
-    /// <summary>いま描くのを止めているなら true</summary>
-    public static bool IsBlanking => count > 0;
-
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
     private static void ResetStatics()
     {
