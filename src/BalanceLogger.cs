@@ -113,8 +113,8 @@ public class BalanceLogger : MonoBehaviour
 
     private void HandleUnitSpawned(Unit unit)
     {
-        // Only infantry-form spawns count as placements. Other forms are not counted.
-        if (unit != null && unit.Form == UnitFormKind.Infantry)
+        // Only ally-form spawns count as placements. Other forms are not counted.
+        if (unit != null && unit.Form == UnitForm.Ally)
         {
             waveAlliesPlaced++;
             totalAlliesPlaced++;
@@ -163,9 +163,9 @@ public class BalanceLogger : MonoBehaviour
 
     private void HandleUnitDied(Unit unit)
     {
-        // Deaths after the end are ignored. Every non-Player faction death counts as a kill.
+        // Deaths after the end are ignored. Every non-Ally faction death counts as a kill.
         if (unit == null || isEnded) return;
-        if (unit.Faction == Faction.Player)
+        if (unit.Faction == Faction.Ally)
         {
             waveAllyDeaths++;
             totalAllyDeaths++;

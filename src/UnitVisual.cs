@@ -122,7 +122,7 @@ public class UnitVisual : MonoBehaviour
         }
 
         // Allies start facing allyInitialFacing; other factions keep the model's current facing.
-        desiredForward = unit.Faction == UnitFaction.Ally
+        desiredForward = unit.Faction == Faction.Ally
             ? Flatten(allyInitialFacing)
             : Flatten(modelRoot.forward);
 
