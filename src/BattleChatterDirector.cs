@@ -126,7 +126,7 @@ public class BattleChatterDirector : MonoBehaviour
 
     private void HandleWavePhaseChanged(WavePhase phase, int waveNumber, int totalWaves)
     {
-        if (phase == WavePhase.Preparing)
+        if (phase == WavePhase.Prepare)
         {
             coreWarnedBases.Clear();
         }
@@ -539,8 +539,8 @@ public class BattleChatterDirector : MonoBehaviour
                 continue;
             }
 
-            // Limited means a range narrower than the full span from Acquaintance to Bond.
-            bool stageLimited = line.MinStage != AffectionStage.Acquaintance || line.MaxStage != AffectionStage.Bond;
+            // Limited means a range narrower than the full span from Distrust to Bond.
+            bool stageLimited = line.MinStage != AffectionStage.Distrust || line.MaxStage != AffectionStage.Bond;
             if (stageLimited && (!staged || stage < line.MinStage || stage > line.MaxStage))
             {
                 continue;
@@ -571,7 +571,7 @@ public class BattleChatterDirector : MonoBehaviour
         topTier.Clear();
         foreach (BattleChatterLine line in candidates)
         {
-            bool stageLimited = line.MinStage != AffectionStage.Acquaintance || line.MaxStage != AffectionStage.Bond;
+            bool stageLimited = line.MinStage != AffectionStage.Distrust || line.MaxStage != AffectionStage.Bond;
             if (Score(line, stageLimited) >= bestScore)
             {
                 topTier.Add(line);
@@ -588,7 +588,7 @@ public class BattleChatterDirector : MonoBehaviour
     {
         // A fixed speaker outweighs a condition or a stage limit: 2 for the speaker, 1 for each of
         // the others, 4 at most.
-        return (line.Speaker != null ? 2 : 0) + (line.Condition != BattleChatterCondition.Always ? 1 : 0) + (stageLimited ? 1 : 0);
+        return (line.Speaker != null ? 2 : 0) + (line.Condition != BattleChatterCondition.Any ? 1 : 0) + (stageLimited ? 1 : 0);
     }
 
     private static bool MatchesCondition(BattleChatterCondition condition, UnitData speaker, UnitData target, UnitData boss)

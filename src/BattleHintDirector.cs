@@ -177,7 +177,7 @@ public class BattleHintDirector : MonoBehaviour
     /// </summary>
     private void HandleWavePhaseChanged(WavePhase phase, int waveNumber, int totalWaves)
     {
-        if (phase != WavePhase.Preparing || hasSeenFirstPrepare)
+        if (phase != WavePhase.Prepare || hasSeenFirstPrepare)
         {
             return;
         }
@@ -749,7 +749,7 @@ public class BattleHintDirector : MonoBehaviour
 
         currentHint = hint;
         currentIsChatter = pending.IsChatter;
-        currentStyle = pending.IsChatter ? pending.Style : BattleBubbleStyle.Normal;
+        currentStyle = pending.IsChatter ? pending.Style : BattleBubbleStyle.Comms;
         currentSource = pending.Source;
         if (pending.IsChatter && chatterData != null)
         {

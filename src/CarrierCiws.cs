@@ -146,7 +146,7 @@ public class CarrierCiws : MonoBehaviour
     private State state = State.Ready;
     private float stateTimer;
 
-    private WavePhase currentPhase = WavePhase.Preparing;
+    private WavePhase currentPhase = WavePhase.Prepare;
     private bool isGameEnded;
     private bool isAbilityTargeting;
 

@@ -108,7 +108,7 @@ public class FinisherDirector : MonoBehaviour
         definition = null;
 
         // Only fallen player allies qualify, and this case returns without logging.
-        if (catalog == null || !catalog.IsEnabled || fallen == null || fallen.Faction != Faction.Player)
+        if (catalog == null || !catalog.IsEnabled || fallen == null || fallen.Faction != Faction.Ally)
             return false;
 
         if (!PlaysFinishers)

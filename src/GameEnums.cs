@@ -245,6 +245,7 @@ public enum HomeChatterKind
     FriendTopic,
     FriendFavor,
     FriendReconcile,
+    CloseUpThanks,
 }
 
 public enum HomeGuideTopic

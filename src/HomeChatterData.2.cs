@@ -116,7 +116,7 @@ public class HomeChatterTalk
     }
 
     /// <summary>段階の制限がある(全段階に出る台本ではない)か</summary>
-    public bool HasStageCondition => minStage != AffectionStage.Friend || maxStage != AffectionStage.Bond;
+    public bool HasStageCondition => minStage != AffectionStage.Distrust || maxStage != AffectionStage.Bond;
 
     /// <summary>
     /// 1人目が<paramref name="one"/>、相方が<paramref name="two"/>のときに使えるかどうか。

@@ -496,7 +496,7 @@ public class HomeFriendshipDirector : MonoBehaviour
         Debug.Log(LogPrefix + " 約束を" + (kept ? "守った" : "破った") + "ので、" + unit.name + " の好感度が "
                   + applied.ToString("+0;-0;0") + " 動きました。今は " + AffectionService.Get(unitId) + "。");
 
-        var resultKind = kept ? HomeChatterKind.PromiseKept : HomeChatterKind.PromiseBroken;
+        var resultKind = kept ? HomeChatterKind.FriendPromiseKept : HomeChatterKind.FriendPromiseBroken;
         var talk = gate.PickTalk(resultKind, unit);
         // Affection has already moved; if the talk is missing or cannot play, the change stands
         // without a scene.

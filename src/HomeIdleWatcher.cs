@@ -71,7 +71,7 @@ public partial class HomeIdleWatcher : MonoBehaviour
     {
         // ハブからほかの画面へ行くときは、寝ていれば起こし、ガラスをたたいた印も戻します。
         // どの画面へ移っても、放置の数えはやり直します。
-        if (newScreen != HomeScreenId.Home && screen == HomeScreenId.Home)
+        if (newScreen != HomeScreenId.Hub && screen == HomeScreenId.Hub)
         {
             // Only leaving the hub clears the knock mark. Moving between other screens just
             // restarts the count.

@@ -409,7 +409,7 @@ public class HomeRequestDirector : MonoBehaviour {
         if (awaitedUnit == null || unit != awaitedUnit) return;
         awaitedUnit = null;
         highlight.Hide();
-        int gained = AffectionService.AddScaled(catalog != null ? catalog.AffectionConfig : null, unit.Id, life.RequestAffection, diminish: true);
+        int gained = AffectionService.AddScaled(catalog != null ? catalog.AffectionConfig : null, unit.Id, life.RequestAffection);
         Debug.Log($"{LogPrefix} {unit.name} のおねだりに応えました({type} Lv{newLevel}、頼んだのは {awaitedType}):好感度 {gained:+0;-0;±0} → {AffectionService.Get(unit.Id)}");
         // awaitedCloseUp is still valid here because only awaitedUnit was cleared.
         StartCoroutine(ThanksRoutine(unit, type, gained, awaitedCloseUp ? HomeChatterKind.CloseUpThanks : HomeChatterKind.Thanks));

@@ -54,7 +54,7 @@ public class IceRidgeBridgeDirector : MonoBehaviour
         // during combat waves too.
         currentWave = waveNumber;
 
-        if (phase != WavePhase.Preparation || charges == null)
+        if (phase != WavePhase.Prepare || charges == null)
         {
             return;
         }

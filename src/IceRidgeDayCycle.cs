@@ -158,7 +158,7 @@ public class IceRidgeDayCycle : MonoBehaviour
     void HandleWavePhaseChanged(WavePhase phase, int waveNumber, int totalWaves)
     {
         // 準備の始まりで行き先を決める。そのあとは Update が少しずつ動かす。
-        if (phase == WavePhase.Preparation) SetPosition(data.PositionAt(waveNumber), immediate: false);
+        if (phase == WavePhase.Prepare) SetPosition(data.PositionAt(waveNumber), immediate: false);
     }
 
     void Update()

@@ -119,7 +119,7 @@ public class IceRidgeLift : MonoBehaviour
     private void HandleWavePhaseChanged(WavePhase phase, int waveNumber, int totalWaves)
     {
         // 戦闘でも準備の間でもなくなったら、増援は出さずに止める
-        if (phase != WavePhase.Combat && phase != WavePhase.Preparation)
+        if (phase != WavePhase.Combat && phase != WavePhase.Prepare)
         {
             // Preparation does not cancel, so a run started in combat can continue into
             // preparation.
@@ -579,7 +579,7 @@ public class IceRidgeLiftDirector : MonoBehaviour
         currentPhase = phase;
         currentWave = waveNumber;
 
-        if (phase == WavePhase.Preparation)
+        if (phase == WavePhase.Prepare)
         {
             // 準備の間に入ったら、次のウェーブの増援を決めて予告を出す
             DecideForecast(waveNumber);

@@ -210,9 +210,9 @@ public class InventoryPanel : MonoBehaviour
             : string.Empty;
 
         UiRuntimeKit.ClearChildren(grid);
-        // One grid row per rarity, walked in enum order from Common to Unique inclusive. The
+        // One grid row per rarity, walked in enum order from Common to Legendary inclusive. The
         // grid's fixed column count turns every Lines.Length cells into a new row.
-        for (ItemRarity rarity = ItemRarity.Common; rarity <= ItemRarity.Unique; rarity++)
+        for (ItemRarity rarity = ItemRarity.Common; rarity <= ItemRarity.Legendary; rarity++)
         {
             foreach (UpgradeType line in Lines)
             {

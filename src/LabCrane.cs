@@ -422,7 +422,7 @@ public class LabCrane : MonoBehaviour
             UnitSkillFx fx = UnitSkillFx.Current;
             if (fx != null)
             {
-                warningHandle = fx.ShowArea(new Vector3(target.x, 0.05f, target.z), data.CraneRadius, WarningColor, data.CraneWarningSeconds, showFill: true, showOutline: true);
+                warningHandle = fx.ShowArea(new Vector3(target.x, 0.05f, target.z), data.CraneRadius, WarningColor, data.CraneWarningSeconds, true, true);
             }
 
             float wait = data.CraneWarningSeconds;

@@ -160,7 +160,7 @@ public class PartSynthesisPanel : MonoBehaviour
 
         // One row per rarity that has a recipe, and one cell per line in each row. Missing parts
         // still get a "-" cell so the columns stay aligned.
-        for (ItemRarity rarity = ItemRarity.Common; rarity < ItemRarity.Mythic; rarity++)
+        for (ItemRarity rarity = ItemRarity.Common; rarity < ItemRarity.Legendary; rarity++)
         {
             if (table.Find(rarity) == null)
             {

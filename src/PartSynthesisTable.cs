@@ -51,8 +51,8 @@ public class PartSynthesisTable : ScriptableObject
     {
         result = null;
         cost = 0;
-        // Rarity order is relied on: Mythic and anything above it has nothing to merge into.
-        if (material == null || catalog == null || material.Rarity >= ItemRarity.Mythic)
+        // Rarity order is relied on: Legendary, the top rarity, has nothing to merge into.
+        if (material == null || catalog == null || material.Rarity >= ItemRarity.Legendary)
         {
             return false;
         }

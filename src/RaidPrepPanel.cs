@@ -260,7 +260,7 @@ public class RaidPrepPanel : MonoBehaviour
                 int start = allStarts[i];
                 // Selected wins over Unlocked and Locked.
                 StartWaveChip.ChipState state = start == selected ? StartWaveChip.ChipState.Selected
-                    : (options.Contains(start) ? StartWaveChip.ChipState.Unlocked : StartWaveChip.ChipState.Locked);
+                    : (options.Contains(start) ? StartWaveChip.ChipState.Open : StartWaveChip.ChipState.Locked);
 
                 chips[i].SetState(start, state, newStarts.Contains(start), theme);
             }

@@ -186,7 +186,7 @@ public class ShotEffectPlayer : MonoBehaviour
         directions[i] = toTarget / distance;
         distances[i] = distance;
         elapsed[i] = 0f;
-        colors[i] = unit.Faction == Faction.Player ? allyColor : enemyColor;
+        colors[i] = unit.Faction == Faction.Ally ? allyColor : enemyColor;
         isPlaying[i] = true;
 
         tracers[i].enabled = true;

@@ -167,7 +167,7 @@ public class SkillTurret : SkillGunSummon
             fx.PlayBurst(transform.position, 3f, settings.GlowColor);
             fx.PlayFlash(transform.position + Vector3.up * 0.3f, 2.2f, new Color(1f, 0.85f, 0.6f, 0.8f), 0.18f);
             // The ring is shown for the remaining life so it runs out together with the turret.
-            lifeRingHandle = fx.ShowArea(transform.position, 1.3f, settings.GlowColor, lifeTimer, align: true, client: false);
+            lifeRingHandle = fx.ShowArea(transform.position, 1.3f, settings.GlowColor, lifeTimer, true, false);
         }
         UnitSkillFx.Shake(RecoilDistance, 0.15f);
         GameEvents.RaiseSoundRequested(SoundId.Place);

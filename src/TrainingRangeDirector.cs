@@ -793,14 +793,14 @@ public class TrainingRangeDirector : MonoBehaviour
             return;
         }
 
-        // 強化画面から来たならそこへ、でなければトレーニングの画面へ戻る
+        // 強化画面から来たならそこへ、でなければハブへ戻る
         if (!Application.CanStreamedLevelBeLoaded(homeSceneName))
         {
             Debug.LogError($"[練習場] シーン「{homeSceneName}」を読み込めません。Build Profiles の Scene List を確認してください。", this);
             return;
         }
         Time.timeScale = 1f;   // 速さの ×2/×4 を解除してから戻る
-        HomeEntry.Request(TrainingRangeSelection.FromUpgradeScreen ? HomeScreenId.Upgrade : HomeScreenId.Training);
+        HomeEntry.Request(TrainingRangeSelection.FromUpgradeScreen ? HomeScreenId.UnitUpgrade : HomeScreenId.Hub);
         SceneManager.LoadScene(homeSceneName, LoadSceneMode.Single);
     }
 }

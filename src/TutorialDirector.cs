@@ -113,7 +113,7 @@ public class TutorialDirector : MonoBehaviour
     // 味方が置かれたら覚えておき、UnitPlaced の行なら次へ進む
     void HandleUnitSpawned(Unit unit)
     {
-        if (unit == null || unit.Form != Faction.Ally)
+        if (unit == null || unit.Form != UnitForm.Ally)
         {
             return;
         }
@@ -276,7 +276,7 @@ public class TutorialDirector : MonoBehaviour
         isAlerting = true;
         alertBase = defenseBase;
         alertTimer = 0f;
-        panel.ShowLine(alertLine.Speaker, alertLine.TextKey, advanceByNext: false);
+        panel.ShowLine(alertLine.Speaker, alertLine.TextKey, showNext: false);
         if (highlight != null)
         {
             highlight.SetBaseTarget(defenseBase);

@@ -440,7 +440,7 @@ public class Unit : MonoBehaviour
         // the full post-barrier damage. Example: 10 HP and 25 damage give 10 here and 25 there.
         DamageTaken?.Invoke(before - currentHp, attacker);
         SkillTally.NotifyDamaged(this, before - currentHp, currentHp <= 0f);
-        GameEvents.RaiseDamageDealt(transform.position, damage, faction == Faction.Ally ? DamageTargetKind.Ally : DamageTargetKind.Enemy);
+        GameEvents.RaiseDamageDealt(transform.position, damage, faction == Faction.Ally ? DamageTargetKind.AllyHit : DamageTargetKind.EnemyHit);
 
         if (logDamage)
         {

@@ -55,7 +55,7 @@ public class UnitSkillHuntAction : UnitSkillAction
             {
                 // 対象の位置に円の照準(床の矢印は出さない)
                 ringHandles.Add(fx.ShowArea(marked[i].transform.position, 1.2f, markColor, castTime,
-                    floorArrow: false, circleOnly: true));
+                    false, false));
             }
         }
         GameEvents.RaiseSoundRequested(SoundId.AbilityUse);

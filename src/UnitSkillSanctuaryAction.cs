@@ -45,7 +45,7 @@ public class UnitSkillSanctuaryAction : UnitSkillAction
             Color dome = Skill.Sanctuary.DomeColor;
             chargeHandle = fx.PlayCharge(OwnerPosition, 2f, dome, castTime);
             areaHandle = fx.ShowArea(OwnerPosition, Skill.Radius, dome, castTime,
-                floorArrow: false, circleOnly: true); // 円の床影のみ
+                false, false); // 円の床影のみ
         }
         GameEvents.RaiseSoundRequested(SoundId.AbilityUse);
     }

@@ -9,7 +9,7 @@ public static class UnitSkillTypeInfo
         {
             case UnitSkillType.StunGrenade:
                 return true;
-            case UnitSkillType.Turret:
+            case UnitSkillType.TurretDeploy:
                 return true;
             // Any type not listed, including newly added ones, counts as not staged.
             default:

@@ -24,14 +24,14 @@ public class WaveEventFxSettings : ScriptableObject
     [Header("種類ごとの見た目")]
     [SerializeField] private WaveEventFxStyle retreatBattle = WaveEventFxStyle.Create(
         "fx.retreat.title", "fx.retreat.sub", "EXFIL", new Color(1f, 0.22f, 0.18f, 1f),
-        borderPulsePerSecond: 0.45f, borderSeconds: 1.2f, stripOpenSeconds: 0.25f,
-        tickerBottom: true, sound: SoundId.RetreatSiren, stripRevealDelay: 0.5f,
-        gameTimeSeconds: 2f).WithBgm(1.12f, 1.3f);
+        edgeAlpha: 0.45f, edgePulsePerSecond: 1.2f, shakeStrength: 0.25f,
+        playSound: true, sound: SoundId.RetreatSiren, shakeSeconds: 0.5f,
+        bannerSeconds: 2f).WithBgm(1.12f, 1.3f);
 
     [SerializeField] private WaveEventFxStyle boss = WaveEventFxStyle.Create(
         "fx.boss.title", "", "WARNING", new Color(0.95f, 0.15f, 0.2f, 1f),
-        borderPulsePerSecond: 0.4f, borderSeconds: 0.6f, stripOpenSeconds: 0.45f, tickerBottom: false,
-        sound: SoundId.BossAppear, stripRevealDelay: 0.5f, gameTimeSeconds: 2f)
+        edgeAlpha: 0.4f, edgePulsePerSecond: 0.6f, shakeStrength: 0.45f, playSound: false,
+        sound: SoundId.BossAppear, shakeSeconds: 0.5f, bannerSeconds: 2f)
         .WithBgm(1.08f, 1.25f);
 
     /// <summary>
@@ -39,36 +39,36 @@ public class WaveEventFxSettings : ScriptableObject
     /// </summary>
     [SerializeField] private WaveEventFxStyle bounty = WaveEventFxStyle.Create(
         "fx.bounty.title", "fx.bounty.sub", "TARGET", new Color(1f, 0.72f, 0.15f, 1f),
-        borderPulsePerSecond: 0.25f, borderSeconds: 0.8f, stripOpenSeconds: 0.15f, tickerBottom: true,
-        sound: SoundId.BossAppear, stripRevealDelay: 0.5f, gameTimeSeconds: 2f);
+        edgeAlpha: 0.25f, edgePulsePerSecond: 0.8f, shakeStrength: 0.15f, playSound: true,
+        sound: SoundId.BossAppear, shakeSeconds: 0.5f, bannerSeconds: 2f);
 
     /// <summary>
-    /// Here the strip appears 2.5 s after the banner, compared with 0.4 to 0.6 s for the other
+    /// Here the camera shakes for 2.5 s, compared with 0.4 to 0.6 s for the other
     /// warning styles.
     /// </summary>
     [SerializeField] private WaveEventFxStyle horde = WaveEventFxStyle.Create(
         "fx.horde.title", "fx.horde.sub", "ALERT", new Color(1f, 0.5f, 0.1f, 1f),
-        borderPulsePerSecond: 0.3f, borderSeconds: 0.5f, stripOpenSeconds: 0.3f, tickerBottom: true,
-        sound: SoundId.BossAppear, stripRevealDelay: 2.5f, gameTimeSeconds: 2f)
+        edgeAlpha: 0.3f, edgePulsePerSecond: 0.5f, shakeStrength: 0.3f, playSound: true,
+        sound: SoundId.BossAppear, shakeSeconds: 2.5f, bannerSeconds: 2f)
         .WithBgm(1.04f, 1.15f);
 
     [SerializeField] private WaveEventFxStyle blizzard = WaveEventFxStyle.Create(
         "fx.blizzard.title", "", "WHITEOUT", new Color(0.72f, 0.9f, 1f, 1f),
-        borderPulsePerSecond: 0.22f, borderSeconds: 0.3f, stripOpenSeconds: 0.1f, tickerBottom: false,
-        sound: SoundId.BossAppear, stripRevealDelay: 0.4f, gameTimeSeconds: 3f);
+        edgeAlpha: 0.22f, edgePulsePerSecond: 0.3f, shakeStrength: 0.1f, playSound: false,
+        sound: SoundId.BossAppear, shakeSeconds: 0.4f, bannerSeconds: 3f);
 
     /// <summary>
-    /// Border pulse and border time are both 0, the same as in the cleared and defeated styles.
+    /// Edge alpha and edge pulse are both 0, the same as in the cleared and defeated styles.
     /// </summary>
     [SerializeField] private WaveEventFxStyle reinforcement = WaveEventFxStyle.Create(
         "fx.reinforcement.title", "", "REINFORCEMENTS", new Color(1f, 0.42f, 0.32f, 1f),
-        borderPulsePerSecond: 0f, borderSeconds: 0f, stripOpenSeconds: 0.15f, tickerBottom: false,
-        sound: SoundId.BossAppear, stripRevealDelay: 0.4f, gameTimeSeconds: 2f);
+        edgeAlpha: 0f, edgePulsePerSecond: 0f, shakeStrength: 0.15f, playSound: false,
+        sound: SoundId.BossAppear, shakeSeconds: 0.4f, bannerSeconds: 2f);
 
     [SerializeField] private WaveEventFxStyle lineBreached = WaveEventFxStyle.Create(
         "fx.breach.title", "fx.breach.sub", "LINE BREACHED", new Color(1f, 0.2f, 0.16f, 1f),
-        borderPulsePerSecond: 0.5f, borderSeconds: 1f, stripOpenSeconds: 0.45f, tickerBottom: false,
-        sound: SoundId.LineBreached, stripRevealDelay: 0.6f, gameTimeSeconds: 2f);
+        edgeAlpha: 0.5f, edgePulsePerSecond: 1f, shakeStrength: 0.45f, playSound: false,
+        sound: SoundId.LineBreached, shakeSeconds: 0.6f, bannerSeconds: 2f);
 
     [Header("【BR-1】ラインの突破")]
     [Tooltip("突破された時に、画面の縁を赤く脈打たせる時間(実際の時間で秒)。脈打つ速さは Line Breached の Edge Pulse Per Second")]
@@ -178,15 +178,15 @@ public class WaveEventFxSettings : ScriptableObject
     [Tooltip("大群のウェーブをクリアした時の帯(画面の縁の値は使わない)。音はウェーブクリアの SE が鳴るので出さない")]
     [SerializeField] private WaveEventFxStyle hordeCleared = WaveEventFxStyle.Create(
         "fx.horde.cleared.title", "fx.horde.cleared.sub", "CLEAR", new Color(0.35f, 0.85f, 1f, 1f),
-        borderPulsePerSecond: 0f, borderSeconds: 0f, stripOpenSeconds: 0f, tickerBottom: false,
-        sound: SoundId.WaveClear, stripRevealDelay: 0f, gameTimeSeconds: 1.2f);
+        edgeAlpha: 0f, edgePulsePerSecond: 0f, shakeStrength: 0f, playSound: false,
+        sound: SoundId.WaveClear, shakeSeconds: 0f, bannerSeconds: 1.2f);
 
     [Tooltip("賞金首を倒した時の帯(画面の縁の値は使わない)。音は知らせが出るので出さない")]
     [SerializeField] private WaveEventFxStyle bountyDefeated = WaveEventFxStyle.Create(
         "fx.bounty.defeated.title", "fx.bounty.defeated.sub", "TARGET DOWN",
-        new Color(1f, 0.78f, 0.25f, 1f), borderPulsePerSecond: 0f, borderSeconds: 0f,
-        stripOpenSeconds: 0.15f, tickerBottom: false, sound: SoundId.BossDefeated,
-        stripRevealDelay: 0.3f, gameTimeSeconds: 1.2f);
+        new Color(1f, 0.78f, 0.25f, 1f), edgeAlpha: 0f, edgePulsePerSecond: 0f,
+        shakeStrength: 0.15f, playSound: false, sound: SoundId.BossDefeated,
+        shakeSeconds: 0.3f, bannerSeconds: 1.2f);
 
     [Tooltip("賞金首にヘリを撃たれた時、画面の縁を赤く光らせる濃さ(0 で光らせない)")]
     [SerializeField, Range(0f, 1f)] private float bountyHitFlashAlpha = 0.6f;

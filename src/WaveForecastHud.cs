@@ -47,7 +47,7 @@ public class WaveForecastHud : MonoBehaviour
     private void HandleWavePhaseChanged(WavePhase phase, int waveNumber, int totalWaves)
     {
         // 準備の間だけ出す。「次の戦い」以降を WavePlan で引く(今の区切りは引かない)
-        if (phase != WavePhase.Preparing)
+        if (phase != WavePhase.Prepare)
         {
             panel.gameObject.SetActive(false);
             return;

@@ -15,6 +15,7 @@ namespace UnityEngine
     {
         private readonly int value;
         internal EntityId(int value) { this.value = value; }
+        public static EntityId None { get { return default; } }
         public bool Equals(EntityId other) { return value == other.value; }
         public override bool Equals(object obj) { return obj is EntityId e && Equals(e); }
         public override int GetHashCode() { return value; }
