@@ -256,6 +256,11 @@ public class EndingCinematicDirector : MonoBehaviour
             Complete();
             return;
         }
+        // リグの PlayableDirector は手動(Manual)なので、ここで実際の時間だけ進めて評価する
+        if (rig.Director != null && rig.Director.playableGraph.IsValid())
+        {
+            rig.Director.playableGraph.Evaluate(Time.unscaledDeltaTime);
+        }
         // 【EF-6】終わりが近づいたら、曲を消していく(最後を無音で終える映像のため。映像の時間で決める)
         if (!bgmSilenced && definition.BgmSilenceTime > 0f && rig.Director != null && rig.Director.time >= definition.BgmSilenceTime)
         {

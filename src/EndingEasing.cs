@@ -1,14 +1,5 @@
 using UnityEngine;
 
-/// <summary>進行パーツの Clip の中の動き方。</summary>
-public enum EndingEase
-{
-    Linear,
-    EaseIn,
-    EaseOut,
-    EaseInOut
-}
-
 /// <summary>t(0〜1)を動き方に通して、返す。</summary>
 public static class EndingEasing
 {
