@@ -16,10 +16,8 @@ public static class Program
 
     public static int Main()
     {
-        Engine.Boot();
-        Engine.DataPath = Environment.GetEnvironmentVariable("GAME_DATA_DIR")
-            ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData");
-        Directory.CreateDirectory(Engine.DataPath);
+        Engine.Boot(Environment.GetEnvironmentVariable("GAME_DATA_DIR")
+            ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData"));
         // The trial's settings asset, as Assets/Resources/TrialSettings.asset holds it.
         Engine.AddResource("TrialSettings", ScriptableObject.CreateInstance<TrialSettings>());
         Engine.AddScene("TitleScene", BuildTitleScene);
@@ -102,12 +100,13 @@ public static class Program
         MakeText(root.transform, "Title", "OPTIONS");
         Set(panel, "panelRoot", root);
         Set(panel, "closeButton", MakeButton(root.transform, "CLOSE"));
+        Set(panel, "mixer", Engine.CreateAudioMixer("MainMixer", "BGMVolume", "SEVolume"));
         Set(panel, "bgmSlider", MakeSlider(root.transform, "BGM"));
         Set(panel, "seSlider", MakeSlider(root.transform, "SE"));
-        Set(panel, "qualityDropdown", MakeDropdown(root.transform, "Quality"));
+        Set(panel, "qualityDropdown", MakeDropdown(root.transform, "Quality", "Low", "Medium", "High"));
         Set(panel, "frameRateDropdown", MakeDropdown(root.transform, "FrameRate"));
         Set(panel, "displayModeDropdown", MakeDropdown(root.transform, "DisplayMode"));
-        Set(panel, "languageDropdown", MakeDropdown(root.transform, "Language"));
+        Set(panel, "languageDropdown", MakeDropdown(root.transform, "Language", "日本語", "English", "简体中文", "繁體中文", "한국어"));
         return panel;
     }
 
@@ -135,12 +134,13 @@ public static class Program
         return go.AddComponent<Slider>();
     }
 
-    private static TMP_Dropdown MakeDropdown(Transform parent, string name)
+    private static TMP_Dropdown MakeDropdown(Transform parent, string name, params string[] options)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
         var dropdown = go.AddComponent<TMP_Dropdown>();
         dropdown.captionText = MakeText(go.transform, "Caption", "");
+        dropdown.AddOptions(new System.Collections.Generic.List<string>(options));
         return dropdown;
     }
 

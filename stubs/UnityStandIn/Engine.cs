@@ -56,7 +56,10 @@ namespace UnityStandIn
 
         /// <summary>Resets every object, the clock, prefs, input, scenes and resources, then runs every
         /// [RuntimeInitializeOnLoadMethod] in load-type order.</summary>
-        public static void Boot()
+        public static void Boot() { Boot(null); }
+
+        /// <summary>Boot with Application.persistentDataPath in the given folder (null: a fresh temporary one).</summary>
+        public static void Boot(string dataPath)
         {
             foreach (GameObject root in World.RootObjects().ToArray())
             {
@@ -73,6 +76,11 @@ namespace UnityStandIn
             ResetPlayables();
             ResetLocalization();
             ResetMisc();
+            if (dataPath != null)
+            {
+                DataPath = dataPath;
+                Directory.CreateDirectory(dataPath);
+            }
             RunInitializers();
         }
 
