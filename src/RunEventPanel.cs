@@ -147,12 +147,12 @@ public class RunEventPanel : MonoBehaviour
         // open.
         root = new GameObject("Root", typeof(RectTransform), typeof(Image));
         root.transform.SetParent(canvasObject.transform, false);
-        Stretch(root.GetComponent<RectTransform>());
+        UiRuntimeKit.Stretch(root.GetComponent<RectTransform>());
         root.GetComponent<Image>().color = Themed(t => t.DimColor,
             new Color(0.01f, 0.012f, 0.016f, 0.72f));
 
-        GameObject boxObject = CreateImage("Box", root.transform, Themed(t => WithAlpha(t.PanelColor, BoxAlpha),
-            new Color(0.075f, 0.082f, 0.095f, 0.95f)));
+        GameObject boxObject = UiRuntimeKit.CreateImage("Box", root.transform, null, Themed(t => UiRuntimeKit.WithAlpha(t.PanelColor, BoxAlpha),
+            new Color(0.075f, 0.082f, 0.095f, 0.95f))).gameObject;
         RectTransform box = boxObject.GetComponent<RectTransform>();
         box.sizeDelta = BoxSize;
         UiRuntimeKit.StyleInstrumentPanel(boxObject.GetComponent<Image>(), theme, true, BoxAlpha);
@@ -186,31 +186,17 @@ public class RunEventPanel : MonoBehaviour
 
     private TMP_Text CreateButton(string name, Transform parent, TMP_FontAsset font, Vector2 position, UnityEngine.Events.UnityAction onClick)
     {
-        GameObject buttonObject = CreateImage(name, parent, Themed(t => t.PanelLightColor,
-            new Color(0.13f, 0.14f, 0.16f, 0.96f)));
+        GameObject buttonObject = UiRuntimeKit.CreateImage(name, parent, null, Themed(t => t.PanelLightColor,
+            new Color(0.13f, 0.14f, 0.16f, 0.96f))).gameObject;
         SetRect(buttonObject.GetComponent<RectTransform>(), position, ButtonSize);
         Button button = buttonObject.AddComponent<Button>();
         button.targetGraphic = buttonObject.GetComponent<Image>();
         TMP_Text label = CreateText("Label", buttonObject.transform, font, 36f, Color.white);
         label.fontStyle = FontStyles.Bold;
-        Stretch(label.rectTransform);
+        UiRuntimeKit.Stretch(label.rectTransform);
         UiRuntimeKit.StyleSlantButton(button, (Image)button.targetGraphic, theme);
         button.onClick.AddListener(onClick);
         return label;
-    }
-
-    private static Color WithAlpha(Color color, float alpha)
-    {
-        color.a = alpha;
-        return color;
-    }
-
-    private static GameObject CreateImage(string name, Transform parent, Color color)
-    {
-        GameObject obj = new GameObject(name, typeof(RectTransform), typeof(Image));
-        obj.transform.SetParent(parent, false);
-        obj.GetComponent<Image>().color = color;
-        return obj;
     }
 
     private static TMP_Text CreateText(string name, Transform parent, TMP_FontAsset font, float size, Color color)
@@ -229,14 +215,6 @@ public class RunEventPanel : MonoBehaviour
         // Texts ignore raycasts so clicks reach the buttons underneath.
         text.raycastTarget = false;
         return text;
-    }
-
-    private static void Stretch(RectTransform rect)
-    {
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.offsetMin = Vector2.zero;
-        rect.offsetMax = Vector2.zero;
     }
 
     private static void SetRect(RectTransform rect, Vector2 position, Vector2 size)
