@@ -45,6 +45,8 @@ namespace UnityStandIn
         {
             scenes.Clear();
             behaviours.Clear();
+            // Assets of the last session are gone, so a static cache holding one reads null and loads again.
+            foreach (Object asset in assets) asset.destroyed = true;
             assets.Clear();
             destroyQueue.Clear();
             timedDestroy.Clear();
