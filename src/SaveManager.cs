@@ -66,6 +66,9 @@ public static class SaveManager
     /// </summary>
     private static bool legacyChecked;
 
+    /// <summary>遊んだ時間を最後に数えた時刻(起動してからの実時間)</summary>
+    private static float playTimeCountedAt;
+
     /// <summary>
     /// 今使っているセーブを書く場所。
     /// Unity で用意されている保存場所（AppData や ~/Library）の中に、
@@ -111,6 +114,7 @@ public static class SaveManager
     {
         cachedData = null;
         legacyChecked = false;
+        playTimeCountedAt = 0f;
     }
 
     // ------------------------------------------------------------
@@ -289,6 +293,8 @@ public static class SaveManager
 
         // The stamp is set before both writes, so the main file and the slot carry the same save
         // time and play time.
+        Data.AddPlaySeconds(Time.realtimeSinceStartup - playTimeCountedAt);
+        playTimeCountedAt = Time.realtimeSinceStartup;
         Data.MarkSavedNow(); // 遊んだ時間と日時を、枠に書いた時点の値にしてから書く
         // A failed main save is only logged and does not stop the slot write. The return value
         // reflects the slot write alone.
@@ -350,6 +356,7 @@ public static class SaveManager
         // This replaces the current play. The Save below writes it over the main file, whose
         // previous contents go to .bak.
         cachedData = loaded;                 // これからはこのデータで遊ぶ
+        playTimeCountedAt = Time.realtimeSinceStartup; // 遊んだ時間は、読み込んだ時から数える
 
         Save();
         Debug.Log($"[セーブ] {GetSlotLabel(slot)}を読み込みました(遊んだ時間 {FormatPlayTime(loaded.PlaySeconds)}、ポイント {loaded.MetaPoints})。");

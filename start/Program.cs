@@ -16,10 +16,9 @@ public static class Program
 
     public static int Main()
     {
-        Engine.Boot();
-        Engine.DataPath = Environment.GetEnvironmentVariable("GAME_DATA_DIR")
-            ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData");
-        Directory.CreateDirectory(Engine.DataPath);
+        // The save folder is named to Boot, so the game's start-up code already reads the saves there.
+        Engine.Boot(Environment.GetEnvironmentVariable("GAME_DATA_DIR")
+            ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData"));
         // The trial's settings asset, as Assets/Resources/TrialSettings.asset holds it.
         Engine.AddResource("TrialSettings", ScriptableObject.CreateInstance<TrialSettings>());
         Engine.AddScene("TitleScene", BuildTitleScene);

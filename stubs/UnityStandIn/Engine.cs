@@ -46,18 +46,21 @@ namespace UnityStandIn
         private static readonly List<SceneLoad> sceneQueue = new List<SceneLoad>();
         private static List<MethodInfo> initializers;
 
-        /// <summary>Application.persistentDataPath: a fresh temporary folder at each Boot unless the host sets another.</summary>
+        /// <summary>Application.persistentDataPath: a fresh temporary folder at each Boot unless the host names one
+        /// to Boot (so the game's start-up code already reads it) or sets another later.</summary>
         public static string DataPath { get; set; }
+        private static string bootDataPath;
         public static string Version { get; set; } = "1.0.0";
         public static string ProductName { get; set; } = "Game";
         public static SystemLanguage SystemLanguage { get; set; } = SystemLanguage.English;
         /// <summary>True once Application.Quit was called.</summary>
         public static bool QuitRequested { get; set; }
 
-        /// <summary>Resets every object, the clock, prefs, input, scenes and resources, then runs every
-        /// [RuntimeInitializeOnLoadMethod] in load-type order.</summary>
-        public static void Boot()
+        /// <summary>Resets every object, the clock, prefs, input, scenes and resources, sets persistentDataPath
+        /// (dataPath, or a fresh folder), then runs every [RuntimeInitializeOnLoadMethod] in load-type order.</summary>
+        public static void Boot(string dataPath = null)
         {
+            bootDataPath = dataPath;
             foreach (GameObject root in World.RootObjects().ToArray())
             {
                 try { World.DestroyNow(root); }
@@ -87,7 +90,7 @@ namespace UnityStandIn
             resources.Clear();
             sceneQueue.Clear();
             QuitRequested = false;
-            DataPath = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+            DataPath = bootDataPath ?? Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
         }
 
