@@ -13,6 +13,7 @@ public static class Program
 
     public static int Main()
     {
+        // The save folder is named to Boot, so the game's start-up code already reads the saves there.
         Engine.Boot(Environment.GetEnvironmentVariable("GAME_DATA_DIR")
             ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData"));
         // The trial's settings asset, as Assets/Resources/TrialSettings.asset holds it.
