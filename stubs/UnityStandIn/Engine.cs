@@ -92,7 +92,7 @@ namespace UnityStandIn
             sceneQueue.Clear();
             QuitRequested = false;
             // The fresh folder of the Boot before goes, so that runs leave no folders behind.
-            if (tempDataPath != null && Directory.Exists(tempDataPath))
+            if (tempDataPath != null && tempDataPath != bootDataPath && Directory.Exists(tempDataPath))
             {
                 try { Directory.Delete(tempDataPath, true); }
                 catch (IOException) { }
