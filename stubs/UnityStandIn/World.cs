@@ -45,6 +45,8 @@ namespace UnityStandIn
         {
             scenes.Clear();
             behaviours.Clear();
+            // A new launch: assets of the last one are gone, so the game's static caches of them read null.
+            foreach (Object asset in assets) asset.destroyed = true;
             assets.Clear();
             destroyQueue.Clear();
             timedDestroy.Clear();
