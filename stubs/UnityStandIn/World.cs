@@ -45,7 +45,7 @@ namespace UnityStandIn
         {
             scenes.Clear();
             behaviours.Clear();
-            // Assets of the last session are gone, so a static cache holding one reads null and loads again.
+            // A new launch: assets of the last one are gone, so the game's static caches of them read null.
             foreach (Object asset in assets) asset.destroyed = true;
             assets.Clear();
             destroyQueue.Clear();
