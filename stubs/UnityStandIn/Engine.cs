@@ -46,21 +46,22 @@ namespace UnityStandIn
         private static readonly List<SceneLoad> sceneQueue = new List<SceneLoad>();
         private static List<MethodInfo> initializers;
 
-        /// <summary>Application.persistentDataPath: a fresh temporary folder at each Boot unless the host sets another.</summary>
+        /// <summary>Application.persistentDataPath: a fresh temporary folder at each Boot unless the host names one
+        /// to Boot (so the game's start-up code already reads it) or sets another later.</summary>
         public static string DataPath { get; set; }
+        private static string bootDataPath;
+        private static string tempDataPath;
         public static string Version { get; set; } = "1.0.0";
         public static string ProductName { get; set; } = "Game";
         public static SystemLanguage SystemLanguage { get; set; } = SystemLanguage.English;
         /// <summary>True once Application.Quit was called.</summary>
         public static bool QuitRequested { get; set; }
 
-        /// <summary>Resets every object, the clock, prefs, input, scenes and resources, then runs every
-        /// [RuntimeInitializeOnLoadMethod] in load-type order.</summary>
-        public static void Boot() { Boot(null); }
-
-        /// <summary>Boot with Application.persistentDataPath in the given folder (null: a fresh temporary one).</summary>
-        public static void Boot(string dataPath)
+        /// <summary>Resets every object, the clock, prefs, input, scenes and resources, sets persistentDataPath
+        /// (dataPath, or a fresh folder), then runs every [RuntimeInitializeOnLoadMethod] in load-type order.</summary>
+        public static void Boot(string dataPath = null)
         {
+            bootDataPath = dataPath;
             foreach (GameObject root in World.RootObjects().ToArray())
             {
                 try { World.DestroyNow(root); }
@@ -76,11 +77,6 @@ namespace UnityStandIn
             ResetPlayables();
             ResetLocalization();
             ResetMisc();
-            if (dataPath != null)
-            {
-                DataPath = dataPath;
-                Directory.CreateDirectory(dataPath);
-            }
             RunInitializers();
         }
 
@@ -95,7 +91,14 @@ namespace UnityStandIn
             resources.Clear();
             sceneQueue.Clear();
             QuitRequested = false;
-            DataPath = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+            // The fresh folder of the Boot before goes, so that runs leave no folders behind.
+            if (tempDataPath != null && tempDataPath != bootDataPath && Directory.Exists(tempDataPath))
+            {
+                try { Directory.Delete(tempDataPath, true); }
+                catch (IOException) { }
+            }
+            tempDataPath = bootDataPath == null ? Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N")) : null;
+            DataPath = bootDataPath ?? tempDataPath;
             Directory.CreateDirectory(DataPath);
         }
 
