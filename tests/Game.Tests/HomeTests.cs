@@ -54,24 +54,27 @@ public class HomeTests
     private sealed class Hub
     {
         public UnitData Unit;
+        public ForceConfig Force;
         public AffectionConfig Affection;
         public HomeLifeData Life;
         public MetaUpgradeData Upgrades;
     }
 
+    /// <summary>A talk of one line per key; a key starting with "?" is a reply button.</summary>
     private static HomeChatterTalk Talk(string id, HomeChatterKind kind, UnitData first, params string[] keys)
     {
         var lines = new HomeChatterLine[keys.Length];
-        for (int i = 0; i < keys.Length; i++) lines[i] = new HomeChatterLine().Set("textKey", keys[i]);
+        for (int i = 0; i < keys.Length; i++)
+        {
+            lines[i] = new HomeChatterLine().Set("textKey", keys[i].TrimStart('?')).Set("isChoice", keys[i].StartsWith("?"));
+        }
         return new HomeChatterTalk().Set("id", id).Set("kind", kind).Set("first", first).Set("lines", lines);
     }
 
     /// <summary>One owned unit at the given affection, the hub's data assets in Resources, points for one upgrade.</summary>
     private static Hub MakeHub(int affection, params HomeChatterTalk[] extraTalks)
     {
-        var unit = ScriptableObject.CreateInstance<UnitData>().Set("id", "mika").Set("nameKey", "unit.mika")
-            .Set("prefab", MakeModel("mika"));
-        unit.name = "mika";
+        UnitData unit = MakeUnit("mika");
         var force = ScriptableObject.CreateInstance<ForceConfig>()
             .Set("units", new[] { new ForceConfig.UnitEntry().Set("unit", unit) });
         var balance = ScriptableObject.CreateInstance<GameBalanceConfig>();
@@ -81,7 +84,7 @@ public class HomeTests
         var catalog = ScriptableObject.CreateInstance<StoryCatalog>().Set("affectionConfig", config);
         var life = ScriptableObject.CreateInstance<HomeLifeData>()
             .Set("storyCatalog", catalog).Set("forceConfig", force).Set("upgradeData", upgrades)
-            .Set("requestDelayMin", 1f).Set("requestDelayMax", 1f).Set("castChance", 1f)
+            .Set("castChance", 1f)
             .Set("places", new[] { new HomeLifePlace { spots = new[] { new HomeLifeSpot { position = new Vector3(0.4f, 0f, 2f), yaw = 180f } } } });
         var talks = new List<HomeChatterTalk>
         {
@@ -109,7 +112,14 @@ public class HomeTests
         levels.AttackSpeedLevel = 1;                                 // attack is the lowest, so it is the one asked for
         levels.RangeLevel = 1;
         AffectionService.Add(config, unit.Id, affection);
-        return new Hub { Unit = unit, Affection = config, Life = life, Upgrades = upgrades };
+        return new Hub { Unit = unit, Force = force, Affection = config, Life = life, Upgrades = upgrades };
+    }
+
+    private static UnitData MakeUnit(string id)
+    {
+        var unit = ScriptableObject.CreateInstance<UnitData>().Set("id", id).Set("nameKey", "unit." + id).Set("prefab", MakeModel(id));
+        unit.name = id;
+        return unit;
     }
 
     /// <summary>A unit prefab as the importer leaves it: Unit on the root, the humanoid model under ModelRoot with its Head bone.</summary>
@@ -156,7 +166,7 @@ public class HomeTests
         HomeScene home = HomeScene.Open(hub.Unit, hub.Upgrades);
         Assert.True(home.IsShown(HomeScreenId.Hub));
 
-        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("Commander, could you raise my attack?"), 300));
+        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("Commander, could you raise my attack?"), 600));
         Assert.True(Engine.ClickButton("TO UPGRADES"));
         Engine.Frame();
         Assert.True(home.IsShown(HomeScreenId.UnitUpgrade));
@@ -172,7 +182,7 @@ public class HomeTests
     {
         HomeRequestDirector.MarkRaidReturn();
         HomeScene.Open();
-        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("could you raise my"), 300));
+        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("could you raise my"), 600));
         Assert.True(Engine.ClickButton(answer));
         Engine.Frame();
     }
@@ -198,7 +208,8 @@ public class HomeTests
         HomeRequestDirector.MarkRaidReturn();                          // the third time she comes to the camera
         HomeScene home = HomeScene.Open(hub.Unit, hub.Upgrades);
         Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("Why do you keep me waiting?"), 600));
-        Engine.TapKey(UnityEngine.InputSystem.Key.Space);
+        Engine.Frames(5);
+        Engine.TapKey(UnityEngine.InputSystem.Key.Space);                  // read on
         Assert.True(Engine.FramesUntil(() => Engine.ClickButton("UPGRADE"), 300));
         Assert.True(Engine.FramesUntil(() => home.IsShown(HomeScreenId.UnitUpgrade), 300));
 
@@ -206,5 +217,96 @@ public class HomeTests
         Engine.Boot(saves);                                            // the counts outlive a restart
         Assert.Equal(2, RequestNeglectService.GetCount("mika"));
         Assert.True(SaveManager.Data.FindRequestNeglect("mika").CloseUpShown);
+    }
+
+    [Fact]
+    public void VictoriousReturnBringsAGreetingCloseUpButNotTheSameUnitTwiceInARow()
+    {
+        Engine.Boot();
+        Hub hub = MakeHub(30, Talk("g1", HomeChatterKind.Greeting, null, "talk.greet"));
+        hub.Life.Set("greetingChanceTrust", 1f).Set("greetingDelay", 0.5f);
+        Engine.AddStrings("Story", "ja", new Dictionary<string, string> { ["talk.greet"] = "Welcome back, Commander." });
+        bool Greeted() => Engine.ScreenText().Contains("Welcome back, Commander.");
+
+        HomeGreetingDirector.MarkRaidReturn(false, new[] { "mika" }, null);   // wiped out: no greeting
+        HomeScene.Open();
+        Assert.False(Engine.FramesUntil(Greeted, 300));
+
+        HomeGreetingDirector.MarkRaidReturn(true, new[] { "mika" }, null);
+        HomeScene.Open();
+        Assert.True(Engine.FramesUntil(Greeted, 600));
+        Assert.True(HomeLiveEventGate.IsPlaying);
+        Engine.Frames(5);
+        Engine.TapKey(UnityEngine.InputSystem.Key.Space);
+        Assert.True(Engine.FramesUntil(() => !HomeLiveEventGate.IsPlaying, 300));
+        Assert.False(Greeted());
+
+        HomeGreetingDirector.MarkRaidReturn(true, new[] { "mika" }, null);    // she came last time
+        HomeScene.Open();
+        Assert.False(Engine.FramesUntil(Greeted, 300));
+    }
+
+    [Fact]
+    public void AfterARaidTheHubGreetsThenAsksThenSendsAMessageOneAtATime()
+    {
+        Engine.Boot();
+        Hub hub = MakeHub(60, Talk("g1", HomeChatterKind.Greeting, null, "talk.greet"), Talk("s1", HomeChatterKind.Message, null, "talk.message"));
+        hub.Life.Set("greetingChanceClose", 1f).Set("messageChanceTrust", 1f);
+        Engine.AddStrings("Story", "ja", new Dictionary<string, string> { ["talk.greet"] = "Welcome back, Commander.", ["talk.message"] = "See you tonight?" });
+        Engine.AddStrings("UI", "ja", new Dictionary<string, string> { ["home_message.notice"] = "NEW MESSAGE", ["unit.rin"] = "Rin" });
+        UnitData rin = MakeUnit("rin");                             // stayed home, nothing left to upgrade
+        hub.Force.Set("units", new[] { new ForceConfig.UnitEntry().Set("unit", hub.Unit), new ForceConfig.UnitEntry().Set("unit", rin) });
+        AffectionService.Add(hub.Affection, "rin", 30);
+        UnitUpgradeEntry rinLevels = SaveManager.Data.GetOrCreateUpgrade("rin");
+        rinLevels.AttackLevel = rinLevels.AttackSpeedLevel = rinLevels.RangeLevel = 10;
+        bool Shows(string text) => Engine.ScreenText().Contains(text);
+
+        // What the raid's result hands the home (RaidAffectionTracker on a victory).
+        HomeRequestDirector.MarkRaidReturn();
+        HomeGreetingDirector.MarkRaidReturn(true, new[] { "mika" }, null);
+        HomeMessageDirector.MarkRaidReturn();
+        HomeFriendshipDirector.MarkRaidReturn(new List<string> { "mika" });
+        HomeScene.Open();
+
+        Assert.True(Engine.FramesUntil(() => Shows("Welcome back, Commander."), 600));
+        Engine.Frames(600);                                          // she waits for the player to read on
+        Assert.False(Shows("could you raise my"));
+        Engine.TapKey(UnityEngine.InputSystem.Key.Space);
+        Assert.True(Engine.FramesUntil(() => Shows("could you raise my"), 600));
+        Assert.False(Shows("NEW MESSAGE"));
+        Assert.True(Engine.ClickButton("LATER"));
+        Engine.Frame();
+        Assert.Equal(1, RequestNeglectService.GetCount("mika"));
+
+        Assert.True(Engine.FramesUntil(() => Engine.ClickButton("NEW MESSAGE"), 900));   // not from Mika, who just came
+        Assert.Contains("Rin", Engine.ScreenText());
+        Assert.True(Engine.FramesUntil(() => Shows("See you tonight?"), 600));
+    }
+
+    [Fact]
+    public void APromiseMadeInTheHubIsKeptByTakingHerOnTheNextRaid()
+    {
+        Engine.Boot();
+        HomeChatterTalk promise = Talk("f1", HomeChatterKind.FriendPromise, null, "talk.ask", "?talk.promise", "?talk.decline");
+        promise.Lines[1].Set("choiceTag", HomeChatterChoiceTag.Promise);
+        Hub hub = MakeHub(10, promise, Talk("fm1", HomeChatterKind.FriendPromiseKept, null, "talk.kept"));
+        hub.Life.Set("friendChanceNormal", 1f).Set("friendWeightTopic", 0f).Set("friendWeightFavor", 0f);
+        Engine.AddStrings("Story", "ja", new Dictionary<string, string>
+        {
+            ["talk.ask"] = "Take me on the next raid?", ["talk.promise"] = "Promise.", ["talk.decline"] = "Not this time.",
+            ["talk.kept"] = "You kept your word!",
+        });
+
+        HomeScene.Open();
+        Assert.True(Engine.FramesUntil(() => Engine.ClickButton("Promise."), 900));
+        Engine.Frame();
+        Assert.Equal(HomePromiseState.Waiting, SaveManager.Data.PromiseState);
+        Assert.Equal("mika", SaveManager.Data.PromiseUnitId);
+
+        HomeFriendshipDirector.MarkRaidReturn(new[] { "mika" });      // she was placed in the raid
+        HomeScene.Open();
+        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("You kept your word!"), 900));
+        Assert.Equal(10 + 6, AffectionService.Get("mika"));           // 4, scaled by 1.5
+        Assert.Equal(HomePromiseState.None, SaveManager.Data.PromiseState);
     }
 }
