@@ -140,24 +140,6 @@ public class HomeTests
     }
 
     [Fact]
-    public void UnitStandingInTheHubChatsAsTimePassesAndAnswersAClick()
-    {
-        Engine.Boot();
-        Hub hub = MakeHub(10, Talk("a1", HomeChatterKind.Chatter, null, "talk.chat"), Talk("c1", HomeChatterKind.Click, null, "talk.click"));
-        Engine.AddStrings("Story", "ja", new Dictionary<string, string> { ["talk.chat"] = "Quiet day.", ["talk.click"] = "Yes, Commander?" });
-        HomeScene home = HomeScene.Open();
-        Assert.Equal(new[] { hub.Unit }, home.Stage.Cast.Members);
-        Assert.DoesNotContain("Quiet day.", Engine.ScreenText());
-        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("Quiet day."), 200));
-
-        Camera camera = home.Stage.StageCamera;
-        Assert.True(home.Stage.Cast.TryGetHeadPosition(0, out Vector3 head));
-        Vector3 onScreen = camera.WorldToViewportPoint(head + Vector3.down * 0.5f);
-        Assert.True(Engine.Click(home.Panels[HomeScreenId.Hub], new Vector2(onScreen.x * Screen.width, onScreen.y * Screen.height)));
-        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("Yes, Commander?"), 200));
-    }
-
-    [Fact]
     public void RaidReturnRequestLeadsToTheUpgradeScreenAndAnsweringItRaisesAffection()
     {
         Engine.Boot();
@@ -176,6 +158,24 @@ public class HomeTests
         Assert.Equal(1, MetaUpgradeService.GetLevel("mika", UpgradeType.Attack));
         Assert.Equal(10 + 3, AffectionService.Get("mika"));        // 2 scaled by the config's 1.5
         Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("Thank you, Commander!"), 120));
+    }
+
+    [Fact]
+    public void UnitStandingInTheHubChatsAsTimePassesAndAnswersAClick()
+    {
+        Engine.Boot();
+        Hub hub = MakeHub(10, Talk("a1", HomeChatterKind.Chatter, null, "talk.chat"), Talk("c1", HomeChatterKind.Click, null, "talk.click"));
+        Engine.AddStrings("Story", "ja", new Dictionary<string, string> { ["talk.chat"] = "Quiet day.", ["talk.click"] = "Yes, Commander?" });
+        HomeScene home = HomeScene.Open();
+        Assert.Equal(new[] { hub.Unit }, home.Stage.Cast.Members);
+        Assert.DoesNotContain("Quiet day.", Engine.ScreenText());
+        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("Quiet day."), 200));
+
+        Camera camera = home.Stage.StageCamera;
+        Assert.True(home.Stage.Cast.TryGetHeadPosition(0, out Vector3 head));
+        Vector3 onScreen = camera.WorldToViewportPoint(head + Vector3.down * 0.5f);
+        Assert.True(Engine.Click(home.Panels[HomeScreenId.Hub], new Vector2(onScreen.x * Screen.width, onScreen.y * Screen.height)));
+        Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("Yes, Commander?"), 200));
     }
 
     private static void RequestAfterRaid(string answer)
@@ -217,6 +217,23 @@ public class HomeTests
         Engine.Boot(saves);                                            // the counts outlive a restart
         Assert.Equal(2, RequestNeglectService.GetCount("mika"));
         Assert.True(SaveManager.Data.FindRequestNeglect("mika").CloseUpShown);
+    }
+
+    [Fact]
+    public void IdleRequestsStopAtTheirCapAndPuttingThemOffIsNoNeglect()
+    {
+        Engine.Boot();
+        Hub hub = MakeHub(60);                                       // Close: a raid-return "later" would count
+        hub.Life.Set("idleRequestIntervalMin", 10f).Set("idleRequestIntervalMax", 10f).Set("idleRequestMax", 2);
+        HomeScene.Open();
+        for (int i = 0; i < 2; i++)
+        {
+            Assert.True(Engine.FramesUntil(() => Engine.ScreenText().Contains("could you raise my"), 1200));
+            Assert.True(Engine.ClickButton("LATER"));
+            Engine.Frames(30);
+        }
+        Assert.Equal(0, RequestNeglectService.GetCount("mika"));
+        Assert.False(Engine.FramesUntil(() => Engine.ScreenText().Contains("could you raise my"), 1500));
     }
 
     [Fact]
