@@ -59,7 +59,11 @@ namespace UnityStandIn
         public static void Boot() { Boot(null); }
 
         /// <summary>Boot with Application.persistentDataPath in the given folder (null: a fresh temporary one).</summary>
-        public static void Boot(string dataPath)
+        public static void Boot(string dataPath) { Boot(dataPath, null); }
+
+        /// <summary>Boot as a launch of the built project: project registers what the build holds (AddResource,
+        /// AddScene) before the [RuntimeInitializeOnLoadMethod]s run, so those that load assets at start-up find them.</summary>
+        public static void Boot(string dataPath, Action project)
         {
             foreach (GameObject root in World.RootObjects().ToArray())
             {
@@ -81,6 +85,7 @@ namespace UnityStandIn
                 DataPath = dataPath;
                 Directory.CreateDirectory(dataPath);
             }
+            project?.Invoke();
             RunInitializers();
         }
 

@@ -45,6 +45,8 @@ namespace UnityStandIn
         {
             scenes.Clear();
             behaviours.Clear();
+            // A new launch holds none of the last one's assets: references kept in statics read as null.
+            foreach (Object asset in assets) asset.destroyed = true;
             assets.Clear();
             destroyQueue.Clear();
             timedDestroy.Clear();
