@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using UnityStandIn;
 
 /// <summary>
-/// What the BattleCore scene and a tiny map hold in the editor, built in code: the battle's systems
+/// What the BattleCore scene and its map hold in the editor, built in code: the battle's systems
 /// (bootstrap, waves, defection, economy, score, commander, speed, clear, result panel, card bar and
 /// placement, ability bar and input) and a tiny map: one line with one base of three slots (or more
 /// lines, one base each, 15 m apart), and an HQ behind them. Enemies come from +Z down one lane at
@@ -138,6 +138,8 @@ public sealed class BattleScene
     {
         var map = new GameObject("Map");
         map.SetActive(false);
+        Lines.Clear();
+        Bases.Clear();
 
         for (int line = 0; line < lineCount; line++)
         {
@@ -315,6 +317,7 @@ public sealed class BattleScene
             ["result.points"] = "Points +{0}",
             ["result.points_defeat"] = "Points kept +{0}",
             ["result.total_points"] = "Total points {0}",
+            ["result.replay_note"] = "Replay: {0}% of the points",
             ["card.count"] = "{0}/{1}",
             ["card.remove"] = "REMOVE",
             ["ability.name_level"] = "{0} Lv{1}",

@@ -42,6 +42,15 @@ public class BattleTests
         Assert.Contains("STAGE CLEAR", screen);
         Assert.Contains("Score 13000", screen);                          // shown ×100
         Assert.Contains("Points +130", screen);
+
+        // Played again from the result: a cleared stage gives half the points.
+        Assert.True(Engine.ClickButton("RETRY"));
+        Engine.Frames(2);
+        Assert.False(b.ResultRoot.activeInHierarchy);
+        b.PlaceByCard(rifle, 1);
+        Assert.True(Engine.FramesUntil(() => b.ResultRoot.activeInHierarchy, 1200));
+        Assert.Equal(130 + 65, SaveManager.Data.MetaPoints);
+        Assert.Contains("Replay: 50% of the points", Engine.ScreenText());
     }
 
     [Fact]
