@@ -134,6 +134,8 @@ public class BattleTests
         Assert.Contains("PAUSED", Engine.ScreenText());
         Engine.Frames(300);
         Assert.Equal(WavePhase.Prepare, b.Phase);                          // the countdown waits
+        b.PlaceByCard(rifle, 0);                                           // and so does the field
+        Assert.Null(b.Base.GetSlotUnit(0));
 
         Assert.True(Engine.ClickButton("PAUSE"));
         Assert.DoesNotContain("PAUSED", Engine.ScreenText());
