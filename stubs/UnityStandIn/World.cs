@@ -45,7 +45,7 @@ namespace UnityStandIn
         {
             scenes.Clear();
             behaviours.Clear();
-            // A new launch holds none of the last one's assets: references kept in statics read as null.
+            // A new launch: assets of the last one are gone, so the game's static caches of them read null.
             foreach (Object asset in assets) asset.destroyed = true;
             assets.Clear();
             destroyQueue.Clear();
