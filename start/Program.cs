@@ -15,9 +15,7 @@ public static class Program
     {
         // The save folder is named to Boot, so the game's start-up code already reads the saves there.
         Engine.Boot(Environment.GetEnvironmentVariable("GAME_DATA_DIR")
-            ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData"));
-        // The trial's settings asset, as Assets/Resources/TrialSettings.asset holds it.
-        Engine.AddResource("TrialSettings", ScriptableObject.CreateInstance<TrialSettings>());
+            ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData"), RegisterResources);
         Engine.AddScene(TitleScene.Name, TitleScene.Build);
         SceneManager.LoadScene(TitleScene.Name);
         Engine.Frames(30, FrameTime);
@@ -35,6 +33,14 @@ public static class Program
         }
         Console.WriteLine("(quit)");
         return 0;
+    }
+
+    /// <summary>The Resources assets the title reads, at their field defaults, as Assets/Resources holds them.</summary>
+    private static void RegisterResources()
+    {
+        Engine.AddResource("TrialSettings", ScriptableObject.CreateInstance<TrialSettings>());
+        Engine.AddResource("FrameRateSettings", ScriptableObject.CreateInstance<FrameRateSettings>());
+        Engine.AddResource("DisplayModeSettings", ScriptableObject.CreateInstance<DisplayModeSettings>());
     }
 
     private static void Print()
