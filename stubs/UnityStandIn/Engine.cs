@@ -58,8 +58,9 @@ namespace UnityStandIn
         public static bool QuitRequested { get; set; }
 
         /// <summary>Resets every object, the clock, prefs, input, scenes and resources, sets persistentDataPath
-        /// (dataPath, or a fresh folder), then runs every [RuntimeInitializeOnLoadMethod] in load-type order.</summary>
-        public static void Boot(string dataPath = null)
+        /// (dataPath, or a fresh folder), then runs every [RuntimeInitializeOnLoadMethod] in load-type order.
+        /// project registers what the build holds (AddResource, AddScene) before those run, so start-up code finds it.</summary>
+        public static void Boot(string dataPath = null, Action project = null)
         {
             bootDataPath = dataPath;
             foreach (GameObject root in World.RootObjects().ToArray())
@@ -77,6 +78,7 @@ namespace UnityStandIn
             ResetPlayables();
             ResetLocalization();
             ResetMisc();
+            project?.Invoke();
             RunInitializers();
         }
 
