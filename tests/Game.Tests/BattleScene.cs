@@ -106,6 +106,25 @@ public sealed class BattleScene
         return scene;
     }
 
+    /// <summary>A raid on one kind of enemy, with a fixed seed and a short prepare time.</summary>
+    public static RunConfig MakeRun(string id, UnitData enemy, int enemyCost = 20)
+    {
+        var entry = new EnemyPoolData.EnemyEntry().Set("enemy", enemy).Set("cost", enemyCost);
+        return ScriptableObject.CreateInstance<RunConfig>().Set("id", id).Set("fixedSeed", 7).Set("prepareDuration", 1f)
+            .Set("enemyPool", ScriptableObject.CreateInstance<EnemyPoolData>().Set("enemies", new[] { entry }))
+            .Set("baseStage", MakeStage(id + "_stage"));
+    }
+
+    /// <summary>Sorties on the raid (as the sortie screen does, through StageLauncher) into this scene and runs its first frame.</summary>
+    public static BattleScene OpenRun(RunConfig run, GameBalanceConfig config = null, UnitData[] placeable = null)
+    {
+        var scene = new BattleScene { Stage = run.BaseStage, Config = config ?? MakeConfig() };
+        Engine.AddScene(Name, () => scene.Build(placeable ?? new UnitData[0], new AbilityData[0], 1));
+        if (!StageLauncher.LaunchRun(run)) throw new System.InvalidOperationException("the sortie was refused");
+        Engine.Frame();
+        return scene;
+    }
+
     private void Build(UnitData[] placeable, AbilityData[] abilityList, int lineCount)
     {
         new GameObject("EventSystem", typeof(EventSystem));
