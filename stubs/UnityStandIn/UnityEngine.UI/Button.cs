@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Button (Unity UI package): a Selectable whose click or submit invokes onClick when active and interactable.
+// Stand-in for UnityEngine.UI.Button (Unity UI package): a Selectable whose click invokes onClick when active and interactable.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -27,11 +27,6 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
-            Press();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
             Press();
         }
     }

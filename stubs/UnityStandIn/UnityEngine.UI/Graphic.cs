@@ -14,9 +14,7 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         private static readonly HashSet<Graphic> dirtyGraphics = new HashSet<Graphic>();
-        private static Material s_DefaultUI;
 
-        [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
 
@@ -37,22 +35,6 @@ namespace UnityEngine.UI
         {
             get => m_RaycastTarget;
             set => m_RaycastTarget = value;
-        }
-
-        /// <summary>The shared default UI material, used when none is set.</summary>
-        public virtual Material defaultMaterial
-        {
-            get
-            {
-                if (s_DefaultUI == null) s_DefaultUI = new Material(Shader.Find("UI/Default"));
-                return s_DefaultUI;
-            }
-        }
-
-        public virtual Material material
-        {
-            get => m_Material != null ? m_Material : defaultMaterial;
-            set => m_Material = value;
         }
 
         public RectTransform rectTransform => transform as RectTransform;
@@ -138,7 +120,6 @@ namespace UnityEngine.UI
         internal static void ResetAll()
         {
             dirtyGraphics.Clear();
-            s_DefaultUI = null;
         }
     }
 }

@@ -11,21 +11,10 @@ namespace UnityEngine.UI
             Filled = 3
         }
 
-        public enum FillMethod
-        {
-            Horizontal = 0,
-            Vertical = 1,
-            Radial90 = 2,
-            Radial180 = 3,
-            Radial360 = 4
-        }
-
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;
         [SerializeField] private bool m_PreserveAspect;
-        [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] private float m_FillAmount = 1f;
-        [SerializeField] private int m_FillOrigin;
         [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite
@@ -41,20 +30,8 @@ namespace UnityEngine.UI
 
         public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
-        public FillMethod fillMethod
-        {
-            get => m_FillMethod;
-            set
-            {
-                if (m_FillMethod == value) return;
-                m_FillMethod = value;
-                m_FillOrigin = 0;
-                SetVerticesDirty();
-            }
-        }
 
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public int fillOrigin { get => m_FillOrigin; set { m_FillOrigin = value; SetVerticesDirty(); } }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
     }
 }

@@ -19,8 +19,7 @@ namespace UnityEngine.UI
         [SerializeField] private MovementType m_MovementType = MovementType.Elastic;
         [SerializeField] private float m_ScrollSensitivity = 1f;
 
-        // 0 is the bottom (left), 1 the top (right); a new scroll view starts at the top left.
-        private float m_HorizontalPosition;
+        // 0 is the bottom, 1 the top; a new scroll view starts at the top.
         private float m_VerticalPosition = 1f;
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
@@ -29,7 +28,6 @@ namespace UnityEngine.UI
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
         public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
         public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
-        public float horizontalNormalizedPosition { get => m_HorizontalPosition; set => m_HorizontalPosition = value; }
         public float verticalNormalizedPosition { get => m_VerticalPosition; set => m_VerticalPosition = value; }
     }
 }

@@ -51,13 +51,6 @@ namespace UnityEngine.UI
             return m_Interactable && CanvasGroup.AllowsInteraction(transform);
         }
 
-        /// <summary>Makes this the EventSystem's selected object.</summary>
-        public virtual void Select()
-        {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
-            EventSystem.current.SetSelectedGameObject(gameObject);
-        }
-
         protected override void Awake()
         {
             base.Awake();
