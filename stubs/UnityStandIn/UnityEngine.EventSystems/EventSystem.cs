@@ -20,9 +20,6 @@ namespace UnityEngine.EventSystems
 
         public GameObject currentSelectedGameObject => m_CurrentSelected;
 
-        /// <summary>True while a selection change is being delivered.</summary>
-        public bool alreadySelecting => m_SelectionGuard;
-
         public void SetSelectedGameObject(GameObject selected)
         {
             SetSelectedGameObject(selected, new BaseEventData(this));
