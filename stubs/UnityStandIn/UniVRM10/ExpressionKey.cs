@@ -16,8 +16,6 @@ namespace UniVRM10
 
         public static ExpressionKey CreateFromPreset(ExpressionPreset preset) { return new ExpressionKey(preset); }
 
-        public static ExpressionKey CreateCustom(string key) { return new ExpressionKey(ExpressionPreset.custom, key); }
-
         public bool Equals(ExpressionKey other)
         {
             return Preset == other.Preset && (Preset != ExpressionPreset.custom || string.Equals(Name, other.Name, StringComparison.Ordinal));
@@ -25,8 +23,6 @@ namespace UniVRM10
 
         public override bool Equals(object obj) { return obj is ExpressionKey other && Equals(other); }
         public override int GetHashCode() { return Preset == ExpressionPreset.custom ? (Name ?? "").GetHashCode() : (int)Preset; }
-        public static bool operator ==(ExpressionKey a, ExpressionKey b) { return a.Equals(b); }
-        public static bool operator !=(ExpressionKey a, ExpressionKey b) { return !a.Equals(b); }
         public override string ToString() { return Name; }
     }
 }
