@@ -19,16 +19,10 @@ namespace UnityEngine.Animations
 
         public PlayableHandle GetHandle() { return handle; }
 
-        public AnimationClip GetAnimationClip() { return PlayableNode.Alive(handle.node) ? handle.node.clip : null; }
-
-        public bool GetApplyFootIK() { return PlayableNode.Alive(handle.node) && handle.node.applyFootIK; }
-
         public void SetApplyFootIK(bool value)
         {
             if (PlayableNode.Alive(handle.node)) handle.node.applyFootIK = value;
         }
-
-        public static implicit operator Playable(AnimationClipPlayable playable) { return new Playable(playable.handle); }
 
         public bool Equals(AnimationClipPlayable other) { return handle.node == other.handle.node; }
         public override bool Equals(object obj) { return obj is AnimationClipPlayable p && Equals(p); }

@@ -17,8 +17,6 @@ namespace UnityEngine.Animations
 
         public PlayableHandle GetHandle() { return handle; }
 
-        public static implicit operator Playable(AnimationMixerPlayable playable) { return new Playable(playable.handle); }
-
         public bool Equals(AnimationMixerPlayable other) { return handle.node == other.handle.node; }
         public override bool Equals(object obj) { return obj is AnimationMixerPlayable p && Equals(p); }
         public override int GetHashCode() { return handle.node != null ? handle.node.GetHashCode() : 0; }

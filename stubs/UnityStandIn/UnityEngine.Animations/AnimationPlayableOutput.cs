@@ -17,9 +17,5 @@ namespace UnityEngine.Animations
         }
 
         public PlayableOutputHandle GetHandle() { return handle; }
-
-        public Animator GetTarget() { return OutputNode.Alive(handle.node) ? handle.node.target as Animator : null; }
-
-        public static implicit operator PlayableOutput(AnimationPlayableOutput output) { return new PlayableOutput(output.handle); }
     }
 }
