@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => pressedEdge;
-        public bool wasReleasedThisFrame => releasedEdge;
 
         internal void Press()
         {
