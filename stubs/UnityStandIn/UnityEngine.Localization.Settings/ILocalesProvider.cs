@@ -5,9 +5,7 @@ namespace UnityEngine.Localization.Settings
 {
     public interface ILocalesProvider
     {
-        List<Locale> Locales { get; }
         Locale GetLocale(LocaleIdentifier id);
-        void AddLocale(Locale locale);
     }
 
     public class LocalesProvider : ILocalesProvider
