@@ -46,7 +46,5 @@ namespace UnityEngine.Rendering
 
         public override bool Equals(object obj) { return obj is SphericalHarmonicsL2 o && Equals(o); }
         public override int GetHashCode() { return HashCode.Combine(c[0], c[9], c[18]); }
-        public static bool operator ==(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) { return a.Equals(b); }
-        public static bool operator !=(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) { return !a.Equals(b); }
     }
 }
