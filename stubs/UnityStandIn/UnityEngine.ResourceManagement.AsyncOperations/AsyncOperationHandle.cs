@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<T> (Addressables): an operation that is already complete.
-using System;
 using System.Collections;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
@@ -17,16 +16,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public bool IsDone { get { return valid; } }
-        public TObject Result { get { return result; } }
-
-        public TObject WaitForCompletion() { return result; }
-
-        /// <summary>The operation is complete, so a handler added here is called at once (as Unity does for a finished operation).</summary>
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add { value?.Invoke(this); }
-            remove { }
-        }
 
         object IEnumerator.Current { get { return null; } }
         bool IEnumerator.MoveNext() { return !IsDone; }
