@@ -15,8 +15,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount { get { return World.LoadedScenes.Count; } }
-
         public static Scene GetActiveScene() { return World.ToScene(World.Active); }
 
         public static bool SetActiveScene(Scene scene)
@@ -29,8 +27,6 @@ namespace UnityEngine.SceneManagement
             return true;
         }
 
-        public static Scene GetSceneAt(int index) { return World.ToScene(World.LoadedScenes[index]); }
-
         public static Scene GetSceneByName(string name)
         {
             return World.ToScene(World.LoadedScenes.FirstOrDefault(s => s.name == name));
@@ -42,9 +38,7 @@ namespace UnityEngine.SceneManagement
             if (!Check(sceneName)) return;
             Engine.QueueSceneLoad(sceneName, mode, null);
         }
-        public static void LoadScene(int sceneBuildIndex) { LoadScene(Engine.SceneNameAt(sceneBuildIndex), LoadSceneMode.Single); }
 
-        public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             if (!Check(sceneName)) return null;
@@ -53,7 +47,6 @@ namespace UnityEngine.SceneManagement
             return op;
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) { return UnloadSceneAsync(GetSceneByName(sceneName)); }
         public static AsyncOperation UnloadSceneAsync(Scene scene) { return UnloadSceneAsync(scene, UnloadSceneOptions.None); }
         public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
         {
