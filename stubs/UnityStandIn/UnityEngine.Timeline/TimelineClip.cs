@@ -45,7 +45,5 @@ namespace UnityEngine.Timeline
             get { return m_DisplayName; }
             set { m_DisplayName = value; }
         }
-
-        public TrackAsset parentTrack { get { return m_ParentTrack; } }
     }
 }

@@ -26,16 +26,6 @@ namespace UnityEngine.Timeline
             internal set { m_Parent = value; }
         }
 
-        public TimelineAsset timelineAsset
-        {
-            get
-            {
-                PlayableAsset p = m_Parent;
-                while (p is TrackAsset t) p = t.m_Parent;
-                return p as TimelineAsset;
-            }
-        }
-
         internal List<TrackAsset> children { get { return m_Children; } }
 
         /// <summary>The end of the last clip.</summary>

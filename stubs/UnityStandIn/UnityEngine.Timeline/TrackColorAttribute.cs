@@ -12,7 +12,5 @@ namespace UnityEngine.Timeline
         {
             color = new Color(r, g, b);
         }
-
-        public Color getColor { get { return color; } }
     }
 }
