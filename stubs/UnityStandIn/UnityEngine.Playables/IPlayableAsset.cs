@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Playables.IPlayableAsset: an asset that builds playables into a graph (a timeline, a track's clip).
-using System.Collections.Generic;
 
 namespace UnityEngine.Playables
 {
@@ -7,6 +6,5 @@ namespace UnityEngine.Playables
     {
         Playable CreatePlayable(PlayableGraph graph, GameObject owner);
         double duration { get; }
-        IEnumerable<PlayableBinding> outputs { get; }
     }
 }

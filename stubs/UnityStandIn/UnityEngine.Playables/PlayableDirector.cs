@@ -20,7 +20,6 @@ namespace UnityEngine.Playables
             public PlayableGraph graph;
             public PlayableNode root;
             public double time;
-            public Action<PlayableDirector> played, paused, stopped;
         }
 
         [SerializeField] private PlayableAsset asset;
@@ -38,10 +37,6 @@ namespace UnityEngine.Playables
                 return runtime;
             }
         }
-
-        public event Action<PlayableDirector> played { add { State.played += value; } remove { State.played -= value; } }
-        public event Action<PlayableDirector> paused { add { State.paused += value; } remove { State.paused -= value; } }
-        public event Action<PlayableDirector> stopped { add { State.stopped += value; } remove { State.stopped -= value; } }
 
         public PlayableAsset playableAsset
         {
@@ -127,12 +122,6 @@ namespace UnityEngine.Playables
             return entry != null ? entry.value : null;
         }
 
-        public void ClearGenericBinding(Object key)
-        {
-            SetGenericBinding(key, null);
-            bindings.RemoveAll(b => ReferenceEquals(b.key, key));
-        }
-
         /// <summary>Builds the graph if there is none and starts playing from the current time.</summary>
         public void Play()
         {
@@ -141,48 +130,14 @@ namespace UnityEngine.Playables
             if (!rt.graph.IsValid()) BuildGraph();
             if (rt.graph.IsPlaying()) return;
             rt.graph.Play();
-            rt.played?.Invoke(this);
-        }
-
-        public void Play(PlayableAsset asset)
-        {
-            playableAsset = asset;
-            Play();
-        }
-
-        public void Pause()
-        {
-            Runtime rt = State;
-            if (!rt.graph.IsValid() || !rt.graph.IsPlaying()) return;
-            rt.graph.Stop();
-            rt.paused?.Invoke(this);
-        }
-
-        public void Resume()
-        {
-            Runtime rt = State;
-            if (!rt.graph.IsValid() || rt.graph.IsPlaying()) return;
-            rt.graph.Play();
-            rt.played?.Invoke(this);
         }
 
         /// <summary>Stops, destroys the graph and puts the time back to the start.</summary>
         public void Stop()
         {
             Runtime rt = State;
-            bool had = rt.graph.IsValid();
             DestroyGraph();
             rt.time = 0d;
-            if (had) rt.stopped?.Invoke(this);
-        }
-
-        /// <summary>Evaluates the asset at the current time without moving it (builds the graph first if needed).</summary>
-        public void Evaluate()
-        {
-            if (asset == null) return;
-            Runtime rt = State;
-            if (!rt.graph.IsValid()) BuildGraph();
-            rt.graph.data.Evaluate(0f, FrameData.EvaluationType.Evaluate, false);
         }
 
         /// <summary>Throws the graph away and builds it again from the asset (bindings and clip values as they are now), keeping time and play state.</summary>

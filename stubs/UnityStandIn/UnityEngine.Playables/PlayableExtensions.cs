@@ -12,11 +12,7 @@ namespace UnityEngine.Playables
             return n;
         }
 
-        public static bool IsNull<U>(this U playable) where U : struct, IPlayable { return playable.GetHandle().node == null; }
-
         public static bool IsValid<U>(this U playable) where U : struct, IPlayable { return PlayableNode.Alive(playable.GetHandle().node); }
-
-        public static void Destroy<U>(this U playable) where U : struct, IPlayable { Node(playable).Destroy(); }
 
         public static PlayableGraph GetGraph<U>(this U playable) where U : struct, IPlayable { return new PlayableGraph(Node(playable).graph); }
 
@@ -52,14 +48,6 @@ namespace UnityEngine.Playables
 
         public static double GetDuration<U>(this U playable) where U : struct, IPlayable { return Node(playable).duration; }
 
-        public static void SetDuration<U>(this U playable, double value) where U : struct, IPlayable { Node(playable).duration = value; }
-
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable { Node(playable).speed = value; }
-
-        public static PlayState GetPlayState<U>(this U playable) where U : struct, IPlayable { return Node(playable).state; }
-
-        public static void Play<U>(this U playable) where U : struct, IPlayable { Node(playable).Play(); }
-
-        public static void Pause<U>(this U playable) where U : struct, IPlayable { Node(playable).Pause(); }
     }
 }

@@ -10,8 +10,6 @@ namespace UnityEngine.Playables
 
         internal PlayableGraph(GraphData data) { this.data = data; }
 
-        public static PlayableGraph Create() { return Create(null); }
-
         public static PlayableGraph Create(string name)
         {
             var g = new GraphData { name = name ?? "" };
@@ -37,8 +35,6 @@ namespace UnityEngine.Playables
         }
 
         public void SetTimeUpdateMode(DirectorUpdateMode value) { Check(); data.updateMode = value; }
-
-        public int GetRootPlayableCount() { Check(); return data.Roots().Count; }
 
         public Playable GetRootPlayable(int index)
         {

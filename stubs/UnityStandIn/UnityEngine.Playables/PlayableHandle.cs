@@ -8,8 +8,6 @@ namespace UnityEngine.Playables
         internal PlayableNode node;
 
         internal PlayableHandle(PlayableNode node) { this.node = node; }
-
-        public bool IsValid() { return PlayableNode.Alive(node); }
     }
 
     /// <summary>The state of one playable.</summary>
@@ -25,7 +23,6 @@ namespace UnityEngine.Playables
         internal double duration = double.MaxValue;
         internal double speed = 1.0;
         internal PlayState state = PlayState.Playing;
-        internal bool done;
         internal bool destroyed;
         /// <summary>Reached from an output, only the input of the output's port is followed (the timeline's root).</summary>
         internal bool passthrough;
@@ -57,14 +54,6 @@ namespace UnityEngine.Playables
             }
         }
 
-        internal void Disconnect(int port)
-        {
-            PlayableNode src = inputs[port];
-            if (src == null) return;
-            for (int i = 0; i < src.outputs.Count; i++) if (src.outputs[i] == this) src.outputs[i] = null;
-            inputs[port] = null;
-        }
-
         internal void Play()
         {
             if (state == PlayState.Playing) return;
@@ -77,20 +66,6 @@ namespace UnityEngine.Playables
             if (state == PlayState.Paused) return;
             state = PlayState.Paused;
             if (graph.playing && behaviour != null) behaviour.OnBehaviourPause(AsPlayable(), graph.current);
-        }
-
-        internal void Destroy()
-        {
-            if (destroyed) return;
-            for (int i = 0; i < inputs.Count; i++) Disconnect(i);
-            foreach (PlayableNode o in outputs)
-            {
-                if (o == null) continue;
-                for (int i = 0; i < o.inputs.Count; i++) if (o.inputs[i] == this) o.inputs[i] = null;
-            }
-            behaviour?.OnPlayableDestroy(AsPlayable());
-            destroyed = true;
-            graph.nodes.Remove(this);
         }
     }
 }

@@ -12,8 +12,6 @@ namespace UnityEngine.Playables
             return o;
         }
 
-        public static bool IsOutputValid<U>(this U output) where U : struct, IPlayableOutput { return OutputNode.Alive(output.GetHandle().node); }
-
         public static void SetSourcePlayable<U, V>(this U output, V value) where U : struct, IPlayableOutput where V : struct, IPlayable
         {
             SetSourcePlayable(output, value, 0);
@@ -24,12 +22,6 @@ namespace UnityEngine.Playables
             OutputNode o = Node(output);
             o.source = value.GetHandle().node;
             o.sourcePort = port;
-        }
-
-        public static Playable GetSourcePlayable<U>(this U output) where U : struct, IPlayableOutput
-        {
-            OutputNode o = Node(output);
-            return PlayableNode.Alive(o.source) ? o.source.AsPlayable() : Playable.Null;
         }
     }
 }

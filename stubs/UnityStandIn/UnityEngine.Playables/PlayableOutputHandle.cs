@@ -6,8 +6,6 @@ namespace UnityEngine.Playables
         internal OutputNode node;
 
         internal PlayableOutputHandle(OutputNode node) { this.node = node; }
-
-        public bool IsValid() { return OutputNode.Alive(node); }
     }
 
     /// <summary>The state of one output: its source playable and port, and what it hands the behaviours as playerData.</summary>
