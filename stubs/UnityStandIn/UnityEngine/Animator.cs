@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Animator: inert; keeps its avatar, controller, settings and parameter values (read back with GetFloat/GetBool) and finds humanoid bones by name.
+// Stand-in for UnityEngine.Animator: inert; keeps its avatar, controller, settings and parameter values (read back with GetFloat) and finds humanoid bones by name.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -107,17 +107,10 @@ namespace UnityEngine
 
         public float GetFloat(int id) { return Values.floats.TryGetValue(id, out float v) ? v : 0f; }
 
-        public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
-
         /// <summary>A trigger stays set until ResetTrigger (no state machine consumes it here).</summary>
         public void SetTrigger(int id) { Values.bools[id] = true; }
 
         public void ResetTrigger(int id) { Values.bools[id] = false; }
-
-        /// <summary>Reads a bool or trigger back.</summary>
-        public bool GetBool(int id) { return Values.bools.TryGetValue(id, out bool v) && v; }
-
-        public bool GetBool(string name) { return GetBool(StringToHash(name)); }
 
         /// <summary>Rebinds to the model's current hierarchy (nothing is bound here).</summary>
         public void Rebind()

@@ -40,15 +40,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (this.data.Length == 0) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = this.data[(start + i) % this.data.Length];
-            return true;
-        }
-
         public bool LoadAudioData() { return true; }
     }
 }

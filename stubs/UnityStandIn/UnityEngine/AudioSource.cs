@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AudioSource: settings kept; Play/Stop/Pause tracked against the clip's length; plays are logged (nothing is heard).
+// Stand-in for UnityEngine.AudioSource: settings kept; Play/Stop tracked against the clip's length; plays are logged (nothing is heard).
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -12,21 +12,17 @@ namespace UnityEngine
     public sealed class AudioSource : AudioBehaviour
     {
         private bool playing;
-        private bool paused;
         // Unscaled time at which the clip position was startOffset (audio ignores Time.timeScale).
         private float startTime;
         private float startOffset;
-        private float pausedAt;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float panStereo { get; set; }
-        public int priority { get; set; } = 128;
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public float minDistance { get; set; } = 1f;
@@ -39,7 +35,6 @@ namespace UnityEngine
         private void Awake()
         {
             playing = false;
-            paused = false;
             startOffset = 0f;
         }
 
@@ -55,12 +50,12 @@ namespace UnityEngine
             Stop();
         }
 
-        /// <summary>True from Play until Stop, or until the clip has run out (never, when looping); false while paused.</summary>
+        /// <summary>True from Play until Stop, or until the clip has run out (never, when looping).</summary>
         public bool isPlaying
         {
             get
             {
-                if (!playing || paused || clip == null) return false;
+                if (!playing || clip == null) return false;
                 if (!loop && ClipPosition() >= clip.length)
                 {
                     playing = false;
@@ -76,7 +71,6 @@ namespace UnityEngine
             get
             {
                 if (clip == null || !playing) return 0f;
-                if (paused) return pausedAt;
                 float position = ClipPosition();
                 if (loop && clip.length > 0f) return position % clip.length;
                 return position < clip.length ? position : 0f;
@@ -86,7 +80,6 @@ namespace UnityEngine
                 float t = value < 0f ? 0f : value;
                 startOffset = t;
                 startTime = Now;
-                if (paused) pausedAt = t;
             }
         }
 
@@ -103,7 +96,6 @@ namespace UnityEngine
         {
             if (clip == null) return;
             playing = true;
-            paused = false;
             startOffset = 0f;
             startTime = Now + (delay > 0f ? delay : 0f);
             UnityStandIn.Engine.LogPlay(this, clip, 1f, false);
@@ -121,23 +113,7 @@ namespace UnityEngine
         public void Stop()
         {
             playing = false;
-            paused = false;
             startOffset = 0f;
-        }
-
-        public void Pause()
-        {
-            if (!playing || paused) return;
-            pausedAt = time;
-            paused = true;
-        }
-
-        public void UnPause()
-        {
-            if (!paused) return;
-            paused = false;
-            startOffset = pausedAt;
-            startTime = Now;
         }
     }
 }

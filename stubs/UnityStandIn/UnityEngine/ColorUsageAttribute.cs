@@ -9,11 +9,6 @@ namespace UnityEngine
         public readonly bool showAlpha = true;
         public readonly bool hdr = false;
 
-        public ColorUsageAttribute(bool showAlpha)
-        {
-            this.showAlpha = showAlpha;
-        }
-
         public ColorUsageAttribute(bool showAlpha, bool hdr)
         {
             this.showAlpha = showAlpha;

@@ -1,5 +1,4 @@
 // Stand-in for Unity's coroutine types: Coroutine and the yield instructions.
-using System;
 using System.Collections;
 
 namespace UnityEngine
@@ -14,7 +13,6 @@ namespace UnityEngine
         internal System.Collections.Generic.Stack<IEnumerator> stack = new System.Collections.Generic.Stack<IEnumerator>();
         internal object waitingOn;
         internal float waitUntil;
-        internal bool waitRealtime;
         internal bool endOfFrame;
         internal int lastStepFrame = -1;
         internal Coroutine() { }
@@ -27,7 +25,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -53,19 +50,5 @@ namespace UnityEngine
             }
         }
         public override void Reset() { waitUntil = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return !predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return predicate(); } }
     }
 }

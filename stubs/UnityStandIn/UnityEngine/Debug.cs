@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Write(null, message);
         public static void Log(object message, Object context) => Write(null, message);
-        public static void LogFormat(string format, params object[] args) => Write(null, string.Format(format, args));
 
         public static void LogWarning(object message) => Write("Warning: ", message);
         public static void LogWarning(object message, Object context) => Write("Warning: ", message);
@@ -18,10 +17,8 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Write("Exception: ", exception);
         public static void LogException(Exception exception, Object context) => Write("Exception: ", exception);
 
-        public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
 
         static void Write(string prefix, object message)
         {

@@ -4,7 +4,5 @@ namespace UnityEngine
     public class GUIContent
     {
         public static readonly GUIContent none = new GUIContent();
-
-        public string text { get; set; } = string.Empty;
     }
 }

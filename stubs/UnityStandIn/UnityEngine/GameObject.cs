@@ -34,10 +34,8 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return transformValue; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool activeSelf { get { return activeSelfValue; } }
         public bool activeInHierarchy
         {
@@ -104,23 +102,10 @@ namespace UnityEngine
             return component != null && !(component is Object o && o == null);
         }
         public T[] GetComponents<T>() { return components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray(); }
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-        public Component[] GetComponents(Type type) { return components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray(); }
 
         public T GetComponentInChildren<T>() { return transformValue.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return transformValue.GetComponentInChildren<T>(includeInactive); }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) { return transformValue.GetComponentInChildren(type, includeInactive); }
-        public T[] GetComponentsInChildren<T>() { return transformValue.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return transformValue.GetComponentsInChildren<T>(includeInactive); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { transformValue.GetComponentsInChildren(includeInactive, results); }
-        public void GetComponentsInChildren<T>(List<T> results) { transformValue.GetComponentsInChildren(false, results); }
-        public T GetComponentInParent<T>() { return transformValue.GetComponentInParent<T>(false); }
-        public T GetComponentInParent<T>(bool includeInactive) { return transformValue.GetComponentInParent<T>(includeInactive); }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) { return transformValue.GetComponentsInParent<T>(includeInactive); }
 
         // ---- find ----
         public static GameObject Find(string name)
@@ -155,13 +140,6 @@ namespace UnityEngine
                 if (hit != null) return hit;
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) { return FindGameObjectsWithTag(tag).FirstOrDefault(); }
-        public static GameObject FindGameObjectWithTag(string tag) { return FindWithTag(tag); }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            return World.AllGameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Gradient (+ GradientColorKey, GradientAlphaKey, GradientMode): color keys and alpha keys blended over 0..1.
+// Stand-in for UnityEngine.Gradient (+ GradientColorKey, GradientAlphaKey, GradientMode): color keys and alpha keys over 0..1, kept as data.
 using System;
 
 namespace UnityEngine
@@ -63,53 +63,10 @@ namespace UnityEngine
             }
         }
 
-        public GradientMode mode { get => m_Mode; set => m_Mode = value; }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
-        }
-
-        /// <summary>The color at time (0..1): keys blended linearly, or in Fixed mode the next key's value.</summary>
-        public Color Evaluate(float time)
-        {
-            time = Mathf.Clamp01(time);
-            Color c = EvaluateColor(time);
-            c.a = EvaluateAlpha(time);
-            return c;
-        }
-
-        Color EvaluateColor(float time)
-        {
-            GradientColorKey[] keys = m_ColorKeys;
-            if (keys.Length == 0) return Color.white;
-            if (time <= keys[0].time) return keys[0].color;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time > keys[i].time) continue;
-                if (m_Mode == GradientMode.Fixed) return keys[i].color;
-                float span = keys[i].time - keys[i - 1].time;
-                float t = span > 0f ? (time - keys[i - 1].time) / span : 1f;
-                return Color.LerpUnclamped(keys[i - 1].color, keys[i].color, t);
-            }
-            return keys[keys.Length - 1].color;
-        }
-
-        float EvaluateAlpha(float time)
-        {
-            GradientAlphaKey[] keys = m_AlphaKeys;
-            if (keys.Length == 0) return 1f;
-            if (time <= keys[0].time) return keys[0].alpha;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time > keys[i].time) continue;
-                if (m_Mode == GradientMode.Fixed) return keys[i].alpha;
-                float span = keys[i].time - keys[i - 1].time;
-                float t = span > 0f ? (time - keys[i - 1].time) / span : 1f;
-                return Mathf.LerpUnclamped(keys[i - 1].alpha, keys[i].alpha, t);
-            }
-            return keys[keys.Length - 1].alpha;
         }
 
         public bool Equals(Gradient other)

@@ -36,12 +36,6 @@ namespace UnityEngine
             this.data = (Array)data.Clone();
         }
 
-        public void GetData(Array data)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (this.data != null) Array.Copy(this.data, data, Math.Min(this.data.Length, data.Length));
-        }
-
         public void Release()
         {
             released = true;

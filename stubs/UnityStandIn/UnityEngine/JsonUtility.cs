@@ -55,8 +55,7 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
 
-        /// <summary>A new object of the type filled from the JSON. UnityEngine.Object types can't be made this way
-        /// (use FromJsonOverwrite).</summary>
+        /// <summary>A new object of the type filled from the JSON. UnityEngine.Object types can't be made this way.</summary>
         public static object FromJson(string json, Type type)
         {
             if (type == null) throw new ArgumentNullException(nameof(type));
@@ -69,25 +68,6 @@ namespace UnityEngine
                 {
                     reader.DateParseHandling = DateParseHandling.None;
                     return serializer.Deserialize(reader, type);
-                }
-            }
-            catch (JsonException e)
-            {
-                throw new ArgumentException("JSON parse error: " + e.Message, e);
-            }
-        }
-
-        /// <summary>Overwrites the fields the JSON names in an existing object (also MonoBehaviours and ScriptableObjects).</summary>
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrEmpty(json)) return;
-            try
-            {
-                using (var reader = new JsonTextReader(new StringReader(json)))
-                {
-                    reader.DateParseHandling = DateParseHandling.None;
-                    serializer.Populate(reader, objectToOverwrite);
                 }
             }
             catch (JsonException e)

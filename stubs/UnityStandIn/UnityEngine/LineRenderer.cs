@@ -58,10 +58,8 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;

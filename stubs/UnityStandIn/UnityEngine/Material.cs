@@ -61,30 +61,22 @@ namespace UnityEngine
 
         /// <summary>True when the property has a value on this material (set on it or copied with it).</summary>
         public bool HasProperty(int nameID) { return TryGet(nameID, out _); }
-        public bool HasProperty(string name) { return HasProperty(Shader.PropertyToID(name)); }
 
         public void SetColor(int nameID, Color value) { Set(nameID, value); }
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public Color GetColor(int nameID) { return TryGet(nameID, out object v) && v is Color c ? c : default; }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
 
         public void SetFloat(int nameID, float value) { Set(nameID, value); }
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public float GetFloat(int nameID) { return TryGet(nameID, out object v) && v is float f ? f : 0f; }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
 
-        public void SetVector(int nameID, Vector4 value) { Set(nameID, value); }
-        public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
         public Vector4 GetVector(int nameID) { return TryGet(nameID, out object v) && v is Vector4 f ? f : default; }
-        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
 
         public void SetTexture(int nameID, Texture value) { Set(nameID, value); }
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public Texture GetTexture(int nameID) { return TryGet(nameID, out object v) ? v as Texture : null; }
-        public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
 
         public void SetBuffer(int nameID, GraphicsBuffer value) { Set(nameID, value); }
-        public void SetBuffer(string name, GraphicsBuffer value) { SetBuffer(Shader.PropertyToID(name), value); }
 
         private void Set(int id, object value)
         {

@@ -85,12 +85,6 @@ namespace UnityEngine
         public string GetBlendShapeName(int shapeIndex) { return blendShapeNames[shapeIndex]; }
         public int GetBlendShapeIndex(string blendShapeName) { return blendShapeNames.IndexOf(blendShapeName); }
 
-        /// <summary>Adds a blend shape of that name (the deltas are not kept: nothing is deformed).</summary>
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            if (!blendShapeNames.Contains(shapeName)) blendShapeNames.Add(shapeName);
-        }
-
         public void MarkDynamic() { }
 
         public void Clear()

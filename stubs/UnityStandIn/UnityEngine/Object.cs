@@ -21,7 +21,6 @@ namespace UnityEngine
         public override int GetHashCode() { return value; }
         public static bool operator ==(EntityId a, EntityId b) { return a.value == b.value; }
         public static bool operator !=(EntityId a, EntityId b) { return a.value != b.value; }
-        public static implicit operator int(EntityId id) { return id.value; }
         public override string ToString() { return value.ToString(); }
     }
 
@@ -64,7 +63,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) { return !IsNull(o); }
 
         // ---- Instantiate ----
-        public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return Instantiate(original, parent, false); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
@@ -78,11 +76,6 @@ namespace UnityEngine
         {
             return (T)World.Clone(original, parent, true, position, rotation);
         }
-        public static Object Instantiate(Object original) { return World.Clone(original, null, true, null, null); }
-        public static Object Instantiate(Object original, Transform parent) { return World.Clone(original, parent, false, null, null); }
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) { return World.Clone(original, parent, instantiateInWorldSpace, null, null); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return World.Clone(original, null, true, position, rotation); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) { return World.Clone(original, parent, true, position, rotation); }
 
         // ---- Destroy ----
         public static void Destroy(Object obj) { Destroy(obj, 0f); }
@@ -115,32 +108,12 @@ namespace UnityEngine
         {
             return World.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include, sortMode).Cast<T>().ToArray();
         }
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-        {
-            return World.Find(type, false, sortMode).ToArray();
-        }
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-        {
-            return World.Find(type, findObjectsInactive == FindObjectsInactive.Include, sortMode).ToArray();
-        }
         public static T FindAnyObjectByType<T>() where T : Object { return FindFirstObjectByType<T>(FindObjectsInactive.Exclude); }
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { return FindFirstObjectByType<T>(findObjectsInactive); }
-        public static Object FindAnyObjectByType(Type type) { return World.Find(type, false, FindObjectsSortMode.None).FirstOrDefault(); }
         public static T FindFirstObjectByType<T>() where T : Object { return FindFirstObjectByType<T>(FindObjectsInactive.Exclude); }
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
         {
             return (T)World.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault();
-        }
-        public static T FindObjectOfType<T>() where T : Object { return FindFirstObjectByType<T>(); }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            return FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        }
-        public static Object FindObjectOfType(Type type) { return FindAnyObjectByType(type); }
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsByType<T>(FindObjectsSortMode.None); }
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            return FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         }
     }
 }

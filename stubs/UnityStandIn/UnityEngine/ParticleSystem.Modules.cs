@@ -31,22 +31,12 @@ namespace UnityEngine
                 curveMax = curve;
             }
 
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-            {
-                mode = ParticleSystemCurveMode.TwoCurves;
-                curveMultiplier = multiplier;
-                curveMin = min;
-                curveMax = max;
-                curve = max;
-            }
-
             public ParticleSystemCurveMode mode { get; set; }
             public float constant { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
             public AnimationCurve curve { get; set; }
-            public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
 
             public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
@@ -76,20 +66,11 @@ namespace UnityEngine
                 gradientMax = gradient;
             }
 
-            public MinMaxGradient(Gradient min, Gradient max) : this()
-            {
-                mode = ParticleSystemGradientMode.TwoGradients;
-                gradientMin = min;
-                gradientMax = max;
-                gradient = max;
-            }
-
             public ParticleSystemGradientMode mode { get; set; }
             public Color color { get; set; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
             public Gradient gradient { get; set; }
-            public Gradient gradientMin { get; set; }
             public Gradient gradientMax { get; set; }
 
             public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }

@@ -44,8 +44,6 @@ namespace UnityEngine
         /// <summary>True from Play until Stop (false after Simulate, which leaves the system paused, as in Unity).</summary>
         public bool isPlaying { get { return playing && !paused; } }
         public bool isEmitting { get { return playing && !paused && emissionData.enabled; } }
-        /// <summary>Particles emitted since the last Clear (none die: nothing is simulated), at most maxParticles.</summary>
-        public int particleCount { get { return count; } }
 
         public void Play() { Play(true); }
         public void Play(bool withChildren)
@@ -57,7 +55,6 @@ namespace UnityEngine
             }
         }
 
-        public void Stop() { Stop(true, ParticleSystemStopBehavior.StopEmitting); }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem s in Systems(withChildren))

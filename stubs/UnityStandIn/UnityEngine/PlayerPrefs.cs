@@ -10,22 +10,8 @@ namespace UnityEngine
         internal static void ResetForBoot() => values.Clear();
 
         public static void SetInt(string key, int value) => values[key] = value;
-        public static void SetFloat(string key, float value) => values[key] = value;
-        public static void SetString(string key, string value) => values[key] = value;
 
         // A key stored as another type reads as the default, as in Unity.
         public static int GetInt(string key, int defaultValue) => values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-        public static int GetInt(string key) => GetInt(key, 0);
-        public static float GetFloat(string key, float defaultValue) => values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-        public static string GetString(string key, string defaultValue) => values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
-
-        public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
-        public static void DeleteAll() => values.Clear();
-
-        /// <summary>Nothing to write: the prefs live in memory.</summary>
-        public static void Save() { }
     }
 }

@@ -20,6 +20,5 @@ namespace UnityEngine
         /// <summary>From the ray's origin to the point.</summary>
         public float distance { get; set; }
         public Collider collider => hitCollider;
-        public Transform transform => hitCollider != null ? hitCollider.transform : null;
     }
 }

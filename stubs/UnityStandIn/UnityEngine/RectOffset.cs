@@ -20,10 +20,5 @@ namespace UnityEngine
             m_Top = top;
             m_Bottom = bottom;
         }
-
-        public int left { get => m_Left; set => m_Left = value; }
-        public int right { get => m_Right; set => m_Right = value; }
-        public int top { get => m_Top; set => m_Top = value; }
-        public int bottom { get => m_Bottom; set => m_Bottom = value; }
     }
 }

@@ -3,9 +3,6 @@ namespace UnityEngine
 {
     public partial class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
-
         private Vector2 anchorMinValue = new Vector2(0.5f, 0.5f);
         private Vector2 anchorMaxValue = new Vector2(0.5f, 0.5f);
         private Vector2 sizeDeltaValue = new Vector2(100f, 100f);
@@ -26,12 +23,6 @@ namespace UnityEngine
                 Vector2 p = value + AnchorReference();
                 localPosition = new Vector3(p.x, p.y, localPosition.z);
             }
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); localPosition = new Vector3(localPosition.x, localPosition.y, value.z); }
         }
 
         public Vector2 offsetMin
@@ -82,31 +73,6 @@ namespace UnityEngine
             return new Vector2(Mathf.Lerp(aMin.x, aMax.x, pivot.x), Mathf.Lerp(aMin.y, aMax.y, pivot.y));
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 parentSize = ParentSize();
-            Vector2 sd = sizeDelta;
-            int i = (int)axis;
-            sd[i] = size - parentSize[i] * (anchorMax[i] - anchorMin[i]);
-            sizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            Vector2 min = anchorMin, max = anchorMax, sd = sizeDelta, ap = anchoredPosition;
-            min[axis] = anchor;
-            max[axis] = anchor;
-            anchorMin = min;
-            anchorMax = max;
-            sd[axis] = size;
-            sizeDelta = sd;
-            ap[axis] = end ? -inset - size * (1f - pivot[axis]) : inset + size * pivot[axis];
-            anchoredPosition = ap;
-        }
-
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect;
@@ -121,7 +87,5 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
 
         public int depth { get; set; }
 
-        public bool IsCreated() { return created; }
         private bool created;
 
         public bool Create()

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.Resources: loads the assets the host registered with Engine.AddResource.
 using System;
-using System.Linq;
 using UnityStandIn;
 
 namespace UnityEngine
@@ -8,23 +7,11 @@ namespace UnityEngine
     public static class Resources
     {
         public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
         public static Object Load(string path, Type systemTypeInstance)
         {
             Object asset = Engine.FindResource(path);
             if (asset is GameObject go && typeof(Component).IsAssignableFrom(systemTypeInstance)) return go.GetComponent(systemTypeInstance);
             return asset != null && systemTypeInstance.IsInstanceOfType(asset) ? asset : null;
         }
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            return Engine.ResourcesUnder(path).OfType<T>().ToArray();
-        }
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.Finish();
-            return op;
-        }
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

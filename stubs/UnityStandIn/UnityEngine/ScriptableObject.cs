@@ -16,14 +16,5 @@ namespace UnityEngine
             World.CallIfDefined(so, "OnEnable");
             return so;
         }
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type t = asm.GetType(className);
-                if (t != null && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-            }
-            return null;
-        }
     }
 }

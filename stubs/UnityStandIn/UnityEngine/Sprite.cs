@@ -15,17 +15,6 @@ namespace UnityEngine
         /// <summary>The nine-slice border in pixels (left, bottom, right, top); zero for a sprite made with Create.</summary>
         public Vector4 border { get; private set; }
 
-        /// <summary>Size in world units, centred so the pivot sits at the origin.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Vector2 size = new Vector2(rect.width, rect.height) / pixelsPerUnit;
-                Vector2 centre = (new Vector2(rect.width, rect.height) * 0.5f - pivot) / pixelsPerUnit;
-                return new Bounds(new Vector3(centre.x, centre.y, 0f), new Vector3(size.x, size.y, 0f));
-            }
-        }
-
         /// <summary>pivot is given relative to the rectangle (0..1), as in Unity.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {

@@ -14,11 +14,5 @@ namespace UnityEngine
             minLines = 3;
             maxLines = 3;
         }
-
-        public TextAreaAttribute(int minLines, int maxLines)
-        {
-            this.minLines = minLines;
-            this.maxLines = maxLines;
-        }
     }
 }

@@ -16,8 +16,6 @@ namespace UnityEngine
         // For Instantiate, which makes the copy first and then copies the fields.
         private Texture2D() { }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width < 0 || height < 0) throw new ArgumentException("Texture2D size must not be negative.");
@@ -33,13 +31,6 @@ namespace UnityEngine
         {
             if (x < 0 || y < 0 || x >= widthValue || y >= heightValue) return;
             pixels[y * widthValue + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Wrap(x, widthValue);
-            y = Wrap(y, heightValue);
-            return widthValue == 0 || heightValue == 0 ? default : pixels[y * widthValue + x];
         }
 
         /// <summary>Pixels row by row from the bottom-left, width * height of them.</summary>
@@ -60,12 +51,5 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-
-        private int Wrap(int v, int size)
-        {
-            if (size == 0) return 0;
-            if (wrapMode == TextureWrapMode.Repeat) return ((v % size) + size) % size;
-            return v < 0 ? 0 : v >= size ? size - 1 : v;
-        }
     }
 }
