@@ -45,12 +45,6 @@ namespace UnityStandIn
             return new AudioMixer(name, exposedParameters);
         }
 
-        /// <summary>A group of the mixer (e.g. "BGM", "SE") for AudioSource.outputAudioMixerGroup.</summary>
-        public static AudioMixerGroup CreateAudioMixerGroup(AudioMixer mixer, string name)
-        {
-            return new AudioMixerGroup(mixer, name);
-        }
-
         /// <summary>Fills entries of a string table (e.g. "UI", "Story") for a locale code (ja, en, zh-Hans, zh-Hant, ko).</summary>
         public static void AddStrings(string table, string localeCode, IDictionary<string, string> strings)
         {

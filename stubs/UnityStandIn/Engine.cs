@@ -179,7 +179,6 @@ namespace UnityStandIn
         }
 
         public static bool HasScene(string name) { return name != null && sceneBuilds.ContainsKey(name); }
-        internal static string SceneNameAt(int index) { return index >= 0 && index < sceneOrder.Count ? sceneOrder[index] : "#" + index; }
 
         internal static void QueueSceneLoad(string name, LoadSceneMode mode, AsyncOperation op)
         {
@@ -232,11 +231,6 @@ namespace UnityStandIn
         /// <summary>Registers an asset that Resources.Load(path) returns.</summary>
         public static void AddResource(string path, Object asset) { resources[path] = asset; }
         internal static Object FindResource(string path) { return resources.TryGetValue(path, out Object o) ? o : null; }
-        internal static IEnumerable<Object> ResourcesUnder(string path)
-        {
-            string prefix = string.IsNullOrEmpty(path) ? "" : path.TrimEnd('/') + "/";
-            return resources.Where(r => r.Key == path || r.Key.StartsWith(prefix)).Select(r => r.Value);
-        }
 
         // ---- frames ----
         /// <summary>Runs one frame: scene loads, Start, Update, coroutines, LateUpdate, end-of-frame destruction.</summary>

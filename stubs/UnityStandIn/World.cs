@@ -21,13 +21,6 @@ namespace UnityStandIn
             public readonly List<Transform> roots = new List<Transform>();
         }
 
-        internal sealed class PendingInvoke
-        {
-            public string method;
-            public float due;
-            public float repeat;
-        }
-
         private static readonly List<SceneData> scenes = new List<SceneData>();
         private static SceneData active;
         private static SceneData dontDestroy;
@@ -418,18 +411,6 @@ namespace UnityStandIn
 
         internal static void CallIfDefined(Object target, string name) { Call(target, name); }
 
-        internal static void InvokeMethod(MonoBehaviour target, string name)
-        {
-            MethodInfo m = null;
-            for (Type t = target.GetType(); t != null && m == null; t = t.BaseType)
-            {
-                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            }
-            if (m == null) { Debug.LogError("Trying to Invoke method: " + target.GetType().Name + "." + name + " couldn't be called."); return; }
-            try { m.Invoke(target, null); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-        }
-
         // ---- the frame ----
         internal static void RunFrame()
         {
@@ -450,10 +431,6 @@ namespace UnityStandIn
             foreach (Behaviour b in snapshot)
             {
                 if (b.started && b.isActiveAndEnabled) Call(b, "Update");
-            }
-            foreach (Behaviour b in snapshot)
-            {
-                if (b is MonoBehaviour mb && !mb.destroyed) RunInvokes(mb);
             }
             foreach (Behaviour b in snapshot)
             {
@@ -486,17 +463,6 @@ namespace UnityStandIn
                 Object[] batch = destroyQueue.ToArray();
                 destroyQueue.Clear();
                 foreach (Object o in batch) DestroyNow(o);
-            }
-        }
-
-        private static void RunInvokes(MonoBehaviour mb)
-        {
-            foreach (PendingInvoke inv in mb.invokes.ToArray())
-            {
-                if (inv.due > Time.time || mb.destroyed) continue;
-                if (inv.repeat > 0f) inv.due += inv.repeat;
-                else mb.invokes.Remove(inv);
-                if (mb.isActiveAndEnabled || inv.repeat <= 0f) InvokeMethod(mb, inv.method);
             }
         }
 
@@ -672,7 +638,7 @@ namespace UnityStandIn
         private static readonly HashSet<string> bookkeeping = new HashSet<string>
         {
             "instanceId", "objectName", "destroyed", "destroyQueued", "owner", "parentValue", "children",
-            "awoken", "started", "enableCalled", "coroutines", "invokes", "components", "sceneValue", "transformValue",
+            "awoken", "started", "enableCalled", "coroutines", "components", "sceneValue", "transformValue",
         };
 
         private static IEnumerable<FieldInfo> Fields(Type type)

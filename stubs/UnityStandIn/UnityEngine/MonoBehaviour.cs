@@ -8,7 +8,6 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        internal readonly List<World.PendingInvoke> invokes = new List<World.PendingInvoke>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
