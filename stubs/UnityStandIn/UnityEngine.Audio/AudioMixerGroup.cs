@@ -3,15 +3,7 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
     {
-        // Made by the host (Engine.CreateAudioMixerGroup), as Unity loads groups with their mixer asset.
+        // Unity loads groups with their mixer asset; there is no public constructor.
         private AudioMixerGroup() { }
-
-        internal AudioMixerGroup(AudioMixer mixer, string name)
-        {
-            audioMixer = mixer;
-            this.name = name;
-        }
-
-        public AudioMixer audioMixer { get; }
     }
 }
