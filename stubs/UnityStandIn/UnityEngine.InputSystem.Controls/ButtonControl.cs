@@ -1,15 +1,14 @@
-// Stand-in for UnityEngine.InputSystem.Controls.ButtonControl (Input System package): a button's held state and this frame's edges.
+// Stand-in for UnityEngine.InputSystem.Controls.ButtonControl (Input System package): a button's held state and this frame's press edge.
 namespace UnityEngine.InputSystem.Controls
 {
     /// <summary>
-    /// A button. isPressed is its state now; wasPressedThisFrame / wasReleasedThisFrame are true during the
-    /// frame after the host pressed / released it, and are cleared when that frame ends.
+    /// A button. isPressed is its state now; wasPressedThisFrame is true during the frame after the host
+    /// pressed it, and is cleared when that frame ends.
     /// </summary>
     public class ButtonControl
     {
         private bool pressed;
         private bool pressedEdge;
-        private bool releasedEdge;
 
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => pressedEdge;
@@ -25,7 +24,6 @@ namespace UnityEngine.InputSystem.Controls
         {
             if (!pressed) return;
             pressed = false;
-            releasedEdge = true;
         }
 
         /// <summary>Sets the held state, making an edge only when it changes.</summary>
@@ -38,7 +36,6 @@ namespace UnityEngine.InputSystem.Controls
         internal void ClearEdges()
         {
             pressedEdge = false;
-            releasedEdge = false;
         }
     }
 }
