@@ -17,7 +17,7 @@ namespace UnityStandIn
             Keyboard.current.SetKey(key, true);
         }
 
-        /// <summary>Lets the key go: wasReleasedThisFrame is true during the next frame.</summary>
+        /// <summary>Lets the key go: isPressed is false from now on.</summary>
         public static void ReleaseKey(Key key)
         {
             tappedKeys.Remove(key);

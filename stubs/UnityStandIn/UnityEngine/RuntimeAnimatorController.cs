@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.RuntimeAnimatorController: an animator's controller asset (inert); made by the host with Engine.CreateAnimatorController.
+// Stand-in for UnityEngine.RuntimeAnimatorController: an animator's controller asset (inert).
 namespace UnityEngine
 {
     public class RuntimeAnimatorController : Object
