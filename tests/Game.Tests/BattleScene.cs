@@ -106,6 +106,19 @@ public sealed class BattleScene
         return scene;
     }
 
+    /// <summary>
+    /// Sorties into the raid as the prep screen does (StageLauncher.LaunchRun: RunState begun, its
+    /// base stage selected, this scene loaded) and runs the first frame. Null when the launch is refused.
+    /// </summary>
+    public static BattleScene Launch(RunConfig run, GameBalanceConfig config = null, UnitData[] placeable = null)
+    {
+        var scene = new BattleScene { Stage = run.BaseStage, Config = config ?? MakeConfig() };
+        Engine.AddScene(Name, () => scene.Build(placeable ?? new UnitData[0], new AbilityData[0], 1));
+        if (!StageLauncher.LaunchRun(run)) return null;
+        Engine.Frame();
+        return scene;
+    }
+
     private void Build(UnitData[] placeable, AbilityData[] abilityList, int lineCount)
     {
         new GameObject("EventSystem", typeof(EventSystem));
