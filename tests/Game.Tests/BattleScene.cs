@@ -55,6 +55,13 @@ public sealed class BattleScene
     public static UnitData MakeUnit(string id, float hp = 100f, float attack = 10f, float range = 8f,
         float moveSpeed = 10f, int cost = 100, int bounty = 10, int score = 10, float attackInterval = 0.5f)
     {
+        return MakeUnit<UnitData>(id, hp, attack, range, moveSpeed, cost, bounty, score, attackInterval);
+    }
+
+    /// <summary>The same for a kind of unit asset (a BossData: its boss stats are then set apart).</summary>
+    public static T MakeUnit<T>(string id, float hp = 100f, float attack = 10f, float range = 8f,
+        float moveSpeed = 10f, int cost = 100, int bounty = 10, int score = 10, float attackInterval = 0.5f) where T : UnitData
+    {
         var holder = new GameObject("Prefabs_" + id);
         holder.SetActive(false);
         Object.DontDestroyOnLoad(holder);
@@ -65,7 +72,7 @@ public sealed class BattleScene
         UnitStats stats = new UnitStats()
             .Set("maxHp", hp).Set("attack", attack).Set("attackInterval", attackInterval)
             .Set("range", range).Set("moveSpeed", moveSpeed);
-        var data = ScriptableObject.CreateInstance<UnitData>();
+        var data = ScriptableObject.CreateInstance<T>();
         data.name = id;
         return data.Set("id", id).Set("nameKey", id).Set("prefab", prefab)
             .Set("allyStats", stats).Set("enemyStats", stats)
@@ -117,6 +124,26 @@ public sealed class BattleScene
         if (!StageLauncher.LaunchRun(run)) return null;
         Engine.Frame();
         return scene;
+    }
+
+    /// <summary>
+    /// The HUD's boss buttons (BossButtonList and its hidden template) and the BossUnlockManager that
+    /// knows these bosses, wired to the placement as the scene holds them.
+    /// </summary>
+    public BossButtonList AddBossBar(params BossData[] bosses)
+    {
+        var go = new GameObject("BossBar", typeof(RectTransform));
+        go.SetActive(false);
+        go.transform.SetParent(CardBar.transform.parent, false);
+        var unlocks = go.AddComponent<BossUnlockManager>().Set("allBosses", bosses);
+        Placement.Set("bossUnlockManager", unlocks);
+        Button button = Button(go.transform, "BossTemplate");
+        var template = button.gameObject.AddComponent<BossButtonItem>()
+            .Set("button", button).Set("label", button.GetComponentInChildren<TMP_Text>(true));
+        var list = go.AddComponent<BossButtonList>().Set("bossUnlockManager", unlocks)
+            .Set("placementController", Placement).Set("buttonTemplate", template);
+        go.SetActive(true);
+        return list;
     }
 
     private void Build(UnitData[] placeable, AbilityData[] abilityList, int lineCount)

@@ -11,14 +11,14 @@ public class RaidTests
     private static T Asset<T>() where T : ScriptableObject => ScriptableObject.CreateInstance<T>();
 
     /// <summary>A raid of grunts (cost 20 each from a flat budget of 40, no growth), a fixed seed, short prepare times.</summary>
-    private static RunConfig Raid(params EnemyPoolData.EnemyEntry[] enemies)
+    internal static RunConfig Raid(params EnemyPoolData.EnemyEntry[] enemies)
     {
         return Asset<RunConfig>().Set("id", "run_test").Set("baseStage", BattleScene.MakeStage("raid_base"))
             .Set("enemyPool", Asset<EnemyPoolData>().Set("enemies", enemies))
             .Set("fixedSeed", 7).Set("prepareDuration", 1f).Set("baseBudget", 40f).Set("budgetGrowthPerWave", 0f).Set("statGrowthPerWave", 0f);
     }
 
-    private static EnemyPoolData.EnemyEntry Entry(UnitData enemy, int cost = 20)
+    internal static EnemyPoolData.EnemyEntry Entry(UnitData enemy, int cost = 20)
     {
         return new EnemyPoolData.EnemyEntry().Set("enemy", enemy).Set("cost", cost);
     }
