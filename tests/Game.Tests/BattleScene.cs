@@ -72,6 +72,16 @@ public sealed class BattleScene
             .Set("placementCost", cost).Set("bounty", bounty).Set("scoreValue", score);
     }
 
+    /// <summary>A boss asset (BossData, so the waves and gimmicks that bring one out find its boss stats).</summary>
+    public static BossData MakeBoss(string id, float hp = 1000f, float moveSpeed = 0f)
+    {
+        UnitData unit = MakeUnit(id, hp: hp, attack: 0f, moveSpeed: moveSpeed);
+        var boss = ScriptableObject.CreateInstance<BossData>();
+        boss.name = id;
+        UnitStats stats = (UnitStats)unit.Get("enemyStats");
+        return boss.Set("id", id).Set("nameKey", id).Set("prefab", unit.Prefab).Set("enemyStats", stats).Set("bossStats", stats);
+    }
+
     public static EnemyGroup Group(UnitData enemy, int count, float interval = 0.5f)
     {
         return new EnemyGroup(enemy, count, interval);
@@ -94,13 +104,18 @@ public sealed class BattleScene
     /// <summary>
     /// Selects the stage (as stage select does), registers and loads the scene and runs its first
     /// frame: Awake/OnEnable after the fields are wired, then Start (the map is ready, waves begin).
+    /// <paramref name="map"/> adds what this stage's map holds besides (its gimmicks), built with the scene.
     /// </summary>
     public static BattleScene Open(StageData stage, GameBalanceConfig config = null,
-        UnitData[] placeable = null, AbilityData[] abilities = null, int lines = 1)
+        UnitData[] placeable = null, AbilityData[] abilities = null, int lines = 1, System.Action map = null)
     {
         var scene = new BattleScene { Stage = stage, Config = config ?? MakeConfig() };
         StageSelection.Select(stage);
-        Engine.AddScene(Name, () => scene.Build(placeable ?? new UnitData[0], abilities ?? new AbilityData[0], lines));
+        Engine.AddScene(Name, () =>
+        {
+            scene.Build(placeable ?? new UnitData[0], abilities ?? new AbilityData[0], lines);
+            map?.Invoke();
+        });
         SceneManager.LoadScene(Name);
         Engine.Frame();
         return scene;
@@ -270,6 +285,19 @@ public sealed class BattleScene
         var tmp = go.AddComponent<TextMeshProUGUI>();
         tmp.text = text;
         return tmp;
+    }
+
+    /// <summary>
+    /// A thing on the map the player can click (a box collider of that size at the point), left
+    /// inactive so the test can add and wire its component before Awake, as the scene would hold it.
+    /// </summary>
+    public static GameObject Prop(string name, Vector3 position, float size = 2f)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        go.AddComponent<BoxCollider>().size = Vector3.one * size;
+        return go;
     }
 
     // ---- the player's hand ----
