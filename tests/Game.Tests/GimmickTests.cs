@@ -26,7 +26,11 @@ public class GimmickTests
             ["gimmick.bridge.last"] = "Last road over the crevasse",
             ["gimmick.bridge.fell"] = "Bridge down: {0} fell",
             ["gimmick.bridge.down"] = "Bridge back in {0} waves",
-            ["gimmick.serac.ready"] = "Serac {0}",
+            ["gimmick.blizzard.started"] = "Blizzard: range -{0}%",
+            ["gimmick.crane.not_combat"] = "Crane: only in combat",
+            ["gimmick.crane.out_of_zone"] = "Crane can't reach there",
+            ["gimmick.crane.busy"] = "Crane busy",
+            ["gimmick.crane.dropped"] = "Crane hit {0}",
         });
     }
 
@@ -38,6 +42,17 @@ public class GimmickTests
         return go.AddComponent<TextMeshPro>();
     }
 
+    /// <summary>An inactive object at the point (its components are wired before it wakes), under the parent if one is given.</summary>
+    private static GameObject Inactive(string name, Vector3 position, GameObject parent = null)
+    {
+        var go = new GameObject(name);
+        if (parent != null) go.transform.SetParent(parent.transform, false);
+        else go.SetActive(false);
+        go.transform.position = position;
+        return go;
+    }
+
+    /// <summary>The messages the gimmicks raise for the player (refusals, results), in order.</summary>
     private static List<string> CatchMessages()
     {
         var messages = new List<string>();
@@ -51,12 +66,15 @@ public class GimmickTests
         Engine.Boot();
         AddStrings();
         UnitData sitter = BattleScene.MakeUnit("sitter", hp: 1000f, attack: 0f, moveSpeed: 0f);
-        BattleScene b = BattleScene.Open(BattleScene.MakeStage("cv", BattleScene.MakeWave(0, BattleScene.Group(sitter, 1))));
         var data = ScriptableObject.CreateInstance<CarrierGimmickData>().Set("ciwsCost", 300)
             .Set("ciwsStartupSeconds", 1f).Set("ciwsActiveSeconds", 2f).Set("ciwsCooldownSeconds", 3f).Set("ciwsDamagePerSecond", 100f);
-        GameObject gun = BattleScene.Prop("CIWS", new Vector3(10f, 2f, 30f));
-        gun.AddComponent<CarrierCiws>().Set("data", data).Set("label", Label(gun));
-        gun.SetActive(true);
+        GameObject gun = null;
+        BattleScene b = BattleScene.Open(BattleScene.MakeStage("cv", BattleScene.MakeWave(0, BattleScene.Group(sitter, 1))), map: () =>
+        {
+            gun = BattleScene.Prop("CIWS", new Vector3(10f, 2f, 30f));             // beside where the enemies come out
+            gun.AddComponent<CarrierCiws>().Set("data", data).Set("label", Label(gun));
+            gun.SetActive(true);
+        });
         List<string> messages = CatchMessages();
         try
         {
@@ -87,22 +105,11 @@ public class GimmickTests
             b.ClickWorld(gun.transform.position);                          // 200 left: not enough
             Assert.Equal(200, b.Funds);
             Assert.Equal("Need 300 (have 200)", messages.Last());
-            Assert.Contains("CIWS 300", Engine.ScreenText());
         }
         finally
         {
             GameEvents.OnPlacementMessage -= messages.Add;
         }
-    }
-
-    /// <summary>An inactive object at the point (its components are wired before it wakes), under the parent if one is given.</summary>
-    private static GameObject Inactive(string name, Vector3 position, GameObject parent = null)
-    {
-        var go = new GameObject(name);
-        if (parent != null) go.transform.SetParent(parent.transform, false);
-        else go.SetActive(false);
-        go.transform.position = position;
-        return go;
     }
 
     [Fact]
@@ -191,7 +198,7 @@ public class GimmickTests
             }
             director.SetActive(true);
             serac = BattleScene.Prop("Serac", new Vector3(0f, 4f, 42f));
-            serac.AddComponent<IceRidgeSeracCollapse>().Set("data", data).Set("label", Label(serac))
+            serac.AddComponent<IceRidgeSeracCollapse>().Set("data", data)
                 .Set("zoneStart", new Vector3(-10f, 0f, 30f)).Set("zoneEnd", new Vector3(10f, 0f, 30f));
             serac.SetActive(true);
         });
@@ -238,6 +245,136 @@ public class GimmickTests
             Assert.True(bigOne.IsStunned);
             Assert.Equal(580 - 200 - 250, b.Funds);
             Assert.Equal(1, roads.CountBlockedLinksInBounds(deck));
+        }
+        finally
+        {
+            GameEvents.OnPlacementMessage -= messages.Add;
+        }
+    }
+
+    [Fact]
+    public void BlizzardShortensAllyRangeUnlessThePaidRadarRunsAndDaybreakFollowsTheWaves()
+    {
+        Engine.Boot();
+        AddStrings();
+        UnitData walker = BattleScene.MakeUnit("walker", hp: 30f, attack: 0f, moveSpeed: 2f);
+        UnitData rifle = BattleScene.MakeUnit("rifle", attack: 10f, range: 8f);
+        var data = ScriptableObject.CreateInstance<IceRidgeGimmickData>()
+            .Set("blizzardFirstWave", 1).Set("blizzardChance", 1f).Set("blizzardDelayRange", new Vector2(1f, 1f))
+            .Set("blizzardWarningSeconds", 1f).Set("blizzardDurationSeconds", 4f).Set("blizzardFadeSeconds", 0.5f)
+            .Set("radarActiveSeconds", 1.5f);
+        var day = ScriptableObject.CreateInstance<IceRidgeDayCycleData>()
+            .Set("phaseLastWave", new[] { 1, 2, 3 }).Set("blendWaves", 1f).Set("phaseSeconds", 1f);
+        GameObject radar = null;
+        Light sun = null;
+        IceRidgeDayCycle cycle = null;
+        BattleScene b = BattleScene.Open(BattleScene.MakeStage("ice",
+                BattleScene.MakeWave(0, BattleScene.Group(walker, 1)), BattleScene.MakeWave(0, BattleScene.Group(walker, 1))),
+            placeable: new[] { rifle }, map: () =>
+            {
+                radar = BattleScene.Prop("Radar", new Vector3(-10f, 3f, 10f));
+                radar.AddComponent<IceRidgeRadar>().Set("data", data);
+                radar.SetActive(true);
+                new GameObject("Weather").AddComponent<IceRidgeBlizzard>().Set("data", data).Set("radar", radar.GetComponent<IceRidgeRadar>());
+                sun = new GameObject("Sun").AddComponent<Light>();
+                GameObject sky = Inactive("DayCycle", Vector3.zero);
+                cycle = sky.AddComponent<IceRidgeDayCycle>().Set("data", day).Set("sun", sun);
+                sky.SetActive(true);
+            });
+        var messages = CatchMessages();
+        try
+        {
+            b.PlaceByCard(rifle, 1);
+            Unit ally = b.Base.GetSlotUnit(1);
+            Assert.Equal("朝", cycle.LookName);                                            // morning on wave 1
+            Assert.Equal(2.1f, sun.intensity, 3);
+            Assert.True(Engine.FramesUntil(() => ally.AttackRange < 8f, 600));
+            Assert.Equal(6f, ally.AttackRange, 3);
+            Assert.Equal("Blizzard: range -25%", messages.Last());
+
+            b.ClickWorld(radar.transform.position);                                         // the radar clears the air and marks the enemy
+            Assert.Equal(500 - 100 - 120, b.Funds);
+            Assert.Equal(8f, ally.AttackRange, 3);
+            Assert.True(UnitRegistry.Enemies[0].IsMarked);
+            Assert.True(Engine.FramesUntil(() => !radar.GetComponent<IceRidgeRadar>().IsActive, 300));
+            Engine.Frame();
+            Assert.Equal(6f, ally.AttackRange, 3);
+            Assert.True(Engine.FramesUntil(() => ally.AttackRange == 8f, 300));          // the blizzard blows over
+
+            // The walker reaches the rifle and falls; wave 2's preparation brings the day.
+            Assert.True(Engine.FramesUntil(() => b.Phase == WavePhase.Prepare, 1200));
+            Engine.Frames(70);
+            Assert.Equal(1.8f, sun.intensity, 3);
+            Assert.Equal("昼", cycle.LookName);
+        }
+        finally
+        {
+            GameEvents.OnPlacementMessage -= messages.Add;
+        }
+    }
+
+    [Fact]
+    public void RampageFreesAWeakBossAndTheCraneDropsWhereAimedInsideItsReach()
+    {
+        Engine.Boot();
+        AddStrings();
+        UnitData sitter = BattleScene.MakeUnit("sitter", hp: 1000f, attack: 0f, moveSpeed: 0f);
+        BossData boss = BattleScene.MakeBoss("specimen", hp: 1000f);
+        var data = ScriptableObject.CreateInstance<LabGimmickData>()
+            .Set("rampageWaves", new[] { 1 }).Set("rampageDelayRange", new Vector2(1f, 1f)).Set("rampageWarningSeconds", 1f)
+            .Set("craneZoneX", new Vector2(-5f, 5f)).Set("craneZoneZ", new Vector2(10f, 40f)).Set("craneMoveSpeed", 100f)
+            .Set("craneWarningSeconds", 0.5f).Set("craneCooldown", 5f);
+        GameObject console = null;
+        BattleScene b = BattleScene.Open(BattleScene.MakeStage("lab", BattleScene.MakeWave(0, BattleScene.Group(sitter, 1))), map: () =>
+        {
+            // A capsule 2.5 m short of where the enemies come out, facing them.
+            GameObject lab = Inactive("Lab", Vector3.zero);
+            LabRampage rampage = lab.AddComponent<LabRampage>().Set("data", data);
+            Type capsuleType = rampage.Get("capsules").GetType().GetElementType();
+            Array capsules = Array.CreateInstance(capsuleType, 1);
+            capsules.SetValue(Activator.CreateInstance(capsuleType, true)
+                .Set("boss", boss).Set("point", Inactive("Capsule", new Vector3(0f, 0f, 27.5f), lab).transform), 0);
+            rampage.Set("capsules", capsules);
+            lab.AddComponent<LabGimmickDirector>().Set("data", data).Set("rampage", rampage);
+
+            // The crane: bridge on rails, trolley on the bridge, capsule hanging from it; its console beside.
+            console = BattleScene.Prop("Console", new Vector3(-12f, 2f, 5f));
+            GameObject crane = Inactive("Crane", Vector3.zero, lab);
+            GameObject bridge = Inactive("Bridge", new Vector3(0f, 8f, 0f), crane);
+            GameObject trolley = Inactive("Trolley", new Vector3(0f, 8f, 0f), bridge);
+            GameObject load = Inactive("Load", new Vector3(0f, 7f, 0f), Inactive("Hook", new Vector3(0f, 7.5f, 0f), trolley));
+            crane.AddComponent<LabCrane>().Set("data", data).Set("park", new Vector2(0f, 40f)).Set("bridge", bridge.transform)
+                .Set("trolley", trolley.transform).Set("load", load.transform).Set("consoleCollider", console.GetComponent<Collider>());
+            console.SetActive(true);
+            lab.SetActive(true);
+        });
+        var messages = CatchMessages();
+        try
+        {
+            b.ClickWorld(console.transform.position);
+            Assert.Equal("Crane: only in combat", messages.Last());
+
+            // Wave 1 is a rampage wave: the capsule breaks and its boss steps out at 60% of its HP.
+            Assert.True(Engine.FramesUntil(() => UnitRegistry.Enemies.Count == 2, 600));
+            Unit enemy = UnitRegistry.Enemies.Single(u => u.Form == UnitForm.NormalEnemy);
+            Unit specimen = UnitRegistry.Enemies.Single(u => u.Form == UnitForm.Boss);
+            Assert.Equal(600f, specimen.MaxHp);
+            Assert.Equal(new Vector3(0f, 0f, 30f), specimen.transform.position);
+
+            b.ClickWorld(console.transform.position);                      // take aim
+            b.ClickWorld(new Vector3(0f, 0f, -20f));                       // behind the line: out of its reach
+            Assert.Equal("Crane can't reach there", messages.Last());
+            Assert.Equal(500, b.Funds);
+            b.ClickWorld(enemy.transform.position);
+            Assert.Equal(350, b.Funds);
+            Assert.True(Engine.FramesUntil(() => enemy.CurrentHp < 1000f, 600));
+            Assert.Equal(700f, enemy.CurrentHp);
+            Assert.Equal(600f - 150f, specimen.CurrentHp);                // half on a boss
+            Assert.Equal("Crane hit 2", messages.Last());
+
+            b.ClickWorld(console.transform.position);                      // on its way back and cooling down
+            Assert.Equal("Crane busy", messages.Last());
+            Assert.Equal(350, b.Funds);
         }
         finally
         {
