@@ -79,6 +79,16 @@ public sealed class BattleScene
             .Set("placementCost", cost).Set("bounty", bounty).Set("scoreValue", score);
     }
 
+    /// <summary>A boss asset (BossData, so the waves and gimmicks that bring one out find its boss stats).</summary>
+    public static BossData MakeBoss(string id, float hp = 1000f, float moveSpeed = 0f)
+    {
+        UnitData unit = MakeUnit(id, hp: hp, attack: 0f, moveSpeed: moveSpeed);
+        var boss = ScriptableObject.CreateInstance<BossData>();
+        boss.name = id;
+        UnitStats stats = (UnitStats)unit.Get("enemyStats");
+        return boss.Set("id", id).Set("nameKey", id).Set("prefab", unit.Prefab).Set("enemyStats", stats).Set("bossStats", stats);
+    }
+
     public static EnemyGroup Group(UnitData enemy, int count, float interval = 0.5f)
     {
         return new EnemyGroup(enemy, count, interval);
@@ -101,27 +111,38 @@ public sealed class BattleScene
     /// <summary>
     /// Selects the stage (as stage select does), registers and loads the scene and runs its first
     /// frame: Awake/OnEnable after the fields are wired, then Start (the map is ready, waves begin).
+    /// <paramref name="map"/> adds what this stage's map holds besides (its gimmicks), built with the scene.
     /// </summary>
     public static BattleScene Open(StageData stage, GameBalanceConfig config = null,
-        UnitData[] placeable = null, AbilityData[] abilities = null, int lines = 1)
+        UnitData[] placeable = null, AbilityData[] abilities = null, int lines = 1, System.Action map = null)
     {
         var scene = new BattleScene { Stage = stage, Config = config ?? MakeConfig() };
         StageSelection.Select(stage);
-        Engine.AddScene(Name, () => scene.Build(placeable ?? new UnitData[0], abilities ?? new AbilityData[0], lines));
+        Engine.AddScene(Name, () =>
+        {
+            scene.Build(placeable ?? new UnitData[0], abilities ?? new AbilityData[0], lines);
+            map?.Invoke();
+        });
         SceneManager.LoadScene(Name);
         Engine.Frame();
         return scene;
     }
 
-    /// <summary>
-    /// Sorties into the raid as the prep screen does (StageLauncher.LaunchRun: RunState begun, its
-    /// base stage selected, this scene loaded) and runs the first frame. Null when the launch is refused.
-    /// </summary>
-    public static BattleScene Launch(RunConfig run, GameBalanceConfig config = null, UnitData[] placeable = null)
+    /// <summary>A raid on one kind of enemy, with a fixed seed and a short prepare time.</summary>
+    public static RunConfig MakeRun(string id, UnitData enemy, int enemyCost = 20)
+    {
+        var entry = new EnemyPoolData.EnemyEntry().Set("enemy", enemy).Set("cost", enemyCost);
+        return ScriptableObject.CreateInstance<RunConfig>().Set("id", id).Set("fixedSeed", 7).Set("prepareDuration", 1f)
+            .Set("enemyPool", ScriptableObject.CreateInstance<EnemyPoolData>().Set("enemies", new[] { entry }))
+            .Set("baseStage", MakeStage(id + "_stage"));
+    }
+
+    /// <summary>Sorties on the raid (as the sortie screen does, through StageLauncher) into this scene and runs its first frame.</summary>
+    public static BattleScene OpenRun(RunConfig run, GameBalanceConfig config = null, UnitData[] placeable = null)
     {
         var scene = new BattleScene { Stage = run.BaseStage, Config = config ?? MakeConfig() };
         Engine.AddScene(Name, () => scene.Build(placeable ?? new UnitData[0], new AbilityData[0], 1));
-        if (!StageLauncher.LaunchRun(run)) return null;
+        if (!StageLauncher.LaunchRun(run)) throw new System.InvalidOperationException("the sortie was refused");
         Engine.Frame();
         return scene;
     }
@@ -310,6 +331,19 @@ public sealed class BattleScene
         var tmp = go.AddComponent<TextMeshProUGUI>();
         tmp.text = text;
         return tmp;
+    }
+
+    /// <summary>
+    /// A thing on the map the player can click (a box collider of that size at the point), left
+    /// inactive so the test can add and wire its component before Awake, as the scene would hold it.
+    /// </summary>
+    public static GameObject Prop(string name, Vector3 position, float size = 2f)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        go.AddComponent<BoxCollider>().size = Vector3.one * size;
+        return go;
     }
 
     // ---- the player's hand ----

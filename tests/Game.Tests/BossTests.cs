@@ -95,7 +95,7 @@ public class BossTests
         RunRewardSummary Play(RunConfig run)
         {
             summary = null;
-            BattleScene b = BattleScene.Launch(run, placeable: new[] { rifle });
+            BattleScene b = BattleScene.OpenRun(run, placeable: new[] { rifle });
             b.AddBossBar(colossus);
             b.PlaceByCard(rifle, 1);
             Assert.True(Engine.FramesUntil(() => summary != null, 4000));

@@ -76,7 +76,7 @@ public class RaidTests
         GameEvents.OnRunRewardReady += settled;
         try
         {
-            BattleScene b = BattleScene.Launch(run, placeable: new[] { rifle });
+            BattleScene b = BattleScene.OpenRun(run, placeable: new[] { rifle });
             Assert.True(RunState.IsActive);
             Assert.Equal(7, RunState.Seed);
             b.PlaceByCard(rifle, 1);
@@ -141,7 +141,7 @@ public class RaidTests
         GameEvents.OnRunRewardReady += settled;
         try
         {
-            BattleScene b = BattleScene.Launch(run, placeable: new[] { rifle });
+            BattleScene b = BattleScene.OpenRun(run, placeable: new[] { rifle });
             b.PlaceByCard(rifle, 1);
 
             // Wave 1 cleared (50 loot, one scope found): the market opens at the retreat point.
@@ -194,7 +194,7 @@ public class RaidTests
         GameEvents.OnRunRewardReady += settled;
         try
         {
-            BattleScene b = BattleScene.Launch(run, placeable: new[] { rifle });
+            BattleScene b = BattleScene.OpenRun(run, placeable: new[] { rifle });
             b.PlaceByCard(rifle, 1);
 
             // Wave 1 cleared: the player advances and takes the bounty offered for wave 2.
