@@ -117,6 +117,7 @@ public sealed class BattleScene
         UnitData[] placeable = null, AbilityData[] abilities = null, int lines = 1, System.Action map = null)
     {
         var scene = new BattleScene { Stage = stage, Config = config ?? MakeConfig() };
+        TestKit.BehindTheTrial();
         StageSelection.Select(stage);
         Engine.AddScene(Name, () =>
         {
@@ -141,6 +142,7 @@ public sealed class BattleScene
     public static BattleScene OpenRun(RunConfig run, GameBalanceConfig config = null, UnitData[] placeable = null)
     {
         var scene = new BattleScene { Stage = run.BaseStage, Config = config ?? MakeConfig() };
+        TestKit.BehindTheTrial(run);
         Engine.AddScene(Name, () => scene.Build(placeable ?? new UnitData[0], new AbilityData[0], 1));
         if (!StageLauncher.LaunchRun(run)) throw new System.InvalidOperationException("the sortie was refused");
         Engine.Frame();

@@ -28,6 +28,7 @@ public sealed class HomeScene
     public static HomeScene Open(UnitData upgradeUnit = null, MetaUpgradeData upgradeData = null)
     {
         var scene = new HomeScene();
+        TestKit.BehindTheTrial();
         Engine.AddScene(Name, () => scene.Build(upgradeUnit, upgradeData));
         SceneManager.LoadScene(Name);
         Engine.Frame();

@@ -9,7 +9,7 @@ public class TitleMenuTests
 {
     private static void OpenTitle()
     {
-        Engine.AddResource("TrialSettings", ScriptableObject.CreateInstance<TrialSettings>());
+        TestKit.BehindTheTrial();
         Engine.AddScene(TitleScene.Name, TitleScene.Build);
         Engine.AddScene("HomeScene", () => new GameObject("Home"));
         SceneManager.LoadScene(TitleScene.Name);
