@@ -45,6 +45,8 @@ namespace UnityStandIn
         {
             scenes.Clear();
             behaviours.Clear();
+            // Assets of the last run are gone too, so statics caching them (Resources.Load results) load again.
+            foreach (Object asset in assets) asset.destroyed = true;
             assets.Clear();
             destroyQueue.Clear();
             timedDestroy.Clear();
