@@ -45,7 +45,7 @@ namespace UnityStandIn
         {
             scenes.Clear();
             behaviours.Clear();
-            // Assets of the last run are gone too, so statics caching them (Resources.Load results) load again.
+            // A new launch: assets of the last one are gone, so the game's static caches of them read null.
             foreach (Object asset in assets) asset.destroyed = true;
             assets.Clear();
             destroyQueue.Clear();
