@@ -65,7 +65,7 @@ public class EndingTests
             .Set("endRollScrollTime", 5f).Set("endRollThanksTime", 2f).Set("endRollLastHoldTime", 1f);
         Story.Strings("Story", "s.final", "Wave 45. Do we pull out?", "s.retreat", "Pull out", "s.fight", "Fight on",
             "s.end1", "We made it.", "s.end2", "Dawn breaks.");
-        Story.Strings("UI", "unit.ar", "AR", "ending.title", "TRUE END", "endroll.thanks", "Thank you for playing",
+        Story.Strings("UI", "ar", "AR", "ending.title", "TRUE END", "endroll.thanks", "Thank you for playing",
             "badend.title", "BAD END", "ending.fall", "Fallen");
         Story.AddHomeScene();
         Engine.AddScene("TitleScene", () => new GameObject("Title"));
@@ -103,15 +103,25 @@ public class EndingTests
     public void FightingOnToVictoryEndsTrueAndTheFilmAndRollLeadToTheTitle()
     {
         Engine.Boot();
-        UnitData ar = StoryKit.MakeUnit("ar");
-        var boss = ScriptableObject.CreateInstance<BossData>().Set("id", "irina").Set("shardsRequired", 10);
+        UnitData ar = BattleScene.MakeUnit("ar");
+        UnitData rifle = BattleScene.MakeUnit("rifle", attack: 50f, range: 40f);
+        var stats = new UnitStats().Set("maxHp", 60f).Set("attack", 5f);
+        var boss = ScriptableObject.CreateInstance<BossData>().Set("id", "irina").Set("shardsRequired", 10)
+            .Set("prefab", rifle.Prefab).Set("bossStats", stats).Set("enemyStats", stats);
+        RunConfig run = BattleScene.MakeRun("final", BattleScene.MakeUnit("grunt", hp: 10f))
+            .Set("isFinalChapter", true).Set("maxWaves", 2).Set("retreatInterval", 1).Set("cardInterval", 0)
+            .Set("finalChoiceWave", 1).Set("finalBossWave", 2).Set("finalBoss", boss);
         Setup(ar, StoryEnding.True);
         AddFilm(StoryEnding.True, 2);
 
-        PlayFinalRaid(ScriptableObject.CreateInstance<RunConfig>().Set("finalBoss", boss), "Fight on", true);
-        Assert.Equal(FinalChoice.Continue, decided);
-        Assert.Equal("True", Story.SavedFile().PendingEnding);             // decided and saved for Home
-        Assert.True(SaveManager.Data.IsBossUnlocked("irina"));              // the true end recruits the last boss
+        var battle = BattleScene.OpenRun(run, placeable: new[] { rifle });   // the final raid
+        battle.PlaceByCard(rifle, 1);
+        Assert.True(Engine.FramesUntil(() => GameEvents.IsStoryPlaying, 1800)); // wave 1 cleared: the final choice
+        Assert.True(Story.AdvanceUntil("[Fight on]"));
+        Assert.True(Engine.ClickButton("Fight on"));
+        Assert.True(Engine.FramesUntil(() => SaveManager.Data.PendingEnding == "True", 1800));   // the last boss beaten
+        Assert.Equal("True", Story.SavedFile().PendingEnding);              // decided and saved for Home
+        Assert.Equal(10, BossShardService.GetShards(boss));                 // the true end recruits the last boss
 
         SceneManager.LoadScene("HomeScene");
         Assert.True(ShowsUntil("We made it.", 60));                          // the film's subtitles, line by line
@@ -131,7 +141,7 @@ public class EndingTests
     public void TheChoiceAndTheResultDecideTheEndingOnce()
     {
         Engine.Boot();
-        UnitData ar = StoryKit.MakeUnit("ar");
+        UnitData ar = BattleScene.MakeUnit("ar");
         StoryCatalog catalog = Setup(ar, StoryEnding.Happy,
             Story.Event("turn", StoryEventKind.FinalDefection, ar, new[] { Story.Line(ar, "s.end1") }));
         RunConfig run = ScriptableObject.CreateInstance<RunConfig>();
@@ -161,7 +171,7 @@ public class EndingTests
     public void ABadEndWithoutAPlayableFilmFallsBackToTheNovelAndEndsTheSession()
     {
         Engine.Boot();
-        UnitData ar = StoryKit.MakeUnit("ar");
+        UnitData ar = BattleScene.MakeUnit("ar");
         Setup(ar, StoryEnding.Fall);
         AddFilm(StoryEnding.Fall, 2, withSet: false);                       // its set scene is not in the build
         PlayFinalRaid(ScriptableObject.CreateInstance<RunConfig>(), "Fight on", false);
@@ -185,7 +195,7 @@ public class EndingTests
     public void AnAbductionWithoutItsEventStillRollsShowsTheBadEndCardAndIsRecorded()
     {
         Engine.Boot();
-        Setup(StoryKit.MakeUnit("ar"), StoryEnding.True);
+        Setup(BattleScene.MakeUnit("ar"), StoryEnding.True);
         Story.Strings("UI", "ending.abduction", "Taken");
         StoryProgress.SetPendingEnding(StoryEnding.Abduction);
 

@@ -46,8 +46,8 @@ public class FinisherTests
     public void AnAllyKilledByAnEnemyPlaysItsFinisherPoseFaceAndVoiceToTheEnd()
     {
         Engine.Boot();
-        UnitData ar = WithModel(StoryKit.MakeUnit("ar", hp: 50f, attack: 0f, range: 1f));
-        UnitData brute = StoryKit.MakeUnit("brute", hp: 1000f, attack: 100f, range: 2f, moveSpeed: 0f);
+        UnitData ar = WithModel(BattleScene.MakeUnit("ar", hp: 50f, attack: 0f, range: 1f));
+        UnitData brute = BattleScene.MakeUnit("brute", hp: 1000f, attack: 100f, range: 2f, moveSpeed: 0f);
         AudioClip cry = AudioClip.Create("cry", 4410, 1, 44100, false);
         FinisherCatalog catalog = Catalog(Motion("ar_down", ar, 2f, cry));
         Engine.AddScene("BattleCore", () =>
@@ -86,9 +86,9 @@ public class FinisherTests
     public void ThePickPrefersTheClosestMatchAvoidsRepeatsAndNeedsAnEnemyKill()
     {
         Engine.Boot();
-        UnitData ar = WithModel(StoryKit.MakeUnit("ar"));
-        UnitData smg = StoryKit.MakeUnit("smg");
-        UnitData brute = StoryKit.MakeUnit("brute");
+        UnitData ar = WithModel(BattleScene.MakeUnit("ar"));
+        UnitData smg = BattleScene.MakeUnit("smg");
+        UnitData brute = BattleScene.MakeUnit("brute");
         FinisherDefinition anyone = Motion("anyone", null, 1f);
         FinisherDefinition arOnly = Motion("ar_any", ar, 1f);
         FinisherDefinition arOther = Motion("ar_other", ar, 1f);
@@ -121,7 +121,7 @@ public class FinisherTests
         SceneManager.LoadScene("BattleCore");
         Engine.Frame();
         var director = Object.FindAnyObjectByType<FinisherDirector>();
-        Spawn(ar, UnitForm.Ally, Vector3.zero).Kill();                        // no enemy's hand in it
+        Spawn(ar, UnitForm.Ally, Vector3.zero).TakeDamage(1000f, Spawn(smg, UnitForm.Ally, Vector3.back));   // not an enemy's hand
         Assert.False(director.IsPlaying);
         Unit ally = Spawn(ar, UnitForm.Ally, Vector3.zero);
         director.PlaysFinishers = false;                                      // turned off in the range
@@ -133,8 +133,8 @@ public class FinisherTests
     public void InTheTrialRangeOnlyTheViewableFinisherPlaysAndTheAllyWaitsForIt()
     {
         Engine.Boot();
-        UnitData ar = WithModel(StoryKit.MakeUnit("ar", hp: 50f, attack: 0f, range: 1f));
-        UnitData brute = StoryKit.MakeUnit("brute", hp: 1000f, attack: 100f, range: 1.5f, moveSpeed: 3f);
+        UnitData ar = WithModel(BattleScene.MakeUnit("ar", hp: 50f, attack: 0f, range: 1f));
+        UnitData brute = BattleScene.MakeUnit("brute", hp: 1000f, attack: 100f, range: 1.5f, moveSpeed: 3f);
         FinisherDefinition viewable = Motion("ar_view", ar, 5f);
         Engine.AddResource("TrialSettings", ScriptableObject.CreateInstance<TrialSettings>().Set("viewableFinisher", viewable));
         Engine.AddScene("TrainingRange", () =>
@@ -169,7 +169,7 @@ public class FinisherTests
     public void TheRecordsOpenTheUnlockedBondMotionsOnTheUpgradeScreenAndComeBack()
     {
         Engine.Boot();
-        UnitData ar = WithModel(StoryKit.MakeUnit("ar"));
+        UnitData ar = WithModel(BattleScene.MakeUnit("ar"));
         var config = ScriptableObject.CreateInstance<AffectionConfig>();
         var force = ScriptableObject.CreateInstance<ForceConfig>().Set("units", new[] { new ForceConfig.UnitEntry().Set("unit", ar) });
         Story.Catalog(config).Set("forceConfig", force);
@@ -180,7 +180,7 @@ public class FinisherTests
             new BondMotionEntry().Set("title", "Vow").Set("unit", ar).Set("requiredStage", AffectionStage.Bond).Set("motion", Motion("vow", ar, 1f)),
         };
         Engine.AddResource(BondMotionCatalog.ResourceName, ScriptableObject.CreateInstance<BondMotionCatalog>().Set("entries", entries));
-        Story.Strings("UI", "unit.ar", "AR", "records.tab.bond", "BOND", "records.bond.view", "VIEW", "records.bond.progress", "{0}/{1} seen");
+        Story.Strings("UI", "ar", "AR", "records.tab.bond", "BOND", "records.bond.view", "VIEW", "records.bond.progress", "{0}/{1} seen");
         AffectionService.Add(config, "ar", 50);                               // Close: two of the three
 
         Engine.AddScene("HomeScene", () =>
@@ -237,7 +237,7 @@ public class FinisherTests
     public void TheStudioPlaysTheSelectedFinisherOnSpace()
     {
         Engine.Boot();
-        UnitData ar = WithModel(StoryKit.MakeUnit("ar"));
+        UnitData ar = WithModel(BattleScene.MakeUnit("ar"));
         FinisherCatalog catalog = Catalog(Motion("ar_down", ar, 1.5f));
         Engine.AddScene("FinisherStudio", () =>
         {

@@ -86,7 +86,7 @@ public class StoryTests
     public void HubPlaysTheEventLineByLineAndTheChoiceChangesAffectionAndRecords()
     {
         Engine.Boot();
-        UnitData ar = StoryKit.MakeUnit("ar");
+        UnitData ar = BattleScene.MakeUnit("ar");
         var config = ScriptableObject.CreateInstance<AffectionConfig>();
         Story.Catalog(config, Story.Event("ar_bond", StoryEventKind.Bond, ar,
             new[] { Story.Line(ar, "s.ar.1"), Story.Line(null, "s.narr") },
@@ -94,7 +94,7 @@ public class StoryTests
             Story.Condition(StoryConditionType.AffectionAtLeast, "ar", AffectionStage.Trust)));
         Story.Strings("Story", "s.ar.1", "Commander, got a minute?", "s.narr", "She looks away.",
             "s.stay", "Stay with me", "s.leave", "Not now", "s.thanks", "I'm glad.");
-        Story.Strings("UI", "unit.ar", "AR", "story.kind.bond", "Bond", "records.tab.events", "EVENTS", "records.replay", "REPLAY");
+        Story.Strings("UI", "ar", "AR", "story.kind.bond", "Bond", "records.tab.events", "EVENTS", "records.replay", "REPLAY");
         AffectionService.Add(config, "ar", 20);           // Trust: the event's condition holds
         Story.AddHomeScene();
 
@@ -138,7 +138,7 @@ public class StoryTests
     {
         Engine.Boot();
         var config = ScriptableObject.CreateInstance<AffectionConfig>();
-        UnitData ar = StoryKit.MakeUnit("ar");
+        UnitData ar = BattleScene.MakeUnit("ar");
         var line = new[] { Story.Line(null, "x") };
         StoryEventData trust = Story.Event("trust", StoryEventKind.Bond, ar, line, null,
             Story.Condition(StoryConditionType.AffectionAtLeast, "ar", AffectionStage.Trust)).Set("priority", 1);
@@ -168,7 +168,7 @@ public class StoryTests
     {
         Engine.Boot();
         var config = ScriptableObject.CreateInstance<AffectionConfig>();
-        UnitData key = StoryKit.MakeUnit("key");
+        UnitData key = BattleScene.MakeUnit("key");
         config.Set("defectionKeyUnit", key).Set("defectionDistrustCount", 2);
         var changes = new List<int>();
         System.Action<string, int, int> heard = (id, from, to) => changes.Add(to);
@@ -200,7 +200,7 @@ public class StoryTests
     public void ReplayFromTheRecordsChangesNothingAndARaidReturnPlaysItsEventFirst()
     {
         Engine.Boot();
-        UnitData ar = StoryKit.MakeUnit("ar");
+        UnitData ar = BattleScene.MakeUnit("ar");
         var config = ScriptableObject.CreateInstance<AffectionConfig>();
         Story.Catalog(config,
             Story.Event("chapter", StoryEventKind.ChapterStart, null, new[] { Story.Line(null, "s.chapter") }),

@@ -5,24 +5,9 @@ using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
 
-/// <summary>Unit assets and uGUI parts as the editor holds them, for the story, range and finisher tests.</summary>
+/// <summary>uGUI parts and scene points as the editor holds them, for the story, range and finisher tests.</summary>
 public static class StoryKit
 {
-    /// <summary>A unit asset with its prefab (a Unit under an inactive holder kept across scenes, as a prefab outside the scene).</summary>
-    public static UnitData MakeUnit(string id, float hp = 100f, float attack = 10f, float range = 8f, float moveSpeed = 3f)
-    {
-        var holder = new GameObject("Prefab_" + id);
-        holder.SetActive(false);
-        Object.DontDestroyOnLoad(holder);
-        var body = new GameObject(id);
-        body.transform.SetParent(holder.transform, false);
-        Unit prefab = body.AddComponent<Unit>().Set("logDamage", false);
-        UnitStats stats = new UnitStats().Set("maxHp", hp).Set("attack", attack).Set("range", range).Set("moveSpeed", moveSpeed);
-        var data = ScriptableObject.CreateInstance<UnitData>();
-        data.name = id;
-        return data.Set("id", id).Set("nameKey", "unit." + id).Set("prefab", prefab).Set("allyStats", stats).Set("enemyStats", stats);
-    }
-
     public static Transform Canvas(string name)
     {
         return new GameObject(name, typeof(RectTransform), typeof(Canvas)).transform;
@@ -115,9 +100,9 @@ public class TrainingRangeTests
     public void HubButtonOpensTheRangeOverHomeAndBackReturns()
     {
         Engine.Boot();
-        UnitData ar = StoryKit.MakeUnit("ar", attack: 60f, range: 12f);
-        UnitData smg = StoryKit.MakeUnit("smg", attack: 60f, range: 12f);
-        UnitData dummy = StoryKit.MakeUnit("dummy", hp: 100f, moveSpeed: 2f, range: 1f);
+        UnitData ar = BattleScene.MakeUnit("ar", attack: 60f, range: 12f);
+        UnitData smg = BattleScene.MakeUnit("smg", attack: 60f, range: 12f);
+        UnitData dummy = BattleScene.MakeUnit("dummy", hp: 100f, moveSpeed: 2f, range: 1f);
         AddRangeScene(ar, dummy);
         AddHomeScene();
         TrainingRangeSelection.SetSlot(0, ar);          // the lineup kept from the last visit
@@ -155,11 +140,11 @@ public class TrainingRangeTests
     public void UpgradeScreenLaunchTakesItsUnitAndOnlyUsableUnitsStand()
     {
         Engine.Boot();
-        UnitData ar = StoryKit.MakeUnit("ar");
-        UnitData smg = StoryKit.MakeUnit("smg");
+        UnitData ar = BattleScene.MakeUnit("ar");
+        UnitData smg = BattleScene.MakeUnit("smg");
         var boss = ScriptableObject.CreateInstance<BossData>();
         boss.Set("id", "boss").Set("prefab", ar.Prefab);
-        AddRangeScene(smg, StoryKit.MakeUnit("dummy"));
+        AddRangeScene(smg, BattleScene.MakeUnit("dummy"));
         AddHomeScene(fromHub: false);
         TrainingRangeSelection.SetSlot(0, smg);
         TrainingRangeSelection.SetSlot(1, boss);            // a boss not yet recruited
@@ -193,8 +178,8 @@ public class TrainingRangeTests
     public void FallenAllyComesBackAndTargetsThatGetThroughAreBreaches()
     {
         Engine.Boot();
-        UnitData ar = StoryKit.MakeUnit("ar", hp: 50f, attack: 1f, range: 1.5f);
-        UnitData brute = StoryKit.MakeUnit("brute", hp: 1000f, attack: 100f, range: 1.5f, moveSpeed: 3f);
+        UnitData ar = BattleScene.MakeUnit("ar", hp: 50f, attack: 1f, range: 1.5f);
+        UnitData brute = BattleScene.MakeUnit("brute", hp: 1000f, attack: 100f, range: 1.5f, moveSpeed: 3f);
         AddRangeScene(ar, brute, spawnWidth: 0f);            // targets walk straight through the ally
         AddHomeScene();
         SceneManager.LoadScene("TrainingRange");
