@@ -14,7 +14,7 @@ public class EndingTests
     /// subtitle clips (one a line, 2 s each) and the title at the end, bound to the rig; the set scene
     /// with its anchor; the film catalog in Resources.
     /// </summary>
-    private static void AddFilm(StoryEnding ending, int lines, bool withSet = true)
+    private static void AddFilm(StoryEnding ending, int lines)
     {
         var holder = new GameObject("RigPrefab");
         holder.SetActive(false);
@@ -46,7 +46,7 @@ public class EndingTests
         var films = ScriptableObject.CreateInstance<EndingCinematicCatalog>();
         films.Register(definition, null);
         Engine.AddResource(EndingCinematicCatalog.ResourcePath, films);
-        if (withSet) Engine.AddScene("EndingSet", () => new GameObject("Deck").AddComponent<EndingSetAnchor>());
+        Engine.AddScene("EndingSet", () => new GameObject("Deck").AddComponent<EndingSetAnchor>());
     }
 
     /// <summary>The final choice and one ending event, a short end roll, and the scenes around them.</summary>
@@ -73,34 +73,21 @@ public class EndingTests
         return catalog;
     }
 
-    /// <summary>The final raid: its director as WaveManager makes it, the retreat point reached, a choice, the battle's end.</summary>
-    private void PlayFinalRaid(RunConfig run, string choice, bool victory)
-    {
-        SceneManager.LoadScene("BattleCore");
-        Engine.Frame();
-        FinalChapterDirector.Create(run);
-        System.Action<FinalChoice> heard = c => decided = c;
-        GameEvents.OnFinalChoiceDecided += heard;
-        decided = FinalChoice.None;
-        Assert.True(GameEvents.RaiseFinalChoiceReached(45));
-        if (choice != null)
-        {
-            Assert.True(Story.AdvanceUntil("[" + choice + "]"));
-            Assert.True(Engine.ClickButton(choice));
-        }
-        else Story.AdvanceUntil("(no text)");
-        Engine.Frame();
-        GameEvents.OnFinalChoiceDecided -= heard;
-        GameEvents.RaiseGameEnded(victory);
-    }
+    private readonly System.Text.StringBuilder seen = new System.Text.StringBuilder();
 
-    private static bool ShowsUntil(string text, int frames)
+    /// <summary>Runs frames until the text shows; all that showed meanwhile is kept in <see cref="seen"/>.</summary>
+    private bool ShowsUntil(string text, int frames)
     {
-        return Engine.FramesUntil(() => Engine.ScreenText().Contains(text), frames);
+        return Engine.FramesUntil(() =>
+        {
+            string screen = Engine.ScreenText();
+            seen.Append(screen);
+            return screen.Contains(text);
+        }, frames);
     }
 
     [Fact]
-    public void FightingOnToVictoryEndsTrueAndTheFilmAndRollLeadToTheTitle()
+    public void BehindTheTrialTheFinalRaidOffersNoChoiceCarriesOnAndRecordsNoEnding()
     {
         Engine.Boot();
         UnitData ar = BattleScene.MakeUnit("ar");
@@ -111,88 +98,72 @@ public class EndingTests
         RunConfig run = BattleScene.MakeRun("final", BattleScene.MakeUnit("grunt", hp: 10f))
             .Set("isFinalChapter", true).Set("maxWaves", 2).Set("retreatInterval", 1).Set("cardInterval", 0)
             .Set("finalChoiceWave", 1).Set("finalBossWave", 2).Set("finalBoss", boss);
+        TestKit.BehindTheTrial(run);                                        // the trial's settings, this raid playable
         Setup(ar, StoryEnding.True);
-        AddFilm(StoryEnding.True, 2);
 
         var battle = BattleScene.OpenRun(run, placeable: new[] { rifle });   // the final raid
         battle.PlaceByCard(rifle, 1);
-        Assert.True(Engine.FramesUntil(() => GameEvents.IsStoryPlaying, 1800)); // wave 1 cleared: the final choice
-        Assert.True(Story.AdvanceUntil("[Fight on]"));
-        Assert.True(Engine.ClickButton("Fight on"));
-        Assert.True(Engine.FramesUntil(() => SaveManager.Data.PendingEnding == "True", 1800));   // the last boss beaten
-        Assert.Equal("True", Story.SavedFile().PendingEnding);              // decided and saved for Home
-        Assert.Equal(10, BossShardService.GetShards(boss));                 // the true end recruits the last boss
+        Assert.True(ShowsUntil("[run.retreat.advance]", 1800));             // wave 1 cleared: the usual retreat point
+        Assert.DoesNotContain("Fight on", seen.ToString());                  // no final choice in the trial
+        Assert.False(GameEvents.IsStoryPlaying);
+        Assert.True(Engine.ClickButton("run.retreat.advance"));
+        Assert.True(Engine.FramesUntil(() => RunState.Outcome == RunOutcome.Completed, 1800));   // wave 2 won
+        Assert.Equal("", SaveManager.Data.PendingEnding);                   // no ending decided
+        Assert.Equal(0, BossShardService.GetShards(boss));                  // nor the last boss recruited
+    }
+
+    [Fact]
+    public void BehindTheTrialTheDefectionDoesNotOpenEitherAndADefeatRecordsNoEnding()
+    {
+        Engine.Boot();
+        UnitData ar = BattleScene.MakeUnit("ar");
+        StoryCatalog catalog = Setup(ar, StoryEnding.Fall,
+            Story.Event("turn", StoryEventKind.FinalDefection, ar, new[] { Story.Line(ar, "s.end1") }));
+        catalog.AffectionConfig.Set("defectionKeyUnit", ar);
+        AffectionService.Add(catalog.AffectionConfig, "ar", -50);           // the key unit in distrust would turn the squad
+        SceneManager.LoadScene("BattleCore");
+        Engine.Frame();
+        FinalChapterDirector.Create(ScriptableObject.CreateInstance<RunConfig>());
+        System.Action<FinalChoice> heard = c => decided = c;
+        GameEvents.OnFinalChoiceDecided += heard;
+        try
+        {
+            decided = FinalChoice.Retreat;
+            Assert.True(GameEvents.RaiseFinalChoiceReached(45));
+            Engine.Frames(3);
+            Assert.Equal(FinalChoice.None, decided);                        // the usual retreat point, no talk
+            GameEvents.RaiseGameEnded(false);
+            Assert.Equal("", SaveManager.Data.PendingEnding);               // no Fall, no Defection
+        }
+        finally
+        {
+            GameEvents.OnFinalChoiceDecided -= heard;
+        }
+    }
+
+    [Fact]
+    public void BehindTheTrialAPendingEndingSkipsItsFilmRollsAndLeadsToTheTitle()
+    {
+        Engine.Boot();
+        Setup(BattleScene.MakeUnit("ar"), StoryEnding.True);
+        AddFilm(StoryEnding.True, 2);
+        StoryProgress.SetPendingEnding(StoryEnding.True);                   // as a save brings it in
 
         SceneManager.LoadScene("HomeScene");
-        Assert.True(ShowsUntil("We made it.", 60));                          // the film's subtitles, line by line
-        Assert.True(ShowsUntil("Dawn breaks.", 180));
-        Assert.True(ShowsUntil("TRUE END", 180));
-        Assert.True(ShowsUntil("Thank you for playing", 600));               // then the end roll
-        Assert.Equal("HomeScene", SceneManager.GetActiveScene().name);
+        Assert.True(ShowsUntil("Thank you for playing", 400));               // the end roll straight away
+        Assert.DoesNotContain("We made it.", seen.ToString());               // the trial hides the ending's film
+        Assert.DoesNotContain("TRUE END", seen.ToString());
         Assert.True(Engine.FramesUntil(() => SceneManager.GetActiveScene().name == "TitleScene", 600));
         SaveData saved = Story.SavedFile();
         Assert.True(saved.HasSeenEnding("True"));
         Assert.Equal("", saved.PendingEnding);
-        Assert.True(saved.HasSeenStoryEvent("end"));
+        Assert.False(saved.HasSeenStoryEvent("end"));
         Assert.False(saved.SessionEnded);
+        Assert.True(SaveManager.GetSlotInfo(SaveManager.AutoSlot).Exists);  // a good end is autosaved
     }
 
     [Fact]
-    public void TheChoiceAndTheResultDecideTheEndingOnce()
-    {
-        Engine.Boot();
-        UnitData ar = BattleScene.MakeUnit("ar");
-        StoryCatalog catalog = Setup(ar, StoryEnding.Happy,
-            Story.Event("turn", StoryEventKind.FinalDefection, ar, new[] { Story.Line(ar, "s.end1") }));
-        RunConfig run = ScriptableObject.CreateInstance<RunConfig>();
-
-        PlayFinalRaid(run, "Pull out", true);
-        Assert.Equal(FinalChoice.Retreat, decided);
-        Assert.Equal("Happy", Story.SavedFile().PendingEnding);
-        GameEvents.RaiseGameEnded(false);                                   // recorded once per raid
-        Assert.Equal("Happy", SaveManager.Data.PendingEnding);
-
-        PlayFinalRaid(run, "Fight on", false);
-        Assert.Equal("Fall", SaveManager.Data.PendingEnding);               // fighting on and losing
-
-        catalog.AffectionConfig.Set("defectionKeyUnit", ar);
-        AffectionService.Add(catalog.AffectionConfig, "ar", -50);
-        PlayFinalRaid(run, null, true);                                     // the key unit in distrust turns the squad
-        Assert.Equal(FinalChoice.Defection, decided);
-        Assert.Equal("Defection", SaveManager.Data.PendingEnding);
-
-        StoryProgress.SetPendingEnding(StoryEnding.Happy);
-        StageSelection.Select(ScriptableObject.CreateInstance<StageData>(), true);
-        PlayFinalRaid(run, null, true);                                     // a test sortie records no ending
-        Assert.Equal("Happy", SaveManager.Data.PendingEnding);
-    }
-
-    [Fact]
-    public void ABadEndWithoutAPlayableFilmFallsBackToTheNovelAndEndsTheSession()
-    {
-        Engine.Boot();
-        UnitData ar = BattleScene.MakeUnit("ar");
-        Setup(ar, StoryEnding.Fall);
-        AddFilm(StoryEnding.Fall, 2, withSet: false);                       // its set scene is not in the build
-        PlayFinalRaid(ScriptableObject.CreateInstance<RunConfig>(), "Fight on", false);
-        Assert.Equal("Fall", SaveManager.Data.PendingEnding);
-
-        SceneManager.LoadScene("HomeScene");
-        Assert.True(Story.AdvanceUntil("We made it."));                     // the novel screen, line by line
-        Assert.True(Story.AdvanceUntil("Dawn breaks."));
-        Engine.TapKey(UnityEngine.InputSystem.Key.Enter);
-        Assert.True(ShowsUntil("Thank you for playing", 400));
-        Engine.PressKey(UnityEngine.InputSystem.Key.Escape);                // held Esc skips the roll
-        Assert.True(Engine.FramesUntil(() => SceneManager.GetActiveScene().name == "TitleScene", 90));
-        Engine.ReleaseKey(UnityEngine.InputSystem.Key.Escape);
-        SaveData saved = Story.SavedFile();
-        Assert.True(saved.HasSeenEnding("Fall"));
-        Assert.True(saved.SessionEnded);                                    // a bad end is not autosaved
-        Assert.False(SaveManager.GetSlotInfo(SaveManager.AutoSlot).Exists);
-    }
-
-    [Fact]
-    public void AnAbductionWithoutItsEventStillRollsShowsTheBadEndCardAndIsRecorded()
+    public void APendingAbductionWithoutItsEventRollsShowsTheBadEndCardAndEndsTheSession()
     {
         Engine.Boot();
         Setup(BattleScene.MakeUnit("ar"), StoryEnding.True);
@@ -201,9 +172,14 @@ public class EndingTests
 
         SceneManager.LoadScene("HomeScene");
         Assert.True(ShowsUntil("Thank you for playing", 400));
-        Assert.True(ShowsUntil("BAD END", 300));
+        Engine.PressKey(UnityEngine.InputSystem.Key.Escape);                // held Esc skips the roll
+        Assert.True(ShowsUntil("BAD END", 90));
+        Engine.ReleaseKey(UnityEngine.InputSystem.Key.Escape);
         Assert.Contains("Taken", Engine.ScreenText());
         Assert.True(Engine.FramesUntil(() => SceneManager.GetActiveScene().name == "TitleScene", 400));
-        Assert.True(Story.SavedFile().HasSeenEnding("Abduction"));
+        SaveData saved = Story.SavedFile();
+        Assert.True(saved.HasSeenEnding("Abduction"));
+        Assert.True(saved.SessionEnded);                                    // a bad end is not autosaved
+        Assert.False(SaveManager.GetSlotInfo(SaveManager.AutoSlot).Exists);
     }
 }

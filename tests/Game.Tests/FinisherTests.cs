@@ -46,6 +46,7 @@ public class FinisherTests
     public void AnAllyKilledByAnEnemyPlaysItsFinisherPoseFaceAndVoiceToTheEnd()
     {
         Engine.Boot();
+        TestKit.BehindTheTrial();
         UnitData ar = WithModel(BattleScene.MakeUnit("ar", hp: 50f, attack: 0f, range: 1f));
         UnitData brute = BattleScene.MakeUnit("brute", hp: 1000f, attack: 100f, range: 2f, moveSpeed: 0f);
         AudioClip cry = AudioClip.Create("cry", 4410, 1, 44100, false);
@@ -86,6 +87,7 @@ public class FinisherTests
     public void ThePickPrefersTheClosestMatchAvoidsRepeatsAndNeedsAnEnemyKill()
     {
         Engine.Boot();
+        TestKit.BehindTheTrial();
         UnitData ar = WithModel(BattleScene.MakeUnit("ar"));
         UnitData smg = BattleScene.MakeUnit("smg");
         UnitData brute = BattleScene.MakeUnit("brute");
@@ -237,6 +239,7 @@ public class FinisherTests
     public void TheStudioPlaysTheSelectedFinisherOnSpace()
     {
         Engine.Boot();
+        TestKit.BehindTheTrial();
         UnitData ar = WithModel(BattleScene.MakeUnit("ar"));
         FinisherCatalog catalog = Catalog(Motion("ar_down", ar, 1.5f));
         Engine.AddScene("FinisherStudio", () =>

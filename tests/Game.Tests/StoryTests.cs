@@ -6,11 +6,12 @@ using UnityEngine.SceneManagement;
 using UnityStandIn;
 using Xunit;
 
-/// <summary>Story assets as the scenario importer writes them, and the HomeScene the story director joins.</summary>
+/// <summary>Story assets as the scenario importer writes them (behind the trial, as the build ships), and the HomeScene the story director joins.</summary>
 public static class Story
 {
     public static StoryCatalog Catalog(AffectionConfig config, params StoryEventData[] events)
     {
+        TestKit.BehindTheTrial();                           // shipped in Resources beside the catalog
         var catalog = ScriptableObject.CreateInstance<StoryCatalog>()
             .Set("events", new List<StoryEventData>(events)).Set("affectionConfig", config);
         Engine.AddResource(StoryCatalog.ResourceName, catalog);
