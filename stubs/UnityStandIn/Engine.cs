@@ -51,6 +51,7 @@ namespace UnityStandIn
         public static string DataPath { get; set; }
         private static string bootDataPath;
         private static string tempDataPath;
+        private static bool exitHooked;
         public static string Version { get; set; } = "1.0.0";
         public static string ProductName { get; set; } = "Game";
         public static SystemLanguage SystemLanguage { get; set; } = SystemLanguage.English;
@@ -94,14 +95,24 @@ namespace UnityStandIn
             sceneQueue.Clear();
             QuitRequested = false;
             // The fresh folder of the Boot before goes, so that runs leave no folders behind.
-            if (tempDataPath != null && tempDataPath != bootDataPath && Directory.Exists(tempDataPath))
+            if (tempDataPath != bootDataPath) RemoveTempDataPath();
+            if (!exitHooked)
             {
-                try { Directory.Delete(tempDataPath, true); }
-                catch (IOException) { }
+                exitHooked = true;
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => RemoveTempDataPath();
             }
-            tempDataPath = bootDataPath == null ? Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N")) : null;
+            // A relaunch in the same fresh folder keeps it as the one to remove.
+            if (bootDataPath == null) tempDataPath = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+            else if (bootDataPath != tempDataPath) tempDataPath = null;
             DataPath = bootDataPath ?? tempDataPath;
             Directory.CreateDirectory(DataPath);
+        }
+
+        private static void RemoveTempDataPath()
+        {
+            if (tempDataPath == null || !Directory.Exists(tempDataPath)) return;
+            try { Directory.Delete(tempDataPath, true); }
+            catch (IOException) { }
         }
 
         private static void RunInitializers()
