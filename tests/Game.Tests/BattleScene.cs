@@ -55,6 +55,13 @@ public sealed class BattleScene
     public static UnitData MakeUnit(string id, float hp = 100f, float attack = 10f, float range = 8f,
         float moveSpeed = 10f, int cost = 100, int bounty = 10, int score = 10, float attackInterval = 0.5f)
     {
+        return MakeUnit<UnitData>(id, hp, attack, range, moveSpeed, cost, bounty, score, attackInterval);
+    }
+
+    /// <summary>The same for a kind of unit asset (a BossData: its boss stats are then set apart).</summary>
+    public static T MakeUnit<T>(string id, float hp = 100f, float attack = 10f, float range = 8f,
+        float moveSpeed = 10f, int cost = 100, int bounty = 10, int score = 10, float attackInterval = 0.5f) where T : UnitData
+    {
         var holder = new GameObject("Prefabs_" + id);
         holder.SetActive(false);
         Object.DontDestroyOnLoad(holder);
@@ -65,11 +72,21 @@ public sealed class BattleScene
         UnitStats stats = new UnitStats()
             .Set("maxHp", hp).Set("attack", attack).Set("attackInterval", attackInterval)
             .Set("range", range).Set("moveSpeed", moveSpeed);
-        var data = ScriptableObject.CreateInstance<UnitData>();
+        var data = ScriptableObject.CreateInstance<T>();
         data.name = id;
         return data.Set("id", id).Set("nameKey", id).Set("prefab", prefab)
             .Set("allyStats", stats).Set("enemyStats", stats)
             .Set("placementCost", cost).Set("bounty", bounty).Set("scoreValue", score);
+    }
+
+    /// <summary>A boss asset (BossData, so the waves and gimmicks that bring one out find its boss stats).</summary>
+    public static BossData MakeBoss(string id, float hp = 1000f, float moveSpeed = 0f)
+    {
+        UnitData unit = MakeUnit(id, hp: hp, attack: 0f, moveSpeed: moveSpeed);
+        var boss = ScriptableObject.CreateInstance<BossData>();
+        boss.name = id;
+        UnitStats stats = (UnitStats)unit.Get("enemyStats");
+        return boss.Set("id", id).Set("nameKey", id).Set("prefab", unit.Prefab).Set("enemyStats", stats).Set("bossStats", stats);
     }
 
     public static EnemyGroup Group(UnitData enemy, int count, float interval = 0.5f)
@@ -94,13 +111,19 @@ public sealed class BattleScene
     /// <summary>
     /// Selects the stage (as stage select does), registers and loads the scene and runs its first
     /// frame: Awake/OnEnable after the fields are wired, then Start (the map is ready, waves begin).
+    /// <paramref name="map"/> adds what this stage's map holds besides (its gimmicks), built with the scene.
     /// </summary>
     public static BattleScene Open(StageData stage, GameBalanceConfig config = null,
-        UnitData[] placeable = null, AbilityData[] abilities = null, int lines = 1)
+        UnitData[] placeable = null, AbilityData[] abilities = null, int lines = 1, System.Action map = null)
     {
         var scene = new BattleScene { Stage = stage, Config = config ?? MakeConfig() };
+        TestKit.BehindTheTrial();
         StageSelection.Select(stage);
-        Engine.AddScene(Name, () => scene.Build(placeable ?? new UnitData[0], abilities ?? new AbilityData[0], lines));
+        Engine.AddScene(Name, () =>
+        {
+            scene.Build(placeable ?? new UnitData[0], abilities ?? new AbilityData[0], lines);
+            map?.Invoke();
+        });
         SceneManager.LoadScene(Name);
         Engine.Frame();
         return scene;
@@ -119,10 +142,31 @@ public sealed class BattleScene
     public static BattleScene OpenRun(RunConfig run, GameBalanceConfig config = null, UnitData[] placeable = null)
     {
         var scene = new BattleScene { Stage = run.BaseStage, Config = config ?? MakeConfig() };
+        TestKit.BehindTheTrial(run);
         Engine.AddScene(Name, () => scene.Build(placeable ?? new UnitData[0], new AbilityData[0], 1));
         if (!StageLauncher.LaunchRun(run)) throw new System.InvalidOperationException("the sortie was refused");
         Engine.Frame();
         return scene;
+    }
+
+    /// <summary>
+    /// The HUD's boss buttons (BossButtonList and its hidden template) and the BossUnlockManager that
+    /// knows these bosses, wired to the placement as the scene holds them.
+    /// </summary>
+    public BossButtonList AddBossBar(params BossData[] bosses)
+    {
+        var go = new GameObject("BossBar", typeof(RectTransform));
+        go.SetActive(false);
+        go.transform.SetParent(CardBar.transform.parent, false);
+        var unlocks = go.AddComponent<BossUnlockManager>().Set("allBosses", bosses);
+        Placement.Set("bossUnlockManager", unlocks);
+        Button button = Button(go.transform, "BossTemplate");
+        var template = button.gameObject.AddComponent<BossButtonItem>()
+            .Set("button", button).Set("label", button.GetComponentInChildren<TMP_Text>(true));
+        var list = go.AddComponent<BossButtonList>().Set("bossUnlockManager", unlocks)
+            .Set("placementController", Placement).Set("buttonTemplate", template);
+        go.SetActive(true);
+        return list;
     }
 
     private void Build(UnitData[] placeable, AbilityData[] abilityList, int lineCount)
@@ -289,6 +333,19 @@ public sealed class BattleScene
         var tmp = go.AddComponent<TextMeshProUGUI>();
         tmp.text = text;
         return tmp;
+    }
+
+    /// <summary>
+    /// A thing on the map the player can click (a box collider of that size at the point), left
+    /// inactive so the test can add and wire its component before Awake, as the scene would hold it.
+    /// </summary>
+    public static GameObject Prop(string name, Vector3 position, float size = 2f)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        go.AddComponent<BoxCollider>().size = Vector3.one * size;
+        return go;
     }
 
     // ---- the player's hand ----
