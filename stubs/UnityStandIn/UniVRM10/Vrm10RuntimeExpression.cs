@@ -10,5 +10,11 @@ namespace UniVRM10
         internal Vrm10RuntimeExpression() { }
 
         public void SetWeight(ExpressionKey expressionKey, float weight) { weights[expressionKey] = weight; }
+
+        /// <summary>The weight last set for that expression, 0 when none was set.</summary>
+        public float GetWeight(ExpressionKey expressionKey)
+        {
+            return weights.TryGetValue(expressionKey, out float w) ? w : 0f;
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AnimationClip: a clip's length and average speed, kept as data; sampling poses nothing.
+// Stand-in for UnityEngine.AnimationClip: a clip's length and average speed (the host sets them with Engine.CreateAnimationClip); sampling poses nothing.
 namespace UnityEngine
 {
     public class AnimationClip : Object
