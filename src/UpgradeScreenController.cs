@@ -56,7 +56,7 @@ public class UpgradeScreenController : MonoBehaviour
         // re-openings after a return, and only when return timing is running.
         if (buttons.Count > 0 && TrainingRangeSelection.SecondsSinceReturn >= 0f)
         {
-            // 出撃画面から戻って来たなら、そのユニットを選び直す(一覧に無い子なら今の選択のまま)
+            // 練習場から戻って来たなら、そのユニットを選び直す(一覧に無い子なら今の選択のまま)
             var returned = TrainingRangeSelection.TakeReturnUnit();
             if (returned != null && buttons.Exists(b => b.Unit == returned))
             {
