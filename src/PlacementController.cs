@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -29,9 +30,19 @@ public class PlacementController : MonoBehaviour
     [Tooltip("クリックの光線の長さ(m)")]
     [SerializeField, Min(1f)] private float rayDistance = 500f;
 
+    [Header("メッセージ")]
+    [Tooltip("資金が足りない・上限などを伝える、配置のメッセージ欄")]
+    [SerializeField] private TMP_Text messageText;
+
+    [Tooltip("メッセージを出しておく時間(秒)。【仮置き】3")]
+    [SerializeField, Min(0.1f)] private float messageDuration = 3f;
+
     private PlacementMode mode = PlacementMode.None;
     private UnitData selectedUnit;
     private bool isEnded;
+    private float messageTimer;
+    private bool isAbilityTargeting;
+    private int abilityTargetingEndFrame = -1;
 
     /// <summary>カード帯に並べる、置けるユニット(ボスは含まない)。</summary>
     public IReadOnlyList<UnitData> PlaceableUnits => placeableUnits;
@@ -39,11 +50,37 @@ public class PlacementController : MonoBehaviour
     private void OnEnable()
     {
         GameEvents.OnGameEnded += HandleGameEnded;
+        GameEvents.OnPlacementMessage += HandlePlacementMessage;
+        GameEvents.OnAbilityTargetingChanged += HandleAbilityTargetingChanged;
     }
 
     private void OnDisable()
     {
         GameEvents.OnGameEnded -= HandleGameEnded;
+        GameEvents.OnPlacementMessage -= HandlePlacementMessage;
+        GameEvents.OnAbilityTargetingChanged -= HandleAbilityTargetingChanged;
+    }
+
+    // いちばん新しいメッセージを、しばらく出しておく
+    private void HandlePlacementMessage(string message)
+    {
+        if (messageText == null)
+        {
+            return;
+        }
+        messageText.text = message;
+        messageText.gameObject.SetActive(true);
+        messageTimer = messageDuration;
+    }
+
+    private void HandleAbilityTargetingChanged(AbilityData ability)
+    {
+        if (ability == null && isAbilityTargeting)
+        {
+            // The click that ends an ability's targeting is not also taken as a placement click.
+            abilityTargetingEndFrame = Time.frameCount;
+        }
+        isAbilityTargeting = ability != null;
     }
 
     // ---- 選ぶ ----
@@ -108,6 +145,16 @@ public class PlacementController : MonoBehaviour
 
     private void Update()
     {
+        // The message is timed in real seconds, so it also goes away while paused.
+        if (messageTimer > 0f)
+        {
+            messageTimer -= Time.unscaledDeltaTime;
+            if (messageTimer <= 0f && messageText != null)
+            {
+                messageText.gameObject.SetActive(false);
+            }
+        }
+
         // While paused (timeScale of 0 or less), clicks do nothing.
         if (mode == PlacementMode.None || isEnded || Time.timeScale <= 0f)
         {
@@ -128,6 +175,13 @@ public class PlacementController : MonoBehaviour
         }
 
         if (!mouse.leftButton.wasPressedThisFrame)
+        {
+            return;
+        }
+
+        // Refuse while an ability is aiming, and also on the frame its targeting ended, since that
+        // same click can still reach this check.
+        if (isAbilityTargeting || abilityTargetingEndFrame == Time.frameCount)
         {
             return;
         }

@@ -618,6 +618,7 @@ public static class SaveManager
     public static void ResetProgress()
     {
         Data.ResetProgress();
+        playTimeCountedAt = Time.realtimeSinceStartup; // 遊んだ時間は、最初からにした時から数える
         Save();
         Debug.Log("[セーブ] 遊んだ記録を消して、最初からにしました(オプション設定は残しています)。");
     }
@@ -637,6 +638,7 @@ public static class SaveManager
         // The cache is cleared even when deleting failed, so the next use of Data loads from
         // whatever is on disk.
         cachedData = null;
+        playTimeCountedAt = Time.realtimeSinceStartup;
         Debug.Log("[セーブ] セーブデータを削除しました。");
     }
 

@@ -41,15 +41,16 @@ public class AbilityTests
     {
         Engine.Boot();
         AbilityData bombard = Ability("bombard", AbilityType.Bombard, 50).Set("damage", 150f);
-        BattleScene b = OpenCombat(new[] { bombard }, out Unit walker, out Unit sitter);
-        Assert.Equal(500, b.Funds);
+        UnitData rifle = BattleScene.MakeUnit("rifle", attack: 0f);
+        BattleScene b = OpenCombat(new[] { bombard }, out Unit walker, out Unit sitter, rifle);
+        Assert.Equal(400, b.Funds);
 
         Engine.TapKey(Key.Z);
         Engine.Frame();
         Assert.Equal(0, b.AbilityInput.TargetingIndex);
         b.ClickWorld(sitter.transform.position);
         Assert.Equal(-1, b.AbilityInput.TargetingIndex);
-        Assert.Equal(450, b.Funds);
+        Assert.Equal(350, b.Funds);
 
         Engine.Frames(60);                                                 // the missile's flight
         Assert.Equal(850f, sitter.CurrentHp);
@@ -66,7 +67,17 @@ public class AbilityTests
         Engine.TapKey(Key.Z);                                              // the same key again lets go
         Engine.Frame();
         Assert.Equal(-1, b.AbilityInput.TargetingIndex);
-        Assert.Equal(450, b.Funds);
+        Assert.Equal(350, b.Funds);
+
+        // A card chosen, then Z: the click on a slot fires the bombard and places nothing.
+        Engine.Click(b.Card(rifle));
+        Engine.PointerExit(b.Card(rifle));
+        Engine.TapKey(Key.Z);
+        Engine.Frame();
+        b.ClickWorld(b.Base.SlotAnchors[0].position);
+        Assert.Equal(-1, b.AbilityInput.TargetingIndex);
+        Assert.Null(b.Base.GetSlotUnit(0));
+        Assert.Equal(300, b.Funds);
     }
 
     [Fact]

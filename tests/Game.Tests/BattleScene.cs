@@ -277,7 +277,9 @@ public sealed class BattleScene
         var go = new GameObject("CardBar", typeof(RectTransform));
         go.SetActive(false);
         go.transform.SetParent(canvas, false);
-        Placement = go.AddComponent<PlacementController>().Set("placeableUnits", placeable);
+        TMP_Text message = Text(go.transform, "PlacementMessage", "");
+        message.gameObject.SetActive(false);
+        Placement = go.AddComponent<PlacementController>().Set("placeableUnits", placeable).Set("messageText", message);
 
         Button cardButton = Button(go.transform, "CardTemplate");
         var template = cardButton.gameObject.AddComponent<UnitCardView>()
@@ -396,6 +398,7 @@ public sealed class BattleScene
             ["result.replay_note"] = "Replay: {0}% of the points",
             ["card.count"] = "{0}/{1}",
             ["card.remove"] = "REMOVE",
+            ["msg.not_enough"] = "Not enough funds: {0} needed, {1} held",
             ["ability.name_level"] = "{0} Lv{1}",
         });
     }

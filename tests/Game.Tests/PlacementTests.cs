@@ -83,6 +83,18 @@ public class PlacementTests
         b.PlaceByCard(scout, 2);
         Assert.Null(b.Base.GetSlotUnit(2));
         Assert.Equal(100, b.Funds);
+
+        // Chosen while affordable, but the funds went elsewhere before its slot was clicked.
+        b.Economy.Add(50);
+        Engine.Frame();
+        Engine.Click(b.Card(scout));
+        Engine.PointerExit(b.Card(scout));
+        b.Economy.TrySpend(50);
+        b.ClickWorld(b.Base.SlotAnchors[2].position);
+        Assert.Null(b.Base.GetSlotUnit(2));
+        Assert.Contains("Not enough funds: 150 needed, 100 held", Engine.ScreenText());
+        Engine.Frames(4 * 60);
+        Assert.DoesNotContain("Not enough funds", Engine.ScreenText());    // gone after a few seconds
     }
 
     [Fact]

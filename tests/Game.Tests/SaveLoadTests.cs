@@ -45,6 +45,12 @@ public class SaveLoadTests
         Engine.Frame(60f);
         SaveManager.SaveToSlot(1);                            // the clock runs on from the load, not from launch
         Assert.InRange(SaveManager.Data.PlaySeconds, 210.0, 211.0);
+
+        Engine.Frame(120f);
+        SaveManager.ResetProgress();                          // NEW GAME → YES: the clock starts again
+        Engine.Frame(60f);
+        SaveManager.SaveToSlot(1);
+        Assert.InRange(SaveManager.Data.PlaySeconds, 60.0, 61.0);
     }
 
     [Fact]

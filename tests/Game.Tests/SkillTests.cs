@@ -75,7 +75,8 @@ public class SkillTests
         UnitSkillData turrets = Skill("turrets", UnitSkillType.TurretDeploy, 5f, castTime: 0.5f)
             .Set("duration", 4f).Set("maxActive", 2);
         UnitData medic = BattleScene.MakeUnit("medic", hp: 200f, attack: 0f, range: 12f).Set("allySkill", dome);
-        UnitData guard = BattleScene.MakeUnit("guard", attack: 0f, range: 12f);
+        UnitData guard = BattleScene.MakeUnit("guard", attack: 0f, range: 12f)
+            .Set("allySkill", Skill("shades", UnitSkillType.ShadowClones, 5f, castTime: 0.5f));
         UnitData engineer = BattleScene.MakeUnit("engineer", attack: 0f, range: 12f).Set("allySkill", turrets);
         BattleScene b = Open(Walker(), 1, medic, guard, engineer);
         Unit guardUnit = b.Base.GetSlotUnit(1), engineerUnit = b.Base.GetSlotUnit(2);   // 2 m and 4 m from the medic
@@ -83,6 +84,7 @@ public class SkillTests
         engineerUnit.TakeDamage(60f);
 
         Assert.True(Engine.FramesUntil(() => Object.FindAnyObjectByType<SkillSanctuary>() != null, 900));
+        Assert.NotNull(GameObject.Find("Clone2"));                                 // the guard's clones: boxes, as it has no model
         Engine.Frames(15);                                                         // first heal 0.2 s after it opens
         Assert.Equal(60f, guardUnit.CurrentHp);
         Assert.Equal(1f, guardUnit.BarrierRatio);                                  // a barrier of 200 × 0.2 = 40

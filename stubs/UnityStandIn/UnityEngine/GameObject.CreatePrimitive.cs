@@ -6,12 +6,12 @@ namespace UnityEngine
         /// <summary>
         /// A new active object named after the shape, with MeshFilter, MeshRenderer and the collider Unity gives
         /// that shape (unit sizes: cube 1, sphere 0.5 radius, capsule and cylinder 0.5 radius and 2 high, quad 1x1).
-        /// The stand-in has no built-in meshes, so the filter's mesh stays empty.
+        /// The stand-in has no built-in meshes: the filter gets an empty mesh named after the shape.
         /// </summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var gameObject = new GameObject(type.ToString());
-            gameObject.AddComponent<MeshFilter>();
+            gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
             gameObject.AddComponent<MeshRenderer>();
             switch (type)
             {
