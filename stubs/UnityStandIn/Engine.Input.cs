@@ -49,12 +49,6 @@ namespace UnityStandIn
             Mouse.current.Button(button).Release();
         }
 
-        /// <summary>Scrolls the wheel by the amount (y up is positive; one notch is 120) for the next frame.</summary>
-        public static void ScrollMouse(Vector2 amount)
-        {
-            Mouse.current.AddScroll(amount);
-        }
-
         static partial void InputFrameEnd()
         {
             Keyboard.current.ClearEdges();

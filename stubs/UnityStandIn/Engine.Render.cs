@@ -12,19 +12,14 @@ namespace UnityStandIn
         /// <summary>One Play or PlayOneShot call, in call order (nothing is heard, so this is what a test can check).</summary>
         public readonly struct PlayedAudio
         {
-            public PlayedAudio(AudioSource source, AudioClip clip, float volumeScale, bool oneShot)
+            public PlayedAudio(AudioSource source, AudioClip clip)
             {
                 Source = source;
                 Clip = clip;
-                VolumeScale = volumeScale;
-                OneShot = oneShot;
             }
 
             public AudioSource Source { get; }
             public AudioClip Clip { get; }
-            /// <summary>PlayOneShot's volume scale; 1 for Play.</summary>
-            public float VolumeScale { get; }
-            public bool OneShot { get; }
         }
 
         private static readonly List<PlayedAudio> playedAudio = new List<PlayedAudio>();
@@ -34,9 +29,9 @@ namespace UnityStandIn
 
         public static void ClearPlayedAudio() { playedAudio.Clear(); }
 
-        internal static void LogPlay(AudioSource source, AudioClip clip, float volumeScale, bool oneShot)
+        internal static void LogPlay(AudioSource source, AudioClip clip)
         {
-            playedAudio.Add(new PlayedAudio(source, clip, volumeScale, oneShot));
+            playedAudio.Add(new PlayedAudio(source, clip));
         }
 
         /// <summary>An AudioMixer asset; with exposed parameter names, SetFloat refuses other names (as Unity does for unexposed ones).</summary>

@@ -101,9 +101,7 @@ public class LabTests
         Assert.True(FacilityService.TryUpgrade(depot, catalog));
         Assert.Equal(0, SaveManager.Data.GetItemCount("rng_r"));
 
-        Assert.True(FacilityService.IsMaxLevel(depot));
-        Assert.Equal(-1, FacilityService.GetNextCost(depot));
-        Assert.False(FacilityService.TryUpgrade(depot, catalog));
+        Assert.False(FacilityService.TryUpgrade(depot, catalog));        // at the top: no level beyond
         Assert.Equal(90, SaveManager.Data.MetaPoints);
 
         SaveManager.Data.TrySpendMetaPoints(85);

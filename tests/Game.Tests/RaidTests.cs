@@ -72,8 +72,11 @@ public class RaidTests
         Action<Unit> count = CountEnemies(perWave);
         RunRewardSummary summary = null;
         Action<RunRewardSummary> settled = s => summary = s;
+        var bounties = new List<int>();
+        Action<Vector3, int> paid = (at, amount) => bounties.Add(amount);
         GameEvents.OnUnitSpawned += count;
         GameEvents.OnRunRewardReady += settled;
+        GameEvents.OnBountyPaid += paid;
         try
         {
             BattleScene b = BattleScene.OpenRun(run, placeable: new[] { rifle });
@@ -88,6 +91,13 @@ public class RaidTests
             Assert.True(Engine.ClickButton("Sharp / +50% ATK"));
             Assert.Equal(75f, shooter.CurrentAttack);
 
+            // The other effects reach the units too: speed bought with a quarter of the range, and bounty.
+            RunBuffs.Add(Card("Quick", RunCardEffect.AttackSpeed, 1f).Set("costEffect", RunCardEffect.Range).Set("costValue", 0.25f));
+            RunBuffs.Add(Card("Rich", RunCardEffect.Bounty, 1f));
+            Assert.Equal(0.25f, shooter.CurrentAttackInterval, 3);              // 0.5 s at twice the speed
+            Assert.Equal(30f, shooter.AttackRange, 3);
+            bounties.Clear();
+
             // Then the horde is offered for wave 2, and taken: half as many enemies again.
             Engine.Frame();
             Assert.Contains("HORDE AHEAD", Engine.ScreenText());
@@ -95,6 +105,7 @@ public class RaidTests
 
             // Wave 2 cleared: this time the card is skipped for loot, then the retreat point comes.
             Assert.True(Engine.FramesUntil(() => Engine.ClickButton("Skip (+30 loot)"), 1200));
+            Assert.Equal(new[] { 20, 20, 20 }, bounties);                       // 10 a grunt, doubled
             Engine.Frame();
             Assert.Contains("[ADVANCE]", Engine.ScreenText());
             Assert.Equal(50 + 75 + 30, RunLoot.Unsecured);                       // wave loot, the horde's ×1.5, the skip
@@ -108,6 +119,7 @@ public class RaidTests
         {
             GameEvents.OnUnitSpawned -= count;
             GameEvents.OnRunRewardReady -= settled;
+            GameEvents.OnBountyPaid -= paid;
         }
         Assert.Equal(new Dictionary<int, int> { [1] = 2, [2] = 3, [3] = 2 }, perWave);
         Assert.Equal(RunOutcome.Retreated, RunState.Outcome);

@@ -38,14 +38,12 @@ public class RuleTests
         Unit first = defenseBase.PlaceUnitAt(ar, 0);
         defenseBase.PlaceUnitAt(ar, 1);
         defenseBase.PlaceUnitAt(smg, 2);
-        Assert.Equal(150, PlacementPricing.GetCost(ar));                  // +25% per AR on the field
-        Assert.Equal(100, PlacementPricing.GetCost(smg));                 // other types don't count
+        Assert.Equal(100, PlacementPricing.GetCost(smg));                 // +25% for its own, the ARs don't count
         Assert.True(defenseBase.TryRemoveUnitAt(2, out _));
         Assert.Equal(80, PlacementPricing.GetCost(smg));
 
         first.Kill();
-        Assert.Equal(150, PlacementPricing.GetCost(ar));                  // a fallen body in its slot still counts
-        defenseBase.TakeDamage(1000);                                      // occupied: the living one falls too
+        defenseBase.TakeDamage(1000);                                      // the base is taken: both ARs are down
         Assert.Equal(2, defenseBase.DefectFallenUnits());
         Assert.Equal(150, PlacementPricing.GetCost(ar));                  // defected ARs count on the enemy side
         UnitRegistry.Enemies[0].Kill();

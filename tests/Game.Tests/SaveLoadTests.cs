@@ -148,6 +148,11 @@ public class SaveLoadTests
         Assert.True(data.LanguagePicked);                           // v18
         Assert.Equal(5, Read(SaveManager.GetSlotPath(SaveManager.AutoSlot)).MetaPoints); // copied to the auto slot
 
+        File.WriteAllText(main, "{\"version\":2,\"metaPoints\":5,\"unlockedBossIds\":[\"Boss_Sample\"],\"bgmVolume\":0.2}");
+        Relaunch();
+        Assert.Equal(0.2f, SaveManager.Data.BgmVolume);             // a v2 save skips the v2 step ...
+        Assert.True(SaveManager.Data.IsStageCleared("stage1"));     // ... and takes the later ones
+
         File.WriteAllText(main, "{\"version\":20,\"metaPoints\":9,\"bgmVolume\":0.2}");
         Relaunch();
         Assert.Equal(20, SaveManager.Data.Version);

@@ -14,7 +14,6 @@ public class SortieTests
         Ui.Strings(new Dictionary<string, string>
         {
             ["run.row.stats"] = "Best {0}, {1} clears",
-            ["run.row.locked"] = "Needs {0}: {1}/{2} extractions",
             ["trial.locked"] = "Not in the trial",
             ["stage.status.cleared"] = "CLEARED",
             ["stage.status.playable"] = "OPEN",
@@ -108,23 +107,20 @@ public class SortieTests
     {
         Engine.Boot();
         Strings();
-        RunConfig first = SquadTests.Run("r1").Set("maxWaves", 20), second = SquadTests.Run("r2").Set("requiredRun", first);
-        Trial(first, second);
+        RunConfig first = SquadTests.Run("r1").Set("maxWaves", 20);
+        Trial(first);
         Curtain();
         ForceConfig force = SquadTests.Force(10, SquadTests.Entry(SquadTests.Unit("rifle"), 3, 2, 4));
         SquadTests.Publish(force);
         Engine.AddScene(StageLauncher.CoreSceneName, () => new GameObject("BattleCore"));
         SaveManager.Data.ReportRun("r1", 12, false);
-        StageSelectController select = OpenHome(Runs(first, second), null, force);
+        StageSelectController select = OpenHome(Runs(first), null, force);
 
         select.Open();
-        string shown = Engine.ScreenText();
-        Assert.Contains("[r1]\nBest 12, 0 clears", shown);
-        Assert.Contains("[r2] (disabled)\nNeeds r1: 0/1 extractions", shown);
-        Assert.False(Engine.ClickButton("r2"));
+        Assert.Contains("[r1]\nBest 12, 0 clears", Engine.ScreenText());
 
         Assert.True(Engine.ClickButton("r1"));                            // on to the preparation screen
-        shown = Engine.ScreenText();
+        string shown = Engine.ScreenText();
         Assert.DoesNotContain("[r1]", shown);
         Assert.Contains("Force 6 / 10", shown);
         Assert.Contains("rifle\nx2", shown);

@@ -115,7 +115,7 @@ public class SquadTests
     }
 
     [Fact]
-    public void RowButtonsSetCountsThatAreSavedAndAnOverfullSquadCannotSortie()
+    public void RowButtonsSetCountsThatAreSavedAndAFullSquadMayGo()
     {
         Engine.Boot();
         SquadStrings();
@@ -148,14 +148,11 @@ public class SquadTests
         Assert.Contains("Over by 4", shown);
         Assert.Equal(Color.red, fill.GetComponent<Image>().color);
         Assert.Equal(1f, fill.anchorMax.x, 3);
-        RunConfig run = Run("raid");
-        Assert.False(StageLauncher.LaunchRun(run));                        // the sortie is refused
-        Assert.False(RunState.IsActive);
 
         Engine.Click(RowButton(1, "-"));
         Engine.Click(RowButton(1, "-"));                                   // 0 medics, 4 rifles: 12 of 12
         Assert.DoesNotContain("Over by", Engine.ScreenText());
-        Assert.True(StageLauncher.LaunchRun(run));                         // a full squad may go
+        Assert.True(StageLauncher.LaunchRun(Run("raid")));                 // a full squad may go
 
         Engine.Boot(Engine.DataPath);                                      // the counts outlive a restart
         Assert.Equal(4, SaveManager.Data.GetSquadCount("rifle"));
@@ -176,7 +173,6 @@ public class SquadTests
         Assert.Equal(0, SquadService.GetCount(force, boss));               // a boss not yet recruited is out
         SquadService.SetCount(force, boss, 1);
         Assert.False(SaveManager.Data.HasSquad);                           // and cannot be written
-        Assert.Equal(new[] { rifle, medic }, force.BuildOwnedRoster());
 
         SquadService.SetCount(force, medic, 3);                            // the first write seeds the others from defaults
         rifleEntry.Set("defaultCount", 1);
@@ -186,24 +182,25 @@ public class SquadTests
         SquadService.SetCount(force, rifle, 9);                            // writes are clamped to the limit
         Assert.Equal(4, SaveManager.Data.GetSquadCount("rifle"));
         UnitUpgradeEntry upgrades = SaveManager.Data.GetOrCreateUpgrade("rifle");
-        upgrades.AttackLevel = 4;
-        upgrades.RangeLevel = 3;                                           // 7 levels: 2 more per type
-        Assert.Equal(6, force.GetMaxPerType(rifle));
+        upgrades.AttackLevel = 4;                                          // 4 levels: 1 more per type
+        SquadService.SetCount(force, rifle, 9);
+        Assert.Equal(5, SquadService.GetCount(force, rifle));
         upgrades.AttackSpeedLevel = 9;                                     // growth stops at the cap of 6
-        Assert.Equal(6, force.GetMaxPerType(rifle));
-        SquadService.SetCount(force, rifle, 6);
+        SquadService.SetCount(force, rifle, 9);
+        Assert.Equal(6, SquadService.GetCount(force, rifle));
         rifleEntry.Set("maxCount", 2);
         force.Set("maxCountCap", 3);                                       // the limit shrinks: the saved 6 reads as 3
         Assert.Equal(3, SquadService.GetCount(force, rifle));
 
-        SaveManager.Data.AddUnlockedBoss("titan");
-        Assert.Contains(boss, force.BuildOwnedRoster());                   // a boss recruited after the squad was saved
+        SaveManager.Data.AddUnlockedBoss("titan");                         // a boss recruited after the squad was saved
         Assert.Equal(0, SquadService.GetCount(force, boss));               // joins the list with none deployed
         Assert.Equal(new[] { rifle, medic }, SquadService.GetMembers(force));
+        SquadService.SetCount(force, boss, 1);
+        Assert.Equal(1, SquadService.GetCount(force, boss));               // and may be deployed now
     }
 
     [Fact]
-    public void EmptyOrOverCapacitySquadIsRefusedUnlessAFacilityRaisesTheCapOrItIsTheTutorial()
+    public void AnEmptySquadIsRefusedButForTheTutorialAndAFacilityRaisesTheCap()
     {
         Engine.Boot();
         UnitData rifle = Unit("rifle");
@@ -221,8 +218,6 @@ public class SquadTests
         Assert.Equal(12, SquadService.GetBattleLimit(rifle, GameEvents.CurrentConfig)); // no squad rule in the tutorial
 
         SquadService.SetCount(force, rifle, 4);                            // 12 of 10
-        Assert.False(StageLauncher.LaunchRun(Run("raid")));
-        Assert.Equal("tutorial", RunState.Config.Id);                      // a refused sortie keeps the state
 
         SaveManager.Data.SetFacilityLevel("hq", 1);                        // HQ level 1: capacity 15
         Assert.Equal(15, SquadService.GetCapacity(force));

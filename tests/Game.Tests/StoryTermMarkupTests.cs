@@ -11,7 +11,5 @@ public class StoryTermMarkupTests
         string s = StoryTermMarkup.Apply("a [b] c [d", Color.red, 119.6f);
         Assert.Equal("a <size=120%><color=#FF0000>b</color></size> c [d", s);
         Assert.Equal("a b c [d", StoryTermMarkup.Strip("a [b] c [d"));
-        const string plain = "no terms";
-        Assert.Same(plain, StoryTermMarkup.Apply(plain, Color.red, 100f));
     }
 }

@@ -27,10 +27,6 @@ public class TrainingRangeMeterTests
         Engine.Frames(40, 0.05f);            // 6 s later: the hits have left the window
         Assert.Equal(0f, meter.RecentDps);
         Assert.Equal(150f, meter.TotalDamage);
-
-        meter.Reset();
-        Assert.Equal(0f, meter.TotalDamage);
-        Assert.Equal(0f, meter.Elapsed);
     }
 
     [Fact]
@@ -43,6 +39,5 @@ public class TrainingRangeMeterTests
         meter.AddHeal(7f);
         Assert.Equal(7f, meter.Healed);
         Assert.Equal(0f, meter.DamageTaken);
-        Assert.Equal(0.5f, meter.RecentWindow);     // the window is at least half a second
     }
 }

@@ -126,6 +126,9 @@ public class TrainingRangeTests
         Assert.Equal(director.Meter.Kills.ToString(), kills.text);       // the data panel shows the count
         Assert.True(director.Meter.TotalDamage >= 500f);
         Assert.Equal("0", breaches.text);
+        Assert.True(Engine.ClickButton("SINGLE"));                       // another spawn mode: a new measurement
+        Engine.Frames(15);
+        Assert.Equal("0", kills.text);
 
         Assert.True(Engine.ClickButton("BACK"));
         Engine.Frame();

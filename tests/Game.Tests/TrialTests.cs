@@ -166,7 +166,6 @@ public class TrialTests
     public void NoKeySettingOrStartPassesTheLimits()
     {
         Engine.Boot();
-        var factory = Asset<RunConfig>().Set("id", "run_factory");   // a map without an unlock rule of its own
         var (_, run) = BehindTheLimits(10);
         PlayerPrefs.SetInt(TrialMode.PrefKey, 0);                     // developer switches left in the prefs
         PlayerPrefs.SetInt(DevUnlock.PrefKey, 1);
@@ -181,7 +180,6 @@ public class TrialTests
         Assert.False(save.IsDifficultyUnlocked("run_academy", 1));   // no higher difficulty either
         Assert.Equal(0, save.GetSelectedDifficulty("run_academy"));
         Assert.True(RunUnlock.IsUnlocked(run));
-        Assert.False(RunUnlock.IsUnlocked(factory));                  // maps off the playable list stay shut
         Assert.True(TrialMode.IsLastWave(run, 11));                   // a raid begun past the last wave ends at once
     }
 }

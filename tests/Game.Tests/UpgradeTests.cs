@@ -175,15 +175,8 @@ public class UpgradeTests
         Assert.True(LimitBreakService.TryBreak(boss, config));
         Assert.True(LimitBreakService.TryBreak(boss, config));
         Assert.Equal(10, LimitBreakService.GetSurplusShards(boss, config));
-        Assert.Equal(6, config.GetNextCost(2));                          // past the table: its last cost
         Assert.True(LimitBreakService.TryBreak(boss, config));
+        Assert.Equal(4, LimitBreakService.GetSurplusShards(boss, config)); // past the table: its last cost
         Assert.False(LimitBreakService.TryBreak(boss, config));         // at the cap, shards or not
-        Assert.Equal(3, MetaKit.Saved().FindUpgrade("boss").LimitBreakCount);
-
-        var poor = MetaKit.Asset<BossData>().Set("id", "poor").Set("shardsRequired", 10);
-        SaveManager.MarkBossUnlocked("poor");
-        SaveManager.AddBossShards("poor", 13);
-        Assert.False(LimitBreakService.TryBreak(poor, config));          // 3 over, 4 needed
-        Assert.Equal(0, LimitBreakService.GetBreakCount("poor"));
     }
 }

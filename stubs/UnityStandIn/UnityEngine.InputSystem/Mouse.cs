@@ -46,19 +46,13 @@ namespace UnityEngine.InputSystem
             position.value = point;
         }
 
-        internal void AddScroll(Vector2 amount)
-        {
-            scroll.value += amount;
-        }
-
-        /// <summary>End of a frame: edges and the frame's motion and scroll are spent.</summary>
+        /// <summary>End of a frame: edges and the frame's motion are spent.</summary>
         internal void EndFrame()
         {
             leftButton.ClearEdges();
             rightButton.ClearEdges();
             middleButton.ClearEdges();
             delta.value = Vector2.zero;
-            scroll.value = Vector2.zero;
         }
     }
 }

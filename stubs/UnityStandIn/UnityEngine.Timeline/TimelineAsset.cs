@@ -31,8 +31,6 @@ namespace UnityEngine.Timeline
             return CreateTrack<T>(null, trackName);
         }
 
-        public IEnumerable<TrackAsset> GetRootTracks() { return m_Tracks.ToArray(); }
-
         /// <summary>Every track, sub-tracks after their parent, in order.</summary>
         public IEnumerable<TrackAsset> GetOutputTracks()
         {
@@ -47,8 +45,6 @@ namespace UnityEngine.Timeline
             all.Add(track);
             foreach (TrackAsset child in track.children) Collect(child, all);
         }
-
-        public int outputTrackCount { get { return ((List<TrackAsset>)GetOutputTracks()).Count; } }
 
         /// <summary>The end of the last clip on any track.</summary>
         public override double duration

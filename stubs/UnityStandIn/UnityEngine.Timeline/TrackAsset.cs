@@ -52,19 +52,6 @@ namespace UnityEngine.Timeline
 
         public IEnumerable<TimelineClip> GetClips() { return m_Clips.ToArray(); }
 
-        /// <summary>A clip of this track's TrackClipType, after the last clip.</summary>
-        public TimelineClip CreateDefaultClip()
-        {
-            var attr = GetType().GetCustomAttribute<TrackClipTypeAttribute>(true);
-            if (attr == null || attr.inspectedType == null || !typeof(ScriptableObject).IsAssignableFrom(attr.inspectedType)
-                || !typeof(IPlayableAsset).IsAssignableFrom(attr.inspectedType))
-            {
-                Debug.LogWarning("Cannot create a default clip for " + GetType().Name + ": it names no playable clip type.");
-                return null;
-            }
-            return AddClip(ScriptableObject.CreateInstance(attr.inspectedType));
-        }
-
         /// <summary>A clip of asset type <typeparamref name="T"/>, after the last clip.</summary>
         public TimelineClip CreateClip<T>() where T : ScriptableObject, IPlayableAsset
         {

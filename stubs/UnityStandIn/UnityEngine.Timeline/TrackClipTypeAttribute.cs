@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Timeline.TrackClipTypeAttribute: the clip asset type a track holds (CreateDefaultClip makes one).
+// Stand-in for UnityEngine.Timeline.TrackClipTypeAttribute: the clip asset type a track holds.
 using System;
 
 namespace UnityEngine.Timeline

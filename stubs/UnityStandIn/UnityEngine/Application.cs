@@ -10,7 +10,6 @@ namespace UnityEngine
         public static bool isEditor { get { return false; } }
         public static bool isBatchMode { get { return false; } }
         public static bool isFocused { get { return true; } }
-        public static bool runInBackground { get; set; }
         public static string persistentDataPath { get { return Engine.DataPath; } }
         public static string version { get { return Engine.Version; } }
         public static string productName { get { return Engine.ProductName; } }
@@ -39,7 +38,6 @@ namespace UnityEngine
         {
             quitting = null;
             targetFrameRate = -1;
-            runInBackground = false;
         }
     }
 }

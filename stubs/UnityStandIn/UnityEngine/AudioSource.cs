@@ -98,7 +98,7 @@ namespace UnityEngine
             playing = true;
             startOffset = 0f;
             startTime = Now + (delay > 0f ? delay : 0f);
-            UnityStandIn.Engine.LogPlay(this, clip, 1f, false);
+            UnityStandIn.Engine.LogPlay(this, clip);
         }
 
         public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
@@ -107,7 +107,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            UnityStandIn.Engine.LogPlay(this, clip, volumeScale, true);
+            UnityStandIn.Engine.LogPlay(this, clip);
         }
 
         public void Stop()
