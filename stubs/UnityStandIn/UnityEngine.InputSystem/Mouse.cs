@@ -1,11 +1,11 @@
-// Stand-in for UnityEngine.InputSystem.Mouse (Input System package): the mouse the host moves, clicks and scrolls through UnityStandIn.Engine.
+// Stand-in for UnityEngine.InputSystem.Mouse (Input System package): the mouse the host moves and clicks through UnityStandIn.Engine.
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
     /// <summary>
-    /// The one mouse. position is in screen pixels (origin bottom left); delta and scroll hold what the host
-    /// moved and scrolled since the last frame ended.
+    /// The one mouse. position is in screen pixels (origin bottom left); delta holds what the host moved
+    /// since the last frame ended; the wheel is never scrolled, so scroll stays zero.
     /// </summary>
     public class Mouse
     {
