@@ -31,6 +31,8 @@ public class AbilityBar : MonoBehaviour
 
     // 複製したボタン。
     private readonly List<AbilityButtonView> buttons = new List<AbilityButtonView>();
+    // 各ボタンが受け持つアビリティの番号(buttons と同じ並び)。
+    private readonly List<int> abilityIndices = new List<int>();
 
     private AbilityData targetingAbility;
     private AbilityTooltip tooltip;
@@ -89,7 +91,8 @@ public class AbilityBar : MonoBehaviour
 
         for (int i = 0; i < buttons.Count; i++)
         {
-            buttons[i].SetState(controller.GetRemainingCooldown(i), available, i == targetingIndex, controller.CanAfford(i));
+            int abilityIndex = abilityIndices[i];
+            buttons[i].SetState(controller.GetRemainingCooldown(abilityIndex), available, abilityIndex == targetingIndex, controller.CanAfford(abilityIndex));
         }
     }
 
@@ -127,6 +130,7 @@ public class AbilityBar : MonoBehaviour
             button.Setup(ability, keyLabel, () => HandleButtonClicked(index));
             button.SetHoverHandler(HandleButtonHover);
             buttons.Add(button);
+            abilityIndices.Add(index);
         }
 
         // 説明カードの大きさ・文字の色は、デザインの見た目の設定(UiTheme)から読む。
