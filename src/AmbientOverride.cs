@@ -38,7 +38,7 @@ public static class AmbientOverride
         // A null owner could never be removed by Pop, so it is rejected.
         if (owner == null) return;
         // Destroyed owners are purged before the count check, so a stack holding only dead entries
-        // counts as empty and the base is recaptured.
+        // counts as empty and the ambient base is recaptured.
         RemoveDestroyed();
         // The base is captured before the first override is written; capturing later would save an
         // override as the "normal" light.
@@ -84,8 +84,9 @@ public static class AmbientOverride
         // Measured before the environment is rebuilt so the rebuilt value can be compared against
         // it.
         float fromAmbient = Brightness(RenderSettings.ambientProbe);
-        // Reflection intensity is read before UpdateEnvironment.
-        baseReflection = RenderSettings.reflectionIntensity;
+        // Reflection intensity is read before UpdateEnvironment, and kept if a base is still held,
+        // since the current value may then belong to a destroyed owner's override.
+        if (!hasBase) baseReflection = RenderSettings.reflectionIntensity;
         DynamicGI.UpdateEnvironment();
         baseAmbient = RenderSettings.ambientProbe;
         float settled = Brightness(baseAmbient);
