@@ -69,8 +69,8 @@ public class BountyPointer : MonoBehaviour
     {
         target = null;
         pointTarget = null;
-        // Needs Build to have run, since root is only set there.
-        root.gameObject.SetActive(false);
+        // Needs Build to have run, since the arrow and label are only set there.
+        SetVisible(false);
     }
 
     void Build(RectTransform canvas, Color color, TMP_FontAsset font, float pointerSize, Vector2 pointerMargin)
@@ -109,7 +109,7 @@ public class BountyPointer : MonoBehaviour
         labelRect = labelText.rectTransform;
         labelRect.sizeDelta = new Vector2(200f, 40f);
 
-        root.gameObject.SetActive(false);
+        SetVisible(false);
     }
 
     void LateUpdate()
@@ -122,7 +122,7 @@ public class BountyPointer : MonoBehaviour
 
         if (target == null && pointTarget == null)
         {
-            root.gameObject.SetActive(false);
+            SetVisible(false);
             return;
         }
 
@@ -166,7 +166,7 @@ public class BountyPointer : MonoBehaviour
         // 画面内に収まり、カメラの背後でもなければ矢を出さない。
         if (!behind && Mathf.Abs(local.x) <= maxExtent.x && Mathf.Abs(local.y) <= maxExtent.y)
         {
-            root.gameObject.SetActive(false);
+            SetVisible(false);
             return;
         }
 
@@ -201,7 +201,13 @@ public class BountyPointer : MonoBehaviour
         // time, so it keeps pulsing while the game is paused.
         arrow.localScale = new Vector3(pulse, pulse, 1f);
 
-        root.gameObject.SetActive(true);
+        SetVisible(true);
+    }
+
+    private void SetVisible(bool visible)
+    {
+        arrow.gameObject.SetActive(visible);
+        labelRect.gameObject.SetActive(visible);
     }
 
     static Sprite CreateArrowSprite()
