@@ -170,7 +170,7 @@ public class CarrierBarricade : MonoBehaviour
         }
         away.Normalize();
         // A horizontal axis at right angles to the slide direction, used for tipping.
-        Vector3 axis = Vector3.Cross(away, Vector3.up);
+        Vector3 axis = Vector3.Cross(Vector3.up, away);
 
         int count = parts.Length;
         Vector3[] start = new Vector3[count];
