@@ -117,6 +117,7 @@ public class CarrierElevator : MonoBehaviour
     private bool isBusy;
     private bool cancelled;
     private bool lampsLit;
+    private bool warningOn;
     private float blinkTimer;
     private int spawnCount;
     private Coroutine routine;
@@ -124,7 +125,7 @@ public class CarrierElevator : MonoBehaviour
     /// <summary>灯りを点滅させる。</summary>
     private void Update()
     {
-        if (!isBusy || warningLamps.Length == 0) return;
+        if (!warningOn || warningLamps.Length == 0) return;
         blinkTimer -= Time.deltaTime;
         if (blinkTimer <= 0f)
         {
@@ -239,6 +240,7 @@ public class CarrierElevator : MonoBehaviour
             label.gameObject.SetActive(on);
             if (on) label.text = Loc.Get("gimmick.elevator.label");
         }
+        warningOn = on;
         // 灯りの色を、いったんもとに戻しておく。
         lampsLit = false;
         // A zero timer makes the next Update switch the lamps on at once.
