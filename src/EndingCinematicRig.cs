@@ -34,6 +34,7 @@ public class EndingCinematicRig : MonoBehaviour
     private StoryCatalog storyCatalog;
     private EndingCinematicView view;
     private readonly Dictionary<string, Transform> markers = new Dictionary<string, Transform>();
+    private readonly Dictionary<AnimationTrack, Animator> placeholderBindings = new Dictionary<AnimationTrack, Animator>();
     private string titleText = string.Empty;
     private bool started;
     /// <summary>
@@ -442,7 +443,9 @@ public class EndingCinematicRig : MonoBehaviour
             var track = binding.sourceObject as AnimationTrack;
             if (track == null) continue;
             var bound = director.GetGenericBinding(track) as Animator;
-            // A slot is found by the Animator its track is bound to right now. Tracks bound to
+            if (placeholderBindings.TryGetValue(track, out Animator original)) bound = original;
+            else placeholderBindings[track] = bound;
+            // A slot is found by the Animator its track was first bound to. Tracks bound to
             // anything other than a slot's Placeholder are left alone.
             EndingActorSlot slot = actors.Find(a => a != null && a.Placeholder != null && a.Placeholder == bound);
             if (slot == null) continue;
