@@ -270,6 +270,8 @@ public class GameCameraController : MonoBehaviour
             return;
         }
 
+        glideTarget = null;
+        glideRemaining = 0f;
         isFocusLocked = false;
         isReturningFromFocus = true;
         targetPivot = savedPivot;
