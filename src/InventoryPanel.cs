@@ -434,12 +434,13 @@ public class InventoryPanel : MonoBehaviour
         if (count > 0)
         {
             lastDismantled = Loc.Get("dismantle.bulk.done", count, JoinParts(parts));
+            Render();
             GameEvents.RaiseSoundRequested(SoundId.Stamp);
         }
         else
         {
             // Nothing was dismantled, so no result line is set. The list and the bulk button are
-            // redrawn here instead.
+            // redrawn here.
             Render();
         }
     }
