@@ -346,13 +346,14 @@ public class RoadNetwork : MonoBehaviour
             if (at == target) return true;
 
             int next = -1;
-            float best = field[at];
-            foreach ((int other, float, int) item in neighbors[at])
+            float best = float.PositiveInfinity;
+            foreach ((int other, float length, int) item in neighbors[at])
             {
                 int other = item.other;
-                if (field[other] < best)
+                float total = field[other] + item.length;
+                if (field[other] < field[at] && total < best)
                 {
-                    best = field[other];
+                    best = total;
                     next = other;
                 }
             }
