@@ -263,7 +263,7 @@ public class ShotEffectPlayer : MonoBehaviour
         line.SetPosition(0, starts[i]);
         // The flash length shrinks from the full length to 60% of it as it fades.
         line.SetPosition(1, starts[i] + directions[i] * (flashLength * (0.6f + 0.4f * remain)));
-        line.widthMultiplier = remain;
+        line.widthMultiplier = flashWidth * remain;
 
         var hot = Color.Lerp(colors[i], Color.white, 0.7f);
         line.startColor = WithAlpha(hot, remain);
