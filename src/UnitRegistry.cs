@@ -56,8 +56,7 @@ public static class UnitRegistry
             return false;
         }
 
-        // Register may have put the unit back into enemies while it was concealed. This check
-        // stops a duplicate entry.
+        // The unit may already be in enemies. This check stops a duplicate entry.
         if (!enemies.Contains(unit))
         {
             enemies.Add(unit);
@@ -147,6 +146,11 @@ public static class UnitRegistry
     {
         // The list is chosen by faction, and a unit already in it is not added twice.
         List<Unit> list = unit.Faction == Faction.Ally ? allies : enemies;
+        if (list == enemies && concealedEnemies.Contains(unit))
+        {
+            return;
+        }
+
         if (!list.Contains(unit))
         {
             list.Add(unit);
