@@ -71,6 +71,7 @@ public class IceRidgeLift : MonoBehaviour
     private bool isBusy;
     private bool cancelled;
     private bool lampsLit;
+    private bool warningOn;
     private float blinkTimer;
     private int spawnCount;
     private Coroutine routine;
@@ -305,7 +306,7 @@ public class IceRidgeLift : MonoBehaviour
             }
         }
 
-        if (!isBusy || warningLamps.Length == 0)
+        if (!warningOn || warningLamps.Length == 0)
         {
             return;
         }
@@ -483,6 +484,7 @@ public class IceRidgeLift : MonoBehaviour
             }
         }
 
+        warningOn = on;
         lampsLit = false;
         blinkTimer = 0f;
         SetLamps(lampOff);
