@@ -125,6 +125,17 @@ public class GimmickTests
         var ridge = ScriptableObject.CreateInstance<IceRidgeGimmickData>().Set("liftFirstWave", 1).Set("liftChance", 1f)
             .Set("liftDelayRange", new Vector2(1f, 1f)).Set("liftWarningSeconds", 1f).Set("liftTravelSeconds", 0.5f);
         var warned = new List<string>();
+        var lampOn = new Material((Shader)null);
+        var lampOff = new Material((Shader)null);
+        var lamps = new List<Renderer>();
+        var signs = new List<GameObject>();   // each gimmick's warning sign, beside its lamp
+        Renderer Lamp(GameObject owner)
+        {
+            var lamp = new GameObject("Lamp");
+            lamp.transform.SetParent(owner.transform, false);
+            lamps.Add(lamp.AddComponent<MeshRenderer>());
+            return lamps[^1];
+        }
         GameEvents.OnReinforcementWarned += warned.Add;
         try
         {
@@ -134,13 +145,20 @@ public class GimmickTests
                 {
                     GameObject deck = Inactive("Elevators", Vector3.zero);
                     deck.AddComponent<CarrierElevatorDirector>().Set("data", data);
-                    Inactive("Elevator", new Vector3(x, 0f, 20f), deck).AddComponent<CarrierElevator>().Set("data", data);
+                    GameObject elevator = Inactive("Elevator", new Vector3(x, 0f, 20f), deck);
+                    var beacon = new GameObject("Beacon");
+                    elevator.AddComponent<CarrierElevator>().Set("data", data).Set("lampOn", lampOn).Set("lampOff", lampOff)
+                        .Set("warningLamps", new[] { Lamp(elevator) }).Set("warningBeacons", new[] { beacon });
+                    signs.Add(beacon);
                     deck.SetActive(true);
                 }
                 GameObject wall = Inactive("Lifts", Vector3.zero);
                 wall.AddComponent<IceRidgeLiftDirector>().Set("data", ridge);
                 GameObject lift = Inactive("Lift", new Vector3(-15f, 0f, 20f), wall);
-                lift.AddComponent<IceRidgeLift>().Set("data", ridge).Set("label", Label(lift));
+                TextMeshPro label = Label(lift);
+                lift.AddComponent<IceRidgeLift>().Set("data", ridge).Set("label", label).Set("lampOn", lampOn).Set("lampOff", lampOff)
+                    .Set("warningLamps", new[] { Lamp(lift) });
+                signs.Add(label.gameObject);
                 wall.SetActive(true);
             });
             Assert.Equal(WavePhase.Prepare, GameEvents.CurrentPhase);
@@ -149,6 +167,16 @@ public class GimmickTests
             Assert.True(Engine.FramesUntil(() => UnitRegistry.Enemies.Count == 3 + 2 + 2, 600));
             Engine.Frames(120);
             Assert.Equal(7, UnitRegistry.Enemies.Count);                   // none from the elevator whose first wave is 2
+
+            // Once a warning ends, its lamp stays off while the platform and the cage go back.
+            bool litWithoutWarning = false;
+            Assert.True(Engine.FramesUntil(() =>
+            {
+                litWithoutWarning |= Enumerable.Range(0, lamps.Count).Any(i => lamps[i].sharedMaterial == lampOn && !signs[i].activeSelf);
+                return UnityEngine.Object.FindObjectsByType<CarrierElevator>(FindObjectsSortMode.None).All(e => !e.IsBusy)
+                    && UnityEngine.Object.FindObjectsByType<IceRidgeLift>(FindObjectsSortMode.None).All(l => !l.IsBusy);
+            }, 900));
+            Assert.False(litWithoutWarning);
         }
         finally
         {
