@@ -23,6 +23,7 @@ public class GimmickTests
             ["gimmick.ciws.not_combat"] = "CIWS: only in combat",
             ["gimmick.ciws.busy"] = "CIWS busy",
             ["gimmick.lift.forecast"] = "Lift: reinforcements next wave",
+            ["gimmick.lift.pointer"] = "Lift this way",
             ["gimmick.bridge.last"] = "Last road over the crevasse",
             ["gimmick.bridge.fell"] = "Bridge down: {0} fell",
             ["gimmick.bridge.down"] = "Bridge back in {0} waves",
@@ -139,7 +140,7 @@ public class GimmickTests
         GameEvents.OnReinforcementWarned += warned.Add;
         try
         {
-            BattleScene.Open(BattleScene.MakeStage("cv", BattleScene.MakeWave(0, BattleScene.Group(sitter, 3))), map: () =>
+            BattleScene b = BattleScene.Open(BattleScene.MakeStage("cv", BattleScene.MakeWave(0, BattleScene.Group(sitter, 3))), map: () =>
             {
                 foreach ((CarrierGimmickData data, float x) in new[] { (carrier, 15f), (lateCarrier, 40f) })
                 {
@@ -163,6 +164,12 @@ public class GimmickTests
             });
             Assert.Equal(WavePhase.Prepare, GameEvents.CurrentPhase);
             Assert.Contains("Lift: reinforcements next wave", Engine.ScreenText());   // forecast while preparing
+            Assert.DoesNotContain("Lift this way", Engine.ScreenText());            // the lift in view: no arrow
+            Quaternion view = b.Camera.transform.rotation;
+            b.Camera.transform.rotation = Quaternion.LookRotation(Vector3.right);
+            Engine.Frame();
+            Assert.Contains("Lift this way", Engine.ScreenText());                  // out of view: the arrow and its label at the edge
+            b.Camera.transform.rotation = view;
 
             Assert.True(Engine.FramesUntil(() => UnitRegistry.Enemies.Count == 3 + 2 + 2, 600));
             Engine.Frames(120);
