@@ -70,6 +70,13 @@ public class WeaponTests
         Assert.Contains("dismantle.done", Engine.ScreenText());
         Assert.False(weaponName.isActiveAndEnabled);                // the slot heard the weapon go
         Assert.Contains("weapon.none", Engine.ScreenText());
+
+        SaveManager.AddWeapon(new WeaponInstance("smg9", ItemRarity.Uncommon, 0.1f, null));
+        Assert.True(Engine.ClickButton("inv.tab.weapons"));            // redrawn with the new weapon
+        Assert.True(Engine.ClickButton("dismantle.bulk.button"));
+        Assert.True(Engine.ClickButton("dismantle.ok"));
+        Assert.Empty(MetaKit.Saved().Weapons);
+        Assert.Contains("dismantle.bulk.done", Engine.ScreenText());   // the result line after the redraw
     }
 
     [Fact]
