@@ -541,7 +541,7 @@ public class EndingCinematicView : MonoBehaviour
         subtitleBand.enabled = false;
         // Anchors stretch across the subtitle width, so sizeDelta.x adds to it: 1500 + 520 gives a
         // band 2020 wide and 210 tall, centred 48 px above the subtitle's bottom edge.
-        SetRect((RectTransform)subtitleBand.rectTransform, new Vector2(0f, 0f), new Vector2(1f, 0f),
+        SetRect(subtitleBand.rectTransform, new Vector2(0f, 0f), new Vector2(1f, 0f),
             new Vector2(0.5f, 0.5f), CenteredBandSize, new Vector2(0f, 48f));
 
         subtitleBody = CreateText("Body", subtitleObject.transform, SubtitleSize, textColor);

@@ -274,7 +274,7 @@ public class SaveSlotPanel : MonoBehaviour
         row.Portrait.enabled = row.Portrait.sprite != null;
 
         // ロードは中身のあるスロットだけ。セーブは自動保存以外のどこへでも書ける。
-        var selectable = (int)mode == (int)Mode.Save ? !isAuto : hasData;
+        var selectable = mode == Mode.Save ? !isAuto : hasData;
         row.Button.interactable = selectable;
         row.Accent.color = selectable ? SelectColor : UiRuntimeKit.WithAlpha(SubColor, 0.4f);
 
@@ -329,7 +329,7 @@ public class SaveSlotPanel : MonoBehaviour
         var info = SaveManager.GetSlotInfo(slot);
         var name = GetSlotName(slot);
 
-        dialogText.text = (int)mode == (int)Mode.Save
+        dialogText.text = mode == Mode.Save
             ? Loc.Get(info.Exists ? "save.confirm.save" : "save.confirm.save_empty", name)
             : Loc.Get("save.confirm.load", name);
 
@@ -352,7 +352,7 @@ public class SaveSlotPanel : MonoBehaviour
             return;
         }
 
-        if ((int)mode == (int)Mode.Save)
+        if (mode == Mode.Save)
         {
             var saved = SaveManager.SaveToSlot(slot);
             ShowNotice(saved
