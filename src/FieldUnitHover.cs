@@ -99,7 +99,7 @@ public class FieldUnitHover : MonoBehaviour
 		}
 		Vector2 mousePosition = current.position.ReadValue();
 		// The radius scales with screen height, so at 600 px the pick radius of 60 becomes 30.
-		float scale = (float)Screen.height / 1200f;
+		float scale = Screen.height / ReferenceHeight;
 		float radius = pickRadius * scale;
 		Unit unit = FindNearest(mousePosition, radius, out var point, out var owner);
 		// Once shown, a unit is kept until the cursor leaves radius × keepRadiusScale. At 1200 px

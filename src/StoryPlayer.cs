@@ -870,7 +870,7 @@ public class StoryPlayer : MonoBehaviour
         boxRect.anchorMax = new Vector2(1f, 0f);
         boxRect.pivot = new Vector2(0.5f, 0f);
         boxRect.offsetMin = new Vector2(BoxMargin, BoxMargin);
-        boxRect.offsetMax = new Vector2(-48f, 48f + BoxHeight);
+        boxRect.offsetMax = new Vector2(-BoxMargin, BoxMargin + BoxHeight);
         UiRuntimeKit.StyleInstrumentPanel(boxImage, theme, true, BoxAlpha);
         // The text box and every label have raycasting turned off, so clicks on them fall through
         // to the stage button behind them and advance the story.
@@ -904,7 +904,7 @@ public class StoryPlayer : MonoBehaviour
 
         // This sits just above the text box: 48 + 290 + 28 = 366 units from the bottom.
         glossaryCard = StoryGlossaryCard.Create(canvasObject.transform, theme, font,
-            new Vector2(-48f, 48f + BoxHeight + 28f), termColor, termSizePercent);
+            new Vector2(-BoxMargin, BoxMargin + BoxHeight + CardGap), termColor, termSizePercent);
 
         Button auto = CreateButton("AutoButton", canvasObject.transform, ToolButtonSize, 24f, out autoLabel, ButtonLook.Slant);
         autoBackground = auto.GetComponent<Image>();

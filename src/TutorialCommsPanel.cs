@@ -76,7 +76,7 @@ public class TutorialCommsPanel : MonoBehaviour
 
     // いまの置き方
     private bool isOverPopups;          // 手前へ出たか
-    private int normalSortingOrder = 150; // いつもの並び順【TU-4b】
+    private int normalSortingOrder = NormalSortingOrder; // いつもの並び順【TU-4b】
     private Vector2 boxAnchor = new Vector2(0f, 0.5f);      // 箱の立ち方(既定: 左端のまんなか)
     private Vector2 boxPosition = BoxPosition;              // 箱の置き位置(anchoredPosition)
     private float boxHeight = BoxSize.y;                    // 箱の高さ(本文が長くなると伸びる)
