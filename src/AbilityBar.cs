@@ -39,7 +39,7 @@ public class AbilityBar : MonoBehaviour
     private AbilityButtonView hoveredButton;
 
     /// <summary>
-    /// 【DT-2】ボタンの四角(チュートリアルの光らせ先)。
+    /// ボタンの四角(チュートリアルの光らせ先)。
     /// </summary>
     public RectTransform GetButtonRect(int index)
     {

@@ -50,13 +50,13 @@ public class AbilityButtonView : MonoBehaviour, IPointerEnterHandler, IPointerEx
     // いま表示している残り秒数(出していなければ -1)。
     private int shownSeconds = -1;
 
-    /// <summary>【DT-2】このボタンのアビリティ。</summary>
+    /// <summary>このボタンのアビリティ。</summary>
     public AbilityData Ability
     {
         get { return ability; }
     }
 
-    /// <summary>【DT-2】キーの文字。</summary>
+    /// <summary>キーの文字。</summary>
     public string KeyLabel
     {
         get { return keyName; }

@@ -181,7 +181,7 @@ public class AbilityExplosionFx : MonoBehaviour
         // becomes 13.
         float count = Mathf.Max(0f, power);
 
-        // 【LX-3】低階層の画質では粒の数を半分にする
+        // 低階層の画質では粒の数を半分にする
         // 見た目(大きさ・光)は残すので、派手さは落ち着く
         if (QualitySettings.GetQualityLevel() <= lowQualityLevel)
         {

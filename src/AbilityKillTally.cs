@@ -190,7 +190,7 @@ public class AbilityKillTally : MonoBehaviour
         }
     }
 
-    // 【LX-4】地雷の種が、はじめの爆発に続いて連鎖した。はじめの爆発で数え始めて
+    // 地雷の種が、はじめの爆発に続いて連鎖した。はじめの爆発で数え始めて
     // いない場合は、ここから数える
     private void HandleMineExploded(AbilityData ability, Vector3 point)
     {

@@ -4,7 +4,7 @@ using UnityEngine;
 // 設置型のアビリティで置くもの(今は地雷)。敵が近づくと爆発する。
 // 点線の円は子の AbilityRangeCircle で描く(共通の部品なので、
 // 同じ描き方は持たない)
-// 【LX-3】半径の円の線と色も、この子に任せる(共通の部品に集めた)
+// 半径の円の線と色も、この子に任せる(共通の部品に集めた)
 public class AbilityMine : MonoBehaviour
 {
     // 見た目の寸法(半径・時間は AbilityData から取る)
@@ -25,7 +25,7 @@ public class AbilityMine : MonoBehaviour
     private bool hasExploded;
     private readonly List<Unit> targetBuffer = new List<Unit>();
 
-    // 【LX-4】何個かに分けて置いたとき、その一団(この地雷がその中の一個のとき)
+    // 何個かに分けて置いたとき、その一団(この地雷がその中の一個のとき)
     private AbilityMineCluster cluster;
     private float shakeStrength;
     private float shakeSeconds;
@@ -42,7 +42,7 @@ public class AbilityMine : MonoBehaviour
         BuildVisual(lineMaterial, bodyMaterial, stats.Radius);
     }
 
-    // 【LX-4】何個かに分けて置く。その一団の見張りの下に入れる。
+    // 何個かに分けて置く。その一団の見張りの下に入れる。
     // 爆発の半径の円が一個に付き一つ付くので、中心の一つだけにつける
     public void SetupInCluster(AbilityData ability, Material lineMaterial, Material bodyMaterial, AbilityMineCluster owner, float ringRadius, float shake, float shakeDuration)
     {
@@ -109,7 +109,7 @@ public class AbilityMine : MonoBehaviour
             targetBuffer.Clear();
 
             // 演出はゲーム本体が持つ(張ったもの=持たない、の流れ)
-            // 【LX-4】爆風と、それにぶつかったように揺れるカメラ
+            // 爆風と、それにぶつかったように揺れるカメラ
             GameEvents.RaiseAbilityMineExploded(data, center);
             GameEvents.RaiseExplosion(center, stats.Radius);
             if (shakeStrength > 0f && shakeSeconds > 0f)
@@ -117,7 +117,7 @@ public class AbilityMine : MonoBehaviour
                 GameEvents.RaiseCameraShakeRequested(shakeStrength, shakeSeconds);
             }
 
-            // 【LX-4】一団の見張りに知らせて、次を連鎖させる
+            // 一団の見張りに知らせて、次を連鎖させる
             if (cluster != null)
             {
                 // The cluster ignores this once its chain has started, so only the first mine to
@@ -232,7 +232,7 @@ public class AbilityMine : MonoBehaviour
         }
 
         // 設置できる範囲の円(点線。明るい作業用の Unlit に、効果色を当てて表す)
-        // 【LX-4】この円が何の範囲を示すか(爆発なのか、引き寄せなのか)は、置くものが決める
+        // この円が何の範囲を示すか(爆発なのか、引き寄せなのか)は、置くものが決める
         // 地雷の一団では、爆発の半径はここに付けない(一団の見張りが付ける)
         ringColor = color;
         // Non-center cluster mines get no ring. ring stays null, so Update skips the pulse for

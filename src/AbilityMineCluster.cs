@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// 【LX-4】地雷の種。何個かに分けて置いて、どれが起爆しても連鎖して爆発させる
+// 地雷の種。何個かに分けて置いて、どれが起爆しても連鎖して爆発させる
 public class AbilityMineCluster : MonoBehaviour
 {
     private readonly List<AbilityMine> mines = new List<AbilityMine>();

@@ -17,7 +17,7 @@ public class BattleChatterDirector : MonoBehaviour
     private BattleHintDirector hints;
     private BattleChatterData data;
     private AffectionConfig affectionConfig;
-    /// <summary>ラインを突破された時の大きなカットイン(【BR-3】)。</summary>
+    /// <summary>ラインを突破された時の大きなカットイン。</summary>
     private BreachCutIn cutIn;
 
     /// <summary>
@@ -137,7 +137,7 @@ public class BattleChatterDirector : MonoBehaviour
         isEnded = true;
     }
 
-    /// <summary>【BC-3】敵を倒した・味方がやられた。</summary>
+    /// <summary>敵を倒した・味方がやられた。</summary>
     private void HandleUnitDied(Unit unit)
     {
         if (unit == null || isEnded)
@@ -165,7 +165,7 @@ public class BattleChatterDirector : MonoBehaviour
         }
     }
 
-    /// <summary>【BC-4】味方が敵化した(1体でも)。</summary>
+    /// <summary>味方が敵化した(1体でも)。</summary>
     private void HandleUnitSpawned(Unit unit)
     {
         if (unit == null || unit.Form != UnitForm.DefectedAlly || unit.Data == null)
@@ -182,7 +182,7 @@ public class BattleChatterDirector : MonoBehaviour
         defectedThisFrame.Add(unit.Data);
     }
 
-    /// <summary>【BC-4】ベースを占領された。近くの生きている子に言わせる。ラインを突破した時は
+    /// <summary>ベースを占領された。近くの生きている子に言わせる。ラインを突破した時は
     ///  BR-3 の大きなカットインが出るため、ここでは出さない。</summary>
     private void HandleBaseOccupied(DefenseBase occupiedBase)
     {
@@ -222,7 +222,7 @@ public class BattleChatterDirector : MonoBehaviour
         TrySay(BattleChatterEvent.AllyDefected, speaker, changed, null, intruded);
     }
 
-    /// <summary>【BC-2】コアの危機。ウェーブの準備に入ると、また鳴る。</summary>
+    /// <summary>コアの危機。ウェーブの準備に入ると、また鳴る。</summary>
     private void HandleBaseDamaged(DefenseBase damagedBase)
     {
         if (damagedBase == null || isEnded || damagedBase.IsOccupied || damagedBase.MaxDurability <= 0 || coreWarnedBases.Contains(damagedBase))
@@ -244,7 +244,7 @@ public class BattleChatterDirector : MonoBehaviour
         TrySay(BattleChatterEvent.CoreDanger, SpeakerData(respondent, damagedBase.transform.position));
     }
 
-    /// <summary>【BC-3】ウェーブをしのいだ。</summary>
+    /// <summary>ウェーブをしのいだ。</summary>
     private void HandleWaveCleared(int waveNumber, int reward)
     {
         if (isEnded)
@@ -255,7 +255,7 @@ public class BattleChatterDirector : MonoBehaviour
         TrySay(BattleChatterEvent.WaveCleared, RandomLivingAllyData());
     }
 
-    /// <summary>【BC-3】大群の出来事を受けた。</summary>
+    /// <summary>大群の出来事を受けた。</summary>
     private void HandleRunEventResolved(RunEventData runEvent, bool accepted)
     {
         if (isEnded || runEvent == null || runEvent.Type != RunEventType.Horde || !accepted)
@@ -266,7 +266,7 @@ public class BattleChatterDirector : MonoBehaviour
         TrySay(BattleChatterEvent.HordeAccepted, RandomLivingAllyData());
     }
 
-    /// <summary>【BC-3】ボス登場。</summary>
+    /// <summary>ボス登場。</summary>
     private void HandleBossSpawned(Unit boss)
     {
         if (boss != null && !isEnded)
@@ -275,7 +275,7 @@ public class BattleChatterDirector : MonoBehaviour
         }
     }
 
-    /// <summary>【BC-3】ボスの体力が割合を割った(1体に1回)。</summary>
+    /// <summary>ボスの体力が割合を割った(1体に1回)。</summary>
     private void HandleUnitDamaged(Unit unit)
     {
         if (unit == null || isEnded || unit.Form != UnitForm.Boss || unit.IsDead || unit.MaxHp <= 0f || halfHealthBosses.Contains(unit))
@@ -291,7 +291,7 @@ public class BattleChatterDirector : MonoBehaviour
         }
     }
 
-    /// <summary>【BC-3】ボスを倒した。</summary>
+    /// <summary>ボスを倒した。</summary>
     private void HandleBossDefeated(BossData boss)
     {
         if (boss != null && !isEnded)
@@ -321,7 +321,7 @@ public class BattleChatterDirector : MonoBehaviour
             boss, boss, followUp: true);
     }
 
-    /// <summary>【BC-4】占領・敵化・突破の時の EVE の割り込み。その出来事の EVE のセリフがある
+    /// <summary>占領・敵化・突破の時の EVE の割り込み。その出来事の EVE のセリフがある
     ///  時だけ鳴る。</summary>
     private bool TryEveIntrusion(BattleChatterEvent chatterEvent, UnitData target)
     {

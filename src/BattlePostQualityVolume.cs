@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
-/// <summary>【QO-3】ゲーム開始時に、戦闘の仕上げ効果(今は Bloom)の強さを選び、先に用意した Volume で上書きする。
+/// <summary>ゲーム開始時に、戦闘の仕上げ効果(今は Bloom)の強さを選び、先に用意した Volume で上書きする。
 /// 普段の画質は戦闘に切り替わる前から決まっているので、切り替えた直後から強い効果が表示されます。
 /// 全体の画質は Quality 設定(項目27)から決まるので、この script は戦闘の仕上げ効果だけしか調整しません。</summary>
 [RequireComponent(typeof(Camera))]
@@ -17,7 +17,7 @@ public class BattlePostQualityVolume : MonoBehaviour
 
     private void OnEnable()
     {
-        // 【QO-3】画質を変えたら、同時に戦闘の仕上げ効果も変える
+        // 画質を変えたら、同時に戦闘の仕上げ効果も変える
         QualitySettings.activeQualityLevelChanged += HandleQualityChanged;
         // Applies the current level right away, because the quality-change event fires only on
         // later changes.

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
-/// <summary>【QO-2】画質レベルごとの描き方の数字。BattleRenderQuality(効果の設定)の中に、レベルの数だけ入る</summary>
+/// <summary>画質レベルごとの描き方の数字。BattleRenderQuality(効果の設定)の中に、レベルの数だけ入る</summary>
 [Serializable]
 public class BattleQualityLevel
 {

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
-/// <summary>【QO-2】戦闘の見た目の設定(データで持つ)
+/// <summary>戦闘の見た目の設定(データで持つ)
 /// まだ作られていなければ、画質の選択所に作る：Project の右クリック→ Create → Defense → Battle Render Quality</summary>
 [CreateAssetMenu(menuName = "Defense/Battle Render Quality", fileName = "BattleRenderQuality")]
 public class BattleRenderQuality : ScriptableObject

@@ -1,7 +1,7 @@
 using System.Collections;
 using UnityEngine;
 
-/// <summary>【SO-3】BGM を1本、始まった時から繰り返し流す</summary>
+/// <summary>BGM を1本、始まった時から繰り返し流す</summary>
 [RequireComponent(typeof(AudioSource))]
 public class BgmPlayer : MonoBehaviour
 {
@@ -26,7 +26,7 @@ public class BgmPlayer : MonoBehaviour
         mainSource = GetComponent<AudioSource>();
         Setup(mainSource);
 
-        // 【EV-5】切り替え用は、ここで足す。
+        // 切り替え用は、ここで足す。
         // 2本あると、前の曲が残ったままでも切り替えられる。Inspector には出さない
         subSource = gameObject.AddComponent<AudioSource>();
         // The mixer group is copied once, here. A later change to the main source's output is not
@@ -78,7 +78,7 @@ public class BgmPlayer : MonoBehaviour
         fading = StartCoroutine(Fade(volume, 1f, fadeInDuration));
     }
 
-    /// <summary>【EV-5】イベント用の BGM に切り替える。止めて流し直さず、クロスフェードで移る</summary>
+    /// <summary>イベント用の BGM に切り替える。止めて流し直さず、クロスフェードで移る</summary>
     private void HandleOverrideRequested(AudioClip overrideClip, float pitch, float volumeScale)
     {
         // A null override clip falls back to the base clip. Volume is clamped, so 0.6 with a scale
@@ -86,7 +86,7 @@ public class BgmPlayer : MonoBehaviour
         SwitchTo(overrideClip != null ? overrideClip : clip, pitch, Mathf.Clamp01(volume * volumeScale));
     }
 
-    /// <summary>【EV-5】元の BGM に戻す</summary>
+    /// <summary>元の BGM に戻す</summary>
     private void HandleOverrideCleared()
     {
         SwitchTo(clip, 1f, volume);

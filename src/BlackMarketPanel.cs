@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// 【EV-6】闇市で開く、箱の中から1つ選ぶ画面。
+/// 闇市で開く、箱の中から1つ選ぶ画面。
 /// テロップ(RunEventOverlay)は文字だけの画面なので、箱の並びは別に用意する。
 /// 開く依頼(GameEvents.OnRunBlackMarketOffered)を聞いて開き、
 /// 選んだ結果を GameEvents.RaiseRunBlackMarketClosed で渡す。

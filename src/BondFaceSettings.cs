@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// 絆モーションだけで使う、キャラの顔の設定【BE-2】
+/// 絆モーションだけで使う、キャラの顔の設定
 /// (表情のゆらぎ・ループの戻り・目線・頬の赤み)。
 /// フィニッシャーでは空(既定値)のままにする。空なら <see cref="HasAnything"/> が false になり、何も足さない。
 /// </summary>

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// 【フェーズ8】ボタン列に並べる1つのボタン。ボス戦の配置モードに入る。
+/// ボタン列に並べる1つのボタン。ボス戦の配置モードに入る。
 /// </summary>
 public class BossButtonItem : MonoBehaviour
 {

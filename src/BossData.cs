@@ -48,7 +48,7 @@ public class BossData : UnitData
             // The order of precedence is the explicit ally prefab, then the tool-written model
             // key, then the boss Prefab.
             if (allyPrefab != null) return allyPrefab;
-            // 【LD-6】生成のツールが書いた置き場を見る
+            // 生成のツールが書いた置き場を見る
             if (string.IsNullOrEmpty(allyModelKey)) return Prefab;
             return UnitModelLoader.Load(allyModelKey);
         }

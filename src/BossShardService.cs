@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 【S-5】1ボスぶんの、欠片(=仲間にするまでの進み具合)の保存データ。
+/// 1ボスぶんの、欠片(=仲間にするまでの進み具合)の保存データ。
 /// </summary>
 [System.Serializable]
 public class BossShardEntry

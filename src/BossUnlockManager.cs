@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// 【S-5】ボスの解放を管理する。ステージクリア時の解放と、
+/// ボスの解放を管理する。ステージクリア時の解放と、
 /// 欠片が足りた時の加入(<see cref="BossShardService"/>)を受けて味方にする。
 /// </summary>
 public class BossUnlockManager : MonoBehaviour

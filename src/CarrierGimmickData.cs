@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 【CV-9】機関砲(CIWS)と【CV-10】格納庫のエレベーターの数値。
+/// 機関砲(CIWS)と格納庫のエレベーターの数値。
 ///
 /// 2種類をいっしょにしている理由:項目が少なく、ギミックのまとまり(Carrier)の中だけで使うため。
 /// </summary>
@@ -9,7 +9,7 @@ using UnityEngine;
 public class CarrierGimmickData : ScriptableObject
 {
     // ============================================================
-    // 【CV-9】機関砲(CIWS)
+    // 機関砲(CIWS)
     //   プレイヤーがお金で直すと、短い時間、自動で撃つ。
     // ============================================================
     [Header("【CV-9】機関砲(CIWS)の修理")]
@@ -42,7 +42,7 @@ public class CarrierGimmickData : ScriptableObject
     [SerializeField, Min(0.02f)] private float ciwsShotSoundInterval = 0.07f;
 
     // ============================================================
-    // 【CV-10】格納庫のエレベーターからの増援(ウェーブの合間の奇襲)
+    // 格納庫のエレベーターからの増援(ウェーブの合間の奇襲)
     //   戦闘が始まると、確率で、警告の後にエレベーターが上がって敵が出てくる。
     //   普段は足場で守られて届かない場所から来るので、奇襲になる。
     // ============================================================
@@ -99,7 +99,7 @@ public class CarrierGimmickData : ScriptableObject
     [SerializeField, Min(0f)] private float elevatorLowerDelay = 3f;
 
     // ----- 公開プロパティ -----
-    // 【CV-9】機関砲
+    // 機関砲
     public int CiwsCost => ciwsCost;
     public float CiwsStartupSeconds => ciwsStartupSeconds;
     public float CiwsActiveSeconds => ciwsActiveSeconds;
@@ -113,7 +113,7 @@ public class CarrierGimmickData : ScriptableObject
     public float CiwsTracerInterval => ciwsTracerInterval;
     public float CiwsShotSoundInterval => ciwsShotSoundInterval;
 
-    // 【CV-10】エレベーター
+    // エレベーター
     public int ElevatorFirstWave => elevatorFirstWave;
     public float ElevatorChance => elevatorChance;
     public Vector2 ElevatorDelayRange => elevatorDelayRange;

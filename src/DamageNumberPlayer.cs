@@ -153,11 +153,11 @@ public class DamageNumberPlayer : MonoBehaviour
             }
             label.fontSize = fontSize;
             label.alignment = TextAlignmentOptions.Center;
-            label.fontStyle = useBold ? FontStyles.Bold : FontStyles.Normal;   // 【KF-8】アセットの既定(標準だと Normal)でも明示する
+            label.fontStyle = useBold ? FontStyles.Bold : FontStyles.Normal;   // アセットの既定(標準だと Normal)でも明示する
             label.textWrappingMode = TextWrappingModes.NoWrap;
             label.raycastTarget = false;
 
-            // 【KF-8】重ね順と線の太さはマテリアルの設定なので、共有のアセットではなく、この文字のマテリアル(インスタンス)を直す
+            // 重ね順と線の太さはマテリアルの設定なので、共有のアセットではなく、この文字のマテリアル(インスタンス)を直す
             if (drawOnTop || !Mathf.Approximately(faceDilate, 0f))
             {
                 // Each label gets its own material instance, so the pool holds poolSize materials

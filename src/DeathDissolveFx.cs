@@ -3,8 +3,8 @@ using UnityEngine;
 
 /// <summary>
 /// 倒されたユニットの体(分解された後の本体)を、崩して消す演出の受け口。
-/// 【KF-3】倒れた瞬間の白いフラッシュと、消える手前の、体のふちが光る演出の設定をここに置く。
-/// 【KF-5】体ごとの演出は BodyDissolve に任せ、ここには光の粒(DissolveMotes)を置く。
+/// 倒れた瞬間の白いフラッシュと、消える手前の、体のふちが光る演出の設定をここに置く。
+/// 体ごとの演出は BodyDissolve に任せ、ここには光の粒(DissolveMotes)を置く。
 ///
 /// ■流れ
 /// 　敵の体が切り離されたイベントを受けたら、体に BodyDissolve を足して、描画コンポーネントと寿命を渡す。
@@ -33,7 +33,7 @@ public class DeathDissolveFx : MonoBehaviour
     [SerializeField, Min(0f)] private float sinkDepth = 0.5f;
     [SerializeField, Range(0.1f, 1f)] private float endScale = 0.7f;
 
-    // 【KF-5】光の粒
+    // 光の粒
     [Header("光の粒の材質(KillFeedbackSetup が入れる)")]
     [Tooltip("光を足して描く、粒用の材質。空なら粒を出さない(光と沈みだけ)")]
     [SerializeField] private Material moteMaterial;
@@ -197,7 +197,7 @@ public class DeathDissolveFx : MonoBehaviour
         var shape = system.shape;
         shape.enabled = false;
 
-        // 【KF-5】寿命の終わりに向けて 0.2 倍まで小さくなる
+        // 寿命の終わりに向けて 0.2 倍まで小さくなる
         var sizeOverLifetime = system.sizeOverLifetime;
         sizeOverLifetime.enabled = true;
         sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0.2f));

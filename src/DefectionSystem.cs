@@ -21,7 +21,7 @@ public class DefectionSystem : MonoBehaviour
     {
         var requests = new List<SpawnRequest>();
 
-        // 【S-0】Grid は MapContext から受け取る
+        // Grid は MapContext から受け取る
         if (grid == null && MapContext.Current != null)
         {
             grid = MapContext.Current.Grid;
@@ -104,7 +104,7 @@ public class DefectionSystem : MonoBehaviour
 
         if (requests.Count > 0)
         {
-            // 【DF-1】最初の要求の基地と、要求の数を知らせる
+            // 最初の要求の基地と、要求の数を知らせる
             GameEvents.RaiseOccupiedSpawnRolled(requests[0].SourceBase, requests.Count);
         }
 

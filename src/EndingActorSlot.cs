@@ -6,8 +6,8 @@ using UniVRM10;
 /// <summary>
 /// 映像に出演する人を入れる台(EF-5)。シーンに1人分ずつ置き、役(slotId)で呼ぶ。
 /// だれにするか(固定 / ボスの仲間 / 部隊の子)と、顔の色と、しゃべる声を、ここで決める。
-/// ゾンビ化【DEF-38】も、ここで混ぜる。
-/// 【EF-6】生きて見える肉付け: 呼吸と視線(UnitPreviewLife)、モデルが持つ表情、ゾンビの目の
+/// ゾンビ化も、ここで混ぜる。
+/// 生きて見える肉付け: 呼吸と視線(UnitPreviewLife)、モデルが持つ表情、ゾンビの目の
 /// 赤、手を伸ばす形、撃つ時の銃口の光。
 /// </summary>
 public class EndingActorSlot : MonoBehaviour
@@ -129,7 +129,7 @@ public class EndingActorSlot : MonoBehaviour
     /// <summary>映像の開始時の、Animator のつなぎ替え先。複製したモデルの中から探す。</summary>
     public Animator ModelAnimator => modelAnimator;
     public bool HasModel => holder != null;
-    /// <summary>この台に出す子。出していない時は null(映像の保存用控え【EF-2】)。</summary>
+    /// <summary>この台に出す子。出していない時は null(映像の保存用控え)。</summary>
     public UnitData Unit => spawnedUnit;
 
     // EF-6
@@ -147,7 +147,7 @@ public class EndingActorSlot : MonoBehaviour
     private AudioSource shotSource;
     private Light flash;
     private AudioClip fireClip;
-    // 発砲【EF-6】
+    // 発砲
     private float fireInterval;
     private float fireVolume = 1f;
     private float fireTimer;
@@ -306,7 +306,7 @@ public class EndingActorSlot : MonoBehaviour
         }
     }
 
-    /// <summary>場面の都合で体を隠す【EF-9】。SetState の表示と合わせて決める。</summary>
+    /// <summary>場面の都合で体を隠す。SetState の表示と合わせて決める。</summary>
     public void SetSceneHidden(bool hidden)
     {
         if (sceneHidden == hidden)
@@ -330,7 +330,7 @@ public class EndingActorSlot : MonoBehaviour
         }
     }
 
-    /// <summary>発砲【EF-6】。interval 秒ごとに SE を鳴らし、銃口の光も出す。0 なら撃たない。
+    /// <summary>発砲。interval 秒ごとに SE を鳴らし、銃口の光も出す。0 なら撃たない。
     /// 撃ち始める時だけ、最初の一発までの間を散らす。</summary>
     public void SetFiring(float interval, AudioClip clip, float volume)
     {
@@ -376,7 +376,7 @@ public class EndingActorSlot : MonoBehaviour
         voiceSource.Play();
     }
 
-    /// <summary>子に決められた声を鳴らす【EF-6】。その種類の声がなければ、被弾の声で代える。
+    /// <summary>子に決められた声を鳴らす。その種類の声がなければ、被弾の声で代える。
     /// 再生中だけ鳴らす。</summary>
     public void PlayVoice(VoiceCategory category, float volume)
     {
@@ -427,13 +427,13 @@ public class EndingActorSlot : MonoBehaviour
         }
     }
 
-    // 腕の形は、アニメーションの後で掛ける【EF-6】。
+    // 腕の形は、アニメーションの後で掛ける。
     private void LateUpdate()
     {
         ApplyPose();
     }
 
-    /// <summary>腕の形【EF-6】。</summary>
+    /// <summary>腕の形。</summary>
     public void ApplyPose()
     {
         // GetBoneTransform needs a humanoid rig. Very small weights are skipped to save the bone
@@ -454,7 +454,7 @@ public class EndingActorSlot : MonoBehaviour
         }
     }
 
-    /// <summary>視線【ED-5】。瞬きを止めるか、カメラを見つめる強さ。</summary>
+    /// <summary>視線。瞬きを止めるか、カメラを見つめる強さ。</summary>
     public void SetGaze(bool freezeBlink, float stare)
     {
         if (life != null)
@@ -464,7 +464,7 @@ public class EndingActorSlot : MonoBehaviour
         }
     }
 
-    /// <summary>視線の先を切り替える【EF-6】(null ならもとのカメラへ)。</summary>
+    /// <summary>視線の先を切り替える(null ならもとのカメラへ)。</summary>
     public void SetLookTarget(Transform target)
     {
         // A null target returns the gaze to the camera given at spawn.
@@ -489,7 +489,7 @@ public class EndingActorSlot : MonoBehaviour
         }
     }
 
-    /// <summary>手を伸ばす腕【EF-6】。</summary>
+    /// <summary>手を伸ばす腕。</summary>
     public void SetReachArm(EndingReachArm arm)
     {
         reachArm = arm;
@@ -731,7 +731,7 @@ public class EndingActorSlot : MonoBehaviour
         UpdateAura(s);
     }
 
-    /// <summary>ゾンビの印(漂う粒子)【EF-6】。ゾンビ化していない時や、体を隠している時は止める。
+    /// <summary>ゾンビの印(漂う粒子)。ゾンビ化していない時や、体を隠している時は止める。
     /// 止める時は、出し終わった粒子は消えていくまで残す。</summary>
     private void UpdateAura(ZombieLookSettings s)
     {

@@ -3,7 +3,7 @@ using UnityEngine.Playables;
 using UnityEngine.Timeline;
 
 /// <summary>
-/// 【HE-1～3】役の見た目を、時刻で切り替えるトラック。束縛するのは EndingActorSlot
+/// 役の見た目を、時刻で切り替えるトラック。束縛するのは EndingActorSlot
 ///
 /// 外見を動かす所は EndingActorSlot が持つ。ここはクリップの値を渡すだけ。
 /// </summary>
@@ -89,13 +89,13 @@ public class EndingActorStateMixer : PlayableBehaviour
                 }
                 if (behaviour.PlayStoryVoice && !behaviour.Voiced && time < behaviour.End)
                 {
-                    // 【HE-6】その子の会話のひとことの声(この表情の物)
+                    // その子の会話のひとことの声(この表情の物)
                     behaviour.Voiced = true;
                     slot.PlayStoryVoice(behaviour.StoryVoiceFace, behaviour.VoiceVolume);
                 }
                 if (behaviour.StopVoice && !behaviour.Voiced && time < behaviour.End)
                 {
-                    // 【EF-5】鳴っている声を止める(悲鳴をぷつりと切る)
+                    // 鳴っている声を止める(悲鳴をぷつりと切る)
                     behaviour.Voiced = true;
                     slot.StopVoice();
                 }
@@ -116,11 +116,11 @@ public class EndingActorStateMixer : PlayableBehaviour
         // After the last clip ends it is still picked, because its start has passed. Its end look
         // holds, since Progress clamps to 1.
         first.Evaluate(time, out float defect, out float eyes, out float reach);
-        // 【EK-1】見つめ方(まばたきを止めるか・カメラを見つめる強さ)
+        // 見つめ方(まばたきを止めるか・カメラを見つめる強さ)
         slot.SetGaze(first.FreezeBlink, first.StareAt(time));
-        // 【TE-2】首と目を向ける先の目印(自分の手・話す相手など)
+        // 首と目を向ける先の目印(自分の手・話す相手など)
         slot.SetLookTarget(first.LookTarget(slot));
-        // 【EF-4】伸ばす腕(手をつなぐ時は片手だけ)
+        // 伸ばす腕(手をつなぐ時は片手だけ)
         slot.SetReachArm(first.ReachArm);
         slot.SetState(defect, eyes, reach, first.ReachTarget(slot), first.ShowWeapons, first.ShowModel);
 

@@ -48,20 +48,20 @@ public class EndingActorStateBehaviour : PlayableBehaviour
     public VoiceCategory VoiceCategory => voiceCategory;
     public float VoiceVolume => voiceVolume;
 
-    /// <summary>【EF-4】どちらの腕を伸ばすか</summary>
+    /// <summary>どちらの腕を伸ばすか</summary>
     public EndingReachArm ReachArm { get; set; }
 
-    /// <summary>【EF-5】クリップの始まりに、鳴っている声を止める</summary>
+    /// <summary>クリップの始まりに、鳴っている声を止める</summary>
     public bool StopVoice { get; set; }
 
-    /// <summary>【EK-1】まばたきを止めるか(目は開けたまま)</summary>
+    /// <summary>まばたきを止めるか(目は開けたまま)</summary>
     public bool FreezeBlink { get; private set; }
 
-    /// <summary>【HE-6】クリップの始まりに、その子の会話のひとことの声(この表情の物)を1回鳴らす</summary>
+    /// <summary>クリップの始まりに、その子の会話のひとことの声(この表情の物)を1回鳴らす</summary>
     public bool PlayStoryVoice { get; private set; }
     public FinisherFace StoryVoiceFace { get; private set; }
 
-    /// <summary>【TE-2】首と目を向ける先の目印の名前(空ならカメラ)</summary>
+    /// <summary>首と目を向ける先の目印の名前(空ならカメラ)</summary>
     public string LookMarker { get; set; }
 
     /// <summary>声を鳴らしたか(同じクリップで2回鳴らさないため。Mixer が使う)</summary>
@@ -101,7 +101,7 @@ public class EndingActorStateBehaviour : PlayableBehaviour
         voiceVolume = newVoiceVolume;
     }
 
-    /// <summary>【EK-1】見つめ方</summary>
+    /// <summary>見つめ方</summary>
     public void InitGaze(bool freeze, float newStareFrom, float newStareTo)
     {
         FreezeBlink = freeze;
@@ -109,7 +109,7 @@ public class EndingActorStateBehaviour : PlayableBehaviour
         stareTo = newStareTo;
     }
 
-    /// <summary>【HE-6】会話のひとことの声(この表情の物)を1回鳴らすかを贈る</summary>
+    /// <summary>会話のひとことの声(この表情の物)を1回鳴らすかを贈る</summary>
     public void InitStoryVoice(bool play, FinisherFace face)
     {
         PlayStoryVoice = play;
@@ -129,7 +129,7 @@ public class EndingActorStateBehaviour : PlayableBehaviour
     }
 
     /// <summary>
-    /// 【EK-1】この時刻でのカメラを見つめる強さ(0 = ふだんどおり少しだけ見る、
+    /// この時刻でのカメラを見つめる強さ(0 = ふだんどおり少しだけ見る、
     /// 1 = 首ごとまっすぐ見る)
     /// </summary>
     public float StareAt(double time)
@@ -161,7 +161,7 @@ public class EndingActorStateBehaviour : PlayableBehaviour
         return reachTarget;
     }
 
-    /// <summary>【TE-2】首と目を向ける先の目印(いなければカメラ。最初の一回だけ取る)</summary>
+    /// <summary>首と目を向ける先の目印(いなければカメラ。最初の一回だけ取る)</summary>
     public Transform LookTarget(EndingActorSlot slot)
     {
         if (!lookResolved)

@@ -107,7 +107,7 @@ public class EndingActorStateClip : PlayableAsset, ITimelineClipAsset
         stareTo = newStareTo;
     }
 
-    /// <summary>【HE-6】クリップの始まりに、その子の会話のひとことの声(この表情の物)を1回鳴らす</summary>
+    /// <summary>クリップの始まりに、その子の会話のひとことの声(この表情の物)を1回鳴らす</summary>
     public void SetupStoryVoice(FinisherFace face, float volume)
     {
         // voiceVolume is shared with SetupVoice. Whichever of the two is called last sets the
@@ -117,7 +117,7 @@ public class EndingActorStateClip : PlayableAsset, ITimelineClipAsset
         voiceVolume = volume;
     }
 
-    /// <summary>【TE-2】首と目を向ける先の目印(空なら、ふだんどおりカメラを見る)</summary>
+    /// <summary>首と目を向ける先の目印(空なら、ふだんどおりカメラを見る)</summary>
     public void SetupLookAt(string marker)
     {
         lookMarker = marker;
@@ -160,7 +160,7 @@ public class EndingActorStateClip : PlayableAsset, ITimelineClipAsset
         voiceVolume = volume;
     }
 
-    /// <summary>【EF-5】クリップの始まりに、鳴っている声を止める(置いた後に呼ぶ)</summary>
+    /// <summary>クリップの始まりに、鳴っている声を止める(置いた後に呼ぶ)</summary>
     public void SetupStopVoice()
     {
         // Nothing here turns this back off.

@@ -65,7 +65,7 @@ public class EndingCinematicDefinition : ScriptableObject
     public string DevPreviewEventId => devPreviewEventId;
 
     /// <summary>
-    /// 【EK-1】会話の持ち主の手
+    /// 会話の持ち主の手
     /// 「会話の持ち主」の役に、だれも決まっていない時に入れる子
     /// </summary>
     public UnitData FallbackOwner => fallbackOwner;
@@ -93,7 +93,7 @@ public class EndingCinematicDefinition : ScriptableObject
     }
 
     /// <summary>
-    /// 【EK-1】会話の持ち主の手
+    /// 会話の持ち主の手
     /// </summary>
     public void SetupFallbackOwner(UnitData unit)
     {

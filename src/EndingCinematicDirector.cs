@@ -27,7 +27,7 @@ public class EndingCinematicDirector : MonoBehaviour
     private EndingCinematicDefinition definition;
 
     /// <summary>
-    /// 【EK-1】会話の持ち主の手
+    /// 会話の持ち主の手
     /// この回だけの会話の持ち主。入れる子が決まっている時に付ける
     /// </summary>
     private UnitData ownerOverride;
@@ -55,7 +55,7 @@ public class EndingCinematicDirector : MonoBehaviour
 
     private bool bgmOverridden;
     /// <summary>
-    /// 【EF-6】映像の時間が Definition の無音にする時間を超えたら、曲を消して無音で終える
+    /// 映像の時間が Definition の無音にする時間を超えたら、曲を消して無音で終える
     /// </summary>
     private bool bgmSilenced;
     private float elapsed;
@@ -261,7 +261,7 @@ public class EndingCinematicDirector : MonoBehaviour
         {
             rig.Director.playableGraph.Evaluate(Time.unscaledDeltaTime);
         }
-        // 【EF-6】終わりが近づいたら、曲を消していく(最後を無音で終える映像のため。映像の時間で決める)
+        // 終わりが近づいたら、曲を消していく(最後を無音で終える映像のため。映像の時間で決める)
         if (!bgmSilenced && definition.BgmSilenceTime > 0f && rig.Director != null && rig.Director.time >= definition.BgmSilenceTime)
         {
             GameEvents.RaiseBgmOverrideRequested(definition.BgmClip, definition.BgmPitch, 0f);

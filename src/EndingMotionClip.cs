@@ -40,13 +40,13 @@ public class EndingMotionClip : PlayableAsset, ITimelineClipAsset
         speed = Mathf.Max(0.05f, newSpeed);
     }
 
-    /// <summary>【FN-2】場面の声の大きさだけを入れる(決められているトラックの置き方は変えない)</summary>
+    /// <summary>場面の声の大きさだけを入れる(決められているトラックの置き方は変えない)</summary>
     public void SetupVoiceVolume(float newVoiceVolume)
     {
         voiceVolume = Mathf.Clamp01(newVoiceVolume);
     }
 
-    /// <summary>【SG-2】演出の声の代わりに絆モーションの声を鳴らすかを入れる(決められているトラックの置き方は変えない)</summary>
+    /// <summary>演出の声の代わりに絆モーションの声を鳴らすかを入れる(決められているトラックの置き方は変えない)</summary>
     public void SetupBondVoice(bool newBondVoice)
     {
         bondVoice = newBondVoice;

@@ -87,28 +87,28 @@ public class EndingMotionScene : MonoBehaviour
     private float voiceScale = 1f;
 
     /// <summary>
-    /// 【EX-2】空でなければ、この子の役を場面に選ぶ。
+    /// 空でなければ、この子の役を場面に選ぶ。
     /// </summary>
     public static string ForcedGirlId { get; set; }
 
     /// <summary>
-    /// 【EX-1】空でなければ、表の代わりにこの演出を流す。
+    /// 空でなければ、表の代わりにこの演出を流す。
     /// </summary>
     public static FinisherDefinition ForcedMotion { get; set; }
 
     public string SceneId => sceneId;
     public EndingSceneTable Table => table;
     public EndingActorSlot GirlSlot => girlSlot;
-    /// <summary>【EX-2】差し替え対象の役の候補(読み取りだけ)。</summary>
+    /// <summary>差し替え対象の役の候補(読み取りだけ)。</summary>
     public IReadOnlyList<EndingActorSlot> CandidateSlots => candidateSlots;
     /// <summary>映っている子の役(空なら<see cref="GirlSlot"/>)。</summary>
     public EndingActorSlot ActiveSlot => activeSlot != null ? activeSlot : girlSlot;
     public UnitData DefaultPartner => defaultPartner;
-    /// <summary>【FN-4】気持ちの表情の上書きを使うか。</summary>
+    /// <summary>気持ちの表情の上書きを使うか。</summary>
     public bool OverridesFace => overrideFace;
-    /// <summary>【FN-4】始めの気持ちの表情。</summary>
+    /// <summary>始めの気持ちの表情。</summary>
     public FinisherFace FirstFace => firstFace;
-    /// <summary>【FN-4】あとの気持ちの表情。</summary>
+    /// <summary>あとの気持ちの表情。</summary>
     public FinisherFace LaterFace => laterFace;
     /// <summary>
     /// True only between a successful Spawn and the next despawn.
@@ -137,7 +137,7 @@ public class EndingMotionScene : MonoBehaviour
         centerMarker = center;
     }
 
-    /// <summary>【EX-3】胸の目印を入れる。</summary>
+    /// <summary>胸の目印を入れる。</summary>
     public void SetupChestMarker(Transform chest)
     {
         chestMarker = chest;
@@ -165,7 +165,7 @@ public class EndingMotionScene : MonoBehaviour
         outfitSuffix = suffix;
     }
 
-    /// <summary>【EX-2】差し替え対象の役の一覧を入れる。</summary>
+    /// <summary>差し替え対象の役の一覧を入れる。</summary>
     public void SetupCandidates(List<EndingActorSlot> slots)
     {
         // The list is copied, so later edits to the caller's list do not change the candidates.
@@ -180,7 +180,7 @@ public class EndingMotionScene : MonoBehaviour
 
     /// <summary>
     /// 場面に出す子の役を選ぶ。<see cref="ForcedGirlId"/>があればその子、無ければ
-    /// <see cref="girlSlot"/>と<see cref="candidateSlots"/>のうち好感度がいちばん高い子(【EX-2】)。
+    /// <see cref="girlSlot"/>と<see cref="candidateSlots"/>のうち好感度がいちばん高い子。
     /// </summary>
     private EndingActorSlot ChooseSlot()
     {
@@ -249,7 +249,7 @@ public class EndingMotionScene : MonoBehaviour
     /// </summary>
     public bool Spawn()
     {
-        // 作り直す時は、今の場面を先に片づける(【EX-2】差し替え)。
+        // 作り直す時は、今の場面を先に片づける(差し替え)。
         DespawnImmediateOrNot(Application.isPlaying);
 
         activeSlot = ChooseSlot();
@@ -316,7 +316,7 @@ public class EndingMotionScene : MonoBehaviour
     }
 
     /// <summary>
-    /// 同じフレームで作り直す時(【EX-2】差し替え)に使う。Unity の<c>Destroy</c>は
+    /// 同じフレームで作り直す時(差し替え)に使う。Unity の<c>Destroy</c>は
     /// フレームの終わりに片づくので、古い場面がそのフレームの間まだ残ってしまう。
     /// </summary>
     public void DespawnImmediate()
@@ -578,7 +578,7 @@ public class EndingMotionScene : MonoBehaviour
                 centerMarker.position = center;
             }
 
-            // 【EX-3】胸は、2人の真ん中と、その子の顔を結んだ間。
+            // 胸は、2人の真ん中と、その子の顔を結んだ間。
             if (chestMarker != null && hasFace)
             {
                 chestMarker.position = Vector3.Lerp(center, facePosition, 0.5f);

@@ -21,7 +21,7 @@ public class EndingSceneEntry
     }
 
     /// <summary>
-    /// 演出が空欄の時だけ入れる(入っている演出は上書きしない)。入れたら true(【EX-1】)。
+    /// 演出が空欄の時だけ入れる(入っている演出は上書きしない)。入れたら true。
     /// </summary>
     public bool FillIfEmpty(FinisherDefinition newMotion)
     {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// 表示中の体の顔の形(ブレンドシェイプ)を、演出の決め事で動かす部品【F-7】。
+/// 表示中の体の顔の形(ブレンドシェイプ)を、演出の決め事で動かす部品。
 ///
 /// 1つのモデルに入っている板(SkinnedMeshRenderer。服・持ち物・首回りの板も別々に持つ)は、
 /// それぞれ自分の顔の形(ブレンドシェイプ)を持つ。
@@ -26,7 +26,7 @@ public class FinisherBlendShapePlayer
     /// <summary>顔の揺らぎのゆっくりさ(秒)。</summary>
     float swayPeriod = 4f;
 
-    /// <summary>フィニッシャーの頭【BW-2】: ループが始まったら、重みを少しずつにじませる時間(秒)。0 はずらさない。</summary>
+    /// <summary>フィニッシャーの頭: ループが始まったら、重みを少しずつにじませる時間(秒)。0 はずらさない。</summary>
     float loopBlendTime;
 
     /// <summary>Apply の中で使うための場所(毎フレームの確保を避ける)。</summary>

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// フィニッシャーの表情のまばたきの決め事【F-8】(演出ごとに設定する。敵と味方で共通)。
+/// フィニッシャーの表情のまばたきの決め事(演出ごとに設定する。敵と味方で共通)。
 /// </summary>
 [Serializable]
 public class FinisherBlinkSettings

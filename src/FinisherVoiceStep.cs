@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// 味方の声の段階 1 つ分【VD-2】。
+/// 味方の声の段階 1 つ分。
 /// 始める時間になったら、この段階の候補からランダムに選んだ声に切り替わる。
 /// </summary>
 [Serializable]

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// 【SQ-3】管理可能戦力の設定(Assets/Data/ForceConfig)。
+/// 管理可能戦力の設定(Assets/Data/ForceConfig)。
 ///
 /// 名簿(味方になりうる全員。ボスも入る)と、1種類ごとの戦力コスト・最初の配備数・1種類の上限、
 /// 部隊の上限(管理可能戦力)の基本の値を持つ。部隊の上限は施設(Facility Catalog)の分だけ増える。

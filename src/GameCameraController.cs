@@ -177,7 +177,7 @@ public class GameCameraController : MonoBehaviour
         }
     }
 
-    // 【TU-4】視点を合わせる要求。点の高さは注視点としてそのまま使わず、ここで許可された範囲に収める
+    // 視点を合わせる要求。点の高さは注視点としてそのまま使わず、ここで許可された範囲に収める
     private void HandleFocusRequested(Vector3 point, float distance)
     {
         // Clearing the glide here stops UpdateGlide from releasing this focus when the earlier
@@ -287,7 +287,7 @@ public class GameCameraController : MonoBehaviour
         // through release.
         if (!isFocusLocked || glideRemaining > 0f)
         {
-            // 注視中のカメラはプレイヤーの入力で動かさない(【CM-1】)
+            // 注視中のカメラはプレイヤーの入力で動かさない
             return;
         }
 
@@ -295,7 +295,7 @@ public class GameCameraController : MonoBehaviour
         isReturningFromFocus = false;
     }
 
-    // 【TD-1】視点を合わせる(敵が飛ぶのを見せる等)
+    // 視点を合わせる(敵が飛ぶのを見せる等)
     private void HandleLookAtRequested(Vector3 point, float distance)
     {
         if (isFocusLocked)
@@ -374,7 +374,7 @@ public class GameCameraController : MonoBehaviour
 
         var keyboard = Keyboard.current;
         var mouse = Mouse.current;
-        // 注視(視点固定)中はカメラをプレイヤーの入力で動かさない(【CM-1】)
+        // 注視(視点固定)中はカメラをプレイヤーの入力で動かさない
         if (!isFocusLocked)
         {
             if (keyboard != null)
@@ -512,7 +512,7 @@ public class GameCameraController : MonoBehaviour
         return targetDistance / 20f;
     }
 
-    // 注視点が動ける範囲(X・Z。Z はプレイエリアの外まで引いて眺められるよう少し広め)に収め、Y は【IR-2】地形の高さに置く
+    // 注視点が動ける範囲(X・Z。Z はプレイエリアの外まで引いて眺められるよう少し広め)に収め、Y は地形の高さに置く
     private Vector3 ClampPivot(Vector3 pivot)
     {
         pivot.x = Mathf.Clamp(pivot.x, minX, maxX);
@@ -605,7 +605,7 @@ public class GameCameraController : MonoBehaviour
         transform.SetPositionAndRotation(position + ShakeOffset(rotation), rotation);
     }
 
-    // 【TD-1】高さの上限があるので、見下ろす角度が深いほど、カメラを近づけられる限界がある。見下ろす向きにした時に上限の高さへぶつからない距離に制限する
+    // 高さの上限があるので、見下ろす角度が深いほど、カメラを近づけられる限界がある。見下ろす向きにした時に上限の高さへぶつからない距離に制限する
     private float LimitByHeight(float distance, float pitch)
     {
         if (maxHeight <= 0f)
@@ -622,7 +622,7 @@ public class GameCameraController : MonoBehaviour
         return Mathf.Min(distance, allowed);
     }
 
-    // 【TD-1】近づき始めるところから止まるまで、見る点の高さが地面−0m から closeLookHeight まで直線で持ち上がる
+    // 近づき始めるところから止まるまで、見る点の高さが地面−0m から closeLookHeight まで直線で持ち上がる
     private float CloseLookLift(float distance)
     {
         // The lift is off when the start distance is not beyond minDistance, since the lift range

@@ -128,7 +128,7 @@ public class HomeHubStatusView : MonoBehaviour
             weaponValue.text = Loc.Get("hub.status.count_value", data.Weapons.Count);
         }
 
-        // 【LB-3・HM-2】使用戦力 / 運用可能戦力。超えている時は赤で見せる。
+        // 使用戦力 / 運用可能戦力。超えている時は赤で見せる。
         if (forceValue != null)
         {
             var used = SquadService.GetUsed(forceConfig);

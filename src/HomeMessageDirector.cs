@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// 【LV-4】ためらうメッセージ。レイドから戻ってハブが落ち着いたら、好感度が HomeLifeData のメッセージ段階以上の子が、
+/// ためらうメッセージ。レイドから戻ってハブが落ち着いたら、好感度が HomeLifeData のメッセージ段階以上の子が、
 /// 段階ごとの確率でメッセージを送ってくる。ハブの隅に着信の通知(<see cref="HomeMessageNotice"/>)を出し、
 /// 押すとメッセージの窓(<see cref="HomeMessageWindow"/>)で、打っては消す文を流す。
 /// 最近近づく演出に来た子(お出迎えなど)は送ってこない。1回の帰還で1通まで。

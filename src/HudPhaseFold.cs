@@ -73,7 +73,7 @@ public class HudPhaseFold : MonoBehaviour
     }
 
     /// <summary>
-    /// 【LB-2】合図として使う時。戦闘中も大きさを変えず、渡した範囲にマウスを乗せた時だけ広げる扱いにする。
+    /// 合図として使う時。戦闘中も大きさを変えず、渡した範囲にマウスを乗せた時だけ広げる扱いにする。
     /// </summary>
     public void UseAsSignal(params RectTransform[] areas)
     {
@@ -134,7 +134,7 @@ public class HudPhaseFold : MonoBehaviour
 
     private bool ShouldFold()
     {
-        // 【DS-1】オプションで「小さく」「大きく」を選んでいる時は、それに従う。
+        // オプションで「小さく」「大きく」を選んでいる時は、それに従う。
         if (followsSizeOption)
         {
             // Any other setting (auto) falls through to the combat and hover rule.

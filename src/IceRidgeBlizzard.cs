@@ -257,7 +257,7 @@ public class IceRidgeBlizzard : MonoBehaviour
         running = null;
     }
 
-    /// <summary>【HS-1】霧の濃さの基準を差し替える。吹雪がやむと、ここに渡した値に戻る。</summary>
+    /// <summary>霧の濃さの基準を差し替える。吹雪がやむと、ここに渡した値に戻る。</summary>
     public void SetBaseFogDensity(float density)
     {
         baseFogDensity = density;

@@ -128,7 +128,7 @@ public class IceRidgeLift : MonoBehaviour
         }
     }
 
-    /// <summary>【FB-9】予告。まとめ役が準備の始まりで「次のウェーブで来る」と決めた時だけ出す。</summary>
+    /// <summary>予告。まとめ役が準備の始まりで「次のウェーブで来る」と決めた時だけ出す。</summary>
     public void SetForecast(bool on)
     {
         // Repeated calls with the same value do nothing, so the pointer is not restarted.

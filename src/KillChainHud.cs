@@ -152,7 +152,7 @@ public class KillChainHud : MonoBehaviour
         panel.pivot = new Vector2(1f, 0.5f);
         panel.anchoredPosition = panelPosition;
         panel.sizeDelta = panelSize;
-        // 【CL-3】全体を縮める(画面がすっきり。右の端を中心に縮む)
+        // 全体を縮める(画面がすっきり。右の端を中心に縮む)
         panel.localScale = new Vector3(panelScale, panelScale, 1f);
         panelGroup = panel.gameObject.AddComponent<CanvasGroup>();
         // The HUD never takes clicks meant for the game.
@@ -198,7 +198,7 @@ public class KillChainHud : MonoBehaviour
         title.anchorMax = new Vector2(1f, 0.5f);
         title.pivot = new Vector2(0.5f, 0.5f);
         title.sizeDelta = titleSize;
-        // 【CL-3】CHAIN と同じ比率で縮める(全体を panelScale 倍に。右端を中心に縮む)
+        // CHAIN と同じ比率で縮める(全体を panelScale 倍に。右端を中心に縮む)
         title.anchoredPosition = panelPosition
             + (new Vector2(-panelSize.x * 0.5f, 0f) + titleOffset) * panelScale;
         titleGroup = title.gameObject.AddComponent<CanvasGroup>();

@@ -88,7 +88,7 @@ public class LabFacilityPanel : MonoBehaviour
 
     private void Awake()
     {
-        // 【TC-0】チュートリアルで強調する目印。
+        // チュートリアルで強調する目印。
         if (effectLabel != null) TutorialAnchor.Mark(effectLabel, TutorialHighlightTarget.LabEffect);
         if (costLabel != null) TutorialAnchor.Mark(costLabel, TutorialHighlightTarget.LabCost);
         if (upgradeButton != null) TutorialAnchor.Mark(upgradeButton, TutorialHighlightTarget.LabUpgradeButton);
@@ -242,7 +242,7 @@ public class LabFacilityPanel : MonoBehaviour
     }
 
     /// <summary>
-    /// 担当の子の顔と名前(【FU-2】)。仲間になる前は顔をシルエットの色で塗り、名前は「未配属」にする。
+    /// 担当の子の顔と名前。仲間になる前は顔をシルエットの色で塗り、名前は「未配属」にする。
     /// </summary>
     private void RenderKeeper()
     {

@@ -64,7 +64,7 @@ public class LabFacilityRowView : MonoBehaviour, IPointerEnterHandler, IPointerE
         if (owner != null && facility != null) owner.SetTagHovered(facility, false);
     }
 
-    // 【TC-0】チュートリアルで強調する目印として、この行に印を付ける。
+    // チュートリアルで強調する目印として、この行に印を付ける。
     private void Awake() => TutorialAnchor.Mark(this, TutorialHighlightTarget.LabFacilityRow);
 
     public void Setup(FacilityData target, LabPanel panel)
@@ -118,7 +118,7 @@ public class LabFacilityRowView : MonoBehaviour, IPointerEnterHandler, IPointerE
         if (effectLabel != null)
             effectLabel.text = FacilityEffectText.BuildNowNext(facility, readyColor, dangerColor);
 
-        // 【FU-2】担当の子(絵+名前+何が強くなるか)と分類。文面のまだ無い施設は
+        // 担当の子(絵+名前+何が強くなるか)と分類。文面のまだ無い施設は
         // 「何が強くなるか」を空にする。
         if (boostLabel != null)
         {

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 【LF-4a・4b・4c】研究所の3つのギミックの数値。
+/// 研究所の3つのギミックの数値。
 /// 仮置きの値は、Tooltip に「仮置き」と書いてある。
 /// </summary>
 [CreateAssetMenu(fileName = "LabGimmickData", menuName = "Defense/Lab Gimmick Data")]

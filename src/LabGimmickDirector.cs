@@ -2,7 +2,7 @@ using System.Collections;
 using UnityEngine;
 
 /// <summary>
-/// 【LF-4a】研究所のギミックのうち、②培養槽の暴走をウェーブに合わせて起こす。
+/// 研究所のギミックのうち、②培養槽の暴走をウェーブに合わせて起こす。
 /// 暴走のウェーブの戦闘が始まってからしばらくして、[LabRampage] に BOSS を出させる。
 /// </summary>
 public class LabGimmickDirector : MonoBehaviour

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 /// <summary>
-/// ラボの部屋をシーンの遠くに置き、それをカメラで撮り、RenderTexture に書き出す(【LX-2】)。
+/// ラボの部屋をシーンの遠くに置き、それをカメラで撮り、RenderTexture に書き出す。
 /// </summary>
 public class LabHideoutStage : MonoBehaviour
 {
@@ -312,7 +312,7 @@ public class LabHideoutStage : MonoBehaviour
             stageCamera.fieldOfView = Mathf.Lerp(fromFov, toFov, eased);
         }
 
-        // 【HD-2】強化した時の揺れ
+        // 強化した時の揺れ
         Vector3 kickOffset = Vector3.zero;
         if (kickTimer > 0f)
         {
@@ -325,7 +325,7 @@ public class LabHideoutStage : MonoBehaviour
                        + Vector3.up * (kickDistance * 0.25f * Mathf.Sin(k * Mathf.PI * 5f) * (1f - k));
         }
 
-        // 【LX-6d】ドラッグで見回す。目標角へ少し遅らせて近づけて、手で持って回したような重さを出す
+        // ドラッグで見回す。目標角へ少し遅らせて近づけて、手で持って回したような重さを出す
         look = Vector2.SmoothDamp(look, lookTarget, ref lookVelocity, lookSmoothTime, Mathf.Infinity, Time.unscaledDeltaTime);
         // Yaw turns around world up before the base rotation and pitch around the camera's own
         // right axis after it, so dragging never rolls the horizon. The minus makes an upward drag
@@ -402,7 +402,7 @@ public class LabHideoutStage : MonoBehaviour
         }
     }
 
-    /// <summary>【HD-2】強化した時にカメラを揺らす。kickDistance が 0 なら揺らさない</summary>
+    /// <summary>強化した時にカメラを揺らす。kickDistance が 0 なら揺らさない</summary>
     public void Kick()
     {
         if (kickDistance > 0f)

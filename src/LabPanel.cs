@@ -232,7 +232,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
     }
 
     /// <summary>
-    /// 絵をなぞった時(【HD-3】)は、マウスと同じ向きにカメラを回す
+    /// 絵をなぞった時は、マウスと同じ向きにカメラを回す
     /// (押して動かした時は施設の画面に入らない)
     /// </summary>
     public void OnDrag(PointerEventData eventData)
@@ -340,7 +340,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
     }
 
     /// <summary>
-    /// 左の一覧の窓の右の端が絵の中のどこにあるかを測り、その端より右を見るようにずらす(【FU-1】・【HD-3】)。
+    /// 左の一覧の窓の右の端が絵の中のどこにあるかを測り、その端より右を見るようにずらす。
     /// 毎フレーム測り直す(開いた時だけ、カメラの位置をすぐ決め直す)
     /// </summary>
     private void UpdateViewShift(bool immediate)
@@ -384,7 +384,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
     }
 
     /// <summary>
-    /// 分類のタブを押した時。一番上の施設があれば、その施設がいる部屋に切り替える(【LX-2】)
+    /// 分類のタブを押した時。一番上の施設があれば、その施設がいる部屋に切り替える
     /// </summary>
     private void SelectCategory(FacilityCategory category)
     {
@@ -405,7 +405,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
     }
 
     /// <summary>
-    /// 乗せた施設がいる部屋があって、今見ている部屋と違えば、その部屋に切り替える(【LX-2】)
+    /// 乗せた施設がいる部屋があって、今見ている部屋と違えば、その部屋に切り替える
     /// </summary>
     private void FollowRoom(FacilityData facility)
     {
@@ -419,7 +419,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
     }
 
     /// <summary>
-    /// 分類のタブの光り方と、左上の区画の名前(【FU-4】)
+    /// 分類のタブの光り方と、左上の区画の名前
     /// </summary>
     private void RenderTabs()
     {
@@ -447,7 +447,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
 
         if (roomLabel != null)
         {
-            // 分類名と、カメラが映している区画の名前(【HD-3】・【FU-4】)
+            // 分類名と、カメラが映している区画の名前
             roomLabel.text = Loc.Get("lab.category_room", Loc.Get(FacilityService.GetCategoryKey(currentCategory)), Loc.Get(GetRoomLabelKey(CurrentRoom)));
         }
     }
@@ -470,7 +470,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
     }
 
     /// <summary>
-    /// 名札と番号札(【FU-1】)を作る。施設の数と同じだけ複製して置く
+    /// 名札と番号札を作る。施設の数と同じだけ複製して置く
     /// </summary>
     private void BuildRows()
     {
@@ -554,7 +554,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
     }
 
     /// <summary>
-    /// 施設のいる、今の絵の中の位置に、番号札を置く(【FU-1】)。
+    /// 施設のいる、今の絵の中の位置に、番号札を置く。
     /// 画角の外や窓の下にいる施設の札は隠す
     /// </summary>
     private void PlaceMarkers()
@@ -599,7 +599,7 @@ public class LabPanel : MonoBehaviour, IPointerMoveHandler, IPointerExitHandler,
     }
 
     /// <summary>
-    /// 画像を押したときは、選んだ施設の画面に入る(【HD-3】)
+    /// 画像を押したときは、選んだ施設の画面に入る
     /// </summary>
     public void OpenFacility(FacilityData facility)
     {

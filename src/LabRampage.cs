@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Audio;
 
 /// <summary>
-/// 【LF-4a】研究所のギミック②培養槽の暴走。検体保管区に並んだ BOSS のカプセルのうち1つが、警報のあとに割れて、
+/// 研究所のギミック②培養槽の暴走。検体保管区に並んだ BOSS のカプセルのうち1つが、警報のあとに割れて、
 /// 中の BOSS が東通路へ出てくる。培養の途中なので、ふつうのボスより弱い(LabGimmickData の倍率)。
 /// いつ起こすかは LabGimmickDirector が決めて Begin を呼ぶ。割れたカプセルは元に戻らない。
 /// </summary>

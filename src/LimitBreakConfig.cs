@@ -1,9 +1,9 @@
 using UnityEngine;
 
 /// <summary>
-/// 【R-6c】限界突破の設定(ScriptableObject)。
+/// 限界突破の設定(ScriptableObject)。
 /// 仲間にしたボスだけが、余りかけらを払って突破できる。突破するたびに、
-/// 固有スキルの効果が上がり、クールタイムが縮む(【LS-1】)。決まった段でスキルの数も増える。
+/// 固有スキルの効果が上がり、クールタイムが縮む。決まった段でスキルの数も増える。
 /// 段ごとの費用と伸びはここで決め、段数は LimitBreakService がセーブから読む。
 /// </summary>
 [CreateAssetMenu(fileName = "LimitBreakConfig", menuName = "Defense/Limit Break Config")]

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 
 /// <summary>
-/// 【SH-LIM3a】限界突破の帯にカーソルが乗っている間だけ、
+/// 限界突破の帯にカーソルが乗っている間だけ、
 /// 成績のパネルへ知らせて説明を出させる小さな部品。帯を作る時にパネルが付ける。
 /// </summary>
 public class LimitBreakHoverTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler

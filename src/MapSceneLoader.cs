@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 /// <summary>
-/// 【S-0】戦闘シーン(BattleCore)に置き、選ばれたステージのマップのシーンを追加で読み込む。
+/// 戦闘シーン(BattleCore)に置き、選ばれたステージのマップのシーンを追加で読み込む。
 /// レイドでも、出撃の時に RunState が基にするステージを StageSelection に入れているので、ここを見るだけでよい。
 /// 読み込まれたマップの MapContext が、用意ができたことを知らせる(WaveManager などはそれを待つ)。
 /// </summary>

@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// ホーム画面に「物資」の残高を表示するだけのスクリプト。自分では持たず、
 /// 変更の通知(GameEvents.OnMetaPointsChanged)と言語の切り替えを待って表示を直す。
-/// 【DC-4】ポイントの呼び名を「物資」にそろえた。
+/// ポイントの呼び名を「物資」にそろえた。
 /// </summary>
 public class MetaPointsDisplay : MonoBehaviour
 {

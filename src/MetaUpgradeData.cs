@@ -54,19 +54,19 @@ public class MetaUpgradeData : ScriptableObject
     [SerializeField]
     private int[] costTable;
 
-    /// <summary>限界突破の設定(【LS-1】ボスの固有スキルを強くする)。空なら限界突破は無い</summary>
+    /// <summary>限界突破の設定(ボスの固有スキルを強くする)。空なら限界突破は無い</summary>
     public LimitBreakConfig LimitBreak
     {
         get { return limitBreak; }
     }
 
-    /// <summary>【I-2】上げるのに必要なパーツの表。パーツを使わない上げ方なら空</summary>
+    /// <summary>上げるのに必要なパーツの表。パーツを使わない上げ方なら空</summary>
     public PartRequirementTable PartRequirements
     {
         get { return partRequirements; }
     }
 
-    /// <summary>【BL-3】段階ごとの費用の表。空なら上の Cost Per Level の式を使う</summary>
+    /// <summary>段階ごとの費用の表。空なら上の Cost Per Level の式を使う</summary>
     public int[] CostTable
     {
         get { return costTable; }
@@ -99,7 +99,7 @@ public class MetaUpgradeData : ScriptableObject
         // Negative levels cost the same as level 0. With a table of 3 entries, level 5 uses the
         // last entry.
         int level = Mathf.Max(0, currentLevel);
-        // 【BL-3】段階ごとの表が書いてあれば、それを使う。
+        // 段階ごとの表が書いてあれば、それを使う。
         // 表より上の段階は、表の最後の値で代わる。
         if (costTable != null && costTable.Length > 0)
         {

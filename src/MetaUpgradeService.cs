@@ -92,7 +92,7 @@ public static class MetaUpgradeService
             || save.GetItemCount(part.Id) >= partCount;
     }
 
-    /// <summary>【I-2】次の段階へ上げるのにパーツが要るなら、そのパーツと数を返す</summary>
+    /// <summary>次の段階へ上げるのにパーツが要るなら、そのパーツと数を返す</summary>
     public static bool TryGetRequiredPart(string unitId, UpgradeType type, MetaUpgradeData data, out UpgradePartData part, out int count)
     {
         part = null;

@@ -88,7 +88,7 @@ public class OptionsPanel : MonoBehaviour
     [Header("言語")]
     [Tooltip("【フェーズ9-2】言語を選ぶドロップダウン。選択肢は Language Codes と同じ順にする(【LZ-1】日本語・English・简体中文・繁體中文・한국어)")]
     [SerializeField] private TMP_Dropdown languageDropdown;
-    // 【LZ-1】【フェーズ9-2】選択肢・自動判定に使うコードの並び。既存の添字の順は動かさない
+    // 選択肢・自動判定に使うコードの並び。既存の添字の順は動かさない
     [Tooltip("【フェーズ9-2】ドロップダウンの選択肢の順番に対応する、言語のコード")]
     [SerializeField] private string[] languageCodes = { "ja", "en", "zh-Hans", "zh-Hant", "ko" };
 
@@ -496,7 +496,7 @@ public class OptionsPanel : MonoBehaviour
             battleUiSizeDropdown.SetValueWithoutNotify(Mathf.Max(0, sizeIndex));
         }
 
-        // 言語(【フェーズ9-2】)。セーブ済みの値をドロップダウンに反映する(セーブは触った時に行う)
+        // 言語。セーブ済みの値をドロップダウンに反映する(セーブは触った時に行う)
         if (languageDropdown != null)
         {
             if (languageDropdown.options.Count != languageCodes.Length)
@@ -700,7 +700,7 @@ public class OptionsPanel : MonoBehaviour
     /// セーブ済みの言語を反映する。Localization の準備が終わってから切り替える
     /// (準備中に切り替えると、その切替えが無かった事にされてしまう場合がある)。
     /// 初めて起動した時は(言語が決まっていない時は)、パソコンの言語を読んで合わせる
-    /// (【LZ-1】【フェーズ9-2】に対応する言語は日本語・英語・简体中文・繁體中文・한국어)
+    /// (対応する言語は日本語・英語・简体中文・繁體中文・한국어)
     /// </summary>
     private IEnumerator ApplySavedLanguageRoutine()
     {
@@ -726,7 +726,7 @@ public class OptionsPanel : MonoBehaviour
     }
 
     /// <summary>
-    /// パソコンの言語から、初期言語のコードを決める(【LZ-1】【フェーズ9-2】。準備できている言語は
+    /// パソコンの言語から、初期言語のコードを決める(準備できている言語は
     /// 日本語・英語・简体中文・繁體中文・한국어)。Language Codes に無いコードになった時は日本語にする。
     /// </summary>
     private string DetectSystemLanguageCode()

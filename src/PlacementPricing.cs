@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 【BL-2】置く時の値段の計算の窓口。
+/// 置く時の値段の計算の窓口。
 /// 値段 = データの配置コスト ×(1 + 割合 × 場にいる同じユニットの数)。
 /// 数え方は置ける上限と同じ(UnitRegistry.CountOnField:倒れた姿と、敵化した元味方も数える)。
 /// ボスにも同じ割合をかける。割合は GameBalanceConfig の Placement Cost Step Rate。

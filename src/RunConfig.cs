@@ -348,7 +348,7 @@ public class RunConfig : ScriptableObject
     public int FinalChoiceWave => finalChoiceWave;
 
     /// <summary>
-    /// 続行を選んだ時に、必ず出すラスボス(【LB-1】以後はイリーナ)。
+    /// 続行を選んだ時に、必ず出すラスボス(以後はイリーナ)。
     /// </summary>
     public BossData FinalBoss => finalBoss;
 
@@ -380,7 +380,7 @@ public class RunConfig : ScriptableObject
     public string LocalizedName => string.IsNullOrEmpty(nameKey) ? displayName : Loc.Get(nameKey);
 
     /// <summary>
-    /// 【TU-1】訓練レイドか(Is Tutorial)。
+    /// 訓練レイドか(Is Tutorial)。
     /// </summary>
     public bool IsTutorial => isTutorial;
 
@@ -390,7 +390,7 @@ public class RunConfig : ScriptableObject
     public int TutorialStartingFunds => tutorialStartingFunds;
 
     /// <summary>
-    /// 【TU-2】訓練レイドで流すセリフの並び(Is Tutorial がオンの時だけ使う)。
+    /// 訓練レイドで流すセリフの並び(Is Tutorial がオンの時だけ使う)。
     /// </summary>
     public TutorialData TutorialData => tutorialData;
 
@@ -405,7 +405,7 @@ public class RunConfig : ScriptableObject
     public int RequiredExtractions => requiredExtractions;
 
     /// <summary>
-    /// 【MU-1】解放する最高到達ウェーブの条件(0 なら Required Extractions の条件を使う)。
+    /// 解放する最高到達ウェーブの条件(0 なら Required Extractions の条件を使う)。
     /// </summary>
     public int RequiredBestWave => requiredBestWave;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// 【E-1】レイドの途中で起こるイベント1つぶん(RunConfig の Events に並べる)。
+/// レイドの途中で起こるイベント1つぶん(RunConfig の Events に並べる)。
 /// ・大群接近(Horde):ウェーブのあいだに出る。受けると次のウェーブの敵が増え、物資とレア度の深さが増す
 /// ・賞金首(Bounty):撤退ポイントで「進む」を選んだ時に出る。受けると次のウェーブに強い敵が1体出る(決定 D-28)
 /// ・闇市(BlackMarket):撤退ポイントで出る。未確保の物資で箱を買う

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// 【E-1】レイドのイベント(大群接近・賞金首の依頼)を受けるか断るかを選ぶ画面。文字だけのテロップ。
+/// レイドのイベント(大群接近・賞金首の依頼)を受けるか断るかを選ぶ画面。文字だけのテロップ。
 /// 開く依頼(GameEvents.OnRunEventOffered)を聞いて開き、選んだ結果を GameEvents.RaiseRunEventResolved で渡す
 /// (WaveManager は、この答えが来るまで次へ進まない)。
 /// 断れないイベントは WaveManager がそのまま決めるので、ここには来ない。

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// 【E-1】レイドのイベントを、いつ・どれを出すか決める。
+/// レイドのイベントを、いつ・どれを出すか決める。
 /// WaveGenerator と同じく、結果は seed とウェーブ番号(と用途の種)だけから決まる。
 /// ・PickBetweenWaves:ウェーブのあいだ(大群接近)
 /// ・PickAtRetreatPoint:撤退ポイント(闇市)

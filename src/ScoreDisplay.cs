@@ -2,9 +2,9 @@ using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// 【U-1】スコアの表。数字だけの所に「SCORE」を足して、早見カードにきれいに出す。
-/// 【QM-1c】スコアを、いつ・どれだけ変えたかの通知で直すだけ。
-/// 【KF-2】数字は回しながら、飛んでいる光が届いてから足す。
+/// スコアの表。数字だけの所に「SCORE」を足して、早見カードにきれいに出す。
+/// スコアを、いつ・どれだけ変えたかの通知で直すだけ。
+/// 数字は回しながら、飛んでいる光が届いてから足す。
 /// </summary>
 public class ScoreDisplay : MonoBehaviour
 {
@@ -156,7 +156,7 @@ public class ScoreDisplay : MonoBehaviour
     }
 
     /// <summary>
-    /// 画面に出す数。【K-2】難易度の倍率をかける。足した時や大台を見る時と同じ数にする
+    /// 画面に出す数。難易度の倍率をかける。足した時や大台を見る時と同じ数にする
     /// (ScoreMilestoneHud.HandleScoreChanged と同じ)
     /// </summary>
     private static int ToDisplay(float score)

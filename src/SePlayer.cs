@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.Audio;
 
 /// <summary>
-/// 【K-1】SE(効果音)を鳴らす。
+/// SE(効果音)を鳴らす。
 ///
 /// OnSoundRequested (K-2) とゲームの節目の通知を受けて、音を鳴らすだけ。
 /// 射撃音は撃った場所から 3D で、それ以外は 2D で鳴らす。

@@ -55,7 +55,7 @@ public class SquadRowView : MonoBehaviour
     private UnitData unit;
     private SquadPanel owner;
 
-    // 配備枠のランプ(上限の数だけ並べ、配備数ぶんだけ点灯する)。【SQ-4】
+    // 配備枠のランプ(上限の数だけ並べ、配備数ぶんだけ点灯する)。
     private readonly System.Collections.Generic.List<Image> lamps = new System.Collections.Generic.List<Image>();
     private int shownCount;
     private int shownMax;

@@ -165,7 +165,7 @@ public class StageSelectController : MonoBehaviour
         ShowDefaultRecon();
     }
 
-    /// <summary>【RV-2】行から。その行の上に指が乗ったときに呼ぶ(行側が呼ぶ)。</summary>
+    /// <summary>行から。その行の上に指が乗ったときに呼ぶ(行側が呼ぶ)。</summary>
     public void ShowRecon(RunConfig run, int difficulty, bool isTutorial)
     {
         if (reconPanel != null)
@@ -174,7 +174,7 @@ public class StageSelectController : MonoBehaviour
         }
     }
 
-    /// <summary>【RV-2】開いた直後は、いちばん下の遊べるレイドの行を出す(無ければ先頭の行)。</summary>
+    /// <summary>開いた直後は、いちばん下の遊べるレイドの行を出す(無ければ先頭の行)。</summary>
     private void ShowDefaultRecon()
     {
         if (reconPanel == null || rows.Count == 0)
@@ -267,10 +267,10 @@ public class StageSelectController : MonoBehaviour
             mapHeaderTemplate.gameObject.SetActive(false);
         }
 
-        // 【 】レイドを並べる
+        // レイドを並べる
         if (runCatalog != null)
         {
-            // 【R-7】チュートリアルは一覧の最初に、特別な行として置く
+            // チュートリアルは一覧の最初に、特別な行として置く
             if (runCatalog.TutorialRun != null)
             {
                 var tutorialRow = Instantiate(rowTemplate, listContainer, false);

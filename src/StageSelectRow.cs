@@ -115,7 +115,7 @@ public class StageSelectRow : MonoBehaviour, IPointerEnterHandler
         Render();
     }
 
-    // 【TM-1】チュートリアル行。難易度は最初のものに固定し、難易度ボタンは作らない。
+    // チュートリアル行。難易度は最初のものに固定し、難易度ボタンは作らない。
     public void SetupTutorialRun(RunConfig newRun, StageSelectController newOwner)
     {
         run = newRun;
@@ -141,7 +141,7 @@ public class StageSelectRow : MonoBehaviour, IPointerEnterHandler
         // sprite.
         image.color = theme != null ? theme.AccentColor : new Color(0.94f, 0.64f, 0.23f);
 
-        // 【TM-1】枠の絵があれば、計器盤の枠組みに替える。無ければ今の色のまま(D-8)
+        // 枠の絵があれば、計器盤の枠組みに替える。無ければ今の色のまま(D-8)
         if (theme != null && theme.ButtonFillSprite != null)
         {
             image.sprite = theme.ButtonFillSprite;
@@ -257,7 +257,7 @@ public class StageSelectRow : MonoBehaviour, IPointerEnterHandler
         if (isTutorialRow)
         {
             bool done = TutorialProgress.IsCompleted;
-            // 【TM-1】チュートリアルは、完了したかどうかをクリア数として扱う(文字の色に使う)
+            // チュートリアルは、完了したかどうかをクリア数として扱う(文字の色に使う)
             clears = done ? 1 : 0;
             if (statusLabel != null)
             {
@@ -306,7 +306,7 @@ public class StageSelectRow : MonoBehaviour, IPointerEnterHandler
             // Locked runs hide the difficulty button entirely.
             difficultyButton.gameObject.SetActive(unlocked);
         }
-        // 【U-6】新しい見た目。背景は暗い色のままにして、状態は縦線と文字の色で伝える(D-8)
+        // 新しい見た目。背景は暗い色のままにして、状態は縦線と文字の色で伝える(D-8)
         if (theme != null)
         {
             if (background != null)

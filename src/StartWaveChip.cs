@@ -103,7 +103,7 @@ public class StartWaveChip : MonoBehaviour
         }
     }
 
-    // 【SR-3】新しく開いた回だけ、枠と NEW の札を短く光らせる
+    // 新しく開いた回だけ、枠と NEW の札を短く光らせる
     public void StartFlash()
     {
         flashLeft = flashSeconds;

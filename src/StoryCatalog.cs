@@ -152,37 +152,37 @@ public class StoryCatalog : ScriptableObject
     [Tooltip("名簿(全員の一覧)を取る ForceConfig(Assets/Data/ForceConfig)。記録の画面の好感度の欄に使う(【SE-1】特殊エンドの判定は外した)")]
     [SerializeField] private ForceConfig forceConfig;
     public string TitleSceneName => titleSceneName;
-    /// <summary>【SL-4】エンドロールの曲(無ければ null)</summary>
+    /// <summary>エンドロールの曲(無ければ null)</summary>
     public AudioClip EndRollMusic => endRollMusic;
     public float EndRollMusicVolume => endRollMusicVolume;
-    /// <summary>【ER-6】エンドロールの中身が流れ切るまでの秒数</summary>
+    /// <summary>エンドロールの中身が流れ切るまでの秒数</summary>
     public float EndRollScrollTime => endRollScrollTime;
-    /// <summary>【ER-6】感謝の文を止めて見せる秒数</summary>
+    /// <summary>感謝の文を止めて見せる秒数</summary>
     public float EndRollThanksTime => endRollThanksTime;
-    /// <summary>【ER-6】エンドロールの全体の秒数(出だし + 感謝の文 + 締め)</summary>
+    /// <summary>エンドロールの全体の秒数(出だし + 感謝の文 + 締め)</summary>
     public float EndRollDuration => endRollScrollTime + endRollThanksTime + endRollLastHoldTime;
     public float EndRollLastHoldTime => endRollLastHoldTime;
-    /// <summary>【ER-6】中身・顔のフェードに使う秒数</summary>
+    /// <summary>中身・顔のフェードに使う秒数</summary>
     public float EndRollFadeTime => endRollFadeTime;
     public float EndRollSkipHoldTime => endRollSkipHoldTime;
-    /// <summary>【ER-6】後ろにうっすら出す顔の濃さ</summary>
+    /// <summary>後ろにうっすら出す顔の濃さ</summary>
     public float EndRollPortraitAlpha => endRollPortraitAlpha;
     public Color NarrationColor => narrationColor;
-    /// <summary>【SV-1】会話の時の立ち姿(司令部の衣装のキャラの待機の動きを取る。Humanoid のクリップなら、どの子にも当たる)。空なら、いつもの待機のまま</summary>
+    /// <summary>会話の時の立ち姿(司令部の衣装のキャラの待機の動きを取る。Humanoid のクリップなら、どの子にも当たる)。空なら、いつもの待機のまま</summary>
     public AnimationClip TalkIdleClip => talkIdleClip;
-    /// <summary>【SM-2】立ち姿の動きを流す速さ(1 = そのまま)</summary>
+    /// <summary>立ち姿の動きを流す速さ(1 = そのまま)</summary>
     public float TalkIdleSpeed => talkIdleSpeed;
-    /// <summary>【SM-2】会話の時の揺れものの抵抗の下限(0 〜 1)</summary>
+    /// <summary>会話の時の揺れものの抵抗の下限(0 〜 1)</summary>
     public float TalkSpringDragMin => talkSpringDragMin;
-    /// <summary>【SM-2】会話の時の揺れものの抵抗を何倍にするか</summary>
+    /// <summary>会話の時の揺れものの抵抗を何倍にするか</summary>
     public float TalkSpringDragScale => talkSpringDragScale;
-    /// <summary>【SM-2】会話の時の揺れものの抵抗の上限(0 〜 1)</summary>
+    /// <summary>会話の時の揺れものの抵抗の上限(0 〜 1)</summary>
     public float TalkSpringDragMax => talkSpringDragMax;
-    /// <summary>【SM-2】会話の時の揺れものの戻る力を何倍にするか</summary>
+    /// <summary>会話の時の揺れものの戻る力を何倍にするか</summary>
     public float TalkSpringStiffnessScale => talkSpringStiffnessScale;
-    /// <summary>【SM-2】話す子が出た時に、見えないところで揺れものを落ち着かせる秒数</summary>
+    /// <summary>話す子が出た時に、見えないところで揺れものを落ち着かせる秒数</summary>
     public float TalkSpringSettleTime => talkSpringSettleTime;
-    /// <summary>【SR-1】会話の間の 1秒に描く絵の上限(0 なら変えない)</summary>
+    /// <summary>会話の間の 1秒に描く絵の上限(0 なら変えない)</summary>
     public int StoryFrameRateLimit => storyFrameRateLimit;
     /// <summary>
     /// This is also the output for the advance and choice click sounds.
@@ -196,17 +196,17 @@ public class StoryCatalog : ScriptableObject
     public float ChoiceVolume => choiceVolume;
     public float ClickPitchJitter => clickPitchJitter;
     public float ClickMinInterval => clickMinInterval;
-    /// <summary>【CK-2】押した瞬間に沈む箱の大きさ(1 = 沈まない)</summary>
+    /// <summary>押した瞬間に沈む箱の大きさ(1 = 沈まない)</summary>
     public float PressScale => pressScale;
-    /// <summary>【CK-2】押した瞬間に下がる ▼ の距離(基準の大きさでの px)</summary>
+    /// <summary>押した瞬間に下がる ▼ の距離(基準の大きさでの px)</summary>
     public float PressMarkDrop => pressMarkDrop;
-    /// <summary>【CK-2】沈んで戻るまでの秒数</summary>
+    /// <summary>沈んで戻るまでの秒数</summary>
     public float PressTime => pressTime;
     public IReadOnlyList<StoryBackdrop> Backdrops => backdrops;
     public int BackdropBuildVersion => backdropBuildVersion;
-    /// <summary>【GL-1】角かっこで囲んだ語の色</summary>
+    /// <summary>角かっこで囲んだ語の色</summary>
     public Color TermColor => termColor;
-    /// <summary>【GL-1】角かっこで囲んだ語の大きさ(ふつうの文字の何 % か)</summary>
+    /// <summary>角かっこで囲んだ語の大きさ(ふつうの文字の何 % か)</summary>
     public float TermSizePercent => termSizePercent;
     public IReadOnlyList<StoryGlossaryEntry> Glossary => glossary;
 
@@ -234,7 +234,7 @@ public class StoryCatalog : ScriptableObject
         return null;
     }
 
-    /// <summary>【SB-2】背景の Id から、置くもの(無ければ null = 黒のまま)を探す</summary>
+    /// <summary>背景の Id から、置くもの(無ければ null = 黒のまま)を探す</summary>
     public GameObject FindBackdropPrefab(string backdropId)
     {
         // A null or empty id falls back to defaultBackdropId. The value "none", or an empty

@@ -11,7 +11,7 @@ public static class StoryEndingRules
             || IsNeglectEnding(ending);
     }
 
-    /// <summary>【MW-3】ルートを切ってしまう、悪いエンド(さらわれる)</summary>
+    /// <summary>ルートを切ってしまう、悪いエンド(さらわれる)</summary>
     public static bool IsNeglectEnding(StoryEnding ending)
     {
         return ending == StoryEnding.Abduction;

@@ -413,7 +413,7 @@ public class TitleScreenController : MonoBehaviour
     }
 
     // ホームへ進む。ただし、押したあとにメニューが動かないように止める(連打で二度読み込まない)。
-    // 【T-3】ホームへ移る前に、黒い幕を下ろす。下ろし終えてから、ホームを読み込む。
+    // ホームへ移る前に、黒い幕を下ろす。下ろし終えてから、ホームを読み込む。
     //        幕の係がない(introAnimator がない)ときは、そのまま移る。
     private void GoHome()
     {

@@ -168,7 +168,7 @@ public class TrainingRangeControlPanel : MonoBehaviour
             button.targetGraphic.color = selected ? selectedColor : normalColor;
         }
 
-        // 【TD-2】選んでいるかどうかを、地の色だけでなく文字の色でも分かるようにする。
+        // 選んでいるかどうかを、地の色だけでなく文字の色でも分かるようにする。
         TMP_Text label = button.GetComponentInChildren<TMP_Text>(true);
         if (label != null)
         {

@@ -94,9 +94,9 @@ public class TrainingRangeDirector : MonoBehaviour
 
     // キャラ・的の敵
     private readonly List<Unit> enemies = new List<Unit>();
-    private readonly Headquarters[] laneGoals = new Headquarters[SlotCount];    // 【RX-5】枠ごとの HQ(goal を枠の横へずらした複製)
+    private readonly Headquarters[] laneGoals = new Headquarters[SlotCount];    // 枠ごとの HQ(goal を枠の横へずらした複製)
     private readonly Dictionary<Unit, Headquarters> enemyGoals = new Dictionary<Unit, Headquarters>(); // 枠ごとの HQ に向かう敵のゴール。無いのは goal に向かう敵
-    // 【RX-1】前に並んだキャラ。枠ごとに1人(空の枠もある)
+    // 前に並んだキャラ。枠ごとに1人(空の枠もある)
     private readonly UnitData[] slotData = new UnitData[SlotCount];
     private readonly Unit[] slotUnits = new Unit[SlotCount];
     private readonly float[] respawnTimers = new float[SlotCount];
@@ -119,7 +119,7 @@ public class TrainingRangeDirector : MonoBehaviour
     private int attackLevel;
     private int speedLevel;       // 今の速さの番号
     public TrainingRangeMeter Meter => meter;
-    public Unit Ally => slotUnits[focusedSlot];   // 【RX-1】上に出している子(入れ替えで変わる)
+    public Unit Ally => slotUnits[focusedSlot];   // 上に出している子(入れ替えで変わる)
     public UnitData CurrentUnitData => slotData[focusedSlot];
     public TrainingSpawnMode SpawnMode => spawnMode;
     public int AttackLevel => attackLevel;
@@ -207,7 +207,7 @@ public class TrainingRangeDirector : MonoBehaviour
         Debug.Log($"[練習場] 枠{index + 1}を{(unit != null ? unit.Id : "空")}にしました(並び {LineupLabel})。", this);
     }
 
-    /// <summary>【RX-3】演出を出すかを置く。切ったら出ていた演出を止める</summary>
+    /// <summary>演出を出すかを置く。切ったら出ていた演出を止める</summary>
     public void SetFinishersEnabled(bool value)
     {
         if (finisherDirector == null) return;
@@ -252,7 +252,7 @@ public class TrainingRangeDirector : MonoBehaviour
         Debug.Log($"[練習場] 敵の攻撃を ×{CurrentAttackMultiplier:F2} にしました。", this);
     }
 
-    /// <summary>【TR-S】速さを番号で変える(ボタン)。計測・戦いはそのまま続く</summary>
+    /// <summary>速さを番号で変える(ボタン)。計測・戦いはそのまま続く</summary>
     public int SpeedLevel => speedLevel;
 
     public void SetSpeedLevel(int level)
@@ -373,7 +373,7 @@ public class TrainingRangeDirector : MonoBehaviour
     }
 
     // ------------------------------------------------------------
-    // 【RX-2】キャラの構成(練習場の編成を入れて始める)
+    // キャラの構成(練習場の編成を入れて始める)
     // ------------------------------------------------------------
 
     /// <summary>
@@ -479,8 +479,8 @@ public class TrainingRangeDirector : MonoBehaviour
     }
 
     /// <summary>
-    /// 倒れた子を、決まった秒数のあとに出し直す(【RX-1】枠ぶん)。
-    /// **【RX-3】演出の最中の子は、終わるまで出し直さない。**
+    /// 倒れた子を、決まった秒数のあとに出し直す(枠ぶん)。
+    /// **演出の最中の子は、終わるまで出し直さない。**
     /// </summary>
     private void UpdateAllies()
     {
@@ -732,7 +732,7 @@ public class TrainingRangeDirector : MonoBehaviour
         if (meter != null && enemies.Contains(unit)) meter.AddKill();
         else
         {
-            // 【RX-3】倒れた子の Id を残しておく(次の Update で演出中かを見る)
+            // 倒れた子の Id を残しておく(次の Update で演出中かを見る)
             int slot = SlotOf(unit);
             if (slot >= 0) fallenIds[slot] = unit.GetEntityId();
         }
@@ -742,7 +742,7 @@ public class TrainingRangeDirector : MonoBehaviour
     {
         // Only units that are currently in a slot count, so units already cleared away add
         // nothing.
-        if (meter != null && SlotOf(unit) >= 0) meter.AddSkillCast();   // 【RX-2】出している間だけ数える(片付けた子を足さない)
+        if (meter != null && SlotOf(unit) >= 0) meter.AddSkillCast();   // 出している間だけ数える(片付けた子を足さない)
     }
 
     private void HandleDamageDealt(Vector3 position, float amount, DamageTargetKind kind)
@@ -754,7 +754,7 @@ public class TrainingRangeDirector : MonoBehaviour
     // 計測のまとめ
     // ------------------------------------------------------------
 
-    /// <summary>【TR-3】計測の途中経過を、決まった間隔で Console に出す</summary>
+    /// <summary>計測の途中経過を、決まった間隔で Console に出す</summary>
     private void UpdateLog()
     {
         // Nothing is logged until some damage has been dealt.
@@ -784,7 +784,7 @@ public class TrainingRangeDirector : MonoBehaviour
     {
         FinishMeasurement("戻る");
         if (TrainingRangeSelection.FromUpgradeScreen)
-            TrainingRangeSelection.MarkReturn(TrainingRangeSelection.Unit != null ? TrainingRangeSelection.Unit : CurrentUnitData);   // 【RX-2】戻った強化画面で選ぶキャラ
+            TrainingRangeSelection.MarkReturn(TrainingRangeSelection.Unit != null ? TrainingRangeSelection.Unit : CurrentUnitData);   // 戻った強化画面で選ぶキャラ
 
         // 家のシーンを残したまま来ていたなら、このシーンを閉じてそこへ戻る
         if (HomeSceneKeeper.IsHoldingHome)

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// 【TUT-1】チュートリアルが「ここを見せる」印。指す物(TutorialHighlightTarget)を持つだけの、
+/// チュートリアルが「ここを見せる」印。指す物(TutorialHighlightTarget)を持つだけの、
 /// 中身のない目印。
 /// </summary>
 public class TutorialAnchor : MonoBehaviour

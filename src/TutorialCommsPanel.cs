@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 /// <summary>
-/// チュートリアルの通信パネル【TU-2】。画面の端に出る横長の箱:左に顔の四角、右に話している人の名前と会話の本文。目標の文は箱の下の細い箱に出す。
+/// チュートリアルの通信パネル。画面の端に出る横長の箱:左に顔の四角、右に話している人の名前と会話の本文。目標の文は箱の下の細い箱に出す。
 /// 全画面の幕を敷かず、ゲームの操作は止まらない。
 /// どのセリフをいつ出すかは TutorialSetup が行い、ここでは呼ばれた通りに出すだけ。
 /// 進行(次へ・Enter)の知らせは TutorialSetup 側が受け取る。
@@ -20,7 +20,7 @@ public class TutorialCommsPanel : MonoBehaviour
     public event System.Action SkipPressed;
 
     /// <summary>
-    /// 画面に置く箱の大きさ(1280x720 の設計解像度での px)【TU-4】。
+    /// 画面に置く箱の大きさ(1280x720 の設計解像度での px)。
     /// </summary>
     private static readonly Vector2 BoxSize = new Vector2(840f, 224f);
 
@@ -37,23 +37,23 @@ public class TutorialCommsPanel : MonoBehaviour
     private const float PortraitSize = 176f;     // 箱の左にある顔の四角
     private const float Padding = 24f;           // 箱の中の余白
     private const float NameSize = 30f;          // 話している人の名前の文字の大きさ
-    private const float BodySize = 29f;          // 会話の本文の文字の大きさ【TU-4】
-    /// <summary>会話の書き出し位置(上から px)【TU-4】</summary>
+    private const float BodySize = 29f;          // 会話の本文の文字の大きさ
+    /// <summary>会話の書き出し位置(上から px)</summary>
     private const float BodyTop = 90f;
     private const float ButtonRowGap = 8f;       // 本文と次へボタンのあいだ
-    private const float MaxBodyHeight = 300f;    // 本文にとれる最大の高さ(この高さを超えたら文字を小さく詰める)【TU-4】
-    private const float BodyMinSize = 22f;       // 長い本文を収める時にさげられる文字の大きさの下限【TU-4】
+    private const float MaxBodyHeight = 300f;    // 本文にとれる最大の高さ(この高さを超えたら文字を小さく詰める)
+    private const float BodyMinSize = 22f;       // 長い本文を収める時にさげられる文字の大きさの下限
     private const float ButtonLabelMinSize = 16f; // ボタンの文字の大きさの下限
 
     // 目標の文
-    private const float ObjectiveMinSize = 18f;  // 目標の文の文字の大きさの下限(1行に収める)【TU-4】
+    private const float ObjectiveMinSize = 18f;  // 目標の文の文字の大きさの下限(1行に収める)
     private const float ObjectiveHeight = 56f;   // 目標の細い箱の高さ
     private const float ObjectiveGap = 10f;      // 通信パネルとの間[px]
 
-    // 箱・目標バーの地のアルファ【TU-4】
+    // 箱・目標バーの地のアルファ
     private const float BoxAlpha = 0.94f;
 
-    // 並び順【TU-4b】: 通常はポップアップより下、手前へ出す時はポップアップより上
+    // 並び順: 通常はポップアップより下、手前へ出す時はポップアップより上
     private const int NormalSortingOrder = 150;
     private const int OverPopupsSortingOrder = 205;
 
@@ -72,11 +72,11 @@ public class TutorialCommsPanel : MonoBehaviour
     private Button nextButton;          // 次へボタン
     private TMP_Text skipLabel;         // スキップボタンの文字
     private TMP_Text objectiveText;     // 目標の文(1行)
-    private Canvas canvas;              // この部品の Canvas【TU-4b】
+    private Canvas canvas;              // この部品の Canvas
 
     // いまの置き方
     private bool isOverPopups;          // 手前へ出たか
-    private int normalSortingOrder = NormalSortingOrder; // いつもの並び順【TU-4b】
+    private int normalSortingOrder = NormalSortingOrder; // いつもの並び順
     private Vector2 boxAnchor = new Vector2(0f, 0.5f);      // 箱の立ち方(既定: 左端のまんなか)
     private Vector2 boxPosition = BoxPosition;              // 箱の置き位置(anchoredPosition)
     private float boxHeight = BoxSize.y;                    // 箱の高さ(本文が長くなると伸びる)
@@ -171,7 +171,7 @@ public class TutorialCommsPanel : MonoBehaviour
         RenderObjective();
     }
 
-    /// <summary>パネルをポップアップより手前へ出すか【TU-4b】。手前へ出た時は目標の箱を画面の上端に置く。</summary>
+    /// <summary>パネルをポップアップより手前へ出すか。手前へ出た時は目標の箱を画面の上端に置く。</summary>
     public void SetOverPopups(bool value)
     {
         if (isOverPopups == value || canvas == null)
@@ -185,7 +185,7 @@ public class TutorialCommsPanel : MonoBehaviour
         PlaceObjective();
     }
 
-    /// <summary>箱の立ち方・置き位置を決める【TU-4】。箱の中身の組み方は変えない。</summary>
+    /// <summary>箱の立ち方・置き位置を決める。箱の中身の組み方は変えない。</summary>
     public void SetPlacement(Vector2 anchor, Vector2 position)
     {
         boxAnchor = anchor;
@@ -195,7 +195,7 @@ public class TutorialCommsPanel : MonoBehaviour
         PlaceObjective();
     }
 
-    /// <summary>通常の並び順を決める【TU-4b】。手前へ出ていない時はすぐ当てる。</summary>
+    /// <summary>通常の並び順を決める。手前へ出ていない時はすぐ当てる。</summary>
     public void SetSortingOrder(int order)
     {
         normalSortingOrder = order;

@@ -265,7 +265,7 @@ public class UiTheme : ScriptableObject
     public TMP_FontAsset Font => font;
 
     /// <summary>
-    /// 【V-4b】白い決定ボタンの濃い文字用の材質
+    /// 白い決定ボタンの濃い文字用の材質
     /// </summary>
     public Material DarkTextMaterial => darkTextMaterial;
 

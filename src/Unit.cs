@@ -766,7 +766,7 @@ public class Unit : MonoBehaviour
     }
 
     /// <summary>
-    /// 【フェーズ8】メタ強化を強さに反映する(味方だけ)
+    /// メタ強化を強さに反映する(味方だけ)
     /// </summary>
     private void ApplyMetaUpgrades(UnitData unitData, UnitForm unitForm)
     {

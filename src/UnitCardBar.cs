@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 // ユニットカード帯：PlacementController が許可している持ち駒を並べる
-// 【BD-2】見本：クローンを作って並べる(使う数は実行中に決まるため)
+// 見本：クローンを作って並べる(使う数は実行中に決まるため)
 public class UnitCardBar : MonoBehaviour
 {
     [Header("参照")]

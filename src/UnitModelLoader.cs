@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 【LD-4】ユニットのプレハブを、置き場(Resources/UnitModels/&lt;名前&gt;)から読む。
+/// ユニットのプレハブを、置き場(Resources/UnitModels/&lt;名前&gt;)から読む。
 /// UnitData・BossData・OutfitData の Model Key が、ここで言う名前。
 /// </summary>
 public static class UnitModelLoader

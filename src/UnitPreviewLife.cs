@@ -2,11 +2,11 @@ using UnityEngine;
 using UniVRM10;
 
 /// <summary>
-/// 立っている子を生きて見せる世話(【UQ-2】)。モデルを入れた物の一番上に付ける。
+/// 立っている子を生きて見せる世話。モデルを入れた物の一番上に付ける。
 /// - まばたき(VRM の表情 blink)。止めることもできる
 /// - 見る先(カメラ・相手の頭・注視点)へ首を向ける。体の正面から上限の角度まで、設定の強さで
 /// - 呼吸で胸を少し動かす
-/// - 居眠り(首を垂れて目を閉じる)と、選んだ時のうなずき(【UQ-5】)
+/// - 居眠り(首を垂れて目を閉じる)と、選んだ時のうなずき
 /// どれもアニメーションの後(LateUpdate)に、今の姿勢へ足す。
 /// </summary>
 public class UnitPreviewLife : MonoBehaviour
@@ -106,7 +106,7 @@ public class UnitPreviewLife : MonoBehaviour
         stare = Mathf.Clamp01(amount);
     }
 
-    /// <summary>【UQ-5】選んだ時に、小さくうなずく。</summary>
+    /// <summary>選んだ時に、小さくうなずく。</summary>
     public void PlaySelectMotion()
     {
         if (settings != null && settings.selectNodAngle > 0f)

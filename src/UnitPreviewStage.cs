@@ -427,7 +427,7 @@ public class UnitPreviewStage : MonoBehaviour
     }
 
     /// <summary>
-    /// 【UQ-5】選んだ時の動きを出す（シルエットの時は出さない）
+    /// 選んだ時の動きを出す（シルエットの時は出さない）
     /// </summary>
     public void PlaySelectMotion()
     {
@@ -514,7 +514,7 @@ public class UnitPreviewStage : MonoBehaviour
     }
 
     /// <summary>
-    /// 【UQ-4】そのユニットが強化されたら、演出を出す
+    /// そのユニットが強化されたら、演出を出す
     /// - 強化したのが今見ているユニットの時だけ反応する
     /// - シルエットの時は出さない
     /// </summary>
@@ -615,7 +615,7 @@ public class UnitPreviewStage : MonoBehaviour
             }
             else
             {
-                // 【UQ-1】回らないモデルも、最初の向きへ少しずつ戻す
+                // 回らないモデルも、最初の向きへ少しずつ戻す
                 float t = 1f - Mathf.Exp(-returnToRestSpeed * Time.unscaledDeltaTime);
                 yaw = Mathf.LerpAngle(yaw, initialYaw, t);
             }
@@ -662,7 +662,7 @@ public class UnitPreviewStage : MonoBehaviour
     }
 
     /// <summary>
-    /// 【UQ-2】見る点を、マウスの位置から作り直す（何もコライダーが無くても使える）
+    /// 見る点を、マウスの位置から作り直す（何もコライダーが無くても使える）
     /// </summary>
     private void UpdateLookTarget()
     {

@@ -67,7 +67,7 @@ public class UnitSelectButton : MonoBehaviour
     private float slideBaseX;
     private bool hasSlideBase;
 
-    // 【RS-1】カードの「No.001」の番号。Setup() で一覧の並び順から決める。
+    // カードの「No.001」の番号。Setup() で一覧の並び順から決める。
     private int recordNumber;
 
     public UnitData Unit => unit;
@@ -126,10 +126,10 @@ public class UnitSelectButton : MonoBehaviour
         unit = newUnit;
         owner = newOwner;
 
-        // 【RS-1】の番号は、一覧の中での並び順
+        // 記録の番号は、一覧の中での並び順
         recordNumber = transform.GetSiblingIndex();
 
-        // 【UQ-3】付箋の色を、一覧の上から順に塗り分ける
+        // 付箋の色を、一覧の上から順に塗り分ける
         if (paperTheme != null && background != null)
             background.color = paperTheme.GetTabColor(transform.GetSiblingIndex() - 1);
 
@@ -158,11 +158,11 @@ public class UnitSelectButton : MonoBehaviour
         bool unlocked = MetaUpgradeService.IsUnlocked(unit);
         string name = Loc.GetDisplayName(unit);
 
-        // 【RS-1】鍵のハンコで「ロック中」は分かるので、名前に印を付けない
+        // 鍵のハンコで「ロック中」は分かるので、名前に印を付けない
         if (label != null)
             label.text = (unlocked || lockedStamp != null) ? name : Loc.Get("upgrade.locked", name);
 
-        // 【RS-1】カードの「No.001」(個人記録の番号と同じ、一覧の上から数える)
+        // カードの「No.001」(個人記録の番号と同じ、一覧の上から数える)
         if (numberText != null)
             numberText.text = Loc.Get("record.number", recordNumber.ToString("000"));
 
@@ -216,7 +216,7 @@ public class UnitSelectButton : MonoBehaviour
         if (lockIcon != null)
             lockIcon.SetActive(!unlocked);
 
-        // 【RS-1】「機密」のハンコは、鍵のアイコンと同じ時だけ出す
+        // 「機密」のハンコは、鍵のアイコンと同じ時だけ出す
         if (lockedStamp != null)
             lockedStamp.SetActive(!unlocked);
 

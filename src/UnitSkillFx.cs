@@ -89,16 +89,16 @@ public class UnitSkillFx : MonoBehaviour
     /// <summary>円・帯と同じマテリアル(他の演出から作るとき用)</summary>
     public Material LineMaterial => lineMaterial;
 
-    /// <summary>【AS-3】骨の防壁の体のマテリアル(他の演出から作るとき用)</summary>
+    /// <summary>骨の防壁の体のマテリアル(他の演出から作るとき用)</summary>
     public Material BarricadeMaterial => barricadeMaterial;
 
     /// <summary>加算の光のマテリアル(火・光る帯。他の演出から作るとき用)</summary>
     public Material GlowMaterial => glowMaterial;
 
-    /// <summary>【AS-6】聖域結界のドーム・バリアの膜のマテリアル(加算の半透明)</summary>
+    /// <summary>聖域結界のドーム・バリアの膜のマテリアル(加算の半透明)</summary>
     public Material DomeMaterial => domeMaterial;
 
-    /// <summary>【AS-6】球の形(バリアの膜を作るとき用)</summary>
+    /// <summary>球の形(バリアの膜を作るとき用)</summary>
     public Mesh SphereMesh => sphereMesh;
 
     // 円の部品

@@ -66,7 +66,7 @@ public class UnitStatsPanelView : MonoBehaviour
     private bool isPreviewing;
     private UpgradeType previewType;
 
-    // 【SH-LIM3a】限界突破の帯・ホバーでの説明・達成時の演出
+    // 限界突破の帯・ホバーでの説明・達成時の演出
     private LimitBreakBandView breakBand;
     private Coroutine skillFlashRoutine;
     private Color skillDetailColor;
@@ -75,7 +75,7 @@ public class UnitStatsPanelView : MonoBehaviour
 
     private void Awake()
     {
-        // 【TU-4】成績カードの箱と、武器スロットの紙は、別々の目印にする
+        // 成績カードの箱と、武器スロットの紙は、別々の目印にする
         // (箱の中を広げる行と、紙の中を広げる要素を分けるため)
         TutorialAnchor.Mark(this, TutorialHighlightTarget.UpgradeStats);
         TutorialAnchor.Mark(weaponSlot, TutorialHighlightTarget.UpgradeWeapon);
@@ -174,7 +174,7 @@ public class UnitStatsPanelView : MonoBehaviour
             rangeMul = Multiplier(UpgradeType.Range, upgradeData.GetRangeMultiplier);
         }
 
-        // 【I-3b】武器の補正も、強化と同じく「終わりの値」に掛けておく
+        // 武器の補正も、強化と同じく「終わりの値」に掛けておく
         float weaponAttack = 1f;
         float weaponInterval = 1f;
         float weaponRange = 1f;
@@ -394,7 +394,7 @@ public class UnitStatsPanelView : MonoBehaviour
         SetText(skillDescription, Loc.Get(skill.DescriptionKey));
 
         // 強化で増えた分は、括弧で足す(いま効いている値を数字で見せる)
-        // 【SK-6】個数の行も、今の値で出す
+        // 個数の行も、今の値で出す
         SetText(skillDetail, UnitSkillStatsText.BuildFor(unit, skill));
     }
 
@@ -417,7 +417,7 @@ public class UnitStatsPanelView : MonoBehaviour
                Format(Mathf.Abs(difference)) + ")</color></size>";
     }
 
-    // 【SH-LIM3a】限界突破の帯。ボスの選択中、かつ設定がある時だけ出す
+    // 限界突破の帯。ボスの選択中、かつ設定がある時だけ出す
     private void RenderLimitBreak(bool unlocked)
     {
         LimitBreakConfig config = upgradeData != null ? upgradeData.LimitBreak : null;
@@ -451,7 +451,7 @@ public class UnitStatsPanelView : MonoBehaviour
         }
     }
 
-    // 【SH-LIM3a】ホバー中だけ説明を出す
+    // ホバー中だけ説明を出す
     public void NotifyBreakHover(bool hovered)
     {
         isBreakHovered = hovered;
@@ -594,13 +594,13 @@ public class UnitStatsPanelView : MonoBehaviour
         skillDetail.color = skillDetailColor;
     }
 
-    // 【I-3b】武器を替えたら、全ての指標を出し直す
+    // 武器を替えたら、全ての指標を出し直す
     private void HandleWeaponEquipChanged(string unitId)
     {
         Render();
     }
 
-    // 【N-2】武器スロットの紙。ユニットの選択中、かつ資料がある時だけ出す
+    // 武器スロットの紙。ユニットの選択中、かつ資料がある時だけ出す
     private void RenderWeapon(bool unlocked)
     {
         if (weaponSlot == null)
@@ -622,7 +622,7 @@ public class UnitStatsPanelView : MonoBehaviour
         weaponSlot.Show(unit, allowed, instanceData, itemCatalog, theme);
     }
 
-    // 【SH-1】未開放のボスを選んだ時だけ、欠片の集まり方を見せる
+    // 未開放のボスを選んだ時だけ、欠片の集まり方を見せる
     private void RenderShardSlip(bool unlocked)
     {
         if (shardSlip != null)

@@ -206,7 +206,7 @@ public class UpgradeScreenController : MonoBehaviour
     }
 
     // 左の一覧に並べるユニット(30-2)。
-    // 【S-5】ボスは「units」に入れなくても、Catalog のステージの順に自動で並ぶ。
+    // ボスは「units」に入れなくても、Catalog のステージの順に自動で並ぶ。
     // 【重複】同じアセットが units と Catalog の両方に入っていても、増えない(1体だけ出る)。
     private List<UnitData> BuildShownUnits()
     {
@@ -244,7 +244,7 @@ public class UpgradeScreenController : MonoBehaviour
 
         upgradeRow.SetUnit(unit);
 
-        // 【U-5】左のステータスの表示
+        // 左のステータスの表示
         if (statsPanel != null)
         {
             // This is the 1-based position in the list. A unit without a button gives 0.
@@ -253,7 +253,7 @@ public class UpgradeScreenController : MonoBehaviour
             statsPanel.SetUnit(unit);
         }
 
-        // 【X-6】モデルの下の、服を切り替える部品
+        // モデルの下の、服を切り替える部品
         if (outfitSwitcher != null)
         {
             outfitSwitcher.SetUnit(unit);
@@ -264,13 +264,13 @@ public class UpgradeScreenController : MonoBehaviour
             previewStage.Show(unit);
         }
 
-        // 【FV-1】フィニッシャーを見る鑑賞モード
+        // フィニッシャーを見る鑑賞モード
         if (finisherViewer != null)
         {
             finisherViewer.SetUnit(unit);
         }
 
-        // 【UQ-5】紙の入れ替わりと、モデルの入れ替わりの演出
+        // 紙の入れ替わりと、モデルの入れ替わりの演出
         if (canGreet)
         {
             if (switchAnimator != null)

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 【EV-3】帯の見た目を種類ごとに持つアセット。
+/// 帯の見た目を種類ごとに持つアセット。
 /// 種類ごとの帯の見た目と、ボス戦・ラインの突破・賞金首の演出の値をまとめて持つ。
 /// </summary>
 [CreateAssetMenu(fileName = "WaveEventFx", menuName = "Defense/Wave Event Fx Settings")]

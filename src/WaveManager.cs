@@ -69,7 +69,7 @@ public class WaveManager : MonoBehaviour
     private EnemyEntrySet entrySet;
     private readonly List<EnemyEntryPoint> activeEntries = new List<EnemyEntryPoint>();
 
-    // 【フェーズ11-0f】ばらばらな出現の作戦
+    // ばらばらな出現の作戦
     private readonly List<int> usedPackLanes = new List<int>();
     private readonly List<int> freeLanes = new List<int>();
     private int activePackCount;
@@ -116,14 +116,14 @@ public class WaveManager : MonoBehaviour
 
     private void Start()
     {
-        // 【EV-1】イベント演出(警告の帯と画面の縁・防衛ラインの演出)を作る
+        // イベント演出(警告の帯と画面の縁・防衛ラインの演出)を作る
         WaveEventPresenter.Create(uiTheme, eventFxSettings);
         DefenseLineFx.Create(eventFxSettings);
         runRoutine = StartCoroutine(WaitForMapThenRun());
     }
 
     /// <summary>
-    /// 【S-0】マップのシーン(MapContext)が読み込まれるのを待ってから、ウェーブを始める。
+    /// マップのシーン(MapContext)が読み込まれるのを待ってから、ウェーブを始める。
     /// 待っても読み込まれなければ、エラーを出して止まる。
     /// </summary>
     private IEnumerator WaitForMapThenRun()
@@ -615,7 +615,7 @@ public class WaveManager : MonoBehaviour
 
     private IEnumerator RunPrepare(WaveData wave)
     {
-        // 【フェーズ11-0i】このウェーブで使う入口を選ぶ
+        // このウェーブで使う入口を選ぶ
         ChooseEntries();
 
         GameEvents.RaiseWavePhaseChanged(WavePhase.Prepare, currentWaveNumber, TotalWaves);
@@ -680,7 +680,7 @@ public class WaveManager : MonoBehaviour
             ReportRemaining();
         }
 
-        // 【フェーズ11-0f】ばらばらな出現の作戦があれば、群れに分けて出す
+        // ばらばらな出現の作戦があれば、群れに分けて出す
         SpawnRandomness randomness = wave.SpawnRandomness;
         if (randomness != null && randomness.Enabled)
         {
@@ -700,7 +700,7 @@ public class WaveManager : MonoBehaviour
         ReportRemaining();
     }
 
-    /// <summary>【フェーズ11-0e】グループの順に1体ずつ出す(ばらばらな出現の作戦を使わない時)。</summary>
+    /// <summary>グループの順に1体ずつ出す(ばらばらな出現の作戦を使わない時)。</summary>
     private IEnumerator SpawnWaveEnemiesInOrder(WaveData wave)
     {
         foreach (EnemyGroup group in wave.EnemyGroups)
@@ -728,7 +728,7 @@ public class WaveManager : MonoBehaviour
     }
 
     /// <summary>
-    /// 【フェーズ11-0f】ウェーブの敵を混ぜて並べ、群れに分けて出す。
+    /// ウェーブの敵を混ぜて並べ、群れに分けて出す。
     /// 同時に出す群れは、それぞれ別のレーンから出す。群れがすべて出し終わったら、少し空けて次へ進む。
     /// </summary>
     private IEnumerator SpawnWaveEnemiesRandom(WaveData wave, SpawnRandomness randomness)
@@ -954,7 +954,7 @@ public class WaveManager : MonoBehaviour
             ? GetLanePosition(Random.Range(0, activeEntries.Count), 0f, 0f)
             : enemySpawnPoint.position;
 
-        // 【フェーズ11-0f】ばらばらな出現の作戦で指定があれば、ボスもランダムなレーンから出す
+        // ばらばらな出現の作戦で指定があれば、ボスもランダムなレーンから出す
         SpawnRandomness randomness = wave.SpawnRandomness;
         if (randomness != null && randomness.Enabled && randomness.RandomizeBossLane)
         {
