@@ -27,7 +27,7 @@ public class BossButtonList : MonoBehaviour
 
     private readonly List<BossButtonItem> items = new List<BossButtonItem>();
 
-    // 【寸評(v)後追い】変わった時だけ作り直す(Update で毎回作らない)
+    // 変わった時だけ作り直す(Update で毎回作らない)
     private bool isDirty = true;
 
     private void OnEnable()

@@ -16,7 +16,7 @@ public static class StoryEventPicker
         {
             if (ev == null || !wanted.Contains(ev.Kind)) continue;
             if (!ev.CanPlay(config)) continue;
-            // 【TE-3】イベントを絞った時(見てほしいイベントを見せる)は、ほかのイベントを出さない
+            // イベントを絞った時(見てほしいイベントを見せる)は、ほかのイベントを出さない
             if (TrialMode.IsStoryEventBlocked(ev)) continue;
             // The comparison is strict, so on equal priority the event listed earlier in the
             // catalog wins.
