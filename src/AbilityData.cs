@@ -110,10 +110,10 @@ public class AbilityData : ScriptableObject
 
     public AbilityUpgradeData Upgrade => upgrade;
 
-    /// <summary>大型ミサイル1発が受け持つ分(LX-3)。「これ1発で、ふつうの何発ぶんか」の数。</summary>
+    /// <summary>大型ミサイル1発が受け持つ分。「これ1発で、ふつうの何発ぶんか」の数。</summary>
     public int HeavyShare => heavyShare;
 
-    /// <summary>大型ミサイルの爆発の半径の倍率(LX-3)。</summary>
+    /// <summary>大型ミサイルの爆発の半径の倍率。</summary>
     public float HeavyRadiusScale => heavyRadiusScale;
 
     /// <summary>

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 【アビリティ】アビリティの効果が出る場所に、演出を出す(assets/実装方針/03_アビリティ/A-5 が、受け持つ担当)。
+/// 【アビリティ】アビリティの効果が出る場所に、演出を出す。
 /// GameEvents.OnAbilityUsed / OnAbilityMineExploded / OnAbilityMissileImpact / OnUnitSkillActivated を聞き、
 /// 輪を描き直す CustomAttack.AbilityRangeCircle を使い回して演出を出す。
 /// - 砲撃:狙った場所に「ここに落ちる」の円を出し、着弾で爆発と輪を出す
@@ -48,7 +48,7 @@ public class AbilityEffectPlayer : MonoBehaviour
     // 同時に出す「ここに落ちる」の円の数
     private const int WarningCount = 4;
 
-    // 予告(L-8)の円(着弾で消す)
+    // 予告の円(着弾で消す)
     private AbilityRangeCircle[] warnings = new AbilityRangeCircle[0];
     private Vector3[] warningCenters = new Vector3[0];
     private bool[] isWarning = new bool[0];
@@ -174,7 +174,7 @@ public class AbilityEffectPlayer : MonoBehaviour
     {
         if (unit == null || skill == null) return;
 
-        // 段階のある能力は、別の所で演出を出す(LX-3)
+        // 段階のある能力は、別の所で演出を出す
         if (UnitSkillTypeInfo.IsStaged(skill.Type)) return;
 
         PlaySkillEffect(skill, unit.transform.position, point, 1f);
@@ -227,7 +227,7 @@ public class AbilityEffectPlayer : MonoBehaviour
     }
 
     /// <summary>
-    /// L-8:ミサイルの着弾(点と広さが決まる)で、予告を消して、爆発の効果を出す(砲撃。LX-3 以降は大型ミサイルを含む)
+    /// ミサイルの着弾(点と広さが決まる)で、予告を消して、爆発の効果を出す(砲撃。大型ミサイルも含む)
     /// </summary>
     private void HandleMissileImpact(AbilityData ability, Vector3 point, float radius, bool heavy)
     {
@@ -247,7 +247,7 @@ public class AbilityEffectPlayer : MonoBehaviour
     }
 
     /// <summary>
-    /// L-8:砲撃の「ここに落ちる」予告を出す。着弾するまで、狙った場所に広さの円を出しておく。
+    /// 砲撃の「ここに落ちる」予告を出す。着弾するまで、狙った場所に広さの円を出しておく。
     /// 同時に出せる予告の数は WarningCount で、足りなくなったら一番古い予告を使い回す
     /// </summary>
     private void ShowWarning(Vector3 center, float radius)

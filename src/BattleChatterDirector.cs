@@ -183,7 +183,7 @@ public class BattleChatterDirector : MonoBehaviour
     }
 
     /// <summary>ベースを占領された。近くの生きている子に言わせる。ラインを突破した時は
-    ///  BR-3 の大きなカットインが出るため、ここでは出さない。</summary>
+    ///  突破の大きなカットインが出るため、ここでは出さない。</summary>
     private void HandleBaseOccupied(DefenseBase occupiedBase)
     {
         if (occupiedBase == null || isEnded)
@@ -352,7 +352,7 @@ public class BattleChatterDirector : MonoBehaviour
         return true;
     }
 
-    // ---------------------------------------------------------------- 突破のカットイン(BR-3)
+    // ---------------------------------------------------------------- 突破のカットイン
 
     /// <summary>ラインを突破された(<see cref="GameEvents.OnLineBreached"/>)。
     ///  吹き出しではなく、大きなカットインで出す。</summary>

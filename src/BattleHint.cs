@@ -55,10 +55,10 @@ public class BattleHint
     /// <summary>きっかけのしぼり込み(敵 ID・マップ ID)。空なら、きっかけだけで決まる(しぼり込みなし)</summary>
     public string FilterId => filterId ?? string.Empty;
 
-    /// <summary>イベントの小窓より手前(左下)に出すか(BH-4)</summary>
+    /// <summary>イベントの小窓より手前(左下)に出すか</summary>
     public bool OverPopups => overPopups;
 
-    /// <summary>出来事の場所に、足もとの光の輪を出すか(BH-2)</summary>
+    /// <summary>出来事の場所に、足もとの光の輪を出すか</summary>
     public bool PointAtSource => pointAtSource;
 
     /// <summary>

@@ -38,7 +38,7 @@ public class BattleHintDirector : MonoBehaviour
     /// <summary>いま出している通信が、会話かどうか。</summary>
     private bool currentIsChatter;
 
-    /// <summary>いま出している会話の見た目(H7)。会話ではない通信の時は決まりの見た目。</summary>
+    /// <summary>いま出している会話の見た目。会話ではない通信の時は決まりの見た目。</summary>
     private BattleBubbleStyle currentStyle;
 
     /// <summary>会話を出してもよくなる時。直前の会話から間をあけるための待ち時刻。</summary>
@@ -99,7 +99,7 @@ public class BattleHintDirector : MonoBehaviour
 
         Current = director;
 
-        // 戦場のセリフ(B5): 会話の係(BattleChatterDirector)を、この係と一緒に立てる。
+        // 戦場のセリフ: 会話の係(BattleChatterDirector)を、この係と一緒に立てる。
         BattleChatterDirector.Create(director, theme);
 
         return director;
@@ -756,7 +756,7 @@ public class BattleHintDirector : MonoBehaviour
             nextChatterAllowedAt = Time.unscaledTime + chatterData.MinGapSeconds; // この会話を始めてから、少し間をあけて次の会話を始める
         }
 
-        // 小窓と一緒に出るものは、小窓の下の幕に並ぶ大きさで出す(BH-4)
+        // 小窓と一緒に出るものは、小窓の下の幕に並ぶ大きさで出す
         if (hint.OverPopups)
         {
             bubble.SetLayout(data.PopupAnchor, data.PopupPosition, data.PopupBubbleWidth, data.PopupSortingOrder);
@@ -838,7 +838,7 @@ public class BattleHintDirector : MonoBehaviour
         public DefenseBase Source;
         public int StartLine; // この行から出す(小窓で止めた通信の続き。0 は最初から)
         public bool IsChatter; // 戦場の会話(BattleChatterSelector)かどうか
-        public BattleBubbleStyle Style; // 戦場の会話の見た目(H7)
+        public BattleBubbleStyle Style; // 戦場の会話の見た目
         public float ExpireAt; // 戦場の会話の期限(過ぎたら出さずに消す。0 は期限なし)
     }
 }

@@ -4,7 +4,7 @@ using UnityEngine;
 /// ボスのデータ定義。1ボス = 1つのBossDataアセット。
 /// UnitDataを継承しているので、プレハブ等の参照はUnitDataの項目を使う。
 ///
-/// 仲間になる条件は、欠片(R-4)だけ。レイドで集めて、足りたら味方になる。
+/// 仲間になる条件は、欠片だけ。レイドで集めて、足りたら味方になる。
 /// </summary>
 [CreateAssetMenu(fileName = "BossData", menuName = "Defense/Boss Data")]
 public class BossData : UnitData

@@ -67,7 +67,7 @@ public class BossShardGain
 }
 
 /// <summary>
-/// 欠片(R-4)の取り扱い。
+/// 欠片の取り扱い。
 /// 足りたら味方になる(BossUnlockManager.cs)。
 /// </summary>
 public static class BossShardService

@@ -94,7 +94,7 @@ public static class CharacterLook
         }
     }
 
-    // 影の色を服の色にそろえた材質に差し替える('CC-1')。
+    // 影の色を服の色にそろえた材質に差し替える。
     // 設定でオフにしているときは何もしない。
     public static void FixShadeColor(GameObject root)
     {

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 資金の管理と、敵を倒した時の報酬の支払い(CL-3)
+/// 資金の管理と、敵を倒した時の報酬の支払い
 /// </summary>
 public class EconomyManager : MonoBehaviour
 {

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 /// <summary>
-/// どのエンドでも、映像の後に流す短い締めのエンドロール(ER-1・ER-6)。
+/// どのエンドでも、映像の後に流す短い締めのエンドロール。
 ///
 /// 流れ。
 /// - ロゴ・娘たち・記録・制作が、下から上へ流れ切る(StoryCatalog の EndRollScrollTime 秒)。

@@ -4,7 +4,7 @@ using UnityEngine.Audio;
 using UniVRM10;
 
 /// <summary>
-/// 映像に出演する人を入れる台(EF-5)。シーンに1人分ずつ置き、役(slotId)で呼ぶ。
+/// 映像に出演する人を入れる台。シーンに1人分ずつ置き、役(slotId)で呼ぶ。
 /// だれにするか(固定 / ボスの仲間 / 部隊の子)と、顔の色と、しゃべる声を、ここで決める。
 /// ゾンビ化も、ここで混ぜる。
 /// 生きて見える肉付け: 呼吸と視線(UnitPreviewLife)、モデルが持つ表情、ゾンビの目の
@@ -110,7 +110,7 @@ public class EndingActorSlot : MonoBehaviour
     private float defect;
     private float eyes;
 
-    // EF-6: 銃の置き場(最初の1つを銃口の光の位置に使う)。
+    // 銃の置き場(最初の1つを銃口の光の位置に使う)。
     private List<GameObject> weaponSockets = new List<GameObject>();
     private bool weaponsVisible = true;
     private ParticleSystem aura;
@@ -132,7 +132,6 @@ public class EndingActorSlot : MonoBehaviour
     /// <summary>この台に出す子。出していない時は null(映像の保存用控え)。</summary>
     public UnitData Unit => spawnedUnit;
 
-    // EF-6
     private Animator modelAnimator;
     private Vrm10Instance vrm;
     private UnitPreviewLife life;
@@ -172,7 +171,7 @@ public class EndingActorSlot : MonoBehaviour
         tint = value;
     }
 
-    /// <summary>声と銃声を出す先(EF-4)。Spawn の前に決めておく。</summary>
+    /// <summary>声と銃声を出す先。Spawn の前に決めておく。</summary>
     public void SetAudioOutput(AudioMixerGroup output)
     {
         audioOutput = output;

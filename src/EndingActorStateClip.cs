@@ -90,14 +90,14 @@ public class EndingActorStateClip : PlayableAsset, ITimelineClipAsset
     /// <summary>手を伸ばす重みの、いちばん大きい値(始めと終わりのうち)</summary>
     public float ReachPeak => Mathf.Max(reachFrom, reachTo);
 
-    /// <summary>どちらの腕を伸ばすかを贈る(置いた後。EF-4)</summary>
+    /// <summary>どちらの腕を伸ばすかを贈る(置いた後)</summary>
     public void SetupReachArm(EndingReachArm arm)
     {
         reachArm = arm;
     }
 
     /// <summary>
-    /// 見つめ方(EK-1)。まばたきを止めるか(目は開けたまま)・見つめる強さ。
+    /// 見つめ方。まばたきを止めるか(目は開けたまま)・見つめる強さ。
     /// 置いた後に贈る
     /// </summary>
     public void SetupGaze(bool freeze, float newStareFrom, float newStareTo)

@@ -58,7 +58,7 @@ public class EndingCinematicRig : MonoBehaviour
     public bool IsFinished => started && director != null && director.time >= director.duration - 0.02;
 
     /// <summary>
-    /// 映像に使う部品をまとめて届ける(EC-3)。
+    /// 映像に使う部品をまとめて届ける。
     /// </summary>
     public void Setup(PlayableDirector newDirector, Camera newCamera, Transform newMarkerRoot,
                       List<EndingActorSlot> newActors, EndingLightGroup newLightGroup,
@@ -73,17 +73,17 @@ public class EndingCinematicRig : MonoBehaviour
     }
 
     /// <summary>
-    /// 役に入れない子を届ける(HE-2)。
+    /// 役に入れない子を届ける。
     /// </summary>
     public void SetExcludedUnits(List<UnitData> units) => excludedUnits = units ?? new List<UnitData>();
 
     /// <summary>
-    /// 群れを届ける(EC-5)。
+    /// 群れを届ける。
     /// </summary>
     public void SetCrowds(List<EndingCrowd> newCrowds) => crowds = newCrowds;
 
     /// <summary>
-    /// 場面を届ける(EX-1)。
+    /// 場面を届ける。
     /// </summary>
     public void SetMotionScenes(List<EndingMotionScene> newScenes) => motionScenes = newScenes ?? new List<EndingMotionScene>();
 
@@ -223,19 +223,19 @@ public class EndingCinematicRig : MonoBehaviour
         if (letterbox >= 0f) view.SetLetterbox(letterbox);
     }
 
-    /// <summary>乱れトラックの強さを届ける(範囲は表示の側で切る。EC-4)</summary>
+    /// <summary>乱れトラックの強さを届ける(範囲は表示の側で切る)</summary>
     public void ApplyNoise(float strength)
     {
         if (view != null) view.SetNoise(strength);
     }
 
-    /// <summary>ERE-1 の白のトラックの値を届ける(範囲は表示の側で切る)</summary>
+    /// <summary>白のトラックの値を届ける(範囲は表示の側で切る)</summary>
     public void ApplyWhite(float alpha)
     {
         if (view != null) view.SetWhite(alpha);
     }
 
-    /// <summary>ERE-2 のまぶたの値を届ける(範囲は表示の側で切る)</summary>
+    /// <summary>まぶたの値を届ける(範囲は表示の側で切る)</summary>
     public void ApplyEyelid(float closed)
     {
         if (view != null) view.SetEyelid(closed);
@@ -367,7 +367,7 @@ public class EndingCinematicRig : MonoBehaviour
     }
 
     /// <summary>
-    /// HE-1:アンロック済みのボスを名簿の順に拾い、<paramref name="order"/> 番目を返す
+    /// アンロック済みのボスを名簿の順に拾い、<paramref name="order"/> 番目を返す
     /// (固定の役に使われている子と、入れない子は除く)。
     /// </summary>
     private UnitData FindUnlockedBoss(int order)
@@ -390,7 +390,7 @@ public class EndingCinematicRig : MonoBehaviour
     }
 
     /// <summary>
-    /// HE-2:部隊の子を順に拾い、足りない時は持っている子を後から足して、<paramref name="order"/> 番目を返す
+    /// 部隊の子を順に拾い、足りない時は持っている子を後から足して、<paramref name="order"/> 番目を返す
     /// (固定の役に使われている子と、入れない子は除く)。足りない時は空。
     /// </summary>
     private UnitData FindSquadMember(int order)

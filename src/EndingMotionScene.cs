@@ -143,7 +143,7 @@ public class EndingMotionScene : MonoBehaviour
         chestMarker = chest;
     }
 
-    /// <summary>気持ちの表情の上書きの設定を入れ、上書きをオンにする(FN-4)。</summary>
+    /// <summary>気持ちの表情の上書きの設定を入れ、上書きをオンにする。</summary>
     public void SetupFaceOverride(FinisherFace first, float firstWeight,
         FinisherFace later, float laterWeight, float laterStart, float laterBlend, float strength)
     {
@@ -498,7 +498,7 @@ public class EndingMotionScene : MonoBehaviour
         return source;
     }
 
-    // ----- 気持ちの表情(FN-2) -----
+    // ----- 気持ちの表情 -----
 
     /// <summary>
     /// 場面が始まってからの時刻で、始めの表情からあとの表情へ重みを移す。

@@ -41,7 +41,7 @@ public class FinisherBlendShapePlayer
     readonly Dictionary<(SkinnedMeshRenderer renderer, int index), float> applied
         = new Dictionary<(SkinnedMeshRenderer, int), float>();
 
-    // ── ループの始まりの戻り(BW-2) ──
+    // ── ループの始まりの戻り ──
     // ループ戻りの瞬間にパッと戻らないように、少しの時間、
     // 前のフレームの重みから今の重みに、にじませる。
     readonly Dictionary<(SkinnedMeshRenderer renderer, int index), float> loopFrom

@@ -172,13 +172,13 @@ public class FinisherDefinition : ScriptableObject
     public float AllyYaw { get { return allyYaw; } }
     public float Weight { get { return weight; } }
 
-    // F-5 服
+    // 服
     public FinisherOutfitMode EnemyOutfitMode { get { return enemyOutfitMode; } }
     public OutfitData EnemyOutfit { get { return enemyOutfit; } }
     public FinisherOutfitMode AllyOutfitMode { get { return allyOutfitMode; } }
     public OutfitData AllyOutfit { get { return allyOutfit; } }
 
-    // F-6 ボイス
+    // ボイス
     public AudioClip[] EnemyVoices { get { return enemyVoices; } }
     public float EnemyVoiceDelay { get { return enemyVoiceDelay; } }
     public float EnemyVoiceVolume { get { return enemyVoiceVolume; } }
@@ -187,27 +187,27 @@ public class FinisherDefinition : ScriptableObject
     public float AllyVoiceVolume { get { return allyVoiceVolume; } }
     public bool AllyUseVoiceSetPitch { get { return allyUseVoiceSetPitch; } }
 
-    // VD-2 声の段階
+    // 声の段階
     public FinisherVoiceStep[] AllyVoiceSteps { get { return allyVoiceSteps; } }
     public float AllyVoiceStepGap { get { return allyVoiceStepGap; } }
 
-    // F-7 表情
+    // 表情
     public FinisherExpression[] EnemyExpressions { get { return enemyExpressions; } }
     public FinisherExpression[] AllyExpressions { get { return allyExpressions; } }
 
-    // DS-2 顔の細かい形
+    // 顔の細かい形
     public FinisherBlendShape[] AllyBlendShapes { get { return allyBlendShapes; } }
 
-    // DS-3 涙
+    // 涙
     public FinisherTearSettings AllyTears { get { return allyTears; } }
     public float AllyTearStartTime { get { return allyTearStartTime; } }
 
-    // F-8 まばたき
+    // まばたき
     public bool EnemyBlink { get { return enemyBlink; } }
     public bool AllyBlink { get { return allyBlink; } }
     public FinisherBlinkSettings BlinkSettings { get { return blinkSettings; } }
 
-    // BE-2 絆モーション用の顔(フィニッシャーでは使わない)
+    // 絆モーション用の顔(フィニッシャーでは使わない)
     public BondFaceSettings BondFace { get { return bondFace; } }
 
     /// <summary>演出の長さ(秒)。設定が 0 なら、動きと待ち時間から決める。</summary>

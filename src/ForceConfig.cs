@@ -9,7 +9,7 @@ using UnityEngine;
 /// 部隊の上限(管理可能戦力)の基本の値を持つ。部隊の上限は施設(Facility Catalog)の分だけ増える。
 /// 配備数そのものはセーブに持ち、読み書きは SquadService が行う。
 ///
-/// 1種類の上限は、メタ成長のレベルで決まる(ダイアログ S-4 設計点2):
+/// 1種類の上限は、メタ成長のレベルで決まる:
 /// 名簿の Max Count に、そのユニットの強化の段階の合計 Levels Per Extra Count 段ごとに 1 を足し、
 /// Max Count Cap で止める。
 /// </summary>

@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// 1秒に描く絵の数の上限を当てる係(FR-1)。
-/// 上限はオプションで選んだ物(セーブの FrameRateOption)。会話の間だけは、会話の上限(SR-1)が
+/// 1秒に描く絵の数の上限を当てる係。
+/// 上限はオプションで選んだ物(セーブの FrameRateOption)。会話の間だけは、会話の上限が
 /// それより低ければ、そちらを使う。
 /// </summary>
 public static class FrameRateLimiter

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 1秒に描く絵の数の上限(フレームレート)の選択肢(FR-1)。
+/// 1秒に描く絵の数の上限(フレームレート)の選択肢。
 /// Resources の FrameRateSettings から読む。
 /// </summary>
 [CreateAssetMenu(menuName = "Defense/Frame Rate Settings", fileName = "FrameRateSettings")]

@@ -164,7 +164,7 @@ public class GameCameraController : MonoBehaviour
             return;
         }
 
-        // まだ揺れているなら、弱い再要求で上書きしない(FOG-1 で撃破の直前に当たりの揺れが入った時、撃破の大きい揺れを弱く戻してしまわないように)
+        // まだ揺れているなら、弱い再要求で上書きしない(撃破の直前に当たりの揺れが入った時、撃破の大きい揺れを弱く戻してしまわないように)
         var remainingStrength = shakeDuration > 0f ? shakeStrength * (shakeRemaining / shakeDuration) : 0f;
         // The new request is compared with the shake's current linearly faded strength, not its
         // starting one. For example, strength 2 over 1 s with 0.5 s left counts as 1, so a request
@@ -300,7 +300,7 @@ public class GameCameraController : MonoBehaviour
     {
         if (isFocusLocked)
         {
-            // TU-4 の視点固定中は譲らない
+            // チュートリアルの視点固定中は譲らない
             return;
         }
 
@@ -342,7 +342,7 @@ public class GameCameraController : MonoBehaviour
         var distance = Mathf.Max(transform.position.y - groundHeight, 1f) / Mathf.Sin(pitch * Mathf.Deg2Rad);
         initialYaw = angles.y;
         initialPitch = pitch;
-        // IR-2: 高低差のあるマップでは、視線の先がくぼみ・坂になることがあるので、実際の地面まで測る(地面に当たらない時は平たい地面だと見なす)
+        // 高低差のあるマップでは、視線の先がくぼみ・坂になることがあるので、実際の地面まで測る(地面に当たらない時は平たい地面だと見なす)
         if (MapTerrainHeight.Raycast(new Ray(transform.position, transform.forward), 1000f, out var hitPoint))
         {
             distance = Vector3.Distance(transform.position, hitPoint);
@@ -431,7 +431,7 @@ public class GameCameraController : MonoBehaviour
             // 2 = 30 m/s.
             var moved = keyMoveSpeed * DistanceFactor() * dt;
             MovePivot(move * moved);
-            // EV-3: カメラを動かした距離を知らせる
+            // カメラを動かした距離を知らせる
             GameEvents.RaisePlayerCameraMoved(moved);
         }
 
@@ -466,7 +466,7 @@ public class GameCameraController : MonoBehaviour
             // Each event scales the distance by a fixed factor whatever the scroll magnitude, so
             // 20 m becomes 18 m.
             targetDistance = LimitByHeight(Mathf.Clamp(targetDistance * factor, minDistance, maxDistance), targetPitch);
-            // EV-3: カメラのズームを知らせて、ユーザーがカメラを「自分で動かした」ことにする
+            // カメラのズームを知らせて、ユーザーがカメラを「自分で動かした」ことにする
             GameEvents.RaisePlayerCameraZoomed();
         }
 
@@ -487,7 +487,7 @@ public class GameCameraController : MonoBehaviour
             // The sign is negated so the ground follows the cursor. 100 px at 20 m moves 5 m.
             var move = -delta * dragMoveSpeed * DistanceFactor();
             MovePivot(move);
-            // EV-3: カメラを動かした距離を知らせる
+            // カメラを動かした距離を知らせる
             if (move != Vector2.zero)
             {
                 GameEvents.RaisePlayerCameraMoved(move.magnitude);
@@ -505,7 +505,7 @@ public class GameCameraController : MonoBehaviour
         targetPivot = ClampPivot(targetPivot + right * move.x + forward * move.y);
     }
 
-    // 近いと細かく、遠いと大きく動かす補正(基準は距離20m。MA-1 で注視点が地上に出たため、基準を距離20m に戻した)
+    // 近いと細かく、遠いと大きく動かす補正(基準は距離20m。注視点が地上に出たため、基準を距離20m に戻した)
     private float DistanceFactor()
     {
         // 20 m gives 1 and 40 m gives 2.
@@ -562,7 +562,7 @@ public class GameCameraController : MonoBehaviour
         currentYaw = Mathf.LerpAngle(currentYaw, targetYaw, percent);
         currentPitch = Mathf.Lerp(currentPitch, targetPitch, percent);
         currentDistance = Mathf.Lerp(currentDistance, targetDistance, percent);
-        // PERF-2: ポーズ中に減らす分を1フレームに溜めて、続く通常時間で一気に減らない
+        // ポーズ中に減らす分を1フレームに溜めて、続く通常時間で一気に減らない
         if (shakeRemaining > 0f)
         {
             // Unscaled dt is used, so a shake lasts the same real time in slow motion.
@@ -595,7 +595,7 @@ public class GameCameraController : MonoBehaviour
             pivot += pivotBias * (punchPivotShare * punch);
         }
         var position = pivot - rotation * Vector3.forward * distance;
-        // IR-2: カメラが実際の地面より下に入らないようにする
+        // カメラが実際の地面より下に入らないようにする
         if (MapTerrainHeight.TryGetHeight(position, out var terrainHeight))
         {
             // Clearance is applied before the shake offset, so the shake can still dip below it.
@@ -657,7 +657,7 @@ public class GameCameraController : MonoBehaviour
         return rotation * new Vector3(x, y, 0f) * (shakeStrength * fade * fade);
     }
 
-    // PX-2: 近寄りの増減量(0..1)。0 から 1、また 0 へ。時間が経ったらずっと 0
+    // 近寄りの増減量(0..1)。0 から 1、また 0 へ。時間が経ったらずっと 0
     private float PunchAmount()
     {
         if (punchDuration <= 0f || punchElapsed >= punchDuration)

@@ -453,7 +453,7 @@ public class GameResultDisplay : MonoBehaviour
                             : "") +
                         "\n" + Loc.Get("run.result.gained", runReward.TotalGained, SaveManager.Data.MetaPoints);
 
-                    //  PW-4：ボスのかけら。最後の1個で仲間に加わった時は金で知らせる。
+                    //  ボスのかけら。最後の1個で仲間に加わった時は金で知らせる。
                     foreach (var shard in runReward.ShardGains)
                     {
                         scoreText.text += "\n" + Loc.Get("run.result.shard", Loc.GetDisplayName(shard.Boss), shard.Gained, shard.Total, shard.Required);
@@ -478,7 +478,7 @@ public class GameResultDisplay : MonoBehaviour
                         scoreText.text += "\n" + Loc.Get("run.result.lost_shards", runReward.LostShards);
                     }
 
-                    //  MOD-2b：持ち帰った／持ち帰れなかった部品の内訳。
+                    //  持ち帰った／持ち帰れなかった部品の内訳。
                     AppendParts(runReward);
                 }
 

@@ -19,7 +19,7 @@ public class GradeTier
 }
 
 /// <summary>
-/// ユニット全体の評価(バッジ・ツールチップ)の文字と色の表(UI-19b)。
+/// ユニット全体の評価(バッジ・ツールチップ)の文字と色の表。
 /// Resources の GradeStyleTable から読む。無ければ、ここの初期値の表を使う。
 /// </summary>
 [CreateAssetMenu(menuName = "Defense/Grade Style Table", fileName = "GradeStyleTable")]

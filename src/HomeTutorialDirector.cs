@@ -13,7 +13,7 @@ using UnityEngine.UI;
 /// は生きたままホームのシーンに残るが、ハブ以外の画面の見返し(「?」)では HomeSceneDirector(起動時だけ動く)が
 /// 生きていない。HomeNavigator と同じ置き方(HomeNavigator・HomeChatterDirector.Current の .cs のコメント)。
 ///
-/// 初めて見る項目が開いたら、少し待ってから(章の演出を見ていない間は案内を出さない・CS-3 = 表示タイミング計画)始める。
+/// 初めて見る項目が開いたら、少し待ってから(章の演出を見ていない間は案内を出さない)始める。
 /// 「?」で見返す時は「まだ見ていない扱い」にして始める(=最後まで押して話を止めるまでふつうに進める)。
 ///
 /// 待っている間に別の項目へ動いたら、始めないで やりなおす。出している途中に別の項目へ動いたら、やめる
@@ -194,7 +194,7 @@ public class HomeTutorialDirector : MonoBehaviour
     /// <summary>
     /// ハブの上の帯(HomeTopBar・ゲーム画面に作る)の右に「?」を置く。案内の台本が無い画面では見せない(見ているものの
     /// 解説だけを出す)。象限(置く角)は今日の新規設計の「象限は左上から右下へ」に従う。
-    /// ハブの題名(X9)の案内=「ドックの一枚絵から取る寸法」は、一緒に出る物がないので(ハブには
+    /// ハブの題名の案内=「ドックの一枚絵から取る寸法」は、一緒に出る物がないので(ハブには
     /// 同じ役目の物がない)持たない。
     /// </summary>
     private void BuildTopBarHelpButton()
@@ -479,7 +479,7 @@ public class HomeTutorialDirector : MonoBehaviour
             return;
         }
 
-        // 文字は ST-Assistant(文字台帳)から UiTextManager が引く(しくみの決め = CT-4・このキーはまだ未登録 =
+        // 文字は ST-Assistant(文字台帳)から UiTextManager が引く(しくみの決めどおり・このキーはまだ未登録 =
         // 担当の決めまで空欄 = 編集画面で空欄として見える = HomeTutorialKeys の冒頭)
         panel.ShowLine(line.Speaker, line.TextKey, true);
         highlight.SetTargets(line.Highlights);

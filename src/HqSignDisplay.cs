@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// 本拠地(HQ)の上の青い看板。置いたひとめで「ここが本拠地」だと分かる。
-/// 進軍先が本拠地になった時は、色を変えて知らせる(LB-3)。
+/// 進軍先が本拠地になった時は、色を変えて知らせる。
 /// </summary>
 public class HqSignDisplay : MonoBehaviour
 {

@@ -7,7 +7,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 /// <summary>
-/// 鉄橋の爆破(GB-4)
+/// 鉄橋の爆破
 ///
 /// プレイヤーが裂け目の鉄橋をクリックし、お金を払って爆薬に点火する。予告の後に橋が落ちる。
 ///

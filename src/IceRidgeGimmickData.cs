@@ -3,7 +3,7 @@ using UnityEngine.Serialization;
 
 /// <summary>
 /// 氷の山の仕掛けの設定(値段・まわり・かかる時間・増援)。人が Unity で図鑑を作って置く ──
-/// 数値はここだけに置く(FN-1)。ここを書き換えれば挙動が変わる(GB-1.1)。
+/// 数値はここだけに置く。ここを書き換えれば挙動が変わる。
 ///
 /// 欄の並び:①橋 → ②セラック → ③吹雪・レーダー → ④増援 → 音の大きさ。
 /// セラックの崩落の欄は旧 雪崩(Avalanche)の欄を引き継いでいる(FormerlySerializedAs で旧名から読み込む)。
@@ -172,7 +172,7 @@ public class IceRidgeGimmickData : ScriptableObject
     [Tooltip("倒した後、氷河が新しい塔を押し出し始めるまでの秒(塔の列ごと)")]
     [SerializeField, Min(0f)] private float seracCooldownSeconds = 75f;
 
-    /// <summary>新しい塔が下から育つ秒(RG-2)</summary>
+    /// <summary>新しい塔が下から育つ秒</summary>
     [Tooltip("新しい塔が、下から育って元の大きさになるまでの秒")]
     [SerializeField, Min(0.1f)] private float seracRegrowSeconds = 2.5f;
 
@@ -323,7 +323,7 @@ public class IceRidgeGimmickData : ScriptableObject
     /// <summary>倒した後、新しい塔が育ち始めるまでの秒(塔の列ごと)</summary>
     public float SeracCooldownSeconds => seracCooldownSeconds;
 
-    /// <summary>新しい塔が育ち切るまでの秒(RG-2)</summary>
+    /// <summary>新しい塔が育ち切るまでの秒</summary>
     public float SeracRegrowSeconds => seracRegrowSeconds;
 
     /// <summary>塔が届く範囲(横の道の真ん中の線からの横の長さ・m)</summary>

@@ -16,7 +16,7 @@ using UnityEngine.InputSystem;
 /// 数値は <see cref="IceRidgeGimmickData"/> を使う。
 ///
 /// 演出:爆薬の灯り・予告の枠(赤い線)・予告灯・爆破の粉・塔が倒れている間の粉・
-/// 爆破ととどろきの音(届いた瞬間に氷の割れる音も足す/GB-9)。
+/// 爆破ととどろきの音(届いた瞬間に氷の割れる音も足す)。
 /// 壊した後は <see cref="IceRidgeGimmickData.SeracCooldownSeconds"/> 使えず、
 /// <see cref="IceRidgeGimmickData.SeracRegrowSeconds"/> かけて塔が生え戻る。
 /// </summary>
@@ -84,7 +84,7 @@ public class IceRidgeSeracCollapse : MonoBehaviour
     /// <summary>地ひびきに使った時の、爆破の音の高さ</summary>
     private const float RumblePitch = 0.45f;
 
-    /// <summary>倒れた所に届いた時の氷の割れる音の高さ(折れる音と区別する/GB-9)</summary>
+    /// <summary>倒れた所に届いた時の氷の割れる音の高さ(折れる音と区別する)</summary>
     private const float ImpactCrackPitch = 0.7f;
 
     /// <summary>爆薬の灯りの点滅の速さ(1秒に何回)</summary>

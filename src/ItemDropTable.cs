@@ -125,7 +125,7 @@ public class ItemDropTable : ScriptableObject
     }
 
     /// <summary>
-    /// I-3a: 1回のドロップがパーツではなく武器かどうかを引く。
+    /// 1回のドロップがパーツではなく武器かどうかを引く。
     /// 表がない時・武器が0本の時は必ず false。
     /// </summary>
     public bool RollIsWeapon()
@@ -138,7 +138,7 @@ public class ItemDropTable : ScriptableObject
     }
 
     /// <summary>
-    /// I-3a: ドロップ1つの元になる武器を1本引く。出現する武器から一様に1本を選び、
+    /// ドロップ1つの元になる武器を1本引く。出現する武器から一様に1本を選び、
     /// その強さは <see cref="WeaponRollTable"/> から引く。
     /// 武器が0本か表がない時は null。
     /// <paramref name="minRarity"/> はパーツと同じ最低保証。

@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// 研究所パネルの左カラムで、施設 1 つを表示する行([FU-2])。
+/// 研究所パネルの左カラムで、施設 1 つを表示する行。
 /// 名前・分類・レベル・今の効果/次の効果・担当の子・強化できるかを出す。
 /// 「何が強くなるか」の文面が無い施設は、その1行を空にする。
 /// </summary>
@@ -80,7 +80,7 @@ public class LabFacilityRowView : MonoBehaviour, IPointerEnterHandler, IPointerE
         }
     }
 
-    /// <summary>番号札の番号を出す([FU-1])。</summary>
+    /// <summary>番号札の番号を出す。</summary>
     public void SetNumber(int number)
     {
         if (numberLabel != null) numberLabel.text = number.ToString();
@@ -113,7 +113,7 @@ public class LabFacilityRowView : MonoBehaviour, IPointerEnterHandler, IPointerE
                     ? Loc.Get("lab.level_max", level)
                     : Loc.Get("lab.level", level, facility.MaxLevel);
 
-        // グループ名ではなく、具体的な効果の文そのもの([FU-1-1])。
+        // グループ名ではなく、具体的な効果の文そのもの。
         // いまの効果→次の段で強くなる値、の形で出す(行を見比べて「何が違う段か」を選ぶため)。
         if (effectLabel != null)
             effectLabel.text = FacilityEffectText.BuildNowNext(facility, readyColor, dangerColor);
@@ -149,14 +149,14 @@ public class LabFacilityRowView : MonoBehaviour, IPointerEnterHandler, IPointerE
 
         if (accent != null) accent.color = ready ? readyColor : idleColor;
 
-        // 番号札は、ロック中かどうかを色の明るさで見分ける([FU-1])。
+        // 番号札は、ロック中かどうかを色の明るさで見分ける。
         Color numberColor = FacilityService.IsUnlocked(facility) ? readyColor : idleColor;
         if (numberFrame != null) numberFrame.color = numberColor;
         if (numberLabel != null) numberLabel.color = numberColor;
     }
 
     /// <summary>
-    /// 担当の子の顔と名前を出す([FU-2])。仲間になる前は顔をシルエットの色で塗り、
+    /// 担当の子の顔と名前を出す。仲間になる前は顔をシルエットの色で塗り、
     /// 名前は「未配属」にする。
     /// </summary>
     private void RenderKeeper()

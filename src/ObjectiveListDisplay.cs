@@ -4,8 +4,8 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// 「守る物」の一覧(「何を守ればいい戦い?」に答える行)(gui/appendix-hud-screens.md
-/// 付録B §4 左列の④)。左の列の一番上に置く。
+/// 「守る物」の一覧(「何を守ればいい戦い?」に答える行)。
+/// 左の列の一番上に置く。
 /// </summary>
 public class ObjectiveListDisplay : MonoBehaviour
 {
@@ -155,7 +155,7 @@ public class ObjectiveListDisplay : MonoBehaviour
     }
 
     /// <summary>
-    /// たたむ表示(CL-2 dd.md §3.2)。失敗した行はいつも隠す。たたんでいる間は、今の目標
+    /// たたむ表示。失敗した行はいつも隠す。たたんでいる間は、今の目標
     /// (まだ突破されていない最初の回線)だけ出し、見出し・区切りの線も隠す。
     /// 隠した目標の数はまとめの行の「+1」、失敗した目標の数は ✕ の印のすぐ右に出す。
     /// 隠した物も失敗した物も無い時は、まとめの行ごと隠す。

@@ -78,7 +78,7 @@ public class OptionsPanel : MonoBehaviour
     [Tooltip("1秒に描く絵の数の上限を選ぶドロップダウン。選択肢は Resources の FrameRateSettings から作る")]
     [SerializeField] private TMP_Dropdown frameRateDropdown;
 
-    // WD-2: 「全画面」と「ウィンドウ」を選ぶドロップダウンは画面には出さない(誤操作で窓をかえられる事故
+    // 「全画面」と「ウィンドウ」を選ぶドロップダウンは画面には出さない(誤操作で窓をかえられる事故
     // を防ぐ)。このドロップダウンは値を持ち、保存・反映に使うだけ。「全画面ボタン」と「ウィンドウ」の
     // ボタンが値を入れる。選択肢は Resources の DisplayModeSettings から作る。
     [Header("画面表示(WD-2)")]
@@ -96,7 +96,7 @@ public class OptionsPanel : MonoBehaviour
     [Tooltip("開いている間、ゲームを止めるか。ゲーム画面ではオン、ホーム画面ではオフにする")]
     [SerializeField] private bool pauseGameWhileOpen = true;
 
-    // DS-2: 戦闘UIサイズを選ぶドロップダウンは画面には出さず、値を持つだけ。「小さく」「大きく」「自動」の
+    // 戦闘UIサイズを選ぶドロップダウンは画面には出さず、値を持つだけ。「小さく」「大きく」「自動」の
     // ボタンが値を入れる
     [Header("戦闘UIサイズ(DS-2)")]
     [Tooltip("戦闘の下のユニットカードとアビリティの台の大きさを選ぶドロップダウン(画面には出さず、区切りボタンが値を入れる)。選択肢は「小さく」「大きく」「自動」の順(文字は実行中に入れる)")]
@@ -109,7 +109,7 @@ public class OptionsPanel : MonoBehaviour
     // ドロップダウンの選択肢の順番に対応する、戦闘UIサイズの値
     private static readonly BattleUiSize[] BattleUiSizeOrder = { BattleUiSize.Small, BattleUiSize.Large, BattleUiSize.Auto };
 
-    // KF-4: まとめ倒し・ボス撃破の「時間が一瞬止まる→ゆっくり戻る」演出の切り替え(既定はオン)
+    // まとめ倒し・ボス撃破の「時間が一瞬止まる→ゆっくり戻る」演出の切り替え(既定はオン)
     [Header("ヒットストップ・スロー(KF-4)")]
     [Tooltip("まとめ倒しやボス撃破で、時間が一瞬止まる・ゆっくりになる演出を出すか選ぶドロップダウン。選択肢は「オン」「オフ」の順(文字は実行中に入れる)")]
     [SerializeField] private TMP_Dropdown impactDropdown;
@@ -131,7 +131,7 @@ public class OptionsPanel : MonoBehaviour
     /// </summary>
     private bool hasUnsavedChange;
 
-    // リトライ(EB-2)。確認小窓の「はい」を押した時に、ホームへ戻るか、
+    // リトライ。確認小窓の「はい」を押した時に、ホームへ戻るか、
     // 同じレイドに出撃し直すかを切り替えるための印。
     private bool isRetryPending;
     // リトライを始めた後(二重に押されないための印)
@@ -143,7 +143,7 @@ public class OptionsPanel : MonoBehaviour
     private string returnConfirmKey;
 
     // ホームから確認小窓の「はい」で抜ける時、送別の文の再表示が終わってから
-    // シーンを移すための印(LR-1)
+    // シーンを移すための印
     private bool isLeavingWithFarewell;
 
     public bool IsOpen => isOpen;
@@ -209,7 +209,7 @@ public class OptionsPanel : MonoBehaviour
         // 枠の管理はホームにいる時だけ。戦闘中はレイドの途中なので出さない
         isHome = FindAnyObjectByType<HomeNavigator>(FindObjectsInactive.Include) != null;
         if (saveLoadButton != null) saveLoadButton.gameObject.SetActive(isHome);
-        // リトライ(EB-2)は、レイド中だけ(ホームへ戻る項目と見え方をそろえる)。
+        // リトライは、レイド中だけ(ホームへ戻る項目と見え方をそろえる)。
         // レイドが始まっていない時は出さない
         if (retryButton != null) retryButton.gameObject.SetActive(showReturnHomeButton && !isHome && RunState.IsActive && RunState.Config != null);
         var messageText = confirmDialog != null ? confirmDialog.transform.Find("Box/MessageText") : null;
@@ -392,7 +392,7 @@ public class OptionsPanel : MonoBehaviour
         ResumeGameIfPaused();
 
         // ホームから確認小窓の「はい」で抜けるなら、送別の文を出せる時だけ出し、
-        // 出し終わってからシーンを移す(LR-1)
+        // 出し終わってからシーンを移す
         var gate = HomeLiveEventGate.Current;
         if (isHome && gate != null && !isLeavingWithFarewell)
         {
@@ -460,7 +460,7 @@ public class OptionsPanel : MonoBehaviour
         // index does not match.
         ApplyQuality(data.QualityOption);
 
-        // フレームレート(FR-1): 選択肢は Resources の FrameRateSettings から作る
+        // フレームレート: 選択肢は Resources の FrameRateSettings から作る
         var frameRateSettings = FrameRateSettings.Load();
         if (frameRateDropdown != null && frameRateSettings != null)
         {
@@ -468,7 +468,7 @@ public class OptionsPanel : MonoBehaviour
             frameRateDropdown.SetValueWithoutNotify(frameRateSettings.ResolveIndex(data.FrameRateOption));
         }
 
-        // 画面表示(WD-2)。画面上での値は窓の実状から入れる(保存した値はここでは反映しない)
+        // 画面表示。画面上での値は窓の実状から入れる(保存した値はここでは反映しない)
         var displayModeSettings = DisplayModeSettings.Load();
         if (displayModeDropdown != null && displayModeSettings != null)
         {
@@ -478,7 +478,7 @@ public class OptionsPanel : MonoBehaviour
             RefreshDisplayModeValue();
         }
 
-        // ヒットストップ・スロー(KF-4): 既定はオン
+        // ヒットストップ・スロー: 既定はオン
         if (impactDropdown != null)
         {
             EnsureImpactOptionCount();
@@ -486,7 +486,7 @@ public class OptionsPanel : MonoBehaviour
             impactDropdown.SetValueWithoutNotify(data.ImpactTimeEffects ? 0 : 1);
         }
 
-        // 戦闘UIサイズ(DS-2): 保存した値が並びに無い時は先頭の選択肢にする
+        // 戦闘UIサイズ: 保存した値が並びに無い時は先頭の選択肢にする
         if (battleUiSizeDropdown != null)
         {
             EnsureBattleUiSizeOptionCount();
@@ -759,7 +759,7 @@ public class OptionsPanel : MonoBehaviour
         Debug.Log($"[オプション] 言語を「{code}」にしました。", this);
     }
 
-    /// <summary>言語が切り替わったら、各ドロップダウンの選択肢の文字も作り直す(LZ-1)</summary>
+    /// <summary>言語が切り替わったら、各ドロップダウンの選択肢の文字も作り直す</summary>
     private void HandleLanguageChanged()
     {
         RefreshQualityOptionTexts();
@@ -770,7 +770,7 @@ public class OptionsPanel : MonoBehaviour
     }
 
     /// <summary>
-    /// 画質の選択肢の文字を、文字の表のキーから作り直す(LZ-1)
+    /// 画質の選択肢の文字を、文字の表のキーから作り直す
     /// </summary>
     private void RefreshQualityOptionTexts()
     {
@@ -838,7 +838,7 @@ public class OptionsPanel : MonoBehaviour
         battleUiSizeDropdown.RefreshShownValue();
     }
 
-    /// <summary>選択肢の文字を、設定の文字の表のキーから作り直す(LZ-1)</summary>
+    /// <summary>選択肢の文字を、設定の文字の表のキーから作り直す</summary>
     private void RefreshFrameRateOptionTexts()
     {
         var settings = FrameRateSettings.Load();
@@ -862,7 +862,7 @@ public class OptionsPanel : MonoBehaviour
         displayModeDropdown.AddOptions(empty);
     }
 
-    /// <summary>画面表示の選択肢の文字を、設定の文字の表のキーから作り直す(LZ-1)</summary>
+    /// <summary>画面表示の選択肢の文字を、設定の文字の表のキーから作り直す</summary>
     private void RefreshDisplayModeOptionTexts()
     {
         var settings = DisplayModeSettings.Load();

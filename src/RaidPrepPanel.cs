@@ -130,7 +130,7 @@ public class RaidPrepPanel : MonoBehaviour
     }
 
     /// <summary>
-    /// まだ見ていない開始点を集め、いま開いている点までを見たものとして記録する(SR-1)。
+    /// まだ見ていない開始点を集め、いま開いている点までを見たものとして記録する。
     /// 初出撃(記録なし)はしるしを出さない。
     /// </summary>
     void CollectNewStarts()
@@ -374,7 +374,7 @@ public class RaidPrepPanel : MonoBehaviour
 
     void HandleSquadClicked()
     {
-        // 出撃準備画面は出口にしない。部隊の画面から戻ってくると、選んだレイドは残っている(§17.8)。
+        // 出撃準備画面は出口にしない。部隊の画面から戻ってくると、選んだレイドは残っている。
         GameEvents.RaiseHomeScreenRequested(HomeScreenId.Squad);
     }
 

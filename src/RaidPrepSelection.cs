@@ -63,7 +63,7 @@ public class RaidPrepMemberTile : MonoBehaviour
 
 /// <summary>
 /// 出撃準備画面で選ばれているレイド・難易度・始めるウェーブを持つ。
-/// 始めるウェーブ(FB-5)は、初めに選ぶ値にすぎない。レイドの進行中に書き換えられる値ではない。
+/// 始めるウェーブは、初めに選ぶ値にすぎない。レイドの進行中に書き換えられる値ではない。
 /// </summary>
 public static class RaidPrepSelection
 {

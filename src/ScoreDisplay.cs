@@ -97,7 +97,7 @@ public class ScoreDisplay : MonoBehaviour
 
         int next = ToDisplay(counter.Shown);
 
-        // 数字が変わった時だけ、文字列を作り直す(KF-2)
+        // 数字が変わった時だけ、文字列を作り直す
         if (next != shownScore)
         {
             shownScore = next;
@@ -140,7 +140,6 @@ public class ScoreDisplay : MonoBehaviour
         pulse.Pulse();
     }
 
-    // KF-6
     private void HandleScoreRecordBroken()
     {
         // Only ScoreMilestoneHud raises this, at most once per instance, so the colour changes

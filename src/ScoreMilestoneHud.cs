@@ -173,7 +173,7 @@ public class ScoreMilestoneHud : MonoBehaviour
 
     private void HandleScoreChanged(int newScore)
     {
-        // KF-6 最高記録。始まった時点の最高を超えた最初の 1 回
+        // 最高記録。始まった時点の最高を超えた最初の 1 回
         if (!recordShown && previousBest > 0 && newScore > previousBest)
         {
             recordShown = true;

@@ -47,7 +47,7 @@ public class ScoreTracker : MonoBehaviour
         // A zero or negative value sends no fly effect and no score change.
         if (reward <= 0) return;
 
-        // KF-3 取ったスコアが散る
+        // 取ったスコアが散る
         GameEvents.RaiseKillScoreAdded(unit.transform.position, reward);
         killScore += reward;
         Debug.Log($"[スコア] +{reward}({unit.name})→ 撃破スコア {killScore}", this);

@@ -5,7 +5,7 @@ using UnityEngine.Audio;
 /// <summary>
 /// SE(効果音)を鳴らす。
 ///
-/// OnSoundRequested (K-2) とゲームの節目の通知を受けて、音を鳴らすだけ。
+/// OnSoundRequested とゲームの節目の通知を受けて、音を鳴らすだけ。
 /// 射撃音は撃った場所から 3D で、それ以外は 2D で鳴らす。
 /// </summary>
 public class SePlayer : MonoBehaviour
@@ -165,7 +165,7 @@ public class SePlayer : MonoBehaviour
         return null;
     }
 
-    // ----------------------------------------------- 節目の通知を受ける(K-2)
+    // ----------------------------------------------- 節目の通知を受ける
     private void HandleWavePhaseChanged(WavePhase phase, int waveNumber, int totalWaves)
     {
         // Only the switch into Combat plays a sound. Other phases stay silent.

@@ -3,10 +3,10 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// 出撃部隊画面の「味方1種類」の行の動き(SQ-3, ダイアログ S-3)。
+/// 出撃部隊画面の「味方1種類」の行の動き。
 ///
 /// 左から、どんな部隊か(味方名・固有スキル名・攻撃/間隔/射程/配置コスト)、戦力コスト、配備数、
-/// 配備数を増やす/減らすボタン([-][+]、ダイアログ S-4)、使用戦力の小計。
+/// 配備数を増やす/減らすボタン([-][+])、使用戦力の小計。
 /// Setup(味方と持ち主を決める)・Render(見た目更新)はどちらも SquadPanel から呼ばれて
 /// 動くだけの表示の動きで、部隊の集計(SquadService.GetCount/SetCount/GetUsed)には触れない。
 /// 配備数を動かすのは SquadPanel に任せる。
@@ -68,7 +68,7 @@ public class SquadRowView : MonoBehaviour
 
     private void Awake()
     {
-        // チュートリアルで光らせる目印(ダイアログ T-2)。
+        // チュートリアルで光らせる目印。
         TutorialAnchor.Mark(this, TutorialHighlightTarget.SquadRow);
         TutorialAnchor.Mark(minusButton, TutorialHighlightTarget.SquadMinus);
         TutorialAnchor.Mark(plusButton, TutorialHighlightTarget.SquadPlus);
@@ -80,7 +80,7 @@ public class SquadRowView : MonoBehaviour
             countBasePosition = countLabel.rectTransform.anchoredPosition;
         }
 
-        // 見本のランプは見本なので隠しておく(SQ-4)。実際のランプは
+        // 見本のランプは見本なので隠しておく。実際のランプは
         // RenderLamps が上限の数だけ複製して作る。
         if (slotLampTemplate != null)
         {
@@ -115,7 +115,7 @@ public class SquadRowView : MonoBehaviour
             plusButton.onClick.RemoveListener(HandlePlus);
         }
 
-        // 見えなくなった時に光る動きを止め、数字を元の位置に戻す(SQ-4)。
+        // 見えなくなった時に光る動きを止め、数字を元の位置に戻す。
         StopDenied();
     }
 
@@ -187,7 +187,7 @@ public class SquadRowView : MonoBehaviour
 
         if (nameLabel != null)
         {
-            // 名前の後ろに、好感度の印(ダイアログ M-1)と約束の印を付ける。
+            // 名前の後ろに、好感度の印と約束の印を付ける。
             nameLabel.text = unitName + BuildAffectionMark() + BuildPromiseMark();
         }
 
@@ -235,7 +235,7 @@ public class SquadRowView : MonoBehaviour
         bool atLimit = count >= max;
 
         // 上限でも + は押せるままにする。押せないと「なぜ置けないか」が出ないので、
-        // 揺れて赤く光らせて知らせる(SQ-4)。
+        // 揺れて赤く光らせて知らせる。
         if (plusButton != null)
         {
             plusButton.interactable = true;
@@ -256,7 +256,7 @@ public class SquadRowView : MonoBehaviour
     }
 
     /// <summary>
-    /// 1種類の上限いっぱいで [+] が押された時の動き(SQ-4。ダイアログ S-4 設計点4)。
+    /// 1種類の上限いっぱいで [+] が押された時の動き。
     /// 光る動きは Update が見る deniedUntil で動かす。ランプが赤く光って、
     /// 横の数字が少し揺れる。
     /// </summary>
@@ -294,7 +294,7 @@ public class SquadRowView : MonoBehaviour
     }
 
     // 配備数ぶんの点いたランプと、残りの消えているランプで、
-    // 上限がひと目で読めるようにする(SQ-4)。
+    // 上限がひと目で読めるようにする。
     // 足りないランプは見本から作り足し、上限を超えるぶんは隠すだけにする。
     private void RenderLamps()
     {
@@ -338,7 +338,7 @@ public class SquadRowView : MonoBehaviour
         return litColor;
     }
 
-    // 役割(固有スキル名)、性能(攻撃/攻撃間隔/射程/配置コスト)。2行にする(SQ-3)。
+    // 役割(固有スキル名)、性能(攻撃/攻撃間隔/射程/配置コスト)。2行にする。
     private string BuildInfo()
     {
         UnitStats stats = unit.AllyStats;
@@ -392,7 +392,7 @@ public class SquadRowView : MonoBehaviour
 
     /// <summary>
     /// 配備数を変えるボタン(delta=-1 が [-]、+1 が [+])にカーソルが乗った時/
-    /// 離れた時に、SquadPanel の予告表示に知らせる(ダイアログ S-4)。
+    /// 離れた時に、SquadPanel の予告表示に知らせる。
     /// </summary>
     public void NotifyCountHover(int delta, bool entered)
     {
@@ -411,7 +411,7 @@ public class SquadRowView : MonoBehaviour
         }
     }
 
-    // [-]/[+] は表示の置き場(SQ-3)。数を動かすのも描き直すのも SquadPanel。
+    // [-]/[+] は表示の置き場。数を動かすのも描き直すのも SquadPanel。
     private void HandleMinus()
     {
         if (owner != null)
@@ -420,7 +420,7 @@ public class SquadRowView : MonoBehaviour
         }
     }
 
-    // 増やせなかった時(上限)は、揺れて赤く光る合図を出す(SQ-4)。
+    // 増やせなかった時(上限)は、揺れて赤く光る合図を出す。
     private void HandlePlus()
     {
         // Flashes only when the owner refuses the add. With no owner, nothing happens.

@@ -69,7 +69,7 @@ public static class SquadService
             }
         }
 
-        // メタ成長のレベルでその種類の最大配備数が決まる(GetMaxPerType。ダイアログ S-4 設計点2)。
+        // メタ成長のレベルでその種類の最大配備数が決まる(GetMaxPerType)。
         data.SetSquadCount(unit.Id, Mathf.Clamp(count, 0, config.GetMaxPerType(unit)));
         // Every change is saved at once, so each press writes the save.
         SaveManager.Save();
@@ -127,7 +127,7 @@ public static class SquadService
 
     /// <summary>
     /// 空っぽでは出撃させない。戦力の使用量が部隊の上限を超えていても
-    /// 出撃させない(SQ-2「上限を超えた配置では出撃させず、画面に知らせる」)。
+    /// 出撃させない(「上限を超えた配置では出撃させず、画面に知らせる」)。
     /// </summary>
     public static bool IsValid(ForceConfig config)
     {
@@ -139,8 +139,8 @@ public static class SquadService
     /// <summary>
     /// この味方を一度に戦場に出せる数の上限。
     ///
-    /// 一般モードでは、1種類の上限と配備数の低い方(配備数が 0 の味方はマップ上に出ない。
-    /// ダイアログ S-3)。部隊を使わない時(チュートリアル等。UsesSquad が false)は
+    /// 一般モードでは、1種類の上限と配備数の低い方(配備数が 0 の味方はマップ上に出ない)。
+    /// 部隊を使わない時(チュートリアル等。UsesSquad が false)は
     /// 配備数を見ず、1種類の上限をそのまま返す。
     /// </summary>
     public static int GetBattleLimit(UnitData unit, GameBalanceConfig balance)
@@ -159,7 +159,7 @@ public static class SquadService
         return Mathf.Min(maxPerType, GetCount(config, unit));
     }
 
-    /// <summary>配備数を見てマップ側が出撃させる数を決めるか(レイド中で、チュートリアルでない時。ダイアログ S-3)。</summary>
+    /// <summary>配備数を見てマップ側が出撃させる数を決めるか(レイド中で、チュートリアルでない時)。</summary>
     public static bool UsesSquad(ForceConfig config)
     {
         // True only during an active raid that is not a tutorial.

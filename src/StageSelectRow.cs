@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// ステージ選択の一覧に出す1行。ステージ名・状態・出てくるボス(ロック中は伏せる)を出す(D-5b)。
+/// ステージ選択の一覧に出す1行。ステージ名・状態・出てくるボス(ロック中は伏せる)を出す。
 /// </summary>
 public class StageSelectRow : MonoBehaviour, IPointerEnterHandler
 {
@@ -141,7 +141,7 @@ public class StageSelectRow : MonoBehaviour, IPointerEnterHandler
         // sprite.
         image.color = theme != null ? theme.AccentColor : new Color(0.94f, 0.64f, 0.23f);
 
-        // 枠の絵があれば、計器盤の枠組みに替える。無ければ今の色のまま(D-8)
+        // 枠の絵があれば、計器盤の枠組みに替える。無ければ今の色のまま
         if (theme != null && theme.ButtonFillSprite != null)
         {
             image.sprite = theme.ButtonFillSprite;
@@ -306,7 +306,7 @@ public class StageSelectRow : MonoBehaviour, IPointerEnterHandler
             // Locked runs hide the difficulty button entirely.
             difficultyButton.gameObject.SetActive(unlocked);
         }
-        // 新しい見た目。背景は暗い色のままにして、状態は縦線と文字の色で伝える(D-8)
+        // 新しい見た目。背景は暗い色のままにして、状態は縦線と文字の色で伝える
         if (theme != null)
         {
             if (background != null)

@@ -4,8 +4,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// 開始ウェーブ図解の1つの札。到達済み=開けられて押せる、未到達=鍵の灰色、
-/// 選択中=アンバー。新しく開いた回は NEW の札と短い点滅(SR-3)。
-/// 見た目は UiTheme から(D-8・UI_STYLE_GUIDE: 線より地の塗りで区別)。
+/// 選択中=アンバー。新しく開いた回は NEW の札と短い点滅。
+/// 見た目は UiTheme から(UI_STYLE_GUIDE: 線より地の塗りで区別)。
 /// </summary>
 public class StartWaveChip : MonoBehaviour
 {
@@ -81,7 +81,7 @@ public class StartWaveChip : MonoBehaviour
         ApplyColors(0f);
     }
 
-    // 選んでいる札だけ、濃い文字の材質を使う(S-5)。戻す時は元の材質に戻す
+    // 選んでいる札だけ、濃い文字の材質を使う。戻す時は元の材質に戻す
     private void ApplyTextMaterial()
     {
         // With no dark material set, labels keep whatever material they already have.

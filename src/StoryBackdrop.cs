@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// ノベル画面の背景1つ(SB-2)。イベントの表の「背景」の欄に書いた Id で選ぶ。
+/// ノベル画面の背景1つ。イベントの表の「背景」の欄に書いた Id で選ぶ。
 /// </summary>
 [Serializable]
 public class StoryBackdrop

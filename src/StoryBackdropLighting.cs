@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// 背景の部屋の環境光(SB-2)。部屋のプレハブの一番上に付けておくと、その部屋を映している間だけ
+/// 背景の部屋の環境光。部屋のプレハブの一番上に付けておくと、その部屋を映している間だけ
 /// 環境光と反射の強さをここの値に差し替える(AmbientOverride)。
 /// </summary>
 public class StoryBackdropLighting : MonoBehaviour

@@ -200,7 +200,7 @@ public class TrainingRangeSquadPanel : MonoBehaviour
             // states.
             if (director.IsSlotInFinisher(i))
             {
-                // RX-3: キャラそのものの死に方に関係なく、フィニッシャー演出中は「演出中」の札。
+                // キャラそのものの死に方に関係なく、フィニッシャー演出中は「演出中」の札。
                 slots[i].ShowState(Loc.Get("range.slot.finisher"), alert: true, hpRatio: 0f);
             }
             else if (unit != null && !unit.IsDead)

@@ -20,7 +20,7 @@ public class TutorialData : ScriptableObject
     [Min(0f)]
     private float charactersPerSecond = 45f;
 
-    /// <summary>戦場の物(防衛ベース・ヘリ)のまわりに描く輪の線のマテリアル[TU-3]。アビリティの範囲の円の線と同じ物。</summary>
+    /// <summary>戦場の物(防衛ベース・ヘリ)のまわりに描く輪の線のマテリアル。アビリティの範囲の円の線と同じ物。</summary>
     [Tooltip("【TU-3】戦場の物(防衛ベース・ヘリ)のまわりに描く輪の線のマテリアル。アビリティの範囲の円と同じ物(Assets/Data/Abilities/AbilityLine.mat)")]
     [SerializeField]
     private Material groundRingMaterial;

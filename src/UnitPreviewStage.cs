@@ -104,7 +104,7 @@ public class UnitPreviewStage : MonoBehaviour
     // 最初にシルエットで見せたモデル。切り替えが早く終わったら、ここで戻す
     private PreviewModel revealingModel;
 
-    // ユニット一覧画面が前にある間は、回さない・演出を出さない（UI-10）
+    // ユニット一覧画面が前にある間は、回さない・演出を出さない
     private bool isSuspended;
 
     // 服の画面が開いている間は、今のモデルを隠す
@@ -159,7 +159,7 @@ public class UnitPreviewStage : MonoBehaviour
     }
 
     /// <summary>
-    /// ユニットを選び直した時の登場（UQ-5）
+    /// ユニットを選び直した時の登場
     /// - カメラが、少し横からすべりこむ
     /// - 最初は黒い影で見せる（未解放ならそのまま影）。少したってから色をつける
     /// - 位置は動かさない。向きも引き継ぐ

@@ -60,10 +60,10 @@ public class UnitSelectButton : MonoBehaviour
     private UpgradeScreenController owner;
     private bool isSelected;
 
-    // UI-19b: 評価のバッジ。まだ作っていなければ Render() で作る。
+    // 評価のバッジ。まだ作っていなければ Render() で作る。
     private GradeBadgeView gradeBadge;
 
-    // U-7: 選ばれている時は、テープを最初の位置から横へずらす。
+    // 選ばれている時は、テープを最初の位置から横へずらす。
     private float slideBaseX;
     private bool hasSlideBase;
 
@@ -77,7 +77,7 @@ public class UnitSelectButton : MonoBehaviour
     /// </summary>
     private void Awake()
     {
-        // U-7: 背景が空なら、ボタンの Target Graphic を背景として使う
+        // 背景が空なら、ボタンの Target Graphic を背景として使う
         if (background == null && button != null)
             background = button.targetGraphic as Image;
     }
@@ -89,10 +89,10 @@ public class UnitSelectButton : MonoBehaviour
     /// </summary>
     private void OnEnable()
     {
-        // U-8: 言語が変わったら、名前を言語に合わせて表示し直す
+        // 言語が変わったら、名前を言語に合わせて表示し直す
         Loc.OnLanguageChanged += Render;
 
-        // UI-19b: 評価の変更を反映する
+        // 評価の変更を反映する
         GameEvents.OnMetaPointsChanged += HandleMetaPointsChanged;
 
         if (button != null)
@@ -110,7 +110,7 @@ public class UnitSelectButton : MonoBehaviour
             button.onClick.RemoveListener(OnClicked);
     }
 
-    // UI-19b: ポイントが変わったら描き直す。引数の points は使わない。
+    // ポイントが変わったら描き直す。引数の points は使わない。
     private void HandleMetaPointsChanged(int points)
     {
         Render();
@@ -173,7 +173,7 @@ public class UnitSelectButton : MonoBehaviour
         // stays.
         if (slideTarget != null)
         {
-            // 背景の色ではなく、付箋をはみ出させて選択を伝える(UQ-3)。
+            // 背景の色ではなく、付箋をはみ出させて選択を伝える。
             // 横位置は最初の位置を基準に決める。
             Vector2 pos = slideTarget.anchoredPosition;
             // The base X is taken once, on the first Render, before any shift, so repeated Renders
@@ -220,7 +220,7 @@ public class UnitSelectButton : MonoBehaviour
         if (lockedStamp != null)
             lockedStamp.SetActive(!unlocked);
 
-        // UI-19b: 評価のバッジは、名前と同じフォントで重ねる
+        // 評価のバッジは、名前と同じフォントで重ねる
         if (gradeBadge == null)
             gradeBadge = GradeBadgeView.Attach((RectTransform)transform, label != null ? label.font : null);
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>ユニット能力の実行オブジェクトの親。発動計画(TryPlan)・予告(BeginTelegraph)・
-/// 実行(Execute)を、UnitSkillType 1 つ分ずつの具象クラスに分ける(UQ-5)。</summary>
+/// 実行(Execute)を、UnitSkillType 1 つ分ずつの具象クラスに分ける。</summary>
 public abstract class UnitSkillAction
 {
     /// <summary>能力の対象を探し、「発動できるか」を答える。発動しない時は false を返す。</summary>
@@ -203,7 +203,7 @@ public class UnitSkillBarricadeAction : UnitSkillAction
         return true;
     }
 
-    /// <summary>防壁を立てる場所を探します。DV-4: 敵の進む線の上で、
+    /// <summary>防壁を立てる場所を探します。敵の進む線の上で、
     /// 使ったユニットの立ててよい範囲に入る地点(ただし最低でも AheadDistance 先)に置く。
     /// 拠点の敷地にかかる時は、敵の側へ引き戻す。</summary>
     private bool TryFindWallPoint(Unit enemy, out Vector3 candidate)

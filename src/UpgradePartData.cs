@@ -1,6 +1,6 @@
 using UnityEngine;
 
-// 強化パーツの種類データ(DV-7.3)。
+// 強化パーツの種類データ。
 [CreateAssetMenu(menuName = "Defense/Upgrade Part", fileName = "Part")]
 public class UpgradePartData : ScriptableObject
 {

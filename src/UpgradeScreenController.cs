@@ -181,7 +181,7 @@ public class UpgradeScreenController : MonoBehaviour
         }
     }
 
-    // ---------- ユニット選択(UX-1) ----------
+    // ---------- ユニット選択 ----------
     private UnitData pendingSelect;   // 起動直後・準備中に届いた選択要求
 
     /// <summary>他画面からのユニット選択。準備中なら、準備の後に選ぶ。</summary>

@@ -58,7 +58,7 @@ public class VoiceLine
 }
 
 /// <summary>
-/// ゲーム内のセリフの再生(30-3)と、フィニッシャーの声(FS-1)。
+/// ゲーム内のセリフの再生と、フィニッシャーの声。
 /// 声の枠をいくつか持ち、ゲームのイベントに合わせて鳴らす。
 /// </summary>
 public class VoicePlayer : MonoBehaviour
@@ -322,7 +322,7 @@ public class VoicePlayer : MonoBehaviour
         source.Play();
     }
 
-    // ---------- フィニッシャーの声(FS-1) ----------
+    // ---------- フィニッシャーの声 ----------
     // 演出の位置から3Dで鳴らす。枠が足りない時は、次の枠を止めてでも鳴らす。
     private void HandleFinisherVoice(AudioClip clip, Vector3 position, float volume, float pitch)
     {
@@ -353,7 +353,7 @@ public class VoicePlayer : MonoBehaviour
         source.Play();
     }
 
-    // ---------- フィニッシャーのセリフの止め方(FS-1) ----------
+    // ---------- フィニッシャーのセリフの止め方 ----------
     private void HandleFinisherVoiceStop(Vector3 position)
     {
         // The match is within 0.05 m, which compares as a squared distance of 0.0025.

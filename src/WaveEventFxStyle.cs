@@ -87,7 +87,7 @@ public class WaveEventFxStyle
     public float BgmPitch => bgmPitch;
     public float BgmVolumeScale => bgmVolumeScale;
 
-    /// <summary>EV-5 の BGM 設定(ピッチと音量の倍率)を付ける</summary>
+    /// <summary>イベントの BGM 設定(ピッチと音量の倍率)を付ける</summary>
     public WaveEventFxStyle WithBgm(float pitch, float volumeScale)
     {
         // Changes this instance in place and returns it for chaining, so every holder of this

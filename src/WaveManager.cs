@@ -156,7 +156,7 @@ public class WaveManager : MonoBehaviour
 
         if (RunState.IsActive)
         {
-            // レイド制:ウェーブは RunConfig から作るので、敵のプールだけ確かめる(フェーズ14-3c)
+            // レイド制:ウェーブは RunConfig から作るので、敵のプールだけ確かめる
             var pool = RunState.Config.EnemyPool;
             if (pool == null || pool.Enemies.Length == 0)
             {
@@ -223,7 +223,7 @@ public class WaveManager : MonoBehaviour
     }
 
     /// <summary>
-    /// レイド制のウェーブ列(フェーズ14-3c)。
+    /// レイド制のウェーブ列。
     /// ウェーブは RunConfig から 1 枚ずつ作る(ウェーブジェネレーター)。
     /// </summary>
     private IEnumerator RunRunWaves()
@@ -300,7 +300,7 @@ public class WaveManager : MonoBehaviour
 
             RunState.SetWave(wave);
 
-            // このウェーブの賞金首(前の撤退ポイントで依頼を受けていれば出す・決定 D-28)
+            // このウェーブの賞金首(前の撤退ポイントで依頼を受けていれば出す)
             activeBounty = null;
             activeBountyEnemy = null;
             RunEventData bounty = pendingBounty;
@@ -335,7 +335,7 @@ public class WaveManager : MonoBehaviour
             activeBounty = null;
             activeBountyEnemy = null;
 
-            // 3つから1つ選ぶ(決定 D-3・フェーズ14-3b)。入るカードが無ければ飛ばす
+            // 3つから1つ選ぶ。入るカードが無ければ飛ばす
             if (config.IsCardWave(wave))
             {
                 List<RunCardData> cards = RunCardPicker.Draw(config, RunState.Seed, wave);
@@ -368,7 +368,7 @@ public class WaveManager : MonoBehaviour
 
             if (config.IsFinalChoicePoint(wave))
             {
-                // 終章:撤退/続行/離反 のどれになるかを待つ(決定 D-18)
+                // 終章:撤退/続行/離反 のどれになるかを待つ
                 yield return WaitForFinalChoice(wave);
 
                 // None, left when the choice dialogue could not open, matches no case. It falls
@@ -403,7 +403,7 @@ public class WaveManager : MonoBehaviour
 
             if (config.IsRetreatPoint(wave))
             {
-                // 撤退ポイント(決定 D-4)。闇市が出れば、先に済ませる
+                // 撤退ポイント。闇市が出れば、先に済ませる
                 RunEventData market = RunEventPicker.PickAtRetreatPoint(config, RunState.Seed, wave, RunState.PassedRetreatPoints);
                 // The market is picked with the passed count from before this point is marked
                 // below.
@@ -462,10 +462,10 @@ public class WaveManager : MonoBehaviour
         EndGame(true);
     }
 
-    // ----- 撤退ポイントの会話と、撤退戦(PHASE14-3a) ----------------
+    // ----- 撤退ポイントの会話と、撤退戦 ----------------
 
     /// <summary>
-    /// 撤退戦を 1 ウェーブぶんだけ実行する(フェーズ14-3c)。決定 D-5。
+    /// 撤退戦を 1 ウェーブぶんだけ実行する。
     /// 未確保の物資に応じて、敵の強さの倍率が付く。ボスは出さない。
     /// </summary>
     private IEnumerator RunRetreatBattle(int fromWave)
@@ -498,7 +498,7 @@ public class WaveManager : MonoBehaviour
     /// <summary>次のウェーブに反映するイベント(大群など)。</summary>
     private RunEventData pendingHorde;
 
-    // 撤退ポイントで受けた賞金首の依頼は、次のウェーブに予約して、そのウェーブで賞金首を出す(決定 D-28)
+    // 撤退ポイントで受けた賞金首の依頼は、次のウェーブに予約して、そのウェーブで賞金首を出す
     private RunEventData pendingBounty;
     private RunEventData activeBounty;
     private UnitData activeBountyEnemy;
@@ -558,7 +558,7 @@ public class WaveManager : MonoBehaviour
             Debug.Log($"[イベント] {(data != null ? data.Id : "?")} で何も買わずに立ち去りました。", this);
     }
 
-    // ----- 終章の選択(PHASE14-3a §8)ー 決定 D-18 -------
+    // ----- 終章の選択 -------
 
     /// <summary>撤退ポイントで、撤退するか進むかの結果。</summary>
     private void HandleRetreatDecided(bool retreat)
@@ -672,7 +672,7 @@ public class WaveManager : MonoBehaviour
             ReportRemaining();
         }
 
-        // 賞金首(依頼を受けていれば、このウェーブに1体だけ出す・決定 D-28)
+        // 賞金首(依頼を受けていれば、このウェーブに1体だけ出す)
         if (bounty)
         {
             SpawnBounty(activeBounty, activeBountyEnemy);
@@ -985,7 +985,7 @@ public class WaveManager : MonoBehaviour
     {
         GameEvents.RaiseWavePhaseChanged(WavePhase.Result, currentWaveNumber, TotalWaves);
 
-        // 報酬(決定 D-8)
+        // 報酬
         int reward = wave.ClearReward;
         // The reward is added only when an EconomyManager exists, but WaveCleared still reports
         // it.
@@ -1036,7 +1036,7 @@ public class WaveManager : MonoBehaviour
     }
 
     /// <summary>
-    /// 依頼を受けて出す、賞金首(決定 D-28)。名前に印を付け、賞金首の強化とマーカーを乗せる。
+    /// 依頼を受けて出す、賞金首。名前に印を付け、賞金首の強化とマーカーを乗せる。
     /// </summary>
     private void SpawnBounty(RunEventData bountyData, UnitData enemy)
     {

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// LZ-5 / CM-4 ウェーブ変異。同じステージで遊ぶ回を新鮮に保つ、ウェーブ単位の変化。
+/// ウェーブ変異。同じステージで遊ぶ回を新鮮に保つ、ウェーブ単位の変化。
 ///
 /// 倍率だけではなく「どの敵が多くなるか」の種を、データとして持つのがここ。
 /// </summary>
@@ -47,7 +47,7 @@ public class WaveModifierData : ScriptableObject
 
     public string DisplayName => displayName;
 
-    /// <summary>LZ-6: 言語の表の作り替えをまたいで残るのがキー。</summary>
+    /// <summary>言語の表の作り替えをまたいで残るのがキー。</summary>
     public string NameKey => nameKey;
 
     /// <summary>このウェーブで出てくる名前。言語に合わせる。</summary>
