@@ -639,9 +639,9 @@ public class StoryPlayer : MonoBehaviour
             stage.SetRendering(false);
         }
         renderSaver.End();
-        GameEvents.RaiseStoryPlayingChanged(false);
         System.Action then = finished;
         finished = null;
+        GameEvents.RaiseStoryPlayingChanged(false);
         GameEvents.RaiseStoryEventFinished(finishedEvent);
         if (then != null)
         {

@@ -228,4 +228,39 @@ public class StoryTests
         Engine.Frame();
         Assert.Equal(15, AffectionService.Get("ar"));       // a replay keeps the record as it was
     }
+
+    [Fact]
+    public void AnEventStartedWhenPlaybackStopsFinishesOnlyAtItsOwnEnd()
+    {
+        Engine.Boot();
+        var config = ScriptableObject.CreateInstance<AffectionConfig>();
+        Story.Strings("Story", "s.first", "First.", "s.next", "Next.");
+        StoryPlayer player = StoryPlayer.Create(null);
+        StoryEventData next = Story.Event("next", StoryEventKind.ChapterStart, null, new[] { Story.Line(null, "s.next") });
+        bool nextDone = false;
+        System.Action<bool> startNext = null;
+        startNext = playing =>
+        {
+            GameEvents.OnStoryPlayingChanged -= startNext;
+            player.Play(next, config, () => nextDone = true);
+        };
+        player.Play(Story.Event("first", StoryEventKind.ChapterStart, null, new[] { Story.Line(null, "s.first") }), config, null);
+        GameEvents.OnStoryPlayingChanged += startNext;
+        try
+        {
+            Assert.True(Story.AdvanceUntil("Next."));
+            Assert.True(player.IsPlaying);
+            Assert.False(nextDone);                         // the next event's callback waits for its own end
+            for (int i = 0; i < 3 && !nextDone; i++)
+            {
+                Engine.TapKey(Key.Enter);
+                Engine.Frame();
+            }
+            Assert.True(nextDone);
+        }
+        finally
+        {
+            GameEvents.OnStoryPlayingChanged -= startNext;
+        }
+    }
 }
